@@ -31,7 +31,7 @@ public static class ApiUserMessages
         return Sanitize(message, httpStatus, forLogin: true);
     }
 
-    public static string Sanitize(string? message, int? httpStatus = null, bool forLogin = false)
+    public static string Sanitize(string? message, int? httpStatus = null, bool forLogin = false, bool isJsonParseFailure = false)
     {
         var trimmed = (message ?? string.Empty).Trim();
         if (trimmed.Length == 0)

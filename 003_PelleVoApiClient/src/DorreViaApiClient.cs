@@ -91,13 +91,10 @@ public sealed class DorreViaApiClient : IDisposable
             AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
         };
 
-        // Each request may take up to 120 seconds. HTTP/1.1 is requested, and a lower version is
-        // allowed.
+        // Each request may take up to 120 seconds; each request asks for HTTP/1.1 itself.
         var http = new HttpClient(handler)
         {
             Timeout = TimeSpan.FromSeconds(120),
-            DefaultRequestVersion = System.Net.HttpVersion.Version11,
-            DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower
         };
         http.DefaultRequestHeaders.Accept.ParseAdd("application/json");
         http.DefaultRequestHeaders.UserAgent.ParseAdd("PelleVo/1.0");
@@ -216,7 +213,7 @@ public sealed class DorreViaApiClient : IDisposable
         return await resp.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<ApiResponseDto> PutJsonAsync(string route, object body, CancellationToken cancellationToken = default, IReadOnlyDictionary<string, string> query = null)
+    public async Task<ApiResponseDto> PutJsonAsync(string route, object body, CancellationToken cancellationToken = default, IReadOnlyDictionary<string, string> query = null, IReadOnlyDictionary<string, string> extraHeaders = null)
     {
         using var _ = BeginUiBusy();
         var url = BuildUrl(route, query);
@@ -226,6 +223,8 @@ public sealed class DorreViaApiClient : IDisposable
             Version = System.Net.HttpVersion.Version11,
             Content = new StringContent(json, Encoding.UTF8, "application/json")
         };
+        foreach (var h in extraHeaders ?? new Dictionary<string, string>())
+            req.Headers.TryAddWithoutValidation(h.Key, h.Value);
         using var resp = await _http.SendAsync(req, cancellationToken).ConfigureAwait(false);
         var (text, respMeta) = await ReadBodyAsync(resp, cancellationToken).ConfigureAwait(false);
         return NotifyIfNeeded(ParseResponse(text, (int)resp.StatusCode, url, respMeta));
@@ -259,10 +258,10 @@ public sealed class DorreViaApiClient : IDisposable
         return NotifyIfNeeded(ParseResponse(text, (int)resp.StatusCode, url, respMeta));
     }
 
-    public async Task<ApiResponseDto> DeleteAsync(string route, CancellationToken cancellationToken = default, IReadOnlyDictionary<string, string> query = null)
+    public async Task<ApiResponseDto> DeleteAsync(string route, CancellationToken cancellationToken = default, IReadOnlyDictionary<string, string> queryParams = null)
     {
         using var _ = BeginUiBusy();
-        var url = BuildUrl(route, query);
+        var url = BuildUrl(route, queryParams);
         using var req = new HttpRequestMessage(HttpMethod.Delete, url)
         {
             Version = System.Net.HttpVersion.Version11
@@ -386,8 +385,8 @@ public sealed class DorreViaApiClient : IDisposable
             });
 
         // A body that does not start like JSON, such as a plain-text or HTML error page, is not
-        // parsed. Its text is handed to Sanitize instead.
-        if (text[0] != '{' && text[0] != '[')
+        // parsed. Its text is handed to Sanitize instead. The JSON body "null" is parsed below.
+        if (text[0] != '{' && text[0] != '[' && text != "null")
             return Finish(new ApiResponseDto
             {
                 Success = false,
@@ -476,7 +475,7 @@ public static class ReportBranchScope
         if (query != null && query.ContainsKey("branchIds"))
             return query;
         // The result is a copy, so the caller's dictionary is never modified.
-        var merged = query != null ? new Dictionary<string, string>(query) : new Dictionary<string, string>();
+        var merged = query != null ? query.ToDictionary(kv => kv.Key, kv => kv.Value) : new Dictionary<string, string>();
         merged["branchIds"] = scope;
         return merged;
     }

@@ -1,5 +1,4 @@
 using PelleVo.UI.Helpers;
-using PelleVo.UI.Navigation;
 using PelleVo.UI.Theming;
 using PelleVo.ApiClient;
 using PelleVo.Services;

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using PelleVo.UI.Helpers;
+using Timer = System.Windows.Forms.Timer;
 
 namespace PelleVo.UI.Forms;
 

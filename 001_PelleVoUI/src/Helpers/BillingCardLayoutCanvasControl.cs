@@ -1,6 +1,5 @@
 namespace PelleVo.UI.Helpers
 {
-    using PelleVo.Core.Billing;
     using System.Drawing.Drawing2D;
     using System.Text.Json.Nodes;
 

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Text;
-using PelleVo.UI.AppTheme;
 
 namespace PelleVo.UI.Helpers;
 

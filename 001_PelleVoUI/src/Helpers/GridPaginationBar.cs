@@ -1,4 +1,3 @@
-using PelleVo.UI.AppTheme;
 
 namespace PelleVo.UI.Helpers;
 

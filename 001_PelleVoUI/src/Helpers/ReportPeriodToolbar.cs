@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
-using PelleVo.UI.NetFrm.Controls;
 
 namespace PelleVo.UI.Helpers;
 

@@ -99,9 +99,7 @@ public sealed partial class WeighingScaleListener : IDisposable
         return Enum.TryParse(value, ignoreCase: true, out T parsed) ? parsed : fallback;
     }
 
-    [GeneratedRegex(@"[-+]?\d+(?:[.,]\d+)?", RegexOptions.CultureInvariant)]
-    private static partial Regex NumberRegex();
+    private static Regex NumberRegex() => new(@"[-+]?\d+(?:[.,]\d+)?", RegexOptions.CultureInvariant);
 
-    [GeneratedRegex(@"\bkg\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex KgRegex();
+    private static Regex KgRegex() => new(@"\bkg\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 }

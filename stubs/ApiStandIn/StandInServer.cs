@@ -1,0 +1,455 @@
+// Stand-in for the program's HTTP JSON API server, which can't be had here. It listens on
+// 127.0.0.1 only, signs users in from its seed file, and keeps every other route as a JSON
+// document store that the requests read and change. It computes no reports.
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ApiStandIn;
+
+public sealed class StandInServer : IDisposable
+{
+    /// <summary>Routes answered without a bearer token: the calls the program makes before signing in.</summary>
+    private static readonly string[] PublicRoutes = { "/auth/login", "/app-update/check", "/auth/business-registration-request" };
+
+    private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+    private readonly HttpListener _listener = new();
+    private readonly JsonObject _seed;
+    private readonly Dictionary<string, JsonNode?> _store = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Session> _sessions = new();
+    private readonly object _gate = new();
+
+    /// <summary>Every request received, in order: method, route, other query keys and body.</summary>
+    public List<(string Method, string Route, Dictionary<string, string> Query, string Body)> Requests { get; } = new();
+
+    public int Port { get; }
+
+    private sealed record Session(long UserId, long BusinessId, long BranchId, bool SelectionOnly, long ImpersonatorUserId);
+
+    public StandInServer(int port, string seedPath)
+    {
+        Port = port;
+        _seed = JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject();
+        if (_seed["routes"] is JsonObject routes)
+            foreach (var kv in routes)
+                _store[kv.Key] = kv.Value?.DeepClone();
+        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+    }
+
+    public void Start()
+    {
+        _listener.Start();
+        new Thread(Loop) { IsBackground = true, Name = "ApiStandIn" }.Start();
+    }
+
+    public void Dispose()
+    {
+        try { _listener.Stop(); _listener.Close(); } catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>The document a route holds now (a copy), or null.</summary>
+    public JsonNode? Document(string route)
+    {
+        lock (_gate)
+            return _store.TryGetValue(route, out var doc) ? doc?.DeepClone() : null;
+    }
+
+    private void Loop()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = _listener.GetContext(); }
+            catch (Exception) { return; }
+            ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
+        }
+    }
+
+    private void Handle(HttpListenerContext ctx)
+    {
+        int status;
+        JsonObject reply;
+        try
+        {
+            var query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var key in ctx.Request.QueryString.AllKeys.Where(k => k != null))
+                query[key!] = ctx.Request.QueryString[key] ?? "";
+            query.TryGetValue("route", out var route);
+            query.Remove("route");
+            route = "/" + (route ?? "").Trim().Trim('/');
+            var raw = new MemoryStream();
+            ctx.Request.InputStream.CopyTo(raw);
+            // A multipart body is read byte for byte (Latin-1), so a file part keeps its size.
+            var multipart = ctx.Request.ContentType?.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) == true;
+            var body = (multipart ? Latin1 : Encoding.UTF8).GetString(raw.ToArray());
+            lock (_gate)
+            {
+                Requests.Add((ctx.Request.HttpMethod, route, query, body));
+                (status, reply) = Dispatch(ctx.Request.HttpMethod, route, query, body, ctx.Request.Headers["Authorization"], ctx.Request.ContentType);
+            }
+        }
+        catch (Exception ex)
+        {
+            (status, reply) = (500, Envelope(false, "Stand-in error: " + ex.Message, null));
+        }
+
+        try
+        {
+            var bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.ContentLength64 = bytes.Length;
+            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            ctx.Response.Close();
+        }
+        catch (Exception) { }
+    }
+
+    private static JsonObject Envelope(bool success, string message, JsonNode? data) =>
+        new() { ["success"] = success, ["message"] = message, ["data"] = data };
+
+    private static (int, JsonObject) Ok(JsonNode? data, string message = "OK") => (200, Envelope(true, message, data));
+
+    private static (int, JsonObject) Fail(int status, string message) => (status, Envelope(false, message, null));
+
+    private (int, JsonObject) Dispatch(string method, string route, Dictionary<string, string> query, string body, string? authorization, string? contentType)
+    {
+        var token = authorization != null && authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+            ? authorization.Substring(7).Trim()
+            : "";
+        _sessions.TryGetValue(token, out var session);
+
+        if (method == "POST" && route.Equals("/auth/login", StringComparison.OrdinalIgnoreCase))
+            return Login(ParseObject(body));
+        if (!PublicRoutes.Contains(route, StringComparer.OrdinalIgnoreCase) && session == null)
+            return Fail(401, "Your session has ended. Please sign in again.");
+        if (session != null && session.SelectionOnly && !route.Equals("/auth/select-business", StringComparison.OrdinalIgnoreCase))
+            return Fail(401, "Choose a business first.");
+
+        switch (method + " " + route.ToLowerInvariant())
+        {
+            case "POST /auth/select-business":
+                return SelectBusiness(session!, ReadLong(ParseObject(body), "BusinessId"));
+            case "POST /auth/select-branch":
+                return SelectBranch(session!, ReadLong(ParseObject(body), "BranchId"));
+            case "POST /admin/impersonate":
+                return Impersonate(session!, ReadLong(ParseObject(body), "UserId"));
+            case "POST /auth/stop-impersonation":
+                if (session!.ImpersonatorUserId <= 0)
+                    return Fail(400, "Not impersonating.");
+                return Issue(session with { UserId = session.ImpersonatorUserId, ImpersonatorUserId = 0 });
+            case "GET /auth/me":
+                return Ok(Bootstrap(session!));
+            case "GET /auth/businesses":
+                return Ok(new JsonObject { ["businesses"] = new JsonArray(BusinessesOf(User(session!.UserId)!).Select(Summary).ToArray()) });
+        }
+
+        if (method == "POST" && contentType != null && contentType.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase))
+            return Add(route, Multipart(body, contentType));
+        return method switch
+        {
+            "GET" => Get(route, query),
+            "POST" when route.EndsWith("/reset", StringComparison.OrdinalIgnoreCase) => Reset(route.Substring(0, route.Length - 6)),
+            "POST" => Add(route, ParseNode(body)),
+            "PUT" => Put(route, ParseNode(body)),
+            "DELETE" => Delete(route),
+            _ => Fail(405, "Method not allowed.")
+        };
+    }
+
+    // ---- sign-in -------------------------------------------------------------------------
+
+    private (int, JsonObject) Login(JsonObject body)
+    {
+        var username = body["Username"]?.GetValue<string>() ?? "";
+        var password = body["Password"]?.GetValue<string>() ?? "";
+        var user = Users().FirstOrDefault(u =>
+            string.Equals(Str(u, "Username"), username, StringComparison.OrdinalIgnoreCase) && Str(u, "Password") == password);
+        if (user == null)
+            return Fail(401, "Invalid username or password.");
+        var businesses = BusinessesOf(user);
+        if (businesses.Count == 0)
+            return Fail(403, "This user has no business.");
+        var userId = ReadLong(user, "UserId");
+        if (businesses.Count == 1)
+            return Issue(new Session(userId, ReadLong(businesses[0], "BusinessId"), 0, false, 0));
+
+        var selectionToken = NewToken();
+        _sessions[selectionToken] = new Session(userId, 0, 0, true, 0);
+        return Ok(new JsonObject
+        {
+            ["requiresBusinessSelection"] = true,
+            ["selectionToken"] = selectionToken,
+            ["expiresInSeconds"] = 600,
+            ["businesses"] = new JsonArray(businesses.Select(Summary).ToArray())
+        });
+    }
+
+    private (int, JsonObject) SelectBusiness(Session session, long businessId)
+    {
+        if (!BusinessesOf(User(session.UserId)!).Any(b => ReadLong(b, "BusinessId") == businessId))
+            return Fail(403, "You do not have access to this business.");
+        return Issue(new Session(session.UserId, businessId, 0, false, session.ImpersonatorUserId));
+    }
+
+    private (int, JsonObject) SelectBranch(Session session, long branchId)
+    {
+        if (!Branches().Any(b => ReadLong(b, "BranchId") == branchId))
+            return Fail(404, "Branch not found.");
+        return Issue(session with { BranchId = branchId });
+    }
+
+    private (int, JsonObject) Impersonate(Session session, long userId)
+    {
+        var target = User(userId);
+        if (target == null || !BusinessesOf(target).Any(b => ReadLong(b, "BusinessId") == session.BusinessId))
+            return Fail(404, "User not found in this business.");
+        return Issue(new Session(userId, session.BusinessId, session.BranchId, false, session.ImpersonatorUserId > 0 ? session.ImpersonatorUserId : session.UserId));
+    }
+
+    private (int, JsonObject) Issue(Session session)
+    {
+        var token = NewToken();
+        _sessions[token] = session;
+        return Ok(new JsonObject { ["token"] = token, ["expiresInSeconds"] = 28800, ["bootstrap"] = Bootstrap(session) });
+    }
+
+    private static string NewToken() => Guid.NewGuid().ToString("N");
+
+    /// <summary>
+    /// The session start data. Licence rule: the business always carries an ended subscription
+    /// and the user is never a power user, whatever the seed says.
+    /// </summary>
+    private JsonObject Bootstrap(Session session)
+    {
+        var business = Businesses().First(b => ReadLong(b, "BusinessId") == session.BusinessId).DeepClone().AsObject();
+        foreach (var key in new[] { "ValidToUtc", "validto" })
+            business.Remove(key);
+        business["ValidTo"] = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
+
+        var user = User(session.UserId)!.DeepClone().AsObject();
+        user.Remove("Password");
+        user.Remove("Businesses");
+        user["userName"] = Str(user, "Username");
+        user["IsPowerUser"] = false;
+
+        var boot = _seed["bootstrap"]?.DeepClone() as JsonObject ?? new JsonObject();
+        boot["business"] = business;
+        boot["user"] = user;
+        if (Document("/settings") is JsonObject settingsDoc && settingsDoc["settings"] is JsonObject settings)
+            boot["settings"] = settings.DeepClone();
+        if (Document("/theme") is JsonObject themeDoc && themeDoc["theme"] is JsonObject theme)
+            boot["theme"] = theme.DeepClone();
+        boot["branches"] = new JsonArray(Branches().Select(b => b.DeepClone()).ToArray());
+        boot["branch"] = Branches().FirstOrDefault(b => ReadLong(b, "BranchId") == session.BranchId)?.DeepClone();
+        if (session.ImpersonatorUserId > 0)
+            boot["impersonation"] = new JsonObject
+            {
+                ["active"] = true,
+                ["targetUsername"] = Str(user, "Username"),
+                ["targetDisplayName"] = Str(user, "DisplayName"),
+                ["impersonatorUserId"] = session.ImpersonatorUserId
+            };
+        return boot;
+    }
+
+    private IEnumerable<JsonObject> Users() => (_seed["users"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
+
+    private IEnumerable<JsonObject> Businesses() => (_seed["businesses"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
+
+    private IEnumerable<JsonObject> Branches() => (_seed["branches"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
+
+    private JsonObject? User(long userId) => Users().FirstOrDefault(u => ReadLong(u, "UserId") == userId);
+
+    private List<JsonObject> BusinessesOf(JsonObject user)
+    {
+        var ids = (user["Businesses"] as JsonArray ?? new JsonArray()).Select(n => n?.GetValue<long>() ?? 0).ToList();
+        return Businesses().Where(b => ids.Contains(ReadLong(b, "BusinessId"))).ToList();
+    }
+
+    private static JsonNode Summary(JsonObject business) => new JsonObject
+    {
+        ["BusinessId"] = ReadLong(business, "BusinessId"),
+        ["BusinessName"] = Str(business, "BusinessName"),
+        ["City"] = Str(business, "City"),
+        ["State"] = Str(business, "State"),
+        ["IsActive"] = business["IsActive"]?.DeepClone() ?? true
+    };
+
+    // ---- the document store --------------------------------------------------------------
+
+    private (int, JsonObject) Get(string route, Dictionary<string, string> query)
+    {
+        if (_store.TryGetValue(route, out var doc))
+            return Ok(doc is JsonArray list ? Page(list, query) : doc?.DeepClone());
+        if (FindItem(route, out var items, out var index))
+            return Ok(items![index]!.DeepClone());
+        if (ParentHolding(route) != null)
+            return Fail(404, "Record not found.");
+        return Ok(Page(new JsonArray(), query));
+    }
+
+    private static JsonObject Page(JsonArray list, Dictionary<string, string> query)
+    {
+        IEnumerable<JsonNode?> rows = list;
+        if (query.TryGetValue("search", out var search) && !string.IsNullOrWhiteSpace(search))
+            rows = rows.Where(r => r is JsonObject o && o.Any(p => p.Value is JsonValue v &&
+                v.ToString().IndexOf(search.Trim(), StringComparison.OrdinalIgnoreCase) >= 0));
+        var all = rows.ToList();
+        var pageSize = query.TryGetValue("pageSize", out var ps) && int.TryParse(ps, out var n) && n > 0 ? n : Math.Max(1, all.Count);
+        var totalPages = all.Count == 0 ? 0 : (all.Count + pageSize - 1) / pageSize;
+        var page = query.TryGetValue("page", out var pg) && int.TryParse(pg, out var p) && p > 0 ? p : 1;
+        return new JsonObject
+        {
+            ["items"] = new JsonArray(all.Skip((page - 1) * pageSize).Take(pageSize).Select(r => r?.DeepClone()).ToArray()),
+            ["page"] = page,
+            ["pageSize"] = pageSize,
+            ["totalPages"] = totalPages,
+            ["totalCount"] = all.Count
+        };
+    }
+
+    private (int, JsonObject) Add(string route, JsonNode? body)
+    {
+        if (_store.TryGetValue(route, out var doc) && doc is JsonObject existing && existing["items"] is not JsonArray)
+        {
+            _store[route] = body;
+            return Ok(body?.DeepClone(), "Saved.");
+        }
+
+        var list = doc as JsonArray ?? (doc as JsonObject)?["items"] as JsonArray;
+        if (list == null)
+            _store[route] = list = new JsonArray();
+        var item = body as JsonObject ?? new JsonObject { ["value"] = body };
+        var idKey = IdKey(list.OfType<JsonObject>().FirstOrDefault() ?? item);
+        if (item[idKey] == null || ReadLong(item, idKey) <= 0)
+            item[idKey] = list.OfType<JsonObject>().Select(o => ReadLong(o, idKey)).DefaultIfEmpty(0).Max() + 1;
+        list.Add(item);
+        return Ok(item.DeepClone(), "Saved.");
+    }
+
+    private (int, JsonObject) Put(string route, JsonNode? body)
+    {
+        if (FindItem(route, out var items, out var index))
+        {
+            var item = items![index]!.AsObject();
+            if (body is JsonObject changes)
+                Merge(item, changes);
+            return Ok(item.DeepClone(), "Saved.");
+        }
+
+        if (ParentHolding(route) != null)
+            return Fail(404, "Record not found.");
+        if (_store.TryGetValue(route, out var doc) && doc is JsonObject target && body is JsonObject update)
+            Merge(target, update);
+        else
+            _store[route] = body;
+        return Ok(_store[route]?.DeepClone(), "Saved.");
+    }
+
+    private (int, JsonObject) Delete(string route)
+    {
+        if (!FindItem(route, out var items, out var index))
+            return Fail(404, "Record not found.");
+        var removed = items![index];
+        items.RemoveAt(index);
+        return Ok(removed, "Deleted.");
+    }
+
+    private (int, JsonObject) Reset(string route)
+    {
+        if (_seed["routes"] is JsonObject routes && routes[route] is { } seeded)
+            _store[route] = seeded.DeepClone();
+        else
+            _store.Remove(route);
+        return Ok(null, "Reset.");
+    }
+
+    /// <summary>Recursive merge: objects merge key by key, anything else is replaced.</summary>
+    private static void Merge(JsonObject target, JsonObject changes)
+    {
+        foreach (var kv in changes.ToList())
+        {
+            if (target[kv.Key] is JsonObject inner && kv.Value is JsonObject innerChanges)
+                Merge(inner, innerChanges);
+            else
+                target[kv.Key] = kv.Value?.DeepClone();
+        }
+    }
+
+    /// <summary>The list that the parent route of "R/{id}" holds, when it holds one.</summary>
+    private JsonArray? ParentHolding(string route)
+    {
+        var cut = route.LastIndexOf('/');
+        if (cut <= 0 || !_store.TryGetValue(route.Substring(0, cut), out var parent))
+            return null;
+        return parent as JsonArray ?? (parent as JsonObject)?["items"] as JsonArray;
+    }
+
+    private bool FindItem(string route, out JsonArray? items, out int index)
+    {
+        items = ParentHolding(route);
+        index = -1;
+        if (items == null)
+            return false;
+        var id = route.Substring(route.LastIndexOf('/') + 1);
+        for (var i = 0; i < items.Count; i++)
+        {
+            if (items[i] is JsonObject o && string.Equals(o[IdKey(o)]?.ToString(), id, StringComparison.OrdinalIgnoreCase))
+            {
+                index = i;
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>"Id" in any case, else the first property whose name ends in "Id".</summary>
+    private static string IdKey(JsonObject row) =>
+        row.Select(p => p.Key).FirstOrDefault(k => k.Equals("id", StringComparison.OrdinalIgnoreCase))
+        ?? row.Select(p => p.Key).FirstOrDefault(k => k.EndsWith("Id", StringComparison.Ordinal))
+        ?? "Id";
+
+    /// <summary>A multipart upload is stored as its text fields plus the file's name, type and size.</summary>
+    private static JsonObject Multipart(string body, string contentType)
+    {
+        var boundary = "--" + contentType.Substring(contentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase) + 9).Trim('"');
+        var item = new JsonObject();
+        foreach (var part in body.Split(new[] { boundary }, StringSplitOptions.None))
+        {
+            var split = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (split < 0)
+                continue;
+            var head = part.Substring(0, split);
+            var content = part.Substring(split + 4);
+            if (content.EndsWith("\r\n", StringComparison.Ordinal))
+                content = content.Substring(0, content.Length - 2);
+            var name = Header(head, "name");
+            var fileName = Header(head, "filename");
+            if (fileName == null)
+                item[name ?? "field"] = Encoding.UTF8.GetString(Latin1.GetBytes(content));
+            else
+                item[name ?? "file"] = new JsonObject { ["fileName"] = fileName, ["contentType"] = Header(head, "Content-Type") ?? "", ["size"] = content.Length };
+        }
+        return item;
+    }
+
+    /// <summary>A part header's value or parameter, quoted or not (.NET Framework leaves names unquoted).</summary>
+    private static string? Header(string head, string key)
+    {
+        var m = System.Text.RegularExpressions.Regex.Match(head, @"(^|[;\s])" + key + @"\s*[=:]\s*""?([^"";\r\n]*)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        return m.Success ? m.Groups[2].Value.Trim() : null;
+    }
+
+    // ---- small readers -------------------------------------------------------------------
+
+    private static JsonNode? ParseNode(string body) => string.IsNullOrWhiteSpace(body) ? null : JsonNode.Parse(body);
+
+    private static JsonObject ParseObject(string body) => ParseNode(body) as JsonObject ?? new JsonObject();
+
+    private static string Str(JsonObject o, string key) =>
+        o.FirstOrDefault(p => p.Key.Equals(key, StringComparison.OrdinalIgnoreCase)).Value?.ToString() ?? "";
+
+    private static long ReadLong(JsonObject o, string key) => long.TryParse(Str(o, key), out var n) ? n : 0;
+}
