@@ -284,7 +284,7 @@ public sealed class StandInServer : IDisposable
         if (_store.TryGetValue(route, out var doc))
             return Ok(doc is JsonArray list ? Page(list, query) : doc?.DeepClone());
         if (FindItem(route, out var items, out var index))
-            return Ok(items![index]!.DeepClone());
+            return Ok(Record(items![index]));
         if (ParentHolding(route) != null)
             return Fail(404, "Record not found.");
         return Ok(Page(new JsonArray(), query));
@@ -326,7 +326,7 @@ public sealed class StandInServer : IDisposable
         if (item[idKey] == null || ReadLong(item, idKey) <= 0)
             item[idKey] = list.OfType<JsonObject>().Select(o => ReadLong(o, idKey)).DefaultIfEmpty(0).Max() + 1;
         list.Add(item);
-        return Ok(item.DeepClone(), "Saved.");
+        return Ok(Record(item), "Saved.");
     }
 
     private (int, JsonObject) Put(string route, JsonNode? body)
@@ -336,7 +336,7 @@ public sealed class StandInServer : IDisposable
             var item = items![index]!.AsObject();
             if (body is JsonObject changes)
                 Merge(item, changes);
-            return Ok(item.DeepClone(), "Saved.");
+            return Ok(Record(item), "Saved.");
         }
 
         if (ParentHolding(route) != null)
@@ -364,6 +364,14 @@ public sealed class StandInServer : IDisposable
         else
             _store.Remove(route);
         return Ok(null, "Reset.");
+    }
+
+    /// <summary>One record: its fields, and the same record under "item", the two shapes callers read.</summary>
+    private static JsonObject Record(JsonNode? item)
+    {
+        var reply = item?.DeepClone() as JsonObject ?? new JsonObject();
+        reply["item"] = item?.DeepClone();
+        return reply;
     }
 
     /// <summary>Recursive merge: objects merge key by key, anything else is replaced.</summary>

@@ -180,7 +180,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             {
                 // Updating a saved bill requires a reason. Cancelling the prompt or giving a blank
                 // reason aborts the save.
-                updateReason = PromptReasonDialog.Prompt(this, "Reason to update bill");
+                updateReason = ReasonPromptDialog.Prompt(this, "Reason to update bill");
                 if (string.IsNullOrWhiteSpace(updateReason)) return;
             }
 

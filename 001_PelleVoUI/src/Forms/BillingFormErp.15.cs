@@ -156,7 +156,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
 
         // The reason is asked only after the user confirms; a blank or whitespace reason cancels
         // without posting.
-        var returnReason = PromptReasonDialog.Prompt(this, "Partial return — enter reason");
+        var returnReason = ReasonPromptDialog.Prompt(this, "Partial return — enter reason");
         if (string.IsNullOrWhiteSpace(returnReason))
         {
             MessageBox.Show(this, "A return reason is required.", "Partial return", MessageBoxButtons.OK,

@@ -542,7 +542,7 @@ public sealed class BomForm : Form
             // Edit and delete icon columns are re-added after each rebind, and the data columns
             // are made read-only. The grid itself stays editable only for the icon clicks.
             GridActionColumnHelper.EnsureEditDeleteIconColumns(_grid, _editGlyph, _deleteGlyph, 44);
-            GridActionColumnHelper.SetDataColumnsReadOnly(_grid, isReadOnly: true);
+            GridActionColumnHelper.SetDataColumnsReadOnly(_grid, readOnlyExceptChrome: true);
         };
         _pager.Dock = DockStyle.Fill;
         _pager.PageRequested += async (_, p) =>

@@ -114,9 +114,9 @@ public sealed class ComboPackForm : Form
                 return;
 
             var colName = _grid.Columns[e.ColumnIndex].Name;
-            if (string.Equals(colName, GridActionColumnHelper.EditColumnName, StringComparison.Ordinal))
+            if (string.Equals(colName, GridActionColumnHelper.ColEdit, StringComparison.Ordinal))
                 await OpenRowAsync(row!).ConfigureAwait(true);
-            else if (string.Equals(colName, GridActionColumnHelper.DeleteColumnName, StringComparison.Ordinal))
+            else if (string.Equals(colName, GridActionColumnHelper.ColDelete, StringComparison.Ordinal))
                 await DeleteAsync(PackId(row!)).ConfigureAwait(true);
         };
 
@@ -373,8 +373,8 @@ public sealed class ComboPackForm : Form
             {
                 row.DefaultCellStyle.ForeColor = System.Drawing.Color.FromArgb(192, 112, 53);
                 row.DefaultCellStyle.Font = new DrawingFont(_grid.Font, DrawingFontStyle.Italic);
-                if (_grid.Columns.Contains(GridActionColumnHelper.EditColumnName))
-                    row.Cells[GridActionColumnHelper.EditColumnName].ToolTipText = "Create the combo pack for this combo name";
+                if (_grid.Columns.Contains(GridActionColumnHelper.ColEdit))
+                    row.Cells[GridActionColumnHelper.ColEdit].ToolTipText = "Create the combo pack for this combo name";
             }
         }
     }

@@ -416,7 +416,7 @@ public sealed class CreditManagementForm : Form
                 return;
             }
 
-            var reason = PromptReasonDialog.Prompt(this, "Reason to delete credit row");
+            var reason = ReasonPromptDialog.Prompt(this, "Reason to delete credit row");
             // An empty reason cancels the delete, and nothing is sent.
             if (reason.Length == 0)
             {

@@ -292,10 +292,10 @@ public sealed class CreditNoteForm : Form
 
         foreach (var el in linesEl.EnumerateArray())
         {
-            var lineId = JsonHelper.ReadInt32(el, ColInvoiceLineId);
+            var lineId = DebitNoteJsonHelpers.ReadInt32(el, ColInvoiceLineId);
             var desc = el.TryGetProperty(ColDescription, out var d) ? d.GetString() ?? "" : "";
-            var qty = JsonHelper.ReadDecimal(el, "Qty");
-            var rate = JsonHelper.ReadDecimal(el, "UnitRate");
+            var qty = DebitNoteJsonHelpers.ReadDecimal(el, "Qty");
+            var rate = DebitNoteJsonHelpers.ReadDecimal(el, "UnitRate");
             // Each row starts unticked with return qty 0, corrected rate equal to the bill rate
             // and credit qty equal to the bill qty. Because bill rate minus corrected rate is 0,
             // the credit amount stays 0 until the user lowers the rate.
@@ -632,7 +632,7 @@ public sealed class CreditNoteForm : Form
         var cn = res.Data?.TryGetProperty("creditNoteNumber", out var n) == true ? n.GetString() ?? "" : "";
         // The total line appears only when the server returns a positive grandTotal. A missing
         // total reads as 0 and is left out.
-        var grand = res.Data?.TryGetProperty("grandTotal", out _) == true ? JsonHelper.ReadDecimal(res.Data.Value, "grandTotal") : 0m;
+        var grand = res.Data?.TryGetProperty("grandTotal", out _) == true ? DebitNoteJsonHelpers.ReadDecimal(res.Data.Value, "grandTotal") : 0m;
         var doneMessage = new StringBuilder();
         doneMessage.Append("Credit note saved: ").Append(cn);
         if (grand > 0m)

@@ -254,11 +254,11 @@ public sealed class FixedAssetsMasterForm : Form
         }
 
         var colName = _grid.Columns[e.ColumnIndex].Name;
-        if (string.Equals(colName, GridActionColumnHelper.EditColumnName, StringComparison.Ordinal))
+        if (string.Equals(colName, GridActionColumnHelper.ColEdit, StringComparison.Ordinal))
         {
             await EditRowAsync(data).ConfigureAwait(true);
         }
-        else if (string.Equals(colName, GridActionColumnHelper.DeleteColumnName, StringComparison.Ordinal))
+        else if (string.Equals(colName, GridActionColumnHelper.ColDelete, StringComparison.Ordinal))
         {
             await DeleteRowAsync(data).ConfigureAwait(true);
         }

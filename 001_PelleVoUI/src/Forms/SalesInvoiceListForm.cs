@@ -1300,7 +1300,7 @@ public sealed class SalesInvoiceListForm : Form
             $"Cancel bill {(string.IsNullOrEmpty(billNo) ? "#" + id : billNo)}?\n\nStock will be restored and a cancel note (CA…) will be created.\n\nBill number: kept unless Settings → Reuse cancelled bill numbers is On — then it is freed for the next new bill (parked as billNo~CA…). Sequence does not rewind.",
             "Cancel bill", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
         if (confirm != DialogResult.Yes) return;
-        var reason = PromptReasonDialog.Prompt(this, "Cancel bill — enter reason");
+        var reason = ReasonPromptDialog.Prompt(this, "Cancel bill — enter reason");
         // An empty reason silently abandons the cancel. Return shows a message in the same case.
         if (string.IsNullOrWhiteSpace(reason)) return;
 
@@ -1397,7 +1397,7 @@ public sealed class SalesInvoiceListForm : Form
             $"Return all remaining items from bill {(string.IsNullOrEmpty(billNo) ? "#" + id : billNo)}?\n\nStock will increase and a sales return note (SR…) will be created.\n\nBill number: kept unless Settings → Reuse fully returned bill numbers is On — then it is freed for the next new bill (parked as billNo~SR…). Sequence does not rewind. Partial return does not free the number.",
             "Full return", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
         if (ok != DialogResult.Yes) return;
-        var reason = PromptReasonDialog.Prompt(this, "Return bill — enter reason");
+        var reason = ReasonPromptDialog.Prompt(this, "Return bill — enter reason");
         if (string.IsNullOrWhiteSpace(reason))
         {
             MessageBox.Show(this, "A return reason is required.", "Return bill", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -1514,7 +1514,7 @@ public sealed class SalesInvoiceListForm : Form
 
         // The reason is asked before the confirmation, the reverse of Cancel. A blank reason ends
         // the delete with no message.
-        var reason = PromptReasonDialog.Prompt(this, "Delete bill — enter reason");
+        var reason = ReasonPromptDialog.Prompt(this, "Delete bill — enter reason");
         if (string.IsNullOrWhiteSpace(reason)) return;
 
         var confirm = MessageBox.Show(this,

@@ -703,7 +703,7 @@ public sealed class SalesOrderListForm : Form
             return;
         }
 
-        var reason = PromptReasonDialog.Prompt(this, "Reason to cancel sales order");
+        var reason = ReasonPromptDialog.Prompt(this, "Reason to cancel sales order");
         if (string.IsNullOrWhiteSpace(reason))
         {
             return;

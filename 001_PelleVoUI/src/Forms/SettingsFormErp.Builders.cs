@@ -9,7 +9,6 @@ using PelleVo.Models.Auth;
 using PelleVo.Services;
 using System.Windows.Forms;
 using PelleVo.UI.Helpers;
-using Msg = PelleVo.UI.Helpers.MessageBoxErp;
 
 namespace PelleVo.UI.Forms;
 

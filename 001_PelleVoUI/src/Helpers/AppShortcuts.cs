@@ -48,7 +48,7 @@ public static class AppShortcuts
     public static string ExportExcelLabel => "Export Excel";
     public static string PrintToolTip => "Print (Ctrl+P)";
 
-    public static void Attach(Form form, IEnumerable<ShortcutBinding> bindings)
+    public static void Attach(Form form, params IEnumerable<ShortcutBinding> bindings)
     {
         var list = bindings.ToList();
         if (list.Count == 0)

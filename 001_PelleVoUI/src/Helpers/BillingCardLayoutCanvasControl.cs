@@ -559,7 +559,7 @@ namespace PelleVo.UI.Helpers
         /// <summary>
         /// Rounds to the nearest 0.5 %. Example: 12.3 becomes 12.5 and 12.2 becomes 12.0.
         /// </summary>
-        private static float Snap(float v) => MathF.Round(v / SnapPct) * SnapPct;
+        private static float Snap(float v) => (float)Math.Round(v / SnapPct) * SnapPct;
 
         private void ResizeCanvas() =>
             AutoScrollMinSize = new Size((int)(CardWidthPx() + 48), (int)Math.Ceiling(CardHeightPx() + 48));
@@ -720,11 +720,11 @@ namespace PelleVo.UI.Helpers
                 : prefix + (string.IsNullOrEmpty(key) ? "[field]" : "[" + BillingCardLayoutUiHelper.ProductFieldLabel(key) + "]");
             float sizePt = (float)BillingCardLayoutUiHelper.ReadDouble(el, "fontSizeDp", 12);
             using Font font = MakeFont(el, sizePt);
-            Color col = ParseColor(BillingCardLayoutUiHelper.ReadStr(el, "color", "#1A1A1A"), Color.Black);
+            Color textColor = ParseColor(BillingCardLayoutUiHelper.ReadStr(el, "color", "#1A1A1A"), Color.Black);
             string align = BillingCardLayoutUiHelper.ReadStr(el, "align", "left");
             StringFormat fmt = new() { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
             fmt.Alignment = align switch { "center" => StringAlignment.Center, "right" => StringAlignment.Far, _ => StringAlignment.Near };
-            g.DrawString(label, font, new SolidBrush(col), r, fmt);
+            g.DrawString(label, font, new SolidBrush(textColor), r, fmt);
         }
 
         private static Font MakeFont(JsonObject el, float sizePt)

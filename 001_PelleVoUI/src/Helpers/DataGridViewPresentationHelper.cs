@@ -115,7 +115,7 @@ public static class DataGridViewPresentationHelper
     /// <summary>
     /// Hides technical/audit columns (primary key, business id, timestamps and optionally IsActive).
     /// </summary>
-    public static void HideTechnicalColumns(DataGridView grid, string? primaryKeyColumn, bool hideIsActive)
+    public static void HideTechnicalColumns(DataGridView grid, string? primaryKeyColumn = null, bool hideIsActive = false)
     {
         foreach (DataGridViewColumn col in grid.Columns)
         {

@@ -23,7 +23,7 @@ public static class DatePickerHelper
     /// <summary>Required field — default IST today; paste / type any common date format.</summary>
     public static PasteableDateField CreateDatePicker(DateTime? initial = null)
     {
-        return new PasteableDateField(optional: false, showTimeUi: true)
+        return new PasteableDateField(optional: false, showCheckBox: true)
         {
             Dock = DockStyle.None,
             Width = 152,
@@ -37,7 +37,7 @@ public static class DatePickerHelper
     /// <summary>Optional date (paste or type when allowed); blank when not set.</summary>
     public static PasteableDateField CreateOptionalDatePicker()
     {
-        return new PasteableDateField(optional: true, showTimeUi: false)
+        return new PasteableDateField(optional: true, showCheckBox: false)
         {
             Dock = DockStyle.None,
             Width = 152,

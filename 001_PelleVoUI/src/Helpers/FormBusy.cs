@@ -11,7 +11,7 @@ internal static class FormBusy
     /// Calls nest by count; each Enter needs a matching Exit, and the overlay is shown again on
     /// every call.
     /// </summary>
-    public static void Enter(Form form, string message = "Loading…", bool useLogo = true)
+    public static void Enter(Form form, string message = "Loading…", bool useLogo = true, bool block = false, bool blockInput = false, bool lockForm = false, bool isPrimary = false, bool withProgressBar = false)
     {
         if (form.IsDisposed)
             return;

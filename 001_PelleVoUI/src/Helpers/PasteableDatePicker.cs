@@ -164,7 +164,7 @@ public sealed class PasteableDateField : UserControl
     {
         date = default;
         if (_optional && !Checked) return false;
-        return DatePickerHelper.TryParsePastedValue(_text.Text, out date, preserveTime: false);
+        return DatePickerHelper.TryParsePastedValue(_text.Text, out date, includeTime: false);
     }
 
     public void ClearDate()
@@ -202,7 +202,7 @@ public sealed class PasteableDateField : UserControl
             return;
         }
 
-        if (DatePickerHelper.TryParsePastedValue(raw, out var d, preserveTime: false))
+        if (DatePickerHelper.TryParsePastedValue(raw, out var d, includeTime: false))
             _text.Text = d.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
     }
 

@@ -625,7 +625,7 @@ public static class StickerTemplateUiHelper
         };
     }
 
-    public static bool ReadBool(JsonObject o, string name, bool fallback)
+    public static bool ReadBool(JsonObject o, string name, bool fallback = false)
     {
         var n = o[name];
         if (n is null) return fallback;
@@ -639,7 +639,7 @@ public static class StickerTemplateUiHelper
         };
     }
 
-    public static double ReadDouble(JsonObject o, string name, double fallback)
+    public static double ReadDouble(JsonObject o, string name, double fallback = 0)
     {
         var n = o[name];
         if (n is null) return fallback;

@@ -124,7 +124,7 @@ public static class UiProductImageSettings
                || key.Equals("BillingEnableWeighingScale", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool Read(string key, bool fallback)
+    internal static bool Read(string key, bool fallback)
     {
         Dictionary<string, string>? settings = SessionContext.Bootstrap?.Settings;
         if (settings == null || !settings.TryGetValue(key, out string? raw) || raw == null)

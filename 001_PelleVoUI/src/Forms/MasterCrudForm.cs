@@ -1,0 +1,272 @@
+using System.Data;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using PelleVo.ApiClient;
+using PelleVo.Services;
+using PelleVo.UI.Dialogs;
+using PelleVo.UI.Helpers;
+using PelleVo.UI.Theming;
+
+namespace PelleVo.UI.Forms;
+
+/// <summary>
+/// List, search, page, add, edit and deactivate the rows of one master, <c>/masters/{resource}</c>,
+/// the way <see cref="UnitsForm"/> does for units. The key column is the first column whose name
+/// ends in "Id"; records are edited in <see cref="MasterEntityEditDialog"/>.
+/// </summary>
+public class MasterCrudForm : Form
+{
+    private readonly DorreViaApiClient _api;
+    private readonly string _resource;
+    private readonly TextBox _txtSearch = new();
+    private readonly DataGridView _grid = new();
+    private readonly GridPaginationBar _pager = new();
+    private readonly SearchDebounceHelper _searchDebounce;
+    private readonly Image _editGlyph = ActionGlyphFactory.CreateEditGlyph(20);
+    private readonly Image _deleteGlyph = ActionGlyphFactory.CreateDeleteGlyph(20);
+    private int _page = 1;
+    private int _pageSize = 50;
+
+    public MasterCrudForm(DorreViaApiClient api, string resource, string title)
+    {
+        _api = api;
+        _resource = resource;
+        Text = title;
+        Width = 1000;
+        Height = 640;
+        StartPosition = FormStartPosition.CenterParent;
+
+        var panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(8) };
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
+        panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
+
+        var top = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(0, 4, 0, 4) };
+        top.Controls.Add(new Label { Text = "Search", AutoSize = true, Padding = new Padding(0, 8, 8, 0) });
+        _txtSearch.BorderStyle = BorderStyle.FixedSingle;
+        _txtSearch.Width = 320;
+        _txtSearch.Tag = "SearchTextBox";
+        top.Controls.Add(_txtSearch);
+        var btnAdd = new Button { Text = AppShortcuts.AddLabel, Tag = "Primary", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+        var btnClear = new Button { Text = AppShortcuts.ClearLabel, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+        top.Controls.Add(btnAdd);
+        top.Controls.Add(btnClear);
+        _searchDebounce = new SearchDebounceHelper(_txtSearch, () =>
+        {
+            _page = 1;
+            _ = ReloadAsync();
+        }, 380);
+
+        _grid.Dock = DockStyle.Fill;
+        _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+        _grid.MultiSelect = false;
+        _grid.AllowUserToAddRows = false;
+        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
+        _grid.CellContentClick += async (_, e) => await OnCellClickAsync(e).ConfigureAwait(true);
+        _grid.CellDoubleClick += async (_, e) =>
+        {
+            if (e.RowIndex >= 0 && !GridActionColumnHelper.IsChromeColumn(_grid.Columns[e.ColumnIndex])
+                && GridActionColumnHelper.TryGetRowData(_grid, e.RowIndex, out var row))
+                await EditRowAsync(row!).ConfigureAwait(true);
+        };
+        _grid.KeyDown += async (_, e) =>
+        {
+            if (_grid.CurrentRow is null || !GridActionColumnHelper.TryGetRowData(_grid, _grid.CurrentRow.Index, out var row))
+                return;
+            if (e.KeyCode == Keys.F2)
+            {
+                e.Handled = true;
+                await EditRowAsync(row!).ConfigureAwait(true);
+            }
+            else if (e.KeyCode == Keys.Delete)
+            {
+                e.Handled = true;
+                await DeleteRowAsync(row!).ConfigureAwait(true);
+            }
+        };
+        _grid.DataBindingComplete += (_, _) =>
+        {
+            DataGridViewPresentationHelper.ApplyFriendlyHeaders(_grid);
+            DataGridViewPresentationHelper.HideTechnicalColumns(_grid, KeyColumn(), true);
+            GridActionColumnHelper.EnsureEditDeleteIconColumns(_grid, _editGlyph, _deleteGlyph, 44);
+            GridActionColumnHelper.SetDataColumnsReadOnly(_grid, true);
+        };
+
+        _pager.Dock = DockStyle.Fill;
+        _pager.PageRequested += async (_, targetPage) =>
+        {
+            _page = targetPage;
+            await ReloadAsync().ConfigureAwait(true);
+        };
+        _pager.PageSizeChanged += async (_, newSize) =>
+        {
+            _pageSize = newSize;
+            _page = 1;
+            await ReloadAsync().ConfigureAwait(true);
+        };
+        btnAdd.Click += async (_, _) => await AddAsync().ConfigureAwait(true);
+        btnClear.Click += async (_, _) =>
+        {
+            _txtSearch.Clear();
+            _page = 1;
+            await ReloadAsync().ConfigureAwait(true);
+        };
+
+        var gridHost = new Panel { Dock = DockStyle.Fill, Tag = "GridFrame", Padding = new Padding(2) };
+        gridHost.Controls.Add(_grid);
+        panel.Controls.Add(top, 0, 0);
+        panel.Controls.Add(gridHost, 0, 1);
+        panel.Controls.Add(_pager, 0, 2);
+        Controls.Add(panel);
+        ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
+        GridScreenWidthHelper.ApplyForStandardGridScreen(this, panel.Padding, top, _pager);
+
+        Load += async (_, _) => await ReloadAsync().ConfigureAwait(true);
+        FormClosed += (_, _) => _searchDebounce.Dispose();
+    }
+
+    private string Route => "/masters/" + _resource;
+
+    private DataTable? Table => _grid.DataSource as DataTable;
+
+    /// <summary>The first column whose name ends in "Id", e.g. CustomerId.</summary>
+    private string KeyColumn() =>
+        Table?.Columns.Cast<DataColumn>().Select(c => c.ColumnName).FirstOrDefault(n => n.EndsWith("Id", StringComparison.Ordinal)) ?? "Id";
+
+    private async Task ReloadAsync()
+    {
+        FormBusy.Enter(this, "Loading…", true);
+        try
+        {
+            var q = new Dictionary<string, string> { ["page"] = _page.ToString(), ["pageSize"] = _pageSize.ToString() };
+            if (_txtSearch.Text.Trim().Length > 0)
+                q["search"] = _txtSearch.Text.Trim();
+            _api.SetBearerToken(SessionContext.BearerToken);
+            var response = await _api.GetAsync(Route, default, q).ConfigureAwait(true);
+            if (!response.Success || response.Data is not { } data)
+            {
+                MessageBox.Show(this, response.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            if (data.TryGetProperty("items", out var items))
+                _grid.DataSource = JsonGridHelper.JsonArrayToDataTable(items);
+            var returnedPage = data.TryGetProperty("page", out var p) ? p.GetInt32() : _page;
+            var totalPages = data.TryGetProperty("totalPages", out var tp) ? tp.GetInt32() : 1;
+            var totalCount = data.TryGetProperty("totalCount", out var tc) ? tc.GetInt32() : 0;
+            _page = Math.Max(1, Math.Min(totalPages, returnedPage));
+            _pager.SetPageInfo(_page, totalPages, totalCount);
+        }
+        finally
+        {
+            FormBusy.Exit(this);
+        }
+    }
+
+    private async Task OnCellClickAsync(DataGridViewCellEventArgs e)
+    {
+        if (e.RowIndex < 0 || !GridActionColumnHelper.TryGetRowData(_grid, e.RowIndex, out var row))
+            return;
+        var column = _grid.Columns[e.ColumnIndex].Name;
+        if (column == GridActionColumnHelper.ColEdit)
+            await EditRowAsync(row!).ConfigureAwait(true);
+        else if (column == GridActionColumnHelper.ColDelete)
+            await DeleteRowAsync(row!).ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// A new record starts with the columns the list shows (empty, active) and the next code the
+    /// server previews for the first "…Code" column.
+    /// </summary>
+    private async Task AddAsync()
+    {
+        var record = new JsonObject();
+        foreach (DataColumn c in Table?.Columns ?? new DataTable().Columns)
+        {
+            if (c.ColumnName.EndsWith("Id", StringComparison.Ordinal))
+                continue;
+            record[c.ColumnName] = c.DataType == typeof(bool) ? JsonValue.Create(c.ColumnName == "IsActive")
+                : IsNumeric(c.DataType) ? JsonValue.Create(0) : JsonValue.Create("");
+        }
+        if (record.Count == 0)
+            record["Name"] = "";
+        record["IsActive"] = true;
+        var codeKey = record.Select(p => p.Key).FirstOrDefault(k => k.EndsWith("Code", StringComparison.Ordinal));
+        if (codeKey != null)
+            record[codeKey] = await MasterQuickAddHelper.GetPreviewCodeAsync(_api, _resource).ConfigureAwait(true);
+
+        if (!MasterEntityEditDialog.ShowEdit(this, _resource, "Add — " + Text, record.ToJsonString(), out var json, null, null, ImageApi, 0, out var imageSync))
+            return;
+        _api.SetBearerToken(SessionContext.BearerToken);
+        var response = await _api.PostJsonRawAsync(Route, json).ConfigureAwait(true);
+        if (!response.Success)
+        {
+            MessageBox.Show(this, response.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+        if (imageSync is { HasWork: true } && response.Data is { } data && data.TryGetProperty("item", out var item)
+            && item.TryGetPropertyInsensitive(KeyColumnOf(item), out var idEl) && idEl.TryGetInt32(out var newId))
+            await ProductImageUploadHelper.SyncAsync(_api, _resource, newId, imageSync).ConfigureAwait(true);
+        await ReloadAsync().ConfigureAwait(true);
+    }
+
+    private async Task EditRowAsync(DataRow row)
+    {
+        var key = KeyColumn();
+        var id = row.Table.Columns.Contains(key) ? row[key]?.ToString() : null;
+        if (string.IsNullOrWhiteSpace(id))
+            return;
+        var dict = row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => row[c] is DBNull ? null : row[c]);
+        var json = JsonSerializer.Serialize(dict);
+        int.TryParse(id, out var recordId);
+        if (!MasterEntityEditDialog.ShowEdit(this, _resource, "Edit — " + Text, json, out var edited, null, null, ImageApi, recordId, out var imageSync))
+            return;
+        var node = JsonNode.Parse(edited) as JsonObject ?? new JsonObject();
+        node.Remove(key);
+        _api.SetBearerToken(SessionContext.BearerToken);
+        var response = await _api.PutJsonRawAsync($"{Route}/{id}", node.ToJsonString()).ConfigureAwait(true);
+        if (!response.Success)
+        {
+            MessageBox.Show(this, response.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+        if (imageSync is { HasWork: true })
+            await ProductImageUploadHelper.SyncAsync(_api, _resource, recordId, imageSync).ConfigureAwait(true);
+        await ReloadAsync().ConfigureAwait(true);
+    }
+
+    private async Task DeleteRowAsync(DataRow row)
+    {
+        var key = KeyColumn();
+        var id = row.Table.Columns.Contains(key) ? row[key]?.ToString() : null;
+        if (string.IsNullOrWhiteSpace(id))
+            return;
+        if (MessageBox.Show(this, "Deactivate this record?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            return;
+        _api.SetBearerToken(SessionContext.BearerToken);
+        var response = await _api.DeleteAsync($"{Route}/{id}").ConfigureAwait(true);
+        if (!response.Success)
+        {
+            MessageBox.Show(this, response.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+        await ReloadAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>The client for the edit dialog's image, for the masters that have one.</summary>
+    private DorreViaApiClient? ImageApi => _resource == "categories" ? _api : null;
+
+    private static string KeyColumnOf(JsonElement item) =>
+        item.EnumerateObject().Select(p => p.Name).FirstOrDefault(n => n.EndsWith("Id", StringComparison.Ordinal)) ?? "Id";
+
+    private static bool IsNumeric(Type t) => t == typeof(int) || t == typeof(long) || t == typeof(decimal) || t == typeof(double);
+}
+
+/// <summary>Category master (CATEGORY): the categories with their images.</summary>
+public sealed class CategoryMasterForm(DorreViaApiClient api) : MasterCrudForm(api, "categories", "Category Master");
+
+/// <summary>Payment modes (PAYMENT_MODE) offered in billing and payments.</summary>
+public sealed class PaymentModesForm(DorreViaApiClient api) : MasterCrudForm(api, "payment-modes", "Payment Modes");
+
+/// <summary>Delivery modes (DELIVERY_MODE) offered in billing.</summary>
+public sealed class DeliveryModesForm(DorreViaApiClient api) : MasterCrudForm(api, "delivery-modes", "Delivery Modes");
