@@ -20,8 +20,13 @@ public sealed class StandInServer : IDisposable
     private readonly Dictionary<string, Session> _sessions = new();
     private readonly object _gate = new();
 
-    /// <summary>Every request received, in order: method, route, other query keys and body.</summary>
-    public List<(string Method, string Route, Dictionary<string, string> Query, string Body)> Requests { get; } = new();
+    private readonly List<(string Method, string Route, Dictionary<string, string> Query, string Body)> _requests = new();
+
+    /// <summary>A copy of every request received, in order: method, route, other query keys and body.</summary>
+    public List<(string Method, string Route, Dictionary<string, string> Query, string Body)> Requests
+    {
+        get { lock (_gate) return _requests.ToList(); }
+    }
 
     public int Port { get; }
 
@@ -85,7 +90,7 @@ public sealed class StandInServer : IDisposable
             var body = (multipart ? Latin1 : Encoding.UTF8).GetString(raw.ToArray());
             lock (_gate)
             {
-                Requests.Add((ctx.Request.HttpMethod, route, query, body));
+                _requests.Add((ctx.Request.HttpMethod, route, query, body));
                 (status, reply) = Dispatch(ctx.Request.HttpMethod, route, query, body, ctx.Request.Headers["Authorization"], ctx.Request.ContentType);
             }
         }

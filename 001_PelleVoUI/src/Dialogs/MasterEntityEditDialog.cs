@@ -91,7 +91,7 @@ public sealed class MasterEntityEditDialog : Form
                 continue;
             Control editor;
             var isNumber = false;
-            if (value is JsonValue flag && flag.TryGetValue<bool>(out var on))
+            if (IsFlag(key, value, out var on))
             {
                 editor = new CheckBox { Checked = on, AutoSize = true };
             }
@@ -105,7 +105,7 @@ public sealed class MasterEntityEditDialog : Form
             }
             else
             {
-                isNumber = value is JsonValue number && number.TryGetValue<decimal>(out _);
+                isNumber = IsNumber(key, value);
                 editor = new TextBox { Text = value?.ToString() ?? "" };
             }
             editor.Dock = DockStyle.Fill;
@@ -118,9 +118,10 @@ public sealed class MasterEntityEditDialog : Form
             _editors.Add((key, editor, isNumber));
         }
 
+        var hasImage = !string.IsNullOrWhiteSpace(_record["ImagePath"]?.ToString());
         if (api != null && entity.Equals("categories", StringComparison.OrdinalIgnoreCase))
         {
-            _imagePanel = new ProductMasterImagePanel(api, entity, recordId, recordId > 0, isCategory: true) { Dock = DockStyle.Fill };
+            _imagePanel = new ProductMasterImagePanel(api, entity, recordId, hasImage, isCategory: true) { Dock = DockStyle.Fill };
             table.Controls.Add(MasterEditUiHelper.CreateFormLabel("Image"), 0, row);
             table.Controls.Add(_imagePanel, 1, row);
         }
@@ -138,7 +139,7 @@ public sealed class MasterEntityEditDialog : Form
         AcceptButton = ok;
         CancelButton = cancel;
         ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
-        if (_imagePanel != null && recordId > 0)
+        if (_imagePanel != null && hasImage)
             Shown += async (_, _) => await _imagePanel.LoadPreviewAsync().ConfigureAwait(true);
     }
 
@@ -152,6 +153,24 @@ public sealed class MasterEntityEditDialog : Form
         combo.SelectedIndex = index >= 0 ? index : (combo.Items.Count > 0 ? 0 : -1);
         return combo;
     }
+
+    /// <summary>A true/false value, or the 1/0 text that list grids show for flag columns.</summary>
+    internal static bool IsFlag(string key, JsonNode? value, out bool on)
+    {
+        on = false;
+        if (value is not JsonValue v)
+            return false;
+        if (v.TryGetValue<bool>(out on))
+            return true;
+        var text = v.ToString().Trim();
+        on = text is "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("yes", StringComparison.OrdinalIgnoreCase);
+        return NumberDisplayHelper.IsFlagField(key) && (on || text is "0" || text.Equals("false", StringComparison.OrdinalIgnoreCase) || text.Equals("no", StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>A number, or a number shown as text in a column that is not kept as text (codes, mobiles).</summary>
+    internal static bool IsNumber(string key, JsonNode? value) =>
+        value is JsonValue v && (v.TryGetValue<decimal>(out _)
+            || (!NumberDisplayHelper.TreatAsText(key) && decimal.TryParse(v.ToString().Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out _)));
 
     private static bool IsIdKey(string key) =>
         key.Equals("id", StringComparison.OrdinalIgnoreCase) || key.EndsWith("Id", StringComparison.Ordinal);
@@ -186,7 +205,7 @@ public sealed class MasterEntityEditDialog : Form
                     }
                     if (isNumber)
                     {
-                        if (!decimal.TryParse(text.Length == 0 ? "0" : text, NumberStyles.Number, CultureInfo.InvariantCulture, out var number))
+                        if (!decimal.TryParse(text.Length == 0 ? "0" : text.Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var number))
                         {
                             MessageBox.Show(this, label + " must be a number.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             editor.Focus();

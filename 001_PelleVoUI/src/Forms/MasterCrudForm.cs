@@ -175,18 +175,20 @@ public class MasterCrudForm : Form
     }
 
     /// <summary>
-    /// A new record starts with the columns the list shows (empty, active) and the next code the
-    /// server previews for the first "…Code" column.
+    /// A new record starts with the fields of the listed rows, blank (a flag off, a number 0), active,
+    /// and the next code the server previews for the first "…Code" field.
     /// </summary>
     private async Task AddAsync()
     {
         var record = new JsonObject();
+        var first = Table?.Rows.Count > 0 ? Table.Rows[0] : null;
         foreach (DataColumn c in Table?.Columns ?? new DataTable().Columns)
         {
             if (c.ColumnName.EndsWith("Id", StringComparison.Ordinal))
                 continue;
-            record[c.ColumnName] = c.DataType == typeof(bool) ? JsonValue.Create(c.ColumnName == "IsActive")
-                : IsNumeric(c.DataType) ? JsonValue.Create(0) : JsonValue.Create("");
+            JsonNode? sample = JsonValue.Create(first?[c]?.ToString() ?? "");
+            record[c.ColumnName] = MasterEntityEditDialog.IsFlag(c.ColumnName, sample, out _) ? JsonValue.Create(false)
+                : MasterEntityEditDialog.IsNumber(c.ColumnName, sample) ? JsonValue.Create(0) : JsonValue.Create("");
         }
         if (record.Count == 0)
             record["Name"] = "";
@@ -258,8 +260,6 @@ public class MasterCrudForm : Form
 
     private static string KeyColumnOf(JsonElement item) =>
         item.EnumerateObject().Select(p => p.Name).FirstOrDefault(n => n.EndsWith("Id", StringComparison.Ordinal)) ?? "Id";
-
-    private static bool IsNumeric(Type t) => t == typeof(int) || t == typeof(long) || t == typeof(decimal) || t == typeof(double);
 }
 
 /// <summary>Category master (CATEGORY): the categories with their images.</summary>

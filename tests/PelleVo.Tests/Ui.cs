@@ -1,0 +1,129 @@
+using System.Reflection;
+using Xunit;
+using Timer = System.Windows.Forms.Timer;
+
+namespace PelleVo.Tests;
+
+/// <summary>
+/// Runs test bodies on one Windows Forms thread with a message loop, the way the program runs its
+/// screens, and answers the modal windows they open.
+/// </summary>
+public static class Ui
+{
+    private static readonly Lazy<SynchronizationContext> Context = new(() =>
+    {
+        SynchronizationContext? context = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true, Name = "UI" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return context!;
+    });
+
+    public static void Run(Func<Task> body, int timeoutSeconds = 90)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Context.Value.Post(async _ =>
+        {
+            try
+            {
+                await body();
+                done.SetResult(true);
+            }
+            catch (Exception ex)
+            {
+                done.SetException(ex);
+            }
+            finally
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                    form.Dispose();
+            }
+        }, null);
+        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "The UI test did not finish in time.");
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Waits, letting the message loop run, until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition, string what, int timeoutMs = 20000)
+    {
+        var end = Environment.TickCount + timeoutMs;
+        while (!condition())
+        {
+            Assert.True(Environment.TickCount < end, "Timed out waiting for " + what);
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>
+    /// Watches for the next window titled <paramref name="title"/> (not a message box) and runs
+    /// <paramref name="answer"/> on it once it shows; works for modal windows, whose loop blocks
+    /// the code that opened them.
+    /// </summary>
+    public static Dialog Expect(string title, Action<Form> answer) =>
+        Expect(f => f.Text == title && !IsMessageBox(f), answer);
+
+    /// <summary>Answers the next message box with <paramref name="result"/> and keeps its text.</summary>
+    public static Dialog ExpectMessage(DialogResult result = DialogResult.OK) =>
+        Expect(IsMessageBox, f => Close(f, result));
+
+    public static Dialog Expect(Func<Form, bool> match, Action<Form> answer)
+    {
+        var dialog = new Dialog();
+        var timer = new Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && match(f));
+            if (form == null)
+                return;
+            timer.Dispose();
+            dialog.Message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
+            dialog.Seen = true;
+            answer(form);
+        };
+        timer.Start();
+        return dialog;
+    }
+
+    private static bool IsMessageBox(Form form) => form.GetType().Name == "MessageBoxForm";
+
+    /// <summary>Raises a control's own key handling, as a key press on it would.</summary>
+    public static void Key(Control control, Keys key) => Invoke(control, "OnKeyDown", new KeyEventArgs(key));
+
+    /// <summary>Raises a protected On… method of a control, as the control does on user input.</summary>
+    public static void Invoke(Control control, string method, EventArgs args) =>
+        control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { args.GetType() }, null)!
+            .Invoke(control, new object[] { args });
+
+    /// <summary>Closes a message box or dialog with the given result.</summary>
+    public static void Close(Form form, DialogResult result) => form.DialogResult = result;
+
+    public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
+        All<T>(root).First(c => match?.Invoke(c) ?? true);
+
+    public static IEnumerable<T> All<T>(Control root) where T : Control
+    {
+        foreach (Control child in root.Controls)
+        {
+            if (child is T hit)
+                yield return hit;
+            foreach (var inner in All<T>(child))
+                yield return inner;
+        }
+    }
+
+    public static Button Button(Control root, string text) => Find<Button>(root, b => b.Text == text);
+
+    public sealed class Dialog
+    {
+        public bool Seen { get; set; }
+        public string? Message { get; set; }
+    }
+}
