@@ -39,7 +39,7 @@ public sealed class BusinessRegisterForm : Form
         var header = AuthUiFx.CreateAnimatedHeader(this,
             "🏪", "Register new business",
             "One-week Trial — sign in with the account you create.",
-            headerH: 112, endless: false);
+            height: 112, animate: false);
 
         // ---- Two-column layout for every field ----
         var fieldsLayout = new TableLayoutPanel
