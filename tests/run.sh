@@ -3,6 +3,9 @@
 # Its last line is "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
+# The winspool.Drv stand-in is a native library: built when missing or older than its source.
+[ stubs/winspool/libwinspool.so -nt stubs/winspool/winspool.c ] ||
+    gcc -shared -fPIC -o stubs/winspool/libwinspool.so stubs/winspool/winspool.c
 if ! dotnet build PelleVo.sln -nologo -v q; then
     echo "0 passed, 1 failed"
     exit 1
