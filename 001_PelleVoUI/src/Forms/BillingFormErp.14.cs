@@ -6,8 +6,6 @@ using PelleVo.ApiClient;
 using PelleVo.Models.Api;
 using PelleVo.Services;
 using PelleVo.UI.Helpers;
-using PelleVo.UI.Theme;
-using ErpTheme = PelleVo.UI.Theme.PelleVoTheme;
 using Button = System.Windows.Forms.Button;
 using ComboBoxStyle = System.Windows.Forms.ComboBoxStyle;
 using DataGridView = System.Windows.Forms.DataGridView;

@@ -462,7 +462,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         var logo = await PelleVo.UI.Helpers.InvoicePrintHelper.LoadInvoiceLogoBytesAsync(_api, SessionContext.Bootstrap?.Business).ConfigureAwait(true);
         var sigBytes = await sigTask.ConfigureAwait(true);
         var showShipTo = PelleVo.UI.Helpers.InvoicePrintHelper.IsInvoiceShowShipToEnabled(SessionContext.Bootstrap);
-        await PelleVo.UI.Helpers.InvoiceTemplatePrintHelper.PrintDirectAsync(this, _api, title, data, SessionContext.Bootstrap?.Business, _billPaperSize, _enableGstSetting, CurrentBillUsesIgst(), _invoiceTitle, sigBytes, logo, showShipTo, ResolvePrinterForCurrentPaper(), isDealerMode: IsDealerMode()).ConfigureAwait(true);
+        await PelleVo.UI.Helpers.InvoiceTemplatePrintHelper.PrintDirectAsync(this, _api, title, data, SessionContext.Bootstrap?.Business, _billPaperSize, _enableGstSetting, CurrentBillUsesIgst(), _invoiceTitle, sigBytes, logo, showShipTo, ResolvePrinterForCurrentPaper(), isDealer: IsDealerMode()).ConfigureAwait(true);
     }
     private async Task PrintSalesOrderAsync()
     {

@@ -80,7 +80,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             logo,
             showShipToForPreview,
             ResolvePrinterForCurrentPaper(),
-            isDealerMode: IsDealerMode()).ConfigureAwait(true);
+            isDealer: IsDealerMode()).ConfigureAwait(true);
     }
 
     /// <summary>

@@ -16,7 +16,6 @@ using Jint.Native;
 using PelleVo;
 using PelleVo.ApiClient;
 using PelleVo.Models;
-using PelleVo.Printing;
 using PelleVo.Service;
 using PelleVo.Services;
 using PelleVo.Data;
@@ -24,8 +23,6 @@ using PelleVo.UI;
 using PelleVo.UI.Helpers;
 using PelleVo.UI.Theming;
 using ModelEmailMessage = PelleVo.Models.EmailMessage;
-using InvPaperInfo = PelleVo.Printing.A5InvoicePrinter.PaperInfo;
-using InvPageOrientation = PelleVo.Printing.A5InvoicePrinter.PageOrientation;
 using Microsoft.Web.WebView2.Core;
 
 namespace PelleVo.UI.Forms

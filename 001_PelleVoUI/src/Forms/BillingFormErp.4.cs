@@ -5,7 +5,6 @@ using PelleVo.Core;
 using PelleVo.Models;
 using PelleVo.Services;
 using PelleVo.UI.Helpers;
-using PelleVo.UI.Theme;
 using PelleVo.UI;
 using ZXing;
 using ZXing.Common;

@@ -4,7 +4,6 @@ using System.Windows.Forms.VisualStyles;
 using PelleVo.Models.Api;
 using PelleVo.Services;
 using PelleVo.UI.Helpers;
-using PelleVo.UI.Theme;
 using ZXing;
 using ZXing.Common;
 namespace PelleVo.UI.Forms;

@@ -11,10 +11,6 @@ using PelleVo.Models.Api;
 using PelleVo.Services;
 using PelleVo.UI.Helpers;
 using WinPrint = System.Drawing.Printing.PrintDocument;
-using PelleVo.UI.Printing;
-using QParty = PelleVo.UI.Printing.QuickPrintSelection.PartySelection;
-using QPayment = PelleVo.UI.Printing.QuickPrintSelection.PaymentSelection;
-using QCatalog = PelleVo.UI.Printing.QuickPrintSelection.CatalogSectionSelection;
 
 namespace PelleVo.UI.Forms;
 

@@ -1121,13 +1121,13 @@ public sealed class SalesInvoiceListForm : Form
             this, _api, $"Invoice Preview #{id}",
             response.Data.Value,
             SessionContext.Bootstrap?.Business,
-            paperSize: _billPaperSize,
-            displayEnableGst: _enableGstSetting,
-            displayEnableIgst: _enableIgstSetting,
-            invoiceTitle: _invoiceTitle,
-            signaturePng: signature,
-            logo: logo,
-            showShipToOnPrint: showShip);
+            _billPaperSize,
+            _enableGstSetting,
+            _enableIgstSetting,
+            _invoiceTitle,
+            signature,
+            logo,
+            showShip);
         }
         finally
         {
@@ -1163,14 +1163,14 @@ public sealed class SalesInvoiceListForm : Form
             this, _api, $"Invoice #{id}",
             response.Data.Value,
             SessionContext.Bootstrap?.Business,
-            paperSize: _billPaperSize,
-            displayEnableGst: _enableGstSetting,
-            displayEnableIgst: _enableIgstSetting,
-            invoiceTitle: _invoiceTitle,
-            signaturePng: signature,
-            logo: logo,
-            showShipToOnPrint: showShip,
-            printerName: printerName);
+            _billPaperSize,
+            _enableGstSetting,
+            _enableIgstSetting,
+            _invoiceTitle,
+            signature,
+            logo,
+            showShip,
+            printerName);
         }
         finally
         {
@@ -1266,15 +1266,15 @@ public sealed class SalesInvoiceListForm : Form
             await Helpers.InvoiceTemplatePrintHelper.ExportPdfAsync(
                 this, _api, root,
                 SessionContext.Bootstrap?.Business,
-                paperSize: _billPaperSize,
-                paperOrientation: "",
-                displayEnableGst: _enableGstSetting,
-                displayEnableIgst: _enableIgstSetting,
-                invoiceTitle: _invoiceTitle,
-                signaturePng: signature,
-                logo: logo,
-                showShipTo: showShip,
-                filePathOverride: sfd.FileName);
+                _billPaperSize,
+                "",
+                _enableGstSetting,
+                _enableIgstSetting,
+                _invoiceTitle,
+                signature,
+                logo,
+                showShip,
+                sfd.FileName);
         }
         finally
         {

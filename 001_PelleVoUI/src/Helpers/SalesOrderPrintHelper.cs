@@ -66,8 +66,8 @@ public static class SalesOrderPrintHelper
                 enableGst, enableIgst,
                 title,
                 sig, logo,
-                showShipTo: ship,
-                printerName: printer);
+                ship,
+                printer);
         }
     }
 
@@ -189,8 +189,8 @@ public static class SalesOrderPrintHelper
                 enableGst, enableIgst,
                 title,
                 sig, logo,
-                showShipTo: ship,
-                outputPath: sfd.FileName);
+                ship,
+                sfd.FileName);
         }
     }
 
