@@ -484,7 +484,7 @@ namespace PelleVo.UI.Forms
                 B2bUi.GetInt(order, "invoiceId", "InvoiceId"),
                 B2bUi.GetBool(order, false, "isCancelled", "IsCancelled"),
                 B2bUi.GetStr(order, "invoiceNumber", "InvoiceNumber"),
-                B2bUi.FormatOrderHeader(order, includeDates: true));
+                B2bUi.FormatOrderHeader(order, showCustomer: true));
 
             var statusCode = B2bUi.GetStr(order, "statusCode", "StatusCode");
             _currentStatusCode = statusCode;

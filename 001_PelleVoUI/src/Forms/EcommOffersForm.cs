@@ -319,7 +319,7 @@ namespace PelleVo.UI.Forms
                 AcceptButton = save;
                 CancelButton = cancel;
                 ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
-                DialogChromeHelper.ApplyPopupWindowSize(this, 700, 860, 600, 700, postSizeLayout: true);
+                DialogChromeHelper.ApplyPopupWindowSize(this, 700, 860, 600, 700, true);
                 DialogChromeHelper.StyleSaveCancelOnForm(this);
 
                 // The scroll extent is refreshed once the dialog is shown, when the table has its

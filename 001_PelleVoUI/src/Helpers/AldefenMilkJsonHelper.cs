@@ -6,7 +6,7 @@ internal static class AldefenMilkJsonHelper
 {
     public static bool TryProp(JsonElement obj, string name, out JsonElement value) => obj.TryGetPropertyInsensitive(name, out value);
 
-    public static string Str(JsonElement obj, string name, string fallback = "")
+    public static string Str(this JsonElement obj, string name, string fallback = "")
     {
         if (!TryProp(obj, name, out var el)) return fallback;
         // Numbers and booleans go through the display helper. JSON null or undefined gives the
@@ -19,7 +19,7 @@ internal static class AldefenMilkJsonHelper
         };
     }
 
-    public static long Int64(JsonElement obj, string name, long fallback = 0)
+    public static long Int64(this JsonElement obj, string name, long fallback = 0)
     {
         if (!TryProp(obj, name, out var el)) return fallback;
         return Int64(el, fallback);
@@ -37,7 +37,7 @@ internal static class AldefenMilkJsonHelper
         return fallback;
     }
 
-    public static decimal Dec(JsonElement obj, string name, decimal fallback = 0)
+    public static decimal Dec(this JsonElement obj, string name, decimal fallback = 0)
     {
         if (!TryProp(obj, name, out var el)) return fallback;
         return Dec(el, fallback);
@@ -53,7 +53,7 @@ internal static class AldefenMilkJsonHelper
         return fallback;
     }
 
-    public static bool Bool(JsonElement obj, string name, bool fallback = false)
+    public static bool Bool(this JsonElement obj, string name, bool fallback = false)
     {
         if (!TryProp(obj, name, out var el)) return fallback;
         if (el.ValueKind == JsonValueKind.True) return true;
