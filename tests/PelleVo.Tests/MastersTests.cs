@@ -68,7 +68,7 @@ public class MastersTests
                 Ui.Button(dlg, "Save").PerformClick();
             });
             Ui.Key(grid, Keys.F2);
-            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "PUT"), "the update");
+            await Ui.Until(() => Cell(form, 1, "Mobile") == "9111111111", "the updated row");
             var edited = Stored(standIn, "/masters/customers")[1]!;
             Assert.Equal(("9111111111", false, "Bala Mart"), (edited["Mobile"]!.GetValue<string>(), edited["IsActive"]!.GetValue<bool>(), edited["CustomerName"]!.GetValue<string>()));
             Assert.DoesNotContain("CustomerId", standIn.Server.Requests.Last(r => r.Method == "PUT").Body);

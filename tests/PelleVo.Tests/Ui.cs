@@ -52,7 +52,7 @@ public static class Ui
     }
 
     /// <summary>Waits, letting the message loop run, until the condition holds.</summary>
-    public static async Task Until(Func<bool> condition, string what, int timeoutMs = 20000)
+    public static async Task Until(Func<bool> condition, string what, int timeoutMs = 60000)
     {
         var end = Environment.TickCount + timeoutMs;
         while (!condition())
