@@ -193,6 +193,6 @@ public sealed class B2bOrderTrailReportForm : Form
         ReportFormUtil.ApplyTitleTheme(lblT, SessionContext.CurrentTheme);
         period.ApplyFilterMode();
         GridScreenWidthHelper.ApplyMinimumFromControlRow(this, topBar, root.Padding);
-        GridScreenWidthHelper.ApplyForStandardGridScreen(this, root.Padding, initialGrid: null, pager);
+        GridScreenWidthHelper.ApplyForStandardGridScreen(this, root.Padding, null, pager);
     }
 }

@@ -189,6 +189,6 @@ public sealed class PurchaseOrderReportForm : Form
         ReportFormUtil.ApplyTitleTheme(lblT, SessionContext.CurrentTheme);
         period.ApplyFilterMode();
         GridScreenWidthHelper.ApplyMinimumFromControlRow(this, topBar, root.Padding);
-        GridScreenWidthHelper.ApplyForStandardGridScreen(this, root.Padding, initialGrid: null, pager);
+        GridScreenWidthHelper.ApplyForStandardGridScreen(this, root.Padding, null, pager);
     }
 }

@@ -33,17 +33,17 @@ public sealed class AldefenMilkPeriodReportForm : Form
         string route,
         string exportStem,
         string excelSheet,
-        bool staffFilter = false,
-        bool customerFilter = false,
-        bool supplierFilter = false)
+        bool staff = false,
+        bool customerAmount = false,
+        bool supplier = false)
     {
         _api = api;
         _route = route;
         _exportStem = exportStem;
         _excelSheet = excelSheet;
-        _staffFilter = staffFilter;
-        _customerFilter = customerFilter;
-        _supplierFilter = supplierFilter;
+        _staffFilter = staff;
+        _customerFilter = customerAmount;
+        _supplierFilter = supplier;
         Tag = "ReadOnlyDataOnly";
         Text = "Report — " + title;
         Width = 1200;

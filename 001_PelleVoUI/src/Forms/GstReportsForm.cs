@@ -93,7 +93,7 @@ namespace PelleVo.UI.Forms
             g1Pager.PageSizeChanged += (_, _) => { g1Page = 1; GridRefreshG1(); };
             grid.DataBindingComplete += (_, _) =>
             {
-                grid.ApplyFriendlyHeaders();
+                DataGridViewPresentationHelper.ApplyFriendlyHeaders(grid);
                 // The grid is only styled as a totals row when the last row carries "Total" under
                 // CustomerName, the marker AppendTotalsRow writes into that column.
                 if (grid.Rows.Count == 0) return;
@@ -349,7 +349,7 @@ namespace PelleVo.UI.Forms
             p.Controls.Add(top, 0, 0);
             p.Controls.Add(wrap, 0, 1);
             Controls.Add(p);
-            this.ApplyTheme(SessionContext.CurrentTheme);
+            ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
             // Title label uses the theme font size in bold.
             var thm = PelleVo.Services.SessionContext.CurrentTheme;
             var fsReport = thm.FontSize > 0 ? (float)thm.FontSize : 9f;

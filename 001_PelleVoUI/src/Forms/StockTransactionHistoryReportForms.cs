@@ -10,7 +10,7 @@ using PelleVo.UI.Theming;
 namespace PelleVo.UI.Forms;
 
 /// <summary>Transaction history report over a selectable date period.</summary>
-public sealed class StockTxnHistoryReportForm : Form
+public class StockTxnHistoryReportForm : Form
 {
     /// <summary>
     /// Generic period report: endpoint selects the service report; title is also the fallback

@@ -60,7 +60,7 @@ public static class ConstructionLookupsHelper
     /// Items are sorted by name ignoring case; the optional "all" entry uses id 0 and stays first.
     /// If selectedId matches nothing, the first item is selected.
     /// </summary>
-    public static void FillCombo(ComboBox combo, IEnumerable<ConstructionIdName> items, bool includeAll, string allLabel, int selectedId)
+    public static void FillCombo(ComboBox combo, IEnumerable<ConstructionIdName> items, bool includeAll, string allLabel, int selectedId = 0)
     {
         combo.Items.Clear();
 

@@ -5,7 +5,7 @@ public static class GridScreenWidthHelper
     public static void ApplyForStandardGridScreen(
         Form form,
         Padding rootPadding,
-        FlowLayoutPanel toolbarRow,
+        FlowLayoutPanel? toolbarRow = null,
         params GridPaginationBar[] pagers)
     {
         // The form must fit the widest of the toolbar row and every pager.

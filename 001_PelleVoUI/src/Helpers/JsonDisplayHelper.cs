@@ -117,7 +117,7 @@ public static class JsonDisplayHelper
     }
 
     /// <summary>Scalar JSON values for human-readable lists.</summary>
-    public static string ScalarToDisplayString(JsonElement el) =>
+    public static string ScalarToDisplayString(this JsonElement el) =>
         el.ValueKind switch
         {
             JsonValueKind.String => FormatApiDateStringForUi(el.GetString() ?? ""),

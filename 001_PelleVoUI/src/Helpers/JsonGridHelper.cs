@@ -6,7 +6,7 @@ namespace PelleVo.UI.Helpers;
 
 public static class JsonGridHelper
 {
-    public static DataTable JsonArrayToDataTable(JsonElement arr)
+    public static DataTable JsonArrayToDataTable(this JsonElement arr)
     {
         var table = new DataTable();
         if (arr.ValueKind != JsonValueKind.Array || arr.GetArrayLength() == 0)
