@@ -218,8 +218,8 @@ public sealed class AdvancedTransactionHistoryForm : Form
             var sn = _grid.Columns["__grid_sno"]!;
             sn.Visible = true;
             sn.DisplayIndex = 0;
-            sn.Width = 52;
             sn.MinimumWidth = 52;
+            sn.Width = 52;
             sn.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
         }
     }

@@ -340,11 +340,12 @@ public sealed class StockBalanceReportForm : Form
         // Moves each known column to its position in stockBalanceColumns. A known column the
         // server left out is skipped, so the columns that remain keep that relative order without
         // gaps. With only Code and Name present, Name goes to ordinal 0 and Code to ordinal 1.
+        var ordinal = 0;
         for (var idx = 0; idx < def.Length; idx++)
         {
             var c = def[idx];
             if (table.Columns.Contains(c))
-                table.Columns[c]!.SetOrdinal(idx);
+                table.Columns[c]!.SetOrdinal(ordinal++);
         }
     }
 
