@@ -64,8 +64,12 @@ public class ReportsTests
             (from, to) = ($"{year}-04-01", $"{year + 1}-03-31");
         }
 
-        var sent = Sent(standIn, route);
         setUp?.Invoke();
+        // Filters that reload on change have sent their own requests; let them land first so the
+        // last request is the one Load sends.
+        for (var seen = -1; seen != standIn.Server.Requests.Count; await Task.Delay(300))
+            seen = standIn.Server.Requests.Count;
+        var sent = Sent(standIn, route);
         var old = Grid(form).DataSource;
         Ui.Button(form, "Load").PerformClick();
         await Ui.Until(() => Sent(standIn, route) > sent && (!period || Query(standIn, route)["from"] == from) && Grid(form).DataSource != old && Rows(form) == rows, "the reload");
