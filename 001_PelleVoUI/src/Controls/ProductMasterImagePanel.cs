@@ -30,7 +30,7 @@ public sealed class ProductMasterImagePanel : Panel
     private bool _clearRequested;
     private bool _hadRemoteImage;
 
-    public ProductMasterImagePanel(DorreViaApiClient api, string masterKind, int productId, bool hasExistingImage, bool isCategory = false)
+    public ProductMasterImagePanel(DorreViaApiClient api, string masterKind, int productId, bool hasExistingImage = false, bool isCategory = false, bool allowUpload = true, bool showCapture = true, bool async = true, bool showChangeButton = true)
     {
         _api = api;
         _masterKind = masterKind;

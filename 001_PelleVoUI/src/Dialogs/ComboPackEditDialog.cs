@@ -955,7 +955,7 @@ public sealed class ComboPackEditDialog : Form
         var finId = string.Equals(product.ProductKind, "Finished", StringComparison.OrdinalIgnoreCase)
             ? product.ProductId
             : 0;
-        var thumb = await _imgCache.GetAsync(masterId, finId).ConfigureAwait(true);
+        var thumb = await _imgCache.GetAsync(masterId, finId, true).ConfigureAwait(true);
         // The row may already have been cleared by a newer page bind while the thumbnail was
         // loading.
         if (thumb == null || row.DataGridView == null)

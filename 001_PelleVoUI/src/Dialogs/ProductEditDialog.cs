@@ -356,7 +356,7 @@ public sealed class ProductEditDialog : Form
         inner.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
         inner.Controls.Add(footerHost, 0, 3);
 
-        var scroll = DialogChromeHelper.CreateScrollHost(inner, topInset: 72);
+        var scroll = DialogChromeHelper.CreateScrollHost(inner, 72);
 
         // DialogResult stays None so that clicking does not close the form. TrySaveAsync closes it
         // only after the server accepts the save.

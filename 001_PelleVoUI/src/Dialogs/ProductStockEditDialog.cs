@@ -340,13 +340,13 @@ namespace PelleVo.UI.Dialogs
             // The view, preview and download buttons read the box's current text at click time, so
             // they act on a newly uploaded path without rebinding.
             view.Click += async (_, _) => await StockInvoiceMediaHelper
-                .ShowOrSaveAsync(this, _api, pathBox.Text.Trim(), expand: false, download: false, parentCaption: Text)
+                .ShowOrSaveAsync(this, _api, pathBox.Text.Trim(), false, false, Text)
                 .ConfigureAwait(true);
             expand.Click += async (_, _) => await StockInvoiceMediaHelper
-                .ShowOrSaveAsync(this, _api, pathBox.Text.Trim(), expand: true, download: false, parentCaption: Text)
+                .ShowOrSaveAsync(this, _api, pathBox.Text.Trim(), true, false, Text)
                 .ConfigureAwait(true);
             dl.Click += async (_, _) => await StockInvoiceMediaHelper
-                .ShowOrSaveAsync(this, _api, pathBox.Text.Trim(), expand: false, download: true, parentCaption: Text)
+                .ShowOrSaveAsync(this, _api, pathBox.Text.Trim(), false, true, Text)
                 .ConfigureAwait(true);
             del.Click += async (_, _) => await DeleteInvoiceImageAsync(pathBox).ConfigureAwait(true);
             p.Controls.Add(up, 1, 0);

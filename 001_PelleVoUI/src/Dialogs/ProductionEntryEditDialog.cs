@@ -180,7 +180,7 @@ public sealed class ProductionEntryEditDialog : Form
                 { spWrap, 0, 1 },
                 { new Panel { Height = 48, Dock = DockStyle.Top }, 0, 2 }
             }
-        }, footerReservePixels: 72);
+        }, 72);
 
         // DialogResult.None keeps Enter and Save from closing the form. TrySaveAsync sets OK
         // itself after a successful save.

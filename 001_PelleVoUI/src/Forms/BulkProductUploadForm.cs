@@ -225,7 +225,7 @@ public sealed class BulkProductUploadForm : Form
         _api.SetBearerToken(SessionContext.BearerToken);
         var res = await _api.GetAsync(
             "/admin/bulk-products/template",
-            (IReadOnlyDictionary<string, string>)new Dictionary<string, string>
+            query: new Dictionary<string, string>
             {
                 ["businessId"] = bid.ToString(CultureInfo.InvariantCulture)
             }).ConfigureAwait(true);
@@ -550,8 +550,7 @@ public sealed class BulkProductUploadForm : Form
         if (_headers.Count > 0)
         {
             headerOrder.AddRange(_headers.Select(h =>
-                h.Replace(" (M)", "", StringComparison.OrdinalIgnoreCase)
-                    .Replace(" (O)", "", StringComparison.OrdinalIgnoreCase)
+                System.Text.RegularExpressions.Regex.Replace(h, @" \((M|O)\)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
                     .Trim()));
         }
         else

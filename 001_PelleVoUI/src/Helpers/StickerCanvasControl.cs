@@ -846,6 +846,19 @@ public sealed class StickerCanvasControl : Panel
         base.Dispose(disposing);
     }
 
+    /// <summary>
+    /// Paints the sticker's background and elements at canvas scale (<see cref="PxPerMm"/>), without
+    /// the grid, handles or selection, for printing a template row.
+    /// </summary>
+    internal void PaintSticker(Graphics g)
+    {
+        using (var bg = new SolidBrush(ParseColor(_background, Color.White)))
+            g.FillRectangle(bg, StickerRectPx());
+        SortByZ();
+        foreach (var el in _elements)
+            PaintElement(g, el);
+    }
+
     private void PaintElement(Graphics g, JsonObject el)
     {
         var type = StickerTemplateUiHelper.ReadStr(el, "type", "text").ToLowerInvariant();
@@ -1046,7 +1059,7 @@ public sealed class StickerCanvasControl : Panel
         return resolved.Trim();
     }
 
-    private static Bitmap BuildCode128Bitmap(string data, int widthPx, int heightPx)
+    internal static Bitmap BuildCode128Bitmap(string data, int widthPx, int heightPx)
     {
         var writer = new BarcodeWriterPixelData
         {
@@ -1072,7 +1085,7 @@ public sealed class StickerCanvasControl : Panel
         return output;
     }
 
-    private static Bitmap BuildQrBitmap(string data, int sizePx)
+    internal static Bitmap BuildQrBitmap(string data, int sizePx)
     {
         var writer = new BarcodeWriterPixelData
         {

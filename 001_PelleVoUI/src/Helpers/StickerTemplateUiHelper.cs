@@ -720,7 +720,7 @@ public static class StickerTemplateUiHelper
         return long.TryParse(v.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
     }
 
-    public static decimal ReadDecimal(JsonElement row, string name, decimal fallback)
+    public static decimal ReadDecimal(JsonElement row, string name, decimal fallback = 0)
     {
         if (!row.TryGetProperty(name, out var v)) return fallback;
         // Numbers outside the decimal range fall through to text parsing and then to the fallback.
