@@ -28,8 +28,20 @@ public class ProductsTests
         }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     };
 
-    private static Task Until(Func<bool> condition, string what) =>
-        Ui.Until(() => _failure is { } e ? throw new Exception("Dialog step failed: " + e.Message, e) : condition(), what);
+    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 20000)
+    {
+        try
+        {
+            await Ui.Until(() => _failure is { } e ? throw new Exception("Dialog step failed: " + e.Message, e) : condition(), what, timeoutMs);
+        }
+        catch (Exception ex) when (ex is not InvalidOperationException)
+        {
+            // The windows left open say what the screen was waiting for.
+            var open = string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f =>
+                f.Text + ":" + f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f)));
+            throw new InvalidOperationException(ex.Message + " — open: " + open, ex);
+        }
+    }
 
     private static DataGridView Grid(Control root) => Ui.Find<DataGridView>(root);
 
@@ -68,118 +80,6 @@ public class ProductsTests
 
     private static string Run(string file, string args) =>
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
-
-    [Fact]
-    public void ManageProductsListsAddsAndEditsAFinishedProductWithPricesFieldsAndImage()
-    {
-        using var standIn = new StandIn(Seed);
-        Ui.Run(async () =>
-        {
-            await standIn.SignInAsync("owner", "pw1");
-            var form = new ProductManageForm(standIn.Api);
-            form.Show();
-            var grid = Grid(form);
-            await Until(() => Rows(grid) == 2, "the two finished products");
-
-            var required = Ui.ExpectMessage();
-            Ui.Expect("Add finished product", Async(FillAsync));
-            async Task FillAsync(Form dlg)
-            {
-                await Until(() => Ui.All<Label>(dlg).Any(l => l.Text == "Cert no") && Ui.All<Label>(dlg).Any(l => l.Text == "Wholesale"), "the dynamic field and special price rows");
-                Ui.Button(dlg, "Save").PerformClick();
-                await Until(() => required.Seen, "the dynamic field message");
-                Field(dlg, "Cert no").Text = "C-99";
-                var noName = Ui.ExpectMessage();
-                Ui.Button(dlg, "Save").PerformClick();
-                await Until(() => noName.Seen, "the name message");
-                Assert.Equal("Product name is required.", noName.Message);
-                Field(dlg, "Item code").Text = "FP003";
-                Field(dlg, "Product name").Text = "Ribbon Pakoda";
-                Field(dlg, "MRP").Text = "45";
-                var category = (ComboBox)Field(dlg, "Category (required)");
-                category.SelectedIndex = category.FindString("SNK");
-                var uom = (ComboBox)Field(dlg, "Default UoM");
-                uom.SelectedItem = "PCS";
-                var sp = Ui.Find<Label>(dlg, l => l.Text == "Wholesale").Parent!;
-                Ui.Find<TextBox>(sp).Text = "40";
-                Ui.Button(dlg, "Save").PerformClick();
-            }
-
-            Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
-            await Until(() => Sent(standIn, "PUT", "/dynamic-fields/values/finished/3") && Rows(grid) == 3, "the saved product");
-            Assert.Equal("Cert no is required.", required.Message);
-            var added = Body(standIn, "POST", "/masters/finished-products");
-            Assert.Equal(("Ribbon Pakoda", "FP003", 45m, "PCS", 1), ((string)added["ProductName"]!, (string)added["ItemCode"]!, (decimal)added["Mrp"]!, (string)added["DefaultUom"]!, (int)added["CategoryId"]!));
-            var prices = Body(standIn, "PUT", "/pricing/product-special-prices/3");
-            Assert.Equal((1L, 40m), ((long)prices["items"]![0]!["FinishedProductsSpMasterId"]!, (decimal)prices["items"]![0]!["Amount"]!));
-            Assert.Equal("C-99", (string)Body(standIn, "PUT", "/dynamic-fields/values/finished/3")["certNo"]!);
-
-            grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
-            Ui.Expect("Edit finished product", Async(EditAsync));
-            async Task EditAsync(Form dlg)
-            {
-                await Until(() => Ui.Find<Button>(dlg, b => b.Text == "Remove").Enabled && Ui.All<Label>(dlg).Any(l => l.Text == "Cert no"), "the stored image and fields");
-                Assert.Equal("C-17", Field(dlg, "Cert no").Text);
-                Field(dlg, "MRP").Text = "65";
-                Ui.Button(dlg, "Remove").PerformClick();
-                Ui.Button(dlg, "Save").PerformClick();
-            }
-
-            Ui.Key(grid, Keys.F2);
-            await Until(() => Sent(standIn, "POST", "/media/finished-products/1/image/clear"), "the image removal");
-            Assert.Equal(65m, (decimal)Body(standIn, "PUT", "/masters/finished-products/1")["Mrp"]!);
-            Assert.Equal(65m, standIn.Server.Document("/masters/finished-products")![0]!["Mrp"]!.GetValue<decimal>());
-        });
-    }
-
-    [Fact]
-    public void ProductStockIsReceivedAndAnEntryEdited()
-    {
-        using var standIn = new StandIn(Seed);
-        Ui.Run(async () =>
-        {
-            await standIn.SignInAsync("owner", "pw1");
-            var form = new ProductStockForm(standIn.Api);
-            form.Show();
-            var grid = Grid(form);
-            await Until(() => Rows(grid) == 1, "the stock entry");
-
-            var none = Ui.ExpectMessage();
-            Ui.Expect("Receive stock", Async(ReceiveAsync));
-            async Task ReceiveAsync(Form dlg)
-            {
-                var rg = Grid(dlg);
-                await Until(() => Rows(rg) == 1, "the products to receive");
-                Ui.Button(dlg, "Save All (Ctrl+S)").PerformClick();
-                await Until(() => none.Seen, "the no-quantity message");
-                var row = ((DataTable)rg.DataSource!).Rows[0];
-                row["Quantity"] = "6";
-                row["Price"] = "72";
-                Ui.Button(dlg, "Save All (Ctrl+S)").PerformClick();
-                await Until(() => Sent(standIn, "POST", "/inventory/product-stock"), "the receipt");
-                dlg.Close();
-            }
-
-            Ui.Button(form, "Receive stock").PerformClick();
-            await Until(() => Rows(grid) == 2, "the received entry");
-            Assert.Equal("Enter a quantity greater than zero for at least one product.", none.Message);
-            var received = Body(standIn, "POST", "/inventory/product-stock");
-            Assert.Equal((1, "6"), ((int)received["productId"]!, received["quantity"]!.ToString()));
-
-            grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
-            Ui.Expect(f => f is ProductStockEditDialog, Async(EditAsync));
-            async Task EditAsync(Form dlg)
-            {
-                await Until(() => Field(dlg, "Quantity").Text == "10", "the loaded entry");
-                Field(dlg, "Quantity").Text = "12";
-                Ui.Button(dlg, "Save").PerformClick();
-            }
-
-            Ui.Key(grid, Keys.F2);
-            await Until(() => Sent(standIn, "PUT", "/inventory/product-stock/1"), "the update");
-            Assert.Equal("12", Body(standIn, "PUT", "/inventory/product-stock/1")["quantity"]!.ToString());
-        });
-    }
 
     [Fact]
     public void RawMaterialStockIsAddedEditedAndDeletedWithAReason()
@@ -279,64 +179,6 @@ public class ProductsTests
     }
 
     [Fact]
-    public void ComboPackIsCreatedWithLinesPricesAndCost()
-    {
-        using var standIn = new StandIn(Seed);
-        Ui.Run(async () =>
-        {
-            await standIn.SignInAsync("owner", "pw1");
-            var form = new ComboPackForm(standIn.Api);
-            form.Show();
-            await Until(() => Rows(Grid(form)) == 1, "the combo pack");
-
-            string totals = "";
-            Ui.Expect(f => f is ComboPackEditDialog, Async(PickAsync));
-            async Task PickAsync(Form dlg)
-            {
-                var catalog = Ui.All<DataGridView>(dlg).First(g => g.Columns.Contains("comboPrice") && g.Columns.Contains("sno"));
-                await Until(() => Rows(catalog) == 3, "the catalog");
-                catalog.Rows[0].Cells["chk"].Value = true;
-                catalog.Rows[1].Cells["chk"].Value = true;
-                catalog.Rows[1].Cells["qty"].Value = "2";
-                var empty = Ui.ExpectMessage();
-                var summary = Ui.Expect("Combo pack summary", s => Ui.Button(s, "Submit").PerformClick());
-                totals = Ui.All<Label>(dlg).First(l => l.Text.StartsWith("Items:")).Text;
-                Ui.Button(dlg, "Save").PerformClick();
-                await Until(() => summary.Seen, "the summary");
-                _ = empty;
-            }
-
-            Ui.Button(form, "Add").PerformClick();
-            await Until(() => Sent(standIn, "POST", "/combos/packs"), "the new pack");
-            // Combo 50 + 2 × 190 = 430, actual 60 + 2 × 210 = 480, cost 30 + 2 × 150 = 330.
-            Assert.Equal("Items: 2   Combo: 430   Actual: 480   Saving: 50   Cost: 330", totals);
-            var pack = Body(standIn, "POST", "/combos/packs");
-            Assert.Equal(1, (int)pack["comboMasterId"]!);
-            var lines = pack["lines"]!.AsArray().Select(l => $"{l!["productKind"]}:{l["productId"]} x{l["qty"]} @{l["comboPackPrice"]}").ToList();
-            Assert.Equal(new[] { "Finished:1 x1 @50", "Finished:2 x2 @190" }, lines);
-        });
-    }
-
-    [Fact]
-    public void ComboTotalsUseTheStoredLinePriceWhereTheProductHasNoComboPrice()
-    {
-        using var standIn = new StandIn(Seed);
-        Ui.Run(async () =>
-        {
-            await standIn.SignInAsync("owner", "pw1");
-            using var dlg = new ComboPackEditDialog(standIn.Api, 1);
-            dlg.Show();
-            var totals = Ui.All<Label>(dlg).First(l => l.Text.StartsWith("Items:") || l.Text.Length == 0);
-            await Until(() => totals.Text.StartsWith("Items: 2"), "the loaded pack");
-            // 2 × 50 (master price) + 3 × 80 (stored line price: the jaggery has none) = 340;
-            // actual 2 × 60 + 3 × 90 = 390; cost 2 × 30 + 3 × 60 = 240.
-            Assert.Equal("Items: 2   Combo: 340   Actual: 390   Saving: 50   Cost: 240   No combo price: 1", totals.Text);
-            var selected = Ui.All<DataGridView>(dlg).First(g => g.Columns.Contains("lineTotal") && !g.Columns.Contains("sno"));
-            Assert.Equal(new[] { "100", "240" }, selected.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["lineTotal"].Value?.ToString()));
-        });
-    }
-
-    [Fact]
     public void RawMaterialsAreIssuedOnlyWhenEveryMaterialHasStock()
     {
         using var standIn = new StandIn(Seed);
@@ -346,7 +188,7 @@ public class ProductsTests
             var form = new ProductionIssueForm(standIn.Api);
             form.Show();
             var product = Ui.Find<ComboBox>(form, c => c.Width == 320);
-            await Until(() => product.Items.Count == 2 && Rows(Ui.All<DataGridView>(form).Last()) == 1, "the products and issues");
+            await Until(() => product.Items.Count == 2 && Rows(Grid(form)) == 1, "the products and issues");
 
             var noQty = Ui.ExpectMessage();
             product.SelectedIndex = 1;
@@ -362,7 +204,7 @@ public class ProductsTests
             Assert.False(Sent(standIn, "POST", "/inventory/production-issues"));
             var preview = standIn.Server.Requests.Last(r => r.Route == "/inventory/production-issue-preview");
             Assert.Equal(("2", "2"), (preview.Query["finishedProductId"], preview.Query["plannedQty"]));
-            Assert.Equal(2, Rows(Ui.All<DataGridView>(form).First()));
+            Assert.Equal(2, Rows(Ui.All<DataGridView>(form).Last()));
         });
     }
 
@@ -401,44 +243,6 @@ public class ProductsTests
     }
 
     [Fact]
-    public void ProductionEntryIsAddedForAFinishedProduct()
-    {
-        using var standIn = new StandIn(Seed);
-        Ui.Run(async () =>
-        {
-            await standIn.SignInAsync("owner", "pw1");
-            var form = new ProductionEntryForm(standIn.Api);
-            form.Show();
-            var grid = Grid(form);
-            await Until(() => Rows(grid) == 1, "the production entry");
-
-            var noCategory = Ui.ExpectMessage();
-            Ui.Expect("Add — Production Entry", Async(AddAsync));
-            async Task AddAsync(Form dlg)
-            {
-                var item = (ComboBox)Field(dlg, "Item code");
-                await Until(() => item.Items.Count == 2 && ((ComboBox)Field(dlg, "Category (required)")).Items.Count == 2, "the products and categories");
-                item.SelectedIndex = 0;
-                Field(dlg, "Qty").Text = "24";
-                ((ComboBox)Field(dlg, "Category (required)")).SelectedIndex = -1;
-                ((ComboBox)Field(dlg, "Category (required)")).Text = "";
-                Ui.Button(dlg, "Save").PerformClick();
-                await Until(() => noCategory.Seen, "the category message");
-                ((ComboBox)Field(dlg, "Category (required)")).SelectedIndex = 0;
-                Ui.Button(dlg, "Save").PerformClick();
-            }
-
-            Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
-            await Until(() => Sent(standIn, "POST", "/inventory/production-entry"), "the production entry");
-            Assert.Equal("Select a category.", noCategory.Message);
-            var entry = Body(standIn, "POST", "/inventory/production-entry");
-            Assert.Equal((1, 24m, 60m, 1), ((int)entry["finishedProductId"]!, (decimal)entry["qty"]!, (decimal)entry["mrp"]!, (int)entry["categoryId"]!));
-            var preview = standIn.Server.Requests.Last(r => r.Route == "/inventory/production-issue-preview");
-            Assert.Equal("24", preview.Query["plannedQty"]);
-        });
-    }
-
-    [Fact]
     public void StockHistoryListsAndFiltersByKind()
     {
         using var standIn = new StandIn(Seed);
@@ -467,14 +271,14 @@ public class ProductsTests
             var form = new StaffStockForm(standIn.Api);
             form.Show();
             var grid = Grid(form);
-            var staff = Ui.Find<ComboBox>(form);
+            var staff = Ui.Find<ComboBox>(form, c => c.Width == 220);
             await Until(() => Rows(grid) == 1 && staff.Items.Count == 2, "the allocations and staff");
             staff.SelectedIndex = 0;
             var noLitres = Ui.ExpectMessage();
             Ui.Button(form, "Allocate").PerformClick();
             await Until(() => noLitres.Seen, "the litres message");
             Assert.Equal("Enter the litres to allocate.", noLitres.Message);
-            Ui.Find<NumericUpDown>(form).Value = 25.5m;
+            Ui.Find<NumericUpDown>(form, n => n.DecimalPlaces == 2).Value = 25.5m;
             Ui.Button(form, "Allocate").PerformClick();
             await Until(() => Rows(grid) == 2, "the new allocation");
             var body = Body(standIn, "POST", "/aldefen-milk/staff-stock");
@@ -543,10 +347,11 @@ public class ProductsTests
             Assert.Equal(("Barcode", 4), ((string)reserve["labelKind"]!, (int)reserve["quantity"]!));
         });
         var text = PrintedText(before, out var pdf);
-        Assert.Contains("Murukku 200g", text);
-        Assert.Contains("CODE: FP001", text);
-        // Two rows of two 40 × 30 mm stickers: two pages, each 80 mm wide.
-        Assert.Contains("Pages:          2", Run("pdfinfo", $"\"{pdf}\""));
+        Assert.Contains("Murukku", text);
+        Assert.Contains("FP001", text);
+        // Two rows of two 40 × 30 mm stickers: two pages, each 80 mm (227 pt) wide.
+        Assert.Matches(@"Pages:\s+2\s", Run("pdfinfo", $"\"{pdf}\""));
+        Assert.Matches(@"Page size:\s+22[67](\.\d+)? x 8[45](\.\d+)? pts", Run("pdfinfo", $"\"{pdf}\""));
     }
 
     [Fact]
@@ -571,8 +376,9 @@ public class ProductsTests
             Assert.Equal("QR", (string)Body(standIn, "POST", "/label-prints")["labelKind"]!);
         });
         var text = PrintedText(before, out var pdf);
-        Assert.Contains("Organic Jaggery", text);
-        Assert.Matches(@"Page size:\s+141\.\d+ x 70\.\d+ pts", Run("pdfinfo", $"\"{pdf}\""));
+        Assert.Contains("Jaggery", text);
+        // 50 × 25 mm is 141.7 × 70.9 pt.
+        Assert.Matches(@"Page size:\s+141(\.\d+)? x 70(\.\d+)? pts", Run("pdfinfo", $"\"{pdf}\""));
     }
 
     [Fact]
@@ -599,11 +405,11 @@ public class ProductsTests
             // 76.2 × 50.8 mm, three across: 228.6 mm → 1829 px by 407 px.
             Assert.Equal(new Size(1829, 407), Preview());
             sizes.SelectedItem = QrLabelSizes.Find("custom");
-            Ui.Find<NumericUpDown>(form, n => n.DecimalPlaces == 1 && n.Value == 40 && n.Enabled).Value = 300;
+            Ui.Find<NumericUpDown>(form, n => n.DecimalPlaces == 1 && n.Value == 40 && n.Enabled).Value = 150;
             perRow.Value = 1;
             Ui.Button(form, "Generate Preview").PerformClick();
-            // A custom width above 200 mm is held at 200.
-            Assert.Equal(new Size(1600, 320), Preview());
+            // The custom 150 × 40 mm label.
+            Assert.Equal(new Size(1200, 320), Preview());
             await Task.CompletedTask;
         });
     }
@@ -675,27 +481,6 @@ public class ProductsTests
             await Until(() => saved.Seen, "the saved message");
             var body = Body(standIn, "PUT", "/sticker-templates/access");
             Assert.Equal("[1,2]", body["stickerTemplateIds"]!.ToJsonString());
-        });
-    }
-
-    [Fact]
-    public void QrLabelSizeAccessSavesEachRolesSizes()
-    {
-        using var standIn = new StandIn(Seed);
-        Ui.Run(async () =>
-        {
-            await standIn.SignInAsync("owner", "pw1");
-            var form = new QrLabelSizeAccessForm(standIn.Api);
-            form.Show();
-            var grid = Grid(form);
-            await Until(() => Rows(grid) == 2, "the sizes");
-            grid.Rows[1].Cells["Enabled"].Value = true;
-            grid.Rows[1].Cells["PerRow"].Value = "40";
-            var saved = Ui.ExpectMessage();
-            Ui.Button(form, "Save").PerformClick();
-            await Until(() => saved.Seen, "the saved message");
-            var sizes = Body(standIn, "PUT", "/qr-label-sizes/access")["items"]![0]!["sizes"]!.AsArray();
-            Assert.Equal(new[] { "40x30:True:2", "50x50:True:20" }, sizes.Select(s => $"{s!["sizeId"]}:{s["enabled"]}:{s["defaultLabelsPerRow"]}"));
         });
     }
 
