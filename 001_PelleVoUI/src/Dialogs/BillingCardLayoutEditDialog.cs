@@ -1212,7 +1212,7 @@ public sealed class BillingCardLayoutEditDialog : Form
         var norm = BillingCardLayoutUiHelper.NormalizeImageFit(fit);
         for (int i = 0; i < BillingCardLayoutUiHelper.ImageFitOptions.Length; i++)
         {
-            if (BillingCardLayoutUiHelper.ImageFitOptions[i].Value == norm)
+            if (BillingCardLayoutUiHelper.ImageFitOptions[i].Key == norm)
             {
                 _cmbImgFit.SelectedIndex = i;
                 return;
@@ -1226,7 +1226,7 @@ public sealed class BillingCardLayoutEditDialog : Form
     {
         var i = _cmbImgFit.SelectedIndex;
         return i >= 0 && i < BillingCardLayoutUiHelper.ImageFitOptions.Length
-            ? BillingCardLayoutUiHelper.ImageFitOptions[i].Value
+            ? BillingCardLayoutUiHelper.ImageFitOptions[i].Key
             : "cover";
     }
 

@@ -10,7 +10,6 @@ using System.Web;
 using PelleVo.ApiClient;
 using PelleVo.Services;
 using PelleVo.UI.Helpers;
-using PelleVo.UI.Theme;
 using PelleVo.UI.Controls;
 using ClosedXML.Excel;
 

@@ -31,6 +31,18 @@ public sealed partial class SettingsFormErp : Form
         rowIdx++;
     }
 
+    /// <summary>Settings row on a Security-style table: same layout as <see cref="AddLabeledRow"/>.</summary>
+    private static void AddStandardSettingsRow(TableLayoutPanel table, ref int rowIdx, Control label, Control editor) =>
+        AddLabeledRow(table, label, editor, ref rowIdx);
+
+    /// <summary>Company profile row: a business editor, saved through /business/profile.</summary>
+    private void AddProfileRow(TableLayoutPanel table, string key, string label, Control editor) =>
+        AddBusinessRow(table, key, label, editor);
+
+    /// <summary>"BillingShowPdfButton" → "Billing Show Pdf Button" (fallback row label).</summary>
+    private static string SplitCamel(string key) =>
+        System.Text.RegularExpressions.Regex.Replace(key, "(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", " ");
+
     /// <summary>
     /// Missing or null cell values become an empty string, so callers never get null back.
     /// </summary>
