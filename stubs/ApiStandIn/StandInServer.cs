@@ -150,6 +150,10 @@ public sealed class StandInServer : IDisposable
                 return Ok(new JsonObject { ["businesses"] = new JsonArray(BusinessesOf(User(session!.UserId)!).Select(Summary).ToArray()) });
         }
 
+        (method, route) = Alias(method, route);
+        if (method == "PUT" && route.Equals("/settings", StringComparison.OrdinalIgnoreCase) && ParseNode(body) is JsonObject saved
+            && saved["entries"] is JsonObject entries)
+            body = new JsonObject { ["settings"] = entries.DeepClone() }.ToJsonString();
         if (method == "POST" && contentType != null && contentType.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase))
             return Add(route, Multipart(body, contentType));
         return method switch
@@ -287,7 +291,13 @@ public sealed class StandInServer : IDisposable
     private (int, JsonObject) Get(string route, Dictionary<string, string> query)
     {
         if (_store.TryGetValue(route, out var doc))
-            return Ok(doc is JsonArray list ? Page(list, query) : doc?.DeepClone());
+        {
+            if (doc is not JsonArray list)
+                return Ok(doc?.DeepClone());
+            if (BareLists().Contains(route, StringComparer.OrdinalIgnoreCase))
+                return Ok(Page(list, new(query) { ["page"] = "1", ["pageSize"] = "0" })["items"]!.DeepClone());
+            return Ok(Page(list, query));
+        }
         if (FindItem(route, out var items, out var index))
             return Ok(Record(items![index]));
         if (ParentHolding(route) != null)
@@ -377,6 +387,27 @@ public sealed class StandInServer : IDisposable
         var reply = item?.DeepClone() as JsonObject ?? new JsonObject();
         reply["item"] = item?.DeepClone();
         return reply;
+    }
+
+    /// <summary>Routes whose callers read the list itself, not a page of it (seed "bareLists").</summary>
+    private IEnumerable<string> BareLists() => (_seed["bareLists"] as JsonArray ?? new JsonArray()).Select(n => n?.ToString() ?? "");
+
+    /// <summary>
+    /// A write the server files under another route (seed "aliases", e.g.
+    /// "POST /layouts/{id}/update": "PUT /layouts/{id}"): the request is handled as its target.
+    /// </summary>
+    private (string Method, string Route) Alias(string method, string route)
+    {
+        foreach (var kv in _seed["aliases"] as JsonObject ?? new JsonObject())
+        {
+            var from = kv.Key.Split(' ');
+            var to = (kv.Value?.ToString() ?? "").Split(' ');
+            var pattern = "^" + System.Text.RegularExpressions.Regex.Escape(from[1]).Replace("\\{id}", "([^/]+)") + "$";
+            var m = System.Text.RegularExpressions.Regex.Match(route, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (from[0].Equals(method, StringComparison.OrdinalIgnoreCase) && m.Success)
+                return (to[0], m.Groups.Count > 1 ? to[1].Replace("{id}", m.Groups[1].Value) : to[1]);
+        }
+        return (method, route);
     }
 
     /// <summary>Recursive merge: objects merge key by key, anything else is replaced.</summary>

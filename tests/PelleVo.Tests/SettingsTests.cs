@@ -114,7 +114,7 @@ public class SettingsTests
             Assert.Equal("Coimbatore", Body(standIn, "PUT", "/business/profile")["City"]!.GetValue<string>());
             var bank = Body(standIn, "PUT", "/business/bank-accounts")["items"]![0]!;
             Assert.Equal(("CITY0000123", true), (bank["bankIfsc"]!.GetValue<string>(), bank["isActive"]!.GetValue<bool>()));
-            Assert.Equal("CX", standIn.Server.Document("/settings")!["entries"]!["CustomerCodePrefix"]!.GetValue<string>());
+            Assert.Equal("CX", standIn.Server.Document("/settings")!["settings"]!["CustomerCodePrefix"]!.GetValue<string>());
         });
     }
 
