@@ -14,6 +14,7 @@ public static class AppConfiguration
     private static string? _apiBaseUrl;
     private static string? _dorreviaLicenseKey;
     private static string? _dorreviaApiSecret;
+    private static string? _softwareProductsBaseUrl;
 
     private static string SettingsPath => Path.Combine(AppContext.BaseDirectory, "appsettings.json");
 
@@ -86,6 +87,13 @@ public static class AppConfiguration
     }
 
     /// <summary>
+    /// Where the software products screen reads its catalogue ("SoftwareProductsBaseUrl"); empty
+    /// when not set, and the screen then uses its own storefront hosts.
+    /// </summary>
+    public static string GetSoftwareProductsBaseUrl() =>
+        _softwareProductsBaseUrl ??= ReadSettingsString("SoftwareProductsBaseUrl");
+
+    /// <summary>
     /// Rewrites the whole file, keeping unrelated properties when the existing content parses as a
     /// JSON object.
     /// </summary>
@@ -133,6 +141,7 @@ public static class AppConfiguration
         _apiBaseUrl = null;
         _dorreviaLicenseKey = null;
         _dorreviaApiSecret = null;
+        _softwareProductsBaseUrl = null;
     }
 
     private static string ReadSettingsString(string propertyName)
@@ -165,4 +174,7 @@ public static class AppConfiguration
 
     /// <summary>Overrides the resolved API base URL for this process (e.g. unit tests).</summary>
     public static void SetApiBaseUrlForTests(string url) => _apiBaseUrl = url.TrimEnd('/');
+
+    /// <summary>Overrides the software products catalogue base URL for this process (tests).</summary>
+    public static void SetSoftwareProductsBaseUrlForTests(string url) => _softwareProductsBaseUrl = url;
 }

@@ -281,7 +281,7 @@ public sealed class BusinessRegistrationApprovalForm : System.Windows.Forms.Form
 
         cmbBusiness.Items.Clear();
         // Entries without a positive id are dropped; a blank name falls back to "Business {id}".
-        if (businessesResponse.Data?.TryGetProperty("items", out var bizItems) == true && bizItems.ValueKind == JsonValueKind.Array)
+        if (businessesResponse.Data is { } bizRoot && (bizRoot.TryGetProperty("items", out var bizItems) || bizRoot.TryGetProperty("businesses", out bizItems)) && bizItems.ValueKind == JsonValueKind.Array)
         {
             foreach (var item in bizItems.EnumerateArray())
             {

@@ -10,7 +10,7 @@ using PelleVo.UI.Theming;
 
 namespace PelleVo.UI.Forms;
 
-public sealed class MainForm : Form
+public sealed class MainForm : Form, ISessionHost
 {
     private readonly MenuStrip _menu = new();
     private readonly StatusStrip _status = new();

@@ -18,6 +18,7 @@ public class MasterCrudForm : Form
 {
     private readonly DorreViaApiClient _api;
     private readonly string _resource;
+    private readonly string? _route;
     private readonly TextBox _txtSearch = new();
     private readonly DataGridView _grid = new();
     private readonly GridPaginationBar _pager = new();
@@ -27,10 +28,12 @@ public class MasterCrudForm : Form
     private int _page = 1;
     private int _pageSize = 50;
 
-    public MasterCrudForm(DorreViaApiClient api, string resource, string title)
+    /// <param name="route">The list's route when it is not <c>/masters/{resource}</c> (admin lists).</param>
+    public MasterCrudForm(DorreViaApiClient api, string resource, string title, string? route = null)
     {
         _api = api;
         _resource = resource;
+        _route = route;
         Text = title;
         Width = 1000;
         Height = 640;
@@ -125,7 +128,7 @@ public class MasterCrudForm : Form
         FormClosed += (_, _) => _searchDebounce.Dispose();
     }
 
-    private string Route => "/masters/" + _resource;
+    private string Route => _route ?? "/masters/" + _resource;
 
     private DataTable? Table => _grid.DataSource as DataTable;
 

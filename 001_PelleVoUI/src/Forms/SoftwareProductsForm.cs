@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using PelleVo.ApiClient;
 using PelleVo.UI.Helpers;
 using PelleVo.UI.Theming;
 
@@ -322,7 +324,9 @@ public sealed class SoftwareProductsForm : Form
     {
         Exception? lastError = null;
 
-        foreach (var baseUrl in ApiBases)
+        // A base URL in the settings file replaces the fixed hosts.
+        var configured = AppConfiguration.GetSoftwareProductsBaseUrl();
+        foreach (var baseUrl in configured.Length > 0 ? new[] { configured } : ApiBases)
         {
             try
             {
