@@ -1,5 +1,6 @@
 using PelleVo.Services;
 using PelleVo.UI.Forms;
+using PelleVo.UI.Helpers;
 using Xunit;
 
 namespace PelleVo.Tests;
@@ -16,6 +17,7 @@ public class StartTests
     {
         using var standIn = new StandIn();
         SessionContext.Clear();
+        RememberedLoginStore.Clear();
         Ui.Run(async () =>
         {
             var login = new LoginForm(standIn.Api, new AuthService(standIn.Api));

@@ -1,6 +1,5 @@
 using System.Reflection;
 using Xunit;
-using Timer = System.Windows.Forms.Timer;
 
 namespace PelleVo.Tests;
 
@@ -71,28 +70,76 @@ public static class Ui
         Expect(f => f.Text == title && !IsMessageBox(f), answer);
 
     /// <summary>Answers the next message box with <paramref name="result"/> and keeps its text.</summary>
-    public static Dialog ExpectMessage(DialogResult result = DialogResult.OK) =>
-        Expect(IsMessageBox, f => Close(f, result));
-
-    public static Dialog Expect(Func<Form, bool> match, Action<Form> answer)
+    public static Dialog ExpectMessage(DialogResult result = DialogResult.OK)
     {
         var dialog = new Dialog();
-        var timer = new Timer { Interval = 100 };
-        timer.Tick += (_, _) =>
+        Form? box = null;
+        _ = Watch(() =>
         {
-            var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && match(f));
-            if (form == null)
-                return;
-            timer.Dispose();
-            dialog.Message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
-            dialog.Seen = true;
-            answer(form);
-        };
-        timer.Start();
+            box ??= Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && IsMessageBox(f) && f.DialogResult == DialogResult.None);
+            if (box == null)
+                return false;
+            dialog.Message ??= MessageOf(box);
+            if (box.Visible)
+                box.DialogResult = result;
+            return dialog.Seen = Ended(box);
+        });
         return dialog;
     }
 
+    /// <summary>
+    /// Answers the first matching window once it has settled (Mono holds back timers in a modal
+    /// window that has not finished loading), then waits until its modal loop has ended.
+    /// </summary>
+    public static Dialog Expect(Func<Form, bool> match, Action<Form> answer)
+    {
+        var dialog = new Dialog();
+        Form? window = null;
+        var settled = 0;
+        _ = Watch(() =>
+        {
+            window ??= Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.DialogResult == DialogResult.None && match(f));
+            if (window == null || ++settled < 4)
+                return false;
+            if (!dialog.Seen)
+            {
+                dialog.Seen = true;
+                dialog.Message = MessageOf(window);
+                answer(window);
+            }
+            return !window.Visible || window.DialogResult != DialogResult.None ? Ended(window) : !window.Modal;
+        });
+        return dialog;
+    }
+
+    /// <summary>
+    /// True once a closed modal window's loop has ended; until then the shown windows are repainted,
+    /// since Mono's modal loop notices it was closed only on its next window message.
+    /// </summary>
+    private static bool Ended(Form window)
+    {
+        if (!window.Modal || window.IsDisposed)
+            return true;
+        foreach (var shown in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f != window))
+            shown.Invalidate();
+        return false;
+    }
+
+    /// <summary>Runs <paramref name="step"/> on the UI thread every 100 ms until it returns true (at most 60 s).</summary>
+    private static async Task Watch(Func<bool> step)
+    {
+        for (var end = Environment.TickCount + 60000; Environment.TickCount < end;)
+        {
+            await Task.Delay(100);
+            if (step())
+                return;
+        }
+    }
+
     private static bool IsMessageBox(Form form) => form.GetType().Name == "MessageBoxForm";
+
+    private static string? MessageOf(Form form) =>
+        form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
 
     /// <summary>Raises a control's own key handling, as a key press on it would.</summary>
     public static void Key(Control control, Keys key) => Invoke(control, "OnKeyDown", new KeyEventArgs(key));
