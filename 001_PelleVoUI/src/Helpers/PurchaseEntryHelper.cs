@@ -84,19 +84,16 @@ public static class PurchaseEntryHelper
         }
         Add("LineTotal", "Amount", 70, true);
         // Computed cells are written back by ReadLines, so only the typed columns start a recount.
-        // They are kept from editing here rather than by ReadOnly, which under Mono also refuses
-        // the written value.
-        grid.CellBeginEdit += (_, e) => e.Cancel = Computed(grid, e.ColumnIndex);
         grid.CellValueChanged += (_, e) =>
         {
-            if (e.ColumnIndex >= 0 && !Computed(grid, e.ColumnIndex))
+            if (e.ColumnIndex >= 0 && !grid.Columns[e.ColumnIndex].ReadOnly)
                 linesChanged();
         };
         grid.RowsRemoved += (_, _) => linesChanged();
 
         void Add(string name, string header, float weight, bool computed = false)
         {
-            var col = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, FillWeight = weight, Tag = computed ? "computed" : null };
+            var col = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, FillWeight = weight, ReadOnly = computed };
             if (name is not ("ItemCode" or "Description" or "Uom"))
                 col.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             grid.Columns.Add(col);
@@ -172,8 +169,6 @@ public static class PurchaseEntryHelper
                 grid.Rows[i].Cells[name].Value = ConstructionLookupsHelper.ReadString(l, name);
         }
     }
-
-    private static bool Computed(DataGridView grid, int column) => column >= 0 && Equals(grid.Columns[column].Tag, "computed");
 
     public static string Money(decimal value) => value.ToString("N2", CultureInfo.CurrentCulture);
 
