@@ -16,9 +16,6 @@ public class HostsTests
         return dir;
     }
 
-    /// <summary>Where the CUPS PDF queue (set up by .ci/run) writes each job.</summary>
-    private const string PrinterOutput = "/var/spool/cups-pdf/out";
-
     [Fact]
     public void APageGoesThroughWebView2ToAPdf()
     {
@@ -68,7 +65,7 @@ public class HostsTests
     [Fact]
     public void AGridPrintsThroughThePreviewToThePdfPrinter()
     {
-        var before = Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).ToList() : new List<string>();
+        var before = Printer.Files();
         Ui.Run(async () =>
         {
             var form = new Form { Text = "Stock" };
@@ -89,17 +86,8 @@ public class HostsTests
             GridPrintHelper.PrintDataGridView(form, grid, "Stock list");
             await Ui.Until(() => preview.Seen, "the print preview");
         });
-        string? pdf = null;
-        for (var i = 0; i < 150 && pdf == null; i++)
-        {
-            Thread.Sleep(200);
-            pdf = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => new FileInfo(f).Length > 0);
-        }
-        Assert.NotNull(pdf);
-        Thread.Sleep(500);
-        var text = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"\"{pdf}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
         // Mono's libgdiplus leaves out of the printed page the text drawn inside layout
         // rectangles (the cells); the title, drawn at a point, is read back.
-        Assert.Contains("Stock list", text);
+        Printer.Printed(before, "Stock list", out _);
     }
 }

@@ -13,7 +13,6 @@ namespace PelleVo.Tests;
 public class ProductsTests
 {
     private const string Seed = "seeds/products.json";
-    private const string PrinterOutput = "/var/spool/cups-pdf/out";
 
     private static Exception? _failure;
 
@@ -60,26 +59,6 @@ public class ProductsTests
 
     private static bool Sent(StandIn standIn, string method, string route) =>
         standIn.Server.Requests.Any(r => r.Method == method && r.Route == route);
-
-    private static List<string> PrinterFiles() => Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).ToList() : new List<string>();
-
-    /// <summary>The text of the PDF the printer stand-in wrote after <paramref name="before"/>.</summary>
-    private static string PrintedText(List<string> before, out string pdf)
-    {
-        pdf = "";
-        for (var i = 0; i < 150 && pdf.Length == 0; i++)
-        {
-            Thread.Sleep(200);
-            pdf = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => new FileInfo(f).Length > 0) ?? "";
-        }
-
-        Assert.NotEqual("", pdf);
-        Thread.Sleep(500);
-        return Run("pdftotext", $"\"{pdf}\" -");
-    }
-
-    private static string Run(string file, string args) =>
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
 
     [Fact]
     public void RawMaterialStockIsAddedEditedAndDeletedWithAReason()
@@ -324,7 +303,7 @@ public class ProductsTests
     [Fact]
     public void BarcodeStickersForAChosenProductPrintOnThePdfPrinter()
     {
-        var before = PrinterFiles();
+        var before = Printer.Files();
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
@@ -346,18 +325,17 @@ public class ProductsTests
             var reserve = Body(standIn, "POST", "/label-prints");
             Assert.Equal(("Barcode", 4), ((string)reserve["labelKind"]!, (int)reserve["quantity"]!));
         });
-        var text = PrintedText(before, out var pdf);
-        Assert.Contains("Murukku", text);
+        var text = Printer.Printed(before, "Murukku", out var pdf);
         Assert.Contains("FP001", text);
         // Two rows of two 40 × 30 mm stickers: two pages, each 80 mm (227 pt) wide.
-        Assert.Matches(@"Pages:\s+2\s", Run("pdfinfo", $"\"{pdf}\""));
-        Assert.Matches(@"Page size:\s+22[67](\.\d+)? x 8[45](\.\d+)? pts", Run("pdfinfo", $"\"{pdf}\""));
+        Assert.Matches(@"Pages:\s+2\s", Printer.Run("pdfinfo", $"\"{pdf}\""));
+        Assert.Matches(@"Page size:\s+22[67](\.\d+)? x 8[45](\.\d+)? pts", Printer.Run("pdfinfo", $"\"{pdf}\""));
     }
 
     [Fact]
     public void QrStickersPrintAtTheChosenLabelSize()
     {
-        var before = PrinterFiles();
+        var before = Printer.Files();
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
@@ -375,10 +353,9 @@ public class ProductsTests
             await Until(() => Sent(standIn, "POST", "/label-prints"), "the print reservation");
             Assert.Equal("QR", (string)Body(standIn, "POST", "/label-prints")["labelKind"]!);
         });
-        var text = PrintedText(before, out var pdf);
-        Assert.Contains("Jaggery", text);
+        Printer.Printed(before, "Jaggery", out var pdf);
         // 50 × 25 mm is 141.7 × 70.9 pt.
-        Assert.Matches(@"Page size:\s+141(\.\d+)? x 70(\.\d+)? pts", Run("pdfinfo", $"\"{pdf}\""));
+        Assert.Matches(@"Page size:\s+141(\.\d+)? x 70(\.\d+)? pts", Printer.Run("pdfinfo", $"\"{pdf}\""));
     }
 
     [Fact]
