@@ -235,8 +235,7 @@ public class PurchaseTests
         });
     }
 
-    /// <summary>Run once with a stand-in InvoicePrintHelper: passes. Skipped until billing's InvoicePrintHelper is merged.</summary>
-    [Fact(Skip = "PurchaseOrderPdf builds only with InvoicePrintHelper (billing); until then the PDF and Share buttons are not in the build.")]
+    [Fact]
     public void APurchaseOrderPdfIsSavedThroughWebView2()
     {
         var path = Path.Combine(Path.GetTempPath(), "po-" + Guid.NewGuid().ToString("N") + ".pdf");
