@@ -63,19 +63,30 @@ public class ProductsTests
 
     private static List<string> PrinterFiles() => Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).ToList() : new List<string>();
 
-    /// <summary>The text of the PDF the printer stand-in wrote after <paramref name="before"/>.</summary>
-    private static string PrintedText(List<string> before, out string pdf)
+    /// <summary>
+    /// The text of the PDF holding <paramref name="marker"/> that the printer stand-in wrote after
+    /// <paramref name="before"/> (the queue is shared, so other jobs may land meanwhile).
+    /// </summary>
+    private static string PrintedText(List<string> before, string marker, out string pdf)
     {
-        pdf = "";
-        for (var i = 0; i < 150 && pdf.Length == 0; i++)
+        for (var i = 0; i < 150; i++)
         {
             Thread.Sleep(200);
-            pdf = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => new FileInfo(f).Length > 0) ?? "";
+            foreach (var file in Directory.GetFiles(PrinterOutput).Except(before).Where(f => new FileInfo(f).Length > 0))
+            {
+                Thread.Sleep(500);
+                var text = Run("pdftotext", $"\"{file}\" -");
+                if (text.Contains(marker))
+                {
+                    pdf = file;
+                    return text;
+                }
+
+                before.Add(file);
+            }
         }
 
-        Assert.NotEqual("", pdf);
-        Thread.Sleep(500);
-        return Run("pdftotext", $"\"{pdf}\" -");
+        throw new Xunit.Sdk.XunitException("No printed PDF holds " + marker);
     }
 
     private static string Run(string file, string args) =>
@@ -346,8 +357,7 @@ public class ProductsTests
             var reserve = Body(standIn, "POST", "/label-prints");
             Assert.Equal(("Barcode", 4), ((string)reserve["labelKind"]!, (int)reserve["quantity"]!));
         });
-        var text = PrintedText(before, out var pdf);
-        Assert.Contains("Murukku", text);
+        var text = PrintedText(before, "Murukku", out var pdf);
         Assert.Contains("FP001", text);
         // Two rows of two 40 × 30 mm stickers: two pages, each 80 mm (227 pt) wide.
         Assert.Matches(@"Pages:\s+2\s", Run("pdfinfo", $"\"{pdf}\""));
@@ -375,8 +385,7 @@ public class ProductsTests
             await Until(() => Sent(standIn, "POST", "/label-prints"), "the print reservation");
             Assert.Equal("QR", (string)Body(standIn, "POST", "/label-prints")["labelKind"]!);
         });
-        var text = PrintedText(before, out var pdf);
-        Assert.Contains("Jaggery", text);
+        var text = PrintedText(before, "Jaggery", out var pdf);
         // 50 × 25 mm is 141.7 × 70.9 pt.
         Assert.Matches(@"Page size:\s+141(\.\d+)? x 70(\.\d+)? pts", Run("pdfinfo", $"\"{pdf}\""));
     }
@@ -496,6 +505,9 @@ public class ProductsTests
             var business = Ui.Find<ComboBox>(form);
             await Until(() => business.Items.Count == 2, "the businesses");
             business.SelectedIndex = 1;
+            var grid = Grid(form);
+            await Until(() => Rows(grid) == 1, "the existing field");
+            Assert.Equal(("batchNo", "Batch no"), ((string)grid.Rows[0].Cells[0].Value, (string)grid.Rows[0].Cells[1].Value));
             var noKey = Ui.ExpectMessage();
             Ui.Expect("Add dynamic field", dlg =>
             {
@@ -507,7 +519,7 @@ public class ProductsTests
                 Ui.Button(dlg, "Save").PerformClick();
             });
             Ui.Button(form, "Add field").PerformClick();
-            await Until(() => Sent(standIn, "POST", "/dynamic-fields/definitions"), "the new field");
+            await Until(() => Rows(grid) == 2, "the new field in the list");
             Assert.Equal("Field key is required: letters, digits and underscores only.", noKey.Message);
             var field = Body(standIn, "POST", "/dynamic-fields/definitions");
             Assert.Equal(("fssaiNo", "FSSAI no", "numeric", true, 2L), ((string)field["fieldKey"]!, (string)field["label"]!, (string)field["allowedChars"]!, (bool)field["isMandatory"]!, (long)field["businessId"]!));
@@ -551,6 +563,293 @@ public class ProductsTests
             Assert.Equal(1L, (long)body["businessId"]!);
             var rows = body["rows"]!.AsArray();
             Assert.Equal(("Kara Boondi", "Til Oil 500ml"), (rows[0]!.AsObject().First(p => p.Key.StartsWith("Product Name")).Value!.ToString(), rows[1]!.AsObject().First(p => p.Key.StartsWith("Product Name")).Value!.ToString()));
+        });
+    }
+
+    [Fact]
+    public void ComboPackIsCreatedWithLinesPricesAndCost()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new ComboPackForm(standIn.Api);
+            form.Show();
+            var grid = Grid(form);
+            await Until(() => Rows(grid) == 1, "the combo pack");
+
+            string totals = "";
+            var none = Ui.ExpectMessage();
+            Ui.Expect(f => f is ComboPackEditDialog, Async(PickAsync));
+            async Task PickAsync(Form dlg)
+            {
+                var catalog = Ui.All<DataGridView>(dlg).First(g => g.Columns.Contains("sno"));
+                await Until(() => Rows(catalog) == 3, "the catalog");
+                Ui.Button(dlg, "Save").PerformClick();
+                await Until(() => none.Seen, "the no-product message");
+                catalog.Rows[0].Cells["chk"].Value = true;
+                catalog.Rows[1].Cells["chk"].Value = true;
+                catalog.Rows[1].Cells["qty"].Value = "2";
+                totals = Ui.All<Label>(dlg).First(l => l.Text.StartsWith("Items:")).Text;
+                Ui.Expect("Combo pack summary", s =>
+                {
+                    Assert.Equal(2, Ui.Find<ListView>(s).Items.Count);
+                    Ui.Button(s, "Submit").PerformClick();
+                });
+                Ui.Button(dlg, "Save").PerformClick();
+            }
+
+            Ui.Button(form, "Add").PerformClick();
+            await Until(() => Rows(grid) == 2, "the new pack in the list");
+            Assert.Equal("Pick at least one product.", none.Message);
+            // Combo 50 + 2 × 190 = 430, actual 60 + 2 × 210 = 480, cost 30 + 2 × 150 = 330.
+            Assert.Equal("Items: 2   Combo: 430   Actual: 480   Saving: 50   Cost: 330", totals);
+            var pack = Body(standIn, "POST", "/combos/packs");
+            Assert.Equal(1, (int)pack["comboMasterId"]!);
+            var lines = pack["lines"]!.AsArray().Select(l => $"{l!["productKind"]}:{l["productId"]} x{l["qty"]} @{l["comboPackPrice"]}");
+            Assert.Equal(new[] { "Finished:1 x1 @50", "Finished:2 x2 @190" }, lines);
+        });
+    }
+
+    [Fact]
+    public void ProductsAreCopiedToAnotherBusiness()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            // A user of both businesses signs in and chooses the first, as the login form does.
+            var selection = await standIn.SignInAsync("admin", "pw2");
+            var (ok, message, session) = await new PelleVo.Services.AuthService(standIn.Api).SelectBusinessAsync(selection.SelectionToken, 1);
+            Assert.True(ok, message);
+            standIn.Api.SetBearerToken(session!.Token);
+            PelleVo.Services.SessionContext.BearerToken = session.Token;
+            PelleVo.Services.SessionContext.Bootstrap = session.Bootstrap;
+            // Opened as MainForm's account menu opens it: new ProductCopyDialog(_api).
+            var dlg = (Form)Activator.CreateInstance(typeof(ComboPackEditDialog).Assembly.GetType("PelleVo.UI.Dialogs.ProductCopyDialog")!, standIn.Api)!;
+            dlg.Show();
+            var dest = (ComboBox)Field(dlg, "Destination business");
+            var category = (ComboBox)Field(dlg, "Dest. category");
+            await Until(() => dest.Items.Count == 2 && category.Items.Count == 1, "the businesses and destination categories");
+            Assert.Equal(("Test Traders — Chennai, Tamil Nadu (ID 1)", "Test Dairy — Madurai, Tamil Nadu (ID 2)"), (Field(dlg, "Source business").Text, dest.Text));
+            ((ComboBox)Field(dlg, "Source product type")).SelectedIndex = 2;
+            ((ComboBox)Field(dlg, "Dest. product type")).SelectedIndex = 1;
+            ((ComboBox)Field(dlg, "Category mapping")).SelectedIndex = 1;
+            Ui.Button(dlg, "Load").PerformClick();
+            var products = Ui.Find<CheckedListBox>(dlg);
+            await Until(() => products.Items.Count == 2, "the source products");
+            Assert.Equal("Murukku 200g (finished · FP001 · Snacks · img)", products.Items[0].ToString());
+
+            var none = Ui.ExpectMessage();
+            Ui.Button(dlg, "Copy selected products").PerformClick();
+            await Until(() => none.Seen, "the no-selection message");
+            products.SetItemChecked(0, true);
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            Ui.Button(dlg, "Copy selected products").PerformClick();
+            await Until(() => confirm.Seen, "the confirmation");
+            var done = Ui.ExpectMessage();
+            await Until(() => done.Seen, "the copy summary");
+            Assert.Equal("Select at least one product.", none.Message);
+            Assert.Equal("Copy 1 product(s)\nFrom \"Test Traders\" (finished)\nto \"Test Dairy\" as finished?", confirm.Message);
+            var source = standIn.Server.Requests.Last(r => r.Route == "/admin/copy-products/source");
+            Assert.Equal(("1", "finished"), (source.Query["sourceBusinessId"], source.Query["kind"]));
+            var body = Body(standIn, "POST", "/admin/copy-products");
+            Assert.Equal((1L, 2L, "finished", "existing", 7L), ((long)body["sourceBusinessId"]!, (long)body["destBusinessId"]!, (string)body["destKind"]!, (string)body["categoryMapping"]!, (long)body["destCategoryId"]!));
+            Assert.Equal("[{\"id\":1,\"sourceKind\":\"finished\"}]", body["productIds"]!.ToJsonString());
+        });
+    }
+
+    [Fact]
+    public void ComboTotalsUseTheStoredLinePriceWhereTheProductHasNoComboPrice()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            using var dlg = new ComboPackEditDialog(standIn.Api, 1);
+            dlg.Show();
+            await Until(() => Ui.All<Label>(dlg).Any(l => l.Text.StartsWith("Items: 2")), "the loaded pack");
+            var totals = Ui.All<Label>(dlg).First(l => l.Text.StartsWith("Items: 2"));
+            // 2 × 50 (master price) + 3 × 80 (stored line price: the jaggery has none) = 340;
+            // actual 2 × 60 + 3 × 90 = 390; cost 2 × 30 + 3 × 60 = 240.
+            Assert.Equal("Items: 2   Combo: 340   Actual: 390   Saving: 50   Cost: 240   No combo price: 1", totals.Text);
+            var selected = Ui.All<DataGridView>(dlg).First(g => g.Columns.Contains("lineTotal") && !g.Columns.Contains("sno"));
+            Assert.Equal(new[] { "100", "240" }, selected.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["lineTotal"].Value?.ToString()));
+        });
+    }
+
+    [Fact]
+    public void ManageProductsListsAddsAndEditsAFinishedProductWithPricesFieldsAndImage()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new ProductManageForm(standIn.Api);
+            form.Show();
+            var grid = Grid(form);
+            await Until(() => Rows(grid) == 2, "the two finished products");
+
+            var required = Ui.ExpectMessage();
+            Ui.Expect("Add finished product", Async(FillAsync));
+            async Task FillAsync(Form dlg)
+            {
+                await Until(() => Ui.All<Label>(dlg).Any(l => l.Text == "Cert no") && Ui.All<Label>(dlg).Any(l => l.Text == "Wholesale"), "the dynamic field and special price rows");
+                Ui.Button(dlg, "Save").PerformClick();
+                await Until(() => required.Seen, "the dynamic field message");
+                Field(dlg, "Cert no").Text = "C-99";
+                var noName = Ui.ExpectMessage();
+                Ui.Button(dlg, "Save").PerformClick();
+                await Until(() => noName.Seen, "the name message");
+                Assert.Equal("Product name is required.", noName.Message);
+                Field(dlg, "Item code").Text = "FP003";
+                Field(dlg, "Product name").Text = "Ribbon Pakoda";
+                Field(dlg, "MRP").Text = "45";
+                var category = (ComboBox)Field(dlg, "Category (required)");
+                category.SelectedIndex = category.FindString("SNK");
+                var uom = (ComboBox)Field(dlg, "Default UoM");
+                uom.SelectedItem = "PCS";
+                var sp = Ui.Find<Label>(dlg, l => l.Text == "Wholesale").Parent!;
+                Ui.Find<TextBox>(sp).Text = "40";
+                Ui.Button(dlg, "Save").PerformClick();
+            }
+
+            Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
+            await Until(() => Sent(standIn, "PUT", "/dynamic-fields/values/finished/3") && Rows(grid) == 3, "the saved product");
+            Assert.Equal("Cert no is required.", required.Message);
+            var added = Body(standIn, "POST", "/masters/finished-products");
+            Assert.Equal(("Ribbon Pakoda", "FP003", 45m, "PCS", 1), ((string)added["ProductName"]!, (string)added["ItemCode"]!, (decimal)added["Mrp"]!, (string)added["DefaultUom"]!, (int)added["CategoryId"]!));
+            var prices = Body(standIn, "PUT", "/pricing/product-special-prices/3");
+            Assert.Equal((1L, 40m), ((long)prices["items"]![0]!["FinishedProductsSpMasterId"]!, (decimal)prices["items"]![0]!["Amount"]!));
+            Assert.Equal("C-99", (string)Body(standIn, "PUT", "/dynamic-fields/values/finished/3")["certNo"]!);
+
+            grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
+            Ui.Expect("Edit finished product", Async(EditAsync));
+            async Task EditAsync(Form dlg)
+            {
+                await Until(() => Ui.Find<Button>(dlg, b => b.Text == "Remove").Enabled && Ui.All<Label>(dlg).Any(l => l.Text == "Cert no"), "the stored image and fields");
+                Assert.Equal("C-17", Field(dlg, "Cert no").Text);
+                Field(dlg, "MRP").Text = "65";
+                Ui.Button(dlg, "Remove").PerformClick();
+                Ui.Button(dlg, "Save").PerformClick();
+            }
+
+            Ui.Key(grid, Keys.F2);
+            await Until(() => Sent(standIn, "POST", "/media/finished-products/1/image/clear"), "the image removal");
+            Assert.Equal(65m, (decimal)Body(standIn, "PUT", "/masters/finished-products/1")["Mrp"]!);
+            Assert.Equal(65m, standIn.Server.Document("/masters/finished-products")![0]!["Mrp"]!.GetValue<decimal>());
+        });
+    }
+
+    [Fact]
+    public void ProductStockIsReceivedAndAnEntryEdited()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new ProductStockForm(standIn.Api);
+            form.Show();
+            var grid = Grid(form);
+            await Until(() => Rows(grid) == 1, "the stock entry");
+
+            var none = Ui.ExpectMessage();
+            Ui.Expect("Receive stock", Async(ReceiveAsync));
+            async Task ReceiveAsync(Form dlg)
+            {
+                var rg = Grid(dlg);
+                await Until(() => Rows(rg) == 1, "the products to receive");
+                Ui.Button(dlg, "Save All (Ctrl+S)").PerformClick();
+                await Until(() => none.Seen, "the no-quantity message");
+                var row = ((DataTable)rg.DataSource!).Rows[0];
+                row["Quantity"] = "6";
+                row["Price"] = "72";
+                var saved = Ui.ExpectMessage();
+                Ui.Button(dlg, "Save All (Ctrl+S)").PerformClick();
+                await Until(() => saved.Seen, "the receipt");
+                Assert.Equal("Saved stock for 1 product.", saved.Message);
+                dlg.Close();
+            }
+
+            Ui.Button(form, "Receive stock").PerformClick();
+            await Until(() => Rows(grid) == 2, "the received entry");
+            Assert.Equal("Enter a quantity greater than zero for at least one product.", none.Message);
+            var received = Body(standIn, "POST", "/inventory/product-stock");
+            Assert.Equal((1, "6", "72"), ((int)received["ProductId"]!, (string)received["Quantity"]!, (string)received["Price"]!));
+
+            grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
+            Ui.Expect(f => f is ProductStockEditDialog, Async(EditAsync));
+            async Task EditAsync(Form dlg)
+            {
+                await Until(() => Field(dlg, "Quantity").Text == "10", "the loaded entry");
+                Field(dlg, "Quantity").Text = "12";
+                Ui.Button(dlg, "Save").PerformClick();
+            }
+
+            Ui.Key(grid, Keys.F2);
+            await Until(() => Sent(standIn, "PUT", "/inventory/product-stock/1"), "the update");
+            Assert.Equal("12", (string)Body(standIn, "PUT", "/inventory/product-stock/1")["Quantity"]!);
+        });
+    }
+
+    [Fact]
+    public void ProductionEntryIsAddedForAFinishedProduct()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new ProductionEntryForm(standIn.Api);
+            form.Show();
+            var grid = Grid(form);
+            await Until(() => Rows(grid) == 1, "the production entry");
+
+            var noCategory = Ui.ExpectMessage();
+            Ui.Expect("Add — Production Entry", Async(AddAsync));
+            async Task AddAsync(Form dlg)
+            {
+                var item = (ComboBox)Field(dlg, "Item code");
+                var category = (ComboBox)Field(dlg, "Category (required)");
+                await Until(() => item.Items.Count == 2 && category.Items.Count == 2, "the products and categories");
+                item.SelectedIndex = 0;
+                Field(dlg, "Qty").Text = "24";
+                // The raw materials this batch consumes are checked against their stock.
+                await Until(() => standIn.Server.Requests.Any(r => r.Route == "/inventory/production-issue-preview" && r.Query["plannedQty"] == "24"), "the raw-material check");
+                category.SelectedIndex = -1;
+                category.Text = "";
+                Ui.Button(dlg, "Save").PerformClick();
+                await Until(() => noCategory.Seen, "the category message");
+                category.SelectedIndex = 0;
+                Ui.Button(dlg, "Save").PerformClick();
+            }
+
+            Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
+            await Until(() => Rows(grid) == 2, "the new entry in the list");
+            Assert.Equal("Select a category.", noCategory.Message);
+            var entry = Body(standIn, "POST", "/inventory/production-entry");
+            Assert.Equal((1, 24m, 60m, 1), ((int)entry["finishedProductId"]!, (decimal)entry["qty"]!, (decimal)entry["mrp"]!, (int)entry["categoryId"]!));
+            var preview = standIn.Server.Requests.Last(r => r.Route == "/inventory/production-issue-preview");
+            Assert.Equal("1", preview.Query["finishedProductId"]);
+        });
+    }
+
+    [Fact]
+    public void QrLabelSizeAccessSavesEachRolesSizes()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new QrLabelSizeAccessForm(standIn.Api);
+            form.Show();
+            var grid = Grid(form);
+            await Until(() => Rows(grid) == 2, "the sizes");
+            grid.Rows[1].Cells["Enabled"].Value = true;
+            grid.Rows[1].Cells["PerRow"].Value = "40";
+            var saved = Ui.ExpectMessage();
+            Ui.Button(form, "Save").PerformClick();
+            await Until(() => saved.Seen, "the saved message");
+            var sizes = Body(standIn, "PUT", "/qr-label-sizes/access")["items"]![0]!["sizes"]!.AsArray();
+            Assert.Equal(new[] { "40x30:true:2", "50x50:true:20" }, sizes.Select(s => $"{s!["sizeId"]}:{s["enabled"]}:{s["defaultLabelsPerRow"]}"));
         });
     }
 }

@@ -538,6 +538,10 @@ public sealed class ComboPackEditDialog : Form
             FillSelectedRow(row, line);
         }
 
+        // Mono begins editing the first row's check box (EditOnEnter) as the row is added, before
+        // it is ticked above, and its EndEdit writes that untouched "unchecked" back, dropping the
+        // line; cancelling the untouched edit keeps the values set here.
+        _gridSelected.CancelEdit();
         _bindingCatalog = false;
         _lblSelected.Text = $"Selected products ({_selected.Count}) — from all pages; untick to remove";
     }

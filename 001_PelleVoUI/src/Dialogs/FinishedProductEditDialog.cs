@@ -424,7 +424,11 @@ public sealed class FinishedProductEditDialog : Form
             }
 
             DialogResult = DialogResult.OK;
-            Close();
+            // Mono runs OnFormClosing inside the DialogResult setter of a modal form and, when a
+            // check cancels it, resets the result to None; a Close() after that would close the
+            // dialog as Cancel, so it only follows a result that still stands.
+            if (DialogResult == DialogResult.OK)
+                Close();
         };
 
         var footer = DialogChromeHelper.BuildStandardFooter(ok, cancel, btnImages, btnStory);

@@ -498,6 +498,9 @@ internal sealed class ProductCopyDialog : Form
             return;
         }
 
+        // Cleared again after the await: opening the dialog runs two loads at once (the
+        // destination's SelectedIndexChanged and LoadBusinessesAsync), which listed each category twice.
+        _destCategory.Items.Clear();
         foreach (var item in items.EnumerateArray())
         {
             // Entries without a positive id are dropped, because a category id of 0 counts as

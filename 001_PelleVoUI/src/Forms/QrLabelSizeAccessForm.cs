@@ -360,8 +360,11 @@ public sealed class QrLabelSizeAccessForm : Form
         if (int.TryParse(Convert.ToString(_grid.Rows[rowIndex].Cells["PerRow"].Value), out var pr))
             row.DefaultLabelsPerRow = QrLabelSizes.ClampLabelsPerRow(pr, 1);
         // The cell is written whether or not parsing succeeded, so the grid always shows the value
-        // that will be saved.
-        _grid.Rows[rowIndex].Cells["PerRow"].Value = row.DefaultLabelsPerRow;
+        // that will be saved. Mono raises CellValueChanged for every write of a new boxed value,
+        // even an equal one (.NET only when it differs), so an equal value is not written again:
+        // that write re-entered this method without end and overflowed the stack.
+        if (!Equals(_grid.Rows[rowIndex].Cells["PerRow"].Value, row.DefaultLabelsPerRow))
+            _grid.Rows[rowIndex].Cells["PerRow"].Value = row.DefaultLabelsPerRow;
     }
 
     /// <summary>
