@@ -30,8 +30,9 @@ public sealed class ProductMasterImagePanel : Panel
     private bool _clearRequested;
     private bool _hadRemoteImage;
 
-    public ProductMasterImagePanel(DorreViaApiClient api, string masterKind, int productId, bool hasExistingImage, bool isCategory = false)
+    public ProductMasterImagePanel(DorreViaApiClient api, string masterKind, int productId, bool hasExistingImage, bool isCategory = false, bool showChangeButton = true)
     {
+        _btnBrowse.Visible = showChangeButton;
         _api = api;
         _masterKind = masterKind;
         _productId = productId;

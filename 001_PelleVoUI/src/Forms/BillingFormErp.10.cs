@@ -391,8 +391,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         row.Cells[ColStockMeasureMode].Value = NormalizeMeasureMode(p.StockMeasureMode);
         row.Cells[ColSellPriceUom].Value = NormalizeSellUom(p.SellPriceUom, p.StockMeasureMode);
         row.Cells[ColMeasure].Value = "";
-        ApplyMeasureUnitOptionsToRow(row, p.StockMeasureMode, p.SellPriceUom, p.DefaultUom,
-            standardSelectsPieceUom: true);
+        ApplyMeasureUnitOptionsToRow(row, p.StockMeasureMode, p.SellPriceUom, p.DefaultUom);
         row.Cells[ColQty].Value = measureProduct ? "" : addQty.ToString("0.##", CultureInfo.InvariantCulture);
         row.Cells[ColQty].ReadOnly = false;
         row.Cells[ColMeasure].ReadOnly = !measureProduct;

@@ -293,42 +293,13 @@ namespace PelleVo.UI.Forms
                 return;
             }
 
-            // The same button instance is compared by reference below, so the fallback path must
-            // return this exact object.
-            var addStock = new TaskDialogButton("Add stock", true, true);
-            var taskPage = new TaskDialogPage
-            {
-                Caption = "Not enough stock",
-                Heading = "Not enough stock",
-                Text = message,
-                Icon = TaskDialogIcon.Warning,
-                Buttons =
-                {
-                    TaskDialogButton.OK,
-                    addStock
-                },
-                DefaultButton = TaskDialogButton.OK
-            };
-
-            TaskDialogButton chosen;
-            try
-            {
-                // If the task dialog cannot be shown, the yes/no message box below offers the same
-                // choice.
-                chosen = TaskDialog.ShowDialog(this, taskPage, TaskDialogStartupLocation.CenterOwner);
-            }
-            catch
-            {
-                var modern = MessageBox.Show(
-                    this,
-                    message + Environment.NewLine + Environment.NewLine + "Add stock for this organic product?",
-                    "Not enough stock",
-                    MessageBoxButtons.YesNo,
-                    MessageBoxIcon.Warning);
-                chosen = modern == DialogResult.Yes ? addStock : TaskDialogButton.OK;
-            }
-
-            if (chosen != addStock)
+            var modern = MessageBox.Show(
+                this,
+                message + Environment.NewLine + Environment.NewLine + "Add stock for this organic product?",
+                "Not enough stock",
+                MessageBoxButtons.YesNo,
+                MessageBoxIcon.Warning);
+            if (modern != DialogResult.Yes)
                 return;
 
             // The reload runs only when the receive dialog reports that stock was saved; a
@@ -351,6 +322,16 @@ namespace PelleVo.UI.Forms
                 return "0.00";
             var s = Math.Abs(amount).ToString("0.00", CultureInfo.InvariantCulture);
             return amount > 0 ? "+" + s : "-" + s;
+        }
+
+        private void GstMode_CheckedChanged(object? sender, EventArgs e)
+        {
+            // Each change raises the event for the button turned off and the one turned on; only
+            // the one turned on acts.
+            if (sender is RadioButton { Checked: false })
+                return;
+            ApplyGstTaxVisibility();
+            RecalculateSummary();
         }
 
         private GstCalculationMode GetGstCalculationMode()
@@ -392,7 +373,7 @@ namespace PelleVo.UI.Forms
         private static bool IsCustomerAmountKey(string? key) =>
             string.Equals(key, CustomerAmountKey, StringComparison.OrdinalIgnoreCase);
 
-        private void AppendCustomerAmountOption(List<PriceOption> options, decimal amount)
+        private void AppendCustomerAmountOption(List<PriceOption> options, decimal amount = 0m)
         {
             // Any existing customer-amount entry is removed first, so repeated calls never produce
             // duplicates; when the option is disallowed it is simply dropped.

@@ -399,8 +399,8 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             return;
 
         var billNo = invEl.TryGetProperty("InvoiceNumber", out var noEl) ? noEl.GetString() ?? "" : "";
-        if (IsJsonFlagSet(invEl, "IsCancelled") || IsJsonFlagSet(invEl, "IsReturned")
-            || IsJsonFlagSet(invEl, "IsSuperseded") || IsJsonFlagSet(invEl, "IsDeleted"))
+        if (ReadJsonFlag(invEl, "IsCancelled") || ReadJsonFlag(invEl, "IsReturned")
+            || ReadJsonFlag(invEl, "IsSuperseded") || ReadJsonFlag(invEl, "IsDeleted"))
         {
             MessageBox.Show(this,
                 $"Bill {(billNo.Length > 0 ? billNo : "#" + invoiceId)} cannot be returned.",

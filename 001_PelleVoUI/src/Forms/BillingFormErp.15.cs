@@ -9,7 +9,6 @@ namespace PelleVo.UI.Forms;
 
 public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
 {
-    private readonly List<ProductItem> _productAll;
 
     /// <summary>
     /// Builds one credit line per grid row with a positive return qty, checks each against the
@@ -493,7 +492,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
 
                         // The saved unit is kept while unit options are refreshed; the saved
                         // measure unit is applied only if the refreshed list contains it.
-                        SyncMeasureUnitOptionsFromProductMaster(row, preserveCurrentUnit: true);
+                        SyncMeasureUnitOptionsFromProductMaster(row);
                         if (_grid.Columns.Contains(ColMeasure) && ln.TryGetProperty("MeasureQty", out var mq) &&
                             ScalarNumber(mq) > 0)
                         {
@@ -644,7 +643,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             return;
         }
 
-        await PopulateFromSalesOrderAsync(ord, root, skipRecalc: false);
+        await PopulateFromSalesOrderAsync(ord, root, remainingQtyOnly: false);
         _editingSalesOrderId = salesOrderId;
         _editingSalesOrderNo = ord.TryGetProperty("SalesOrderNumber", out var noEl) ? (noEl.GetString() ?? "") : "";
         Text = _editingSalesOrderNo.Length > 0

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Speech.Synthesis;
 using System.Text;
 using System.Text.Json;
-using PelleVo.ApiClient.Http;
 using PelleVo.Models.Api;
 using PelleVo.Services;
 using PelleVo.UI.Helpers;
@@ -265,7 +264,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
                     prodId > 0 ? x.ProductId == prodId : x.FinishedProductId == fpId && x.ProductId == 0);
                 if (master != null)
                     LoadRowProductImage(row, master);
-                SyncMeasureUnitOptionsFromProductMaster(row, preserveSelection: true);
+                SyncMeasureUnitOptionsFromProductMaster(row);
             }
         }
 

@@ -249,7 +249,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         _grid.BeginEdit(true);
     }
 
-    private void MarkRowAsBillOnly(DataGridViewRow row, bool blink)
+    private void MarkRowAsBillOnly(DataGridViewRow row, bool blink = false)
     {
         // IsBillOnlyRow checks this tag by reference, so this assignment is what makes the row
         // bill-only.

@@ -2,13 +2,11 @@ using System.Data;
 using System.Drawing.Printing;
 using System.Text.Json;
 using System.Windows.Forms;
-using PelleVo.Desktop.Services;
 using PelleVo.Models.Api;
 using PelleVo.Services;
 using PelleVo.UI.Controls;
 using PelleVo.UI.Helpers;
 using PelleVo.UI.Theming;
-using PelleVo.Utils;
 
 namespace PelleVo.UI.Forms;
 
@@ -419,7 +417,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     return v.ValueKind == JsonValueKind.String ? v.GetString() ?? fallback : v.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined ? fallback : v.ToString();
   }
 
-  private static int JsonInt(JsonElement el, int fallback)
+  private static int JsonInt(JsonElement el, int fallback = 0)
   {
     if (el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out var i))
       return i;
@@ -616,7 +614,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     // "-" and "," both separate tokens. Only Name, Code and Mobile survive, and duplicates are
     // removed. For example, "mobile-code" gives Mobile, Code, Name.
     var parts = (raw ?? string.Empty)
-      .Replace("-", ",", StringComparison.Ordinal)
+      .Replace("-", ",")
       .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
       .Select(NormalizeDisplayToken)
       .Where(x => x.Length > 0)

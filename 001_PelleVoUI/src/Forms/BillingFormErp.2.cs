@@ -16,13 +16,10 @@ using Jint.Native;
 using PelleVo;
 using PelleVo.ApiClient;
 using PelleVo.Models;
-using PelleVo.Service;
 using PelleVo.Services;
-using PelleVo.Data;
 using PelleVo.UI;
 using PelleVo.UI.Helpers;
 using PelleVo.UI.Theming;
-using ModelEmailMessage = PelleVo.Models.EmailMessage;
 using Microsoft.Web.WebView2.Core;
 
 namespace PelleVo.UI.Forms
@@ -36,20 +33,20 @@ namespace PelleVo.UI.Forms
             DorreViaApiClient api,
             int? openInvoiceId = null,
             bool orderMode = false,
-            int? salesOrderId = null,
-            int? b2bOrderId = null,
-            bool partialReturn = false)
+            int? fromSalesOrderId = null,
+            int? fromB2bOrderId = null,
+            bool isPartialReturn = false)
         {
             _api = api;
             _openInvoiceId = openInvoiceId;
             // Partial return flag only makes sense when an invoice is being opened.
-            _openPartialReturn = partialReturn && openInvoiceId.HasValue && openInvoiceId.Value > 0;
+            _openPartialReturn = isPartialReturn && openInvoiceId.HasValue && openInvoiceId.Value > 0;
             _orderMode = orderMode;
             // Order amounts are hidden only in order mode, and only when the sales-order amount
             // permission is off. Bills always show amounts.
             _hideOrderAmounts = orderMode && !SettingPermissionHelper.CanShowSalesOrderAmounts();
-            _openSalesOrderId = salesOrderId;
-            _openB2bOrderId = b2bOrderId;
+            _openSalesOrderId = fromSalesOrderId;
+            _openB2bOrderId = fromB2bOrderId;
             Text = _orderMode ? "Sales Order" : "Billing";
             StartPosition = FormStartPosition.CenterScreen;
             WindowState = FormWindowState.Maximized;

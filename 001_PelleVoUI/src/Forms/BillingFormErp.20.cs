@@ -13,6 +13,8 @@ namespace PelleVo.UI.Forms;
 public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
 {
     private static readonly Color ShortcutBarColor = Color.FromArgb(232, 241, 250);
+    private static readonly Color AccentOrange = Color.FromArgb(230, 126, 34);
+    private static readonly Color DividerL = Color.FromArgb(226, 232, 240);
     private static readonly object BillOnlyRowTag = new();
     private static readonly Color BillOnlyRowBack = Color.FromArgb(232, 241, 248);
     private static readonly Color BillOnlyRowSel = Color.FromArgb(206, 226, 240);
@@ -241,6 +243,12 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             // Returning true swallows the Alt message, so it no longer reaches the menu.
             return _form.TryConsumeDoubleAltForBillOnlyProduct(isUp, repeat);
         }
+    }
+
+    /// <summary>The prefetch map that QueueStartupPrefetch fills.</summary>
+    private struct StartupPrefetchState
+    {
+        public Dictionary<string, Task<ApiResponseDto>> prefetch;
     }
 
     private void QueueStartupPrefetch(string route, Dictionary<string, string>? query, ref StartupPrefetchState state)

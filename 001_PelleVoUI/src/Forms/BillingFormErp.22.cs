@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using PelleVo.ApiClient;
 using PelleVo.Models.Api;
 using PelleVo.Services;
-using PelleVo.UI.Branding;
 using PelleVo.UI.Helpers;
 using PelleVo.UI.Controls;
 
@@ -20,7 +19,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     /// Settings and payment, delivery and coupon options are loaded first, one after another,
     /// before any party or product list.
     /// </summary>
-    private async Task LoadCombosAsync()
+    private async Task LoadMasterDataCoreAsync()
     {
         await LoadBillingSettingsAsync();
         await LoadDealerPaymentModesForDialogAsync();

@@ -13,17 +13,14 @@ using PelleVo.Services;
 using Jint;
 using ZXing;
 using ZXing.Common;
-using ZXing.Windows.Compatibility;
 using Application = System.Windows.Forms.Application;
 using ComboBox = System.Windows.Forms.ComboBox;
 using Control = System.Windows.Forms.Control;
 using DataGridViewAutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode;
 using DataGridViewCellStyle = System.Windows.Forms.DataGridViewCellStyle;
 using DataGridViewClipboardCopyMode = System.Windows.Forms.DataGridViewClipboardCopyMode;
-using DataGridViewCurrentCellChangeEventArgs = System.Windows.Forms.DataGridViewCurrentCellChangeEventArgs;
 using DataGridViewEditMode = System.Windows.Forms.DataGridViewEditMode;
 using DataGridViewHeaderBorderStyle = System.Windows.Forms.DataGridViewHeaderBorderStyle;
-using DataGridViewKeyEventArgs = System.Windows.Forms.DataGridViewKeyEventArgs;
 using DialogResult = System.Windows.Forms.DialogResult;
 using Screen = System.Windows.Forms.Screen;
 using SystemFonts = System.Drawing.SystemFonts;
@@ -114,7 +111,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         RecalculateSummary();
     }
 
-    private async Task ReloadCombosAsync()
+    private async Task ReloadBillingCombosAsync()
     {
         const string BillingChannel = "billing";
 
@@ -230,7 +227,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         }
     }
 
-    private async Task SetQtyForCatalogClickAsync(ProductItem p, decimal qty)
+    private async Task SetProductQtyFromCatalogAsync(ProductItem p, decimal qty)
     {
         if (qty < 0)
         {

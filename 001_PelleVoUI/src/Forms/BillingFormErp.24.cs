@@ -29,7 +29,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     }
 
     /// <summary>Shares the last saved invoice: WhatsApp gets an uploaded PDF link, other channels get the invoice text on the clipboard.</summary>
-    private async Task ShareLatestInvoiceAsync(string channel)
+    private async Task ShareLastInvoiceAsync(string channel)
     {
         // An id of zero or below means no invoice has been saved on this form yet, so there is
         // nothing to fetch or share.

@@ -235,6 +235,22 @@ namespace PelleVo.UI.Forms
         }
 
         /// <summary>Shows the summary sidebar, or hides it and shows a slim tab to restore it.</summary>
+        private bool _sidebarCollapsed => !_paymentSidebarVisible;
+
+        private void SetSidebarCollapsed(bool collapsed) => SetPaymentSidebarVisible(!collapsed);
+
+        /// <summary>Lays the children of a one-line flow across its width, keeping their width ratio.</summary>
+        private static void FitHorizontalFlowChildDock(FlowLayoutPanel? flow)
+        {
+            if (flow == null || flow.Controls.Count != 2)
+                return;
+            var first = flow.Controls[0];
+            var second = flow.Controls[1];
+            var total = first.Width + second.Width;
+            if (total > 0)
+                SplitSidebarFlowWidth(flow, first, second, first.Width / (float)total);
+        }
+
         private void SetPaymentSidebarVisible(bool visible)
         {
             // The early return needs all three values to agree. If the flag and either panel have

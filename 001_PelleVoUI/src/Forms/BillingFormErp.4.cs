@@ -1,7 +1,5 @@
 using System.IO.Ports;
 using PelleVo.ApiClient;
-using PelleVo.ApiClient.Erp;
-using PelleVo.Core;
 using PelleVo.Models;
 using PelleVo.Services;
 using PelleVo.UI.Helpers;
@@ -686,7 +684,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         _currentBillTab = tab;
         // State is registered in the map before the tab is added and selected, so selection
         // handlers can find it.
-        ApplyBillTabState(_billStateByTab[tab], partialLoad: true);
+        ApplyBillTabState(_billStateByTab[tab], clearGridBeforeLoad: true);
         UpdateBillTabCaption(tab);
     }
 }

@@ -273,12 +273,12 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             row.Cells[ColQty].Value = line.Qty;
             row.Cells[ColRate].Value = line.Rate;
             // The bill-only mark is restored without setting the allocation unit tag.
-            if (line.IsBillOnly) MarkRowAsBillOnly(row, setAllocUomTag: false);
+            if (line.IsBillOnly) MarkRowAsBillOnly(row, false);
             if (!string.IsNullOrWhiteSpace(line.ExtraFieldsJson))
                 BillingCustomColumns.WriteRow(row, line.ExtraFieldsJson!);
             // Unit options are rebuilt from the product master, keeping the unit already set on
             // the row.
-            SyncMeasureUnitOptionsFromProductMaster(row, preserveErpUom: true);
+            SyncMeasureUnitOptionsFromProductMaster(row);
         }
 
         // Saved combos come back as component rows, and collapsing them is left until every row
@@ -549,7 +549,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             {
                 settingsEl = se;
                 // If the setting is missing, the product code stays read-only.
-                codeReadOnly = ReadBoolSetting(se, "ProductCodeReadOnly", defaultValue: true);
+                codeReadOnly = ReadBoolSetting(se, "ProductCodeReadOnly", fallback: true);
             }
 
             await UiProductImageSettings.RefreshFeatureFlagsAsync(_api).ConfigureAwait(true);

@@ -321,6 +321,19 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         SetActiveMeasureQtyFromScale(grams);
     }
 
+    /// <summary>The scale's grams go into the measure of the current weight row, in its unit.</summary>
+    private void SetActiveMeasureQtyFromScale(decimal grams)
+    {
+        var row = _grid.CurrentRow;
+        if (row == null || row.IsNewRow || !IsMeasureRow(row)) return;
+        var unit = PelleVo.UI.Helpers.MeasureStockUiHelper.NormalizeUomCode(Convert.ToString(row.Cells[ColMeasureUnit].Value));
+        var measure = PelleVo.UI.Helpers.MeasureStockUiHelper.ConvertMeasureQty(grams, "GM", unit.Length > 0 ? unit : "GM");
+        if (measure is null) return;
+        row.Cells[ColMeasure].Value = PelleVo.UI.Helpers.MeasureStockUiHelper.FormatDec(measure.Value);
+        RecalculateMeasureRow(row);
+        RecalculateSummary();
+    }
+
     private static bool IsMeasureMode(string mode) => PelleVo.UI.Helpers.MeasureStockUiHelper.IsMeasureMode(mode);
 
     private static string NormalizeMeasureMode(string mode) => PelleVo.UI.Helpers.MeasureStockUiHelper.NormalizeMeasureMode(mode);

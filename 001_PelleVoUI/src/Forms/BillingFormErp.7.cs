@@ -591,14 +591,14 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     private void ApplyGstTaxVisibility()
     {
         var gstOn = BillGstApplies();
-        SetLabelValueRowVisible(_lblTaxableCaption, _lblTaxable, gstOn);
-        SetLabelValueRowVisible(_lblCgstCaption, _lblCgst, gstOn);
-        SetLabelValueRowVisible(_lblSgstCaption, _lblSgst, gstOn);
-        SetLabelValueRowVisible(_lblIgstCaption, _lblIgst, gstOn);
+        SetCaptionAndValueVisible(_lblTaxableCaption, _lblTaxable, gstOn);
+        SetCaptionAndValueVisible(_lblCgstCaption, _lblCgst, gstOn);
+        SetCaptionAndValueVisible(_lblSgstCaption, _lblSgst, gstOn);
+        SetCaptionAndValueVisible(_lblIgstCaption, _lblIgst, gstOn);
         // The GST calculation row follows the setting alone, so the mode can still be chosen while
         // tax is not being applied.
-        SetLabelValueRowVisible(_rowGstCalcCaption, _rowGstCalcValue, _enableGstSetting);
-        SetLabelValueRowVisible(_rowIgstOptionCaption, _rowIgstOptionValue, gstOn);
+        SetCaptionAndValueVisible(_rowGstCalcCaption, _rowGstCalcValue, _enableGstSetting);
+        SetCaptionAndValueVisible(_rowIgstOptionCaption, _rowIgstOptionValue, gstOn);
         if (_grid.Columns.Contains(ColCgst))
             _grid.Columns[ColCgst].Visible = gstOn;
         if (_grid.Columns.Contains(ColSgst))

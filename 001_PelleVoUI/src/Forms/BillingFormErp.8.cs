@@ -1,14 +1,11 @@
 using PelleVo.ApiClient;
 using PelleVo.Models.Api;
-using PelleVo.Models.Database;
-using PelleVo.Models.Support;
 using PelleVo.Services;
 using System.Collections.Concurrent;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using PelleVo.Services.Integrations;
 
 namespace PelleVo.UI.Forms
 {

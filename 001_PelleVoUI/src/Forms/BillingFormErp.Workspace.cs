@@ -249,10 +249,10 @@ public sealed partial class BillingFormErp
   _pnlPaidHost.Controls.Add(_numPaid);
 
   AddSidebarRow(ColLineTotal, _lblTotal, SidebarBand.Strong, true);
-  AddSidebarRow("Taxable", _lblTaxable, SidebarBand.None, true, gstRowRef: g => _rowTaxableCaption = g);
-  AddSidebarRow("CGST", _lblCgst, SidebarBand.None, true, gstRowRef: g => _rowCGSTCaption = g);
-  AddSidebarRow("SGST", _lblSgst, SidebarBand.None, true, gstRowRef: g => _rowSGSTCaption = g);
-  AddSidebarRow("IGST", _lblIgst, SidebarBand.None, true, gstRowRef: g => _rowIGSTCaption = g);
+  AddSidebarRow("Taxable", _lblTaxable, SidebarBand.None, true, gstRowRef: g => _lblTaxableCaption = g);
+  AddSidebarRow("CGST", _lblCgst, SidebarBand.None, true, gstRowRef: g => _lblCgstCaption = g);
+  AddSidebarRow("SGST", _lblSgst, SidebarBand.None, true, gstRowRef: g => _lblSgstCaption = g);
+  AddSidebarRow("IGST", _lblIgst, SidebarBand.None, true, gstRowRef: g => _lblIgstCaption = g);
   AddSidebarSectionHeader("Discount & charges");
   AddSidebarRow("Disc", _pnlDiscHost);
   AddSidebarRow("After discount", _lblAfterDiscount);
@@ -411,5 +411,34 @@ public sealed partial class BillingFormErp
   // first, so the title takes its edge before the scroll area fills the rest.
   _pnlPaymentSidebar.Controls.Add(_pnlSidebarScroll);
   _pnlPaymentSidebar.Controls.Add(_pnlSidebarTitleHost);
+
+  // One caption/value row at row r; compact rows (the tax breakdown) sit closer together.
+  void AddSidebarRow(string caption, Control value, SidebarBand band = SidebarBand.None, bool compact = false, Action<Label>? gstRowRef = null)
+  {
+   var margin = compact ? new Padding(2, 1, 2, 1) : new Padding(2, 4, 2, 4);
+   var label = new Label { Text = caption, AutoSize = true, Anchor = AnchorStyles.Left, Margin = margin };
+   value.Margin = margin;
+   if (value is Label)
+    value.Anchor = AnchorStyles.Right;
+   else
+    value.Dock = DockStyle.Fill;
+   _sidebarTable.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+   _sidebarTable.Controls.Add(label, 0, r);
+   _sidebarTable.Controls.Add(value, 1, r);
+   r++;
+   _sidebarRows.Add((label, value));
+   _sidebarStyledRows.Add((label, value, band));
+   gstRowRef?.Invoke(label);
+  }
+
+  void AddSidebarSectionHeader(string text)
+  {
+   var header = new Label { Text = text, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(2, 10, 2, 2) };
+   _sidebarTable.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+   _sidebarTable.Controls.Add(header, 0, r);
+   _sidebarTable.SetColumnSpan(header, 2);
+   r++;
+   _sidebarSections.Add(header);
+  }
  }
 }

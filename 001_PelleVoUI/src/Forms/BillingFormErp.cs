@@ -1,10 +1,8 @@
 using System.Text.Json;
 using PelleVo.ApiClient;
-using PelleVo.Infrastructure;
 using PelleVo.Models;
 using PelleVo.Models.Api;
 using PelleVo.UI.Helpers;
-using PelleVo.UI.Rendering;
 using PelleVo.UI.Theming;
 
 namespace PelleVo.UI.Forms;
@@ -248,6 +246,8 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     /// <summary>Party ids that already have saved bills (for the optional party-availability label).</summary>
     private readonly System.Collections.Generic.HashSet<int> _billedCustomerIds = new();
     private readonly System.Collections.Generic.HashSet<int> _billedDealerIds = new();
+    private readonly System.Collections.Generic.HashSet<int> _outstandingCustomerIds = new();
+    private readonly System.Collections.Generic.HashSet<int> _outstandingDealerIds = new();
     private readonly List<ProductItem> _productAll = new();
     private readonly List<PaymentModeItem> _paymentModes = new();
 

@@ -65,7 +65,7 @@ public sealed class SalesInvoiceListForm : Form
     private bool _enableGstSetting = true;
     private string _invoiceTitle = "";
     private string _billPaperSize = "A5";
-    public SalesInvoiceListForm(DorreViaApiClient api, Action<int>? openBillingInHost = null, Action<int>? openBillingPartialReturnInHost = null)
+    public SalesInvoiceListForm(DorreViaApiClient api, Action<int>? openBilling = null, Action<int>? openBillingPartialReturn = null)
     {
         _chipTotBill = CreateTotalsChip("Bill amount", out _lblTotBill);
         _chipTotPay = CreateTotalsChip("Total to pay", out _lblTotPay);
@@ -75,8 +75,8 @@ public sealed class SalesInvoiceListForm : Form
         _chipSelPay.Visible = false;
         _chipSelPaid.Visible = false;
         _api = api;
-        _openBillingInHost = openBillingInHost;
-        _openBillingPartialReturnInHost = openBillingPartialReturnInHost;
+        _openBillingInHost = openBilling;
+        _openBillingPartialReturnInHost = openBillingPartialReturn;
         Text = "Bills";
         Width = 1200;
         Height = 700;

@@ -49,10 +49,10 @@ public sealed class SalesOrderListForm : Form
     private readonly bool _showCreateBill = SettingPermissionHelper.CanShowSalesOrderCreateBill();
     private int _page = 1;
 
-    public SalesOrderListForm(DorreViaApiClient api, Action<int, bool>? openOrderInHost = null)
+    public SalesOrderListForm(DorreViaApiClient api, Action<int, bool>? openOrder = null)
     {
         _api = api;
-        _openOrderInHost = openOrderInHost;
+        _openOrderInHost = openOrder;
         Text = "Order Book";
         Width = 1200;
         Height = 700;
@@ -608,7 +608,7 @@ public sealed class SalesOrderListForm : Form
             return;
         }
 
-        new BillingFormErp(_api, editMode: true).Show();
+        new BillingFormErp(_api, orderMode: true).Show();
     }
 
     private void OpenSelected(bool convert)
@@ -669,11 +669,11 @@ public sealed class SalesOrderListForm : Form
 
         if (convert)
         {
-            new BillingFormErp(_api, editMode: false, salesOrderId: id).Show();
+            new BillingFormErp(_api, orderMode: false, fromSalesOrderId: id).Show();
         }
         else
         {
-            new BillingFormErp(_api, editMode: true, salesOrderId: id).Show();
+            new BillingFormErp(_api, orderMode: true, fromSalesOrderId: id).Show();
         }
     }
 

@@ -85,13 +85,13 @@ namespace PelleVo.UI.Helpers
         /// reachable on small laptop screens. Dock usually <see cref="DockStyle.Fill"/>.
         /// Uses manual sync (not only SizeChanged) so the vertical scrollbar works reliably.
         /// </summary>
-        public static Panel CreateScrollHost(Control content, int bottomPadding = 64)
+        public static Panel CreateScrollHost(Control content, int bottomPadding = 64, int topInset = 0)
         {
             var scroll = new Panel
             {
                 Dock = DockStyle.Fill,
                 AutoScroll = true,
-                Padding = new Padding(0),
+                Padding = new Padding(0, topInset, 0, 0),
                 Margin = new Padding(0)
             };
             AttachScrollContent(scroll, content, bottomPadding);

@@ -28,7 +28,7 @@ public static class UnicodeUiFonts
     /// Order: bundled Noto in the requested style, then its Regular, then installed fonts, then
     /// generic sans-serif.
     /// </summary>
-    public static Font CreateFont(float emSize, FontStyle style)
+    public static Font CreateFont(float emSize, FontStyle style = FontStyle.Regular)
     {
         EnsureLoaded();
         if (_notoFamily != null)
