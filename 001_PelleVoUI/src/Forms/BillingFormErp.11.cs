@@ -710,6 +710,16 @@ namespace PelleVo.UI.Forms
             row.Cells[ColLineTotal].Value = text;
         }
 
+        /// <summary>
+        /// Writes the text only when it differs. Mono's grid raises CellValueChanged even for an
+        /// equal value, and that event runs RecalculateSummary, which writes these cells.
+        /// </summary>
+        private static void SetCellTextIfChanged(DataGridViewCell cell, string text)
+        {
+            if (!string.Equals(Convert.ToString(cell.Value) ?? "", text, StringComparison.Ordinal))
+                cell.Value = text;
+        }
+
         private void SyncRowRateEditable(DataGridViewRow row)
         {
             var cell = row.Cells[ColRate];

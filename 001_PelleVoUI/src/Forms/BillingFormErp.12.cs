@@ -61,11 +61,11 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
                     comboIgst = 0m;
                 }
 
-                row.Cells[ColSgst].Value = comboSgst.ToString("0.##", CultureInfo.InvariantCulture);
-                row.Cells[ColCgst].Value = comboCgst.ToString("0.##", CultureInfo.InvariantCulture);
+                SetCellTextIfChanged(row.Cells[ColSgst], comboSgst.ToString("0.##", CultureInfo.InvariantCulture));
+                SetCellTextIfChanged(row.Cells[ColCgst], comboCgst.ToString("0.##", CultureInfo.InvariantCulture));
                 if (_grid.Columns.Contains(ColIgst))
                 {
-                    row.Cells[ColIgst].Value = comboIgst.ToString("0.##", CultureInfo.InvariantCulture);
+                    SetCellTextIfChanged(row.Cells[ColIgst], comboIgst.ToString("0.##", CultureInfo.InvariantCulture));
                 }
                 foreach (var part in ComboParts(row))
                 {
@@ -104,7 +104,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             if (_chkUseIgstOnBill.Checked && eye > 0) igstPct = eye;
             if (_grid.Columns.Contains(ColIgst))
             {
-                row.Cells[ColIgst].Value = eye.ToString("0.##", CultureInfo.InvariantCulture);
+                SetCellTextIfChanged(row.Cells[ColIgst], eye.ToString("0.##", CultureInfo.InvariantCulture));
             }
             var billIgst = mode != GstCalculationMode.WithoutGst && _chkUseIgstOnBill.Checked;
             var itemLine = GstCalculationHelper.CalculateLine(nodLineTotal, c, s, eye, mode, _enableGstSetting, billIgst);

@@ -424,6 +424,10 @@ namespace PelleVo.UI.Forms
             _txtItemSearch.Multiline = true;
             _txtItemSearch.Tag = "SearchTextBox";
             _txtItemSearch.Height = 36;
+            // Mono's TextBox repaints the hidden selection on losing focus and fails after the box
+            // is cleared with its text selected (a product added with Enter); keeping the
+            // selection shown skips that repaint.
+            _txtItemSearch.HideSelection = false;
 
             _rootLayout = new TableLayoutPanel
             {

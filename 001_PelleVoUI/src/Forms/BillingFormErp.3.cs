@@ -44,7 +44,7 @@ namespace PelleVo.UI.Forms
             _pnlSidebarTitleHost.BackColor = accent;
             // Measuring "Ag" covers both ascender and descender height, and 14 logical pixels of
             // padding are added at the current DPI.
-            _pnlSidebarTitleHost.Height = TextRenderer.MeasureText("Ag", _lblSidebarTitle.Font).Height + LogicalToDeviceUnits(14);
+            _pnlSidebarTitleHost.Height = TextRenderer.MeasureText("Ag", _lblSidebarTitle.Font).Height + 14;
             _btnCollapseSidebar.BackColor = accent;
             _btnCollapseSidebar.ForeColor = Color.White;
             _lblFooterPayableAmount.ForeColor = accent;

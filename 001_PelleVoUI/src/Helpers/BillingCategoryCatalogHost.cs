@@ -744,6 +744,11 @@ public sealed class BillingCategoryCatalogHost : UserControl
         _categories.BeginUpdate();
         try
         {
+            // The row height scales with the font and has a floor. For example, at 8.5 pt it is
+            // max(56, 34+20) = 56 with images and max(36, 21+12) = 36 without.
+            _categories.ItemHeight = _showCategoryImages
+                ? Math.Max(56, (int)(_categoryNameFontPt * 4) + 20)
+                : Math.Max(36, (int)(_categoryNameFontPt * 2.5f) + 12);
             _categories.Items.Clear();
             _categories.Items.Add(new CategoryItem { Key = "all", Name = "All", CategoryId = 0 });
             foreach (var item in items) _categories.Items.Add(item);
@@ -761,11 +766,6 @@ public sealed class BillingCategoryCatalogHost : UserControl
             // The selected key is read back from the list, so a category that no longer exists
             // falls back to "all" instead of leaving a filter that matches nothing.
             _selectedCategoryKey = (_categories.SelectedItem as CategoryItem)?.Key ?? "all";
-            // The row height scales with the font and has a floor. For example, at 8.5 pt it is
-            // max(56, 34+20) = 56 with images and max(36, 21+12) = 36 without.
-            _categories.ItemHeight = _showCategoryImages
-                ? Math.Max(56, (int)(_categoryNameFontPt * 4) + 20)
-                : Math.Max(36, (int)(_categoryNameFontPt * 2.5f) + 12);
         }
         finally
         {
