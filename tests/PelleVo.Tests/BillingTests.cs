@@ -106,4 +106,174 @@ public class BillingTests
             await Ui.Until(() => Lines(form).Count == 0, "the cleared bill");
         });
     }
+
+    private static string Names(BillingFormErp form) => string.Join(",", Lines(form).Select(r => r.Cells["ProductName"].Value));
+
+    [Fact]
+    public void BillsWaitInWorkspaceTabsAndAHeldBillIsRecalledIntoANewTab()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn);
+            var tabs = F<TabControl>(form, "_tabsBills");
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Bala");
+            await AddBySearchAsync(form, "RICE1");
+            F<Button>(form, "_btnNewBill").PerformClick();
+            Assert.Equal((2, ""), (tabs.TabCount, Names(form)));
+            await AddBySearchAsync(form, "OIL1");
+            tabs.SelectedIndex = 0;
+            Assert.Equal("Rice 1kg", Names(form));
+            Assert.Contains("Bala", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+            tabs.SelectedIndex = 1;
+            Assert.Equal("Oil 1L", Names(form));
+
+            F<Button>(form, "_btnBillHold").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "POST" && r.Route == "/sales/holds") && Names(form) == "", "the hold");
+            var hold = LastBody(standIn, "POST", "/sales/holds");
+            Assert.Equal("Oil 1L", hold["payload"]!["lines"]![0]!["productName"]!.GetValue<string>());
+
+            var recall = Ui.Expect("Recall hold bill", dlg =>
+            {
+                var grid = Ui.Find<DataGridView>(dlg);
+                Ui.Invoke(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 0));
+            });
+            F<Button>(form, "_btnRecall").PerformClick();
+            await Ui.Until(() => recall.Seen && tabs.TabCount == 3 && Names(form) == "Oil 1L", "the recalled bill in a new tab");
+            Assert.Equal(2, tabs.SelectedIndex);
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void ABillWithoutACustomerOrWithoutLinesGetsTheScreensMessage()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn);
+            await AddBySearchAsync(form, "RICE1");
+            F<ComboBox>(form, "_cmbCustomer").SelectedIndex = -1;
+            var noParty = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => noParty.Seen, "the party message");
+            Assert.Equal("Select a valid customer.", noParty.Message);
+
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Arun");
+            F<DataGridView>(form, "_grid").Rows.Remove(Lines(form)[0]);
+            await Task.Delay(800);
+            var noLines = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => noLines.Seen, "the empty bill message");
+            Assert.Equal("Add at least one product before saving.", noLines.Message);
+            Assert.DoesNotContain(standIn.Server.Requests, r => r.Route == "/sales/invoices");
+            await SettleAsync(form);
+        });
+    }
+
+    private static string Rows(BillingFormErp form) =>
+        string.Join(",", Lines(form).Select(r => $"{r.Cells["ProductName"].Value}:{r.Cells["Qty"].Value}:{r.Cells["UnitRate"].Value}"));
+
+    /// <summary>Answers the reason prompt (ReasonPromptDialog) with the given text.</summary>
+    private static Ui.Dialog ExpectReason(string title, string reason) => Ui.Expect(title, dlg =>
+    {
+        Ui.Find<TextBox>(dlg).Text = reason;
+        Ui.Button(dlg, "OK").PerformClick();
+    });
+
+    [Fact]
+    public void ASavedInvoiceOpensForEditAndIsSavedAgainWithTheReason()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, 1));
+            await Ui.Until(() => Lines(form).Count == 2 && F<NumericUpDown>(form, "_numPaid").Value == 280, "the invoice lines and payment");
+            Assert.Equal(("Billing (Edit INV-0001)", "Rice 1kg:2:50,Oil 1L:1:180", "280.00", "280.00"),
+                (form.Text, Rows(form), Label(form, "_lblGrandTotal"), F<NumericUpDown>(form, "_numPaid").Value.ToString("0.00")));
+            Assert.Contains("Arun", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+
+            Lines(form)[1].Cells["Qty"].Value = "2";
+            F<NumericUpDown>(form, "_numPaid").Value = 460;
+            Assert.Equal("460.00", Label(form, "_lblGrandTotal"));
+            var reason = ExpectReason("Reason to update bill", "One more oil");
+            var saved = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => reason.Seen && saved.Seen, "the reason and the save");
+            var body = LastBody(standIn, "POST", "/sales/invoices");
+            Assert.Equal((1, "One more oil", 460m), (body["convertFromInvoiceId"]!.GetValue<int>(), body["updateReason"]!.GetValue<string>(), body["paid"]!.GetValue<decimal>()));
+            Assert.Equal(new[] { "1:2:50", "2:2:180" }, body["items"]!.AsArray().Select(i => $"{i!["finishedProductId"]}:{i["qty"]}:{i["unitRate"]}"));
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void APartialReturnCreditsTheReturnedQuantityOfTheBill()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, 1, isPartialReturn: true));
+            await Ui.Until(() => Lines(form).Count == 2, "the returnable lines");
+            Assert.Equal(("Partial return — bill INV-0001", "Save return"), (form.Text, F<Button>(form, "_btnSave").Text));
+            Assert.Equal(new[] { "0", "0" }, Lines(form).Select(r => r.Cells["Qty"].Value?.ToString()));
+
+            Lines(form)[0].Cells["Qty"].Value = "5";
+            Assert.Equal("2", Lines(form)[0].Cells["Qty"].Value?.ToString());
+            Lines(form)[0].Cells["Qty"].Value = "1";
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            var reason = ExpectReason("Partial return — enter reason", "Damaged pack");
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => confirm.Seen && reason.Seen, "the confirmation and the reason");
+            Assert.Contains("Total credit: 50.00", confirm.Message);
+            var done = Ui.ExpectMessage();
+            await Ui.Until(() => done.Seen, "the return message");
+            Assert.Equal("Sales return saved for bill INV-0001.", done.Message);
+            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            Assert.Equal((1, "RETURN", "Damaged pack"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>()));
+            Assert.Equal("11:1:50", $"{body["lines"]![0]!["invoiceLineId"]}:{body["lines"]![0]!["qty"]}:{body["lines"]![0]!["unitRate"]}");
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void ASalesOrderBecomesABillForItsRemainingQuantity()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: false, fromSalesOrderId: 1));
+            await Ui.Until(() => Lines(form).Count == 1 && form.Text != "Billing", "the order line");
+            Assert.Equal(("Billing (from order SO-0001)", "Rice 1kg:2:50"), (form.Text, Rows(form)));
+            Assert.Contains("Bala", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+            F<NumericUpDown>(form, "_numPaid").Value = 100;
+            var saved = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => saved.Seen, "the save");
+            var body = LastBody(standIn, "POST", "/sales/invoices");
+            Assert.Equal((1, 2, 2m), (body["convertSalesOrderId"]!.GetValue<int>(), body["customerId"]!.GetValue<int>(), body["items"]![0]!["qty"]!.GetValue<decimal>()));
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void AB2bOrderBecomesACreditBillMarkedAsB2b()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: false, fromB2bOrderId: 1));
+            await Ui.Until(() => Lines(form).Count == 1 && form.Text != "Billing", "the B2B order line");
+            Assert.Equal(("Billing (from B2B order B2B-0001)", "Oil 1L:4:170", "Deliver Monday"), (form.Text, Rows(form), F<TextBox>(form, "_txtRemarks").Text));
+            Assert.True(F<CheckBox>(form, "_chkCredit").Checked);
+            var credit = Ui.ExpectMessage(DialogResult.Yes);
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => credit.Seen, "the credit question");
+            var saved = Ui.ExpectMessage();
+            await Ui.Until(() => saved.Seen, "the save");
+            var body = LastBody(standIn, "POST", "/sales/invoices");
+            Assert.Equal((1, "B2B", true, 1), (body["convertB2bOrderId"]!.GetValue<int>(), body["saleSource"]!.GetValue<string>(), body["isCredit"]!.GetValue<bool>(), body["customerId"]!.GetValue<int>()));
+            await SettleAsync(form);
+        });
+    }
 }

@@ -433,9 +433,11 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Lines", HeaderText = "Lines", DataPropertyName = "LineCount", FillWeight = 10 });
         grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "HeldAt", HeaderText = "Held at", DataPropertyName = "HeldAtText", FillWeight = 20 });
 
+        var shown = new List<JsonElement>();
         void refreshFilter()
         {
             var q = search.Text?.Trim() ?? "";
+            shown.Clear();
             var dt = new System.Data.DataTable();
             dt.Columns.Add(new System.Data.DataColumn("HoldId", typeof(int)));
             dt.Columns.Add(new System.Data.DataColumn("HoldName", typeof(string)));
@@ -456,6 +458,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
                 // only.
                 if (q.Length > 0 && !searchBlob.Contains(q.ToLowerInvariant()))
                     continue;
+                shown.Add(x);
                 var row = dt.NewRow();
                 // An id that is missing or not an int32 is shown as 0.
                 row["HoldId"] = x.TryGetProperty("id", out var id) && id.TryGetInt32(out var hid) ? hid : 0;
@@ -491,6 +494,20 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             search.Focus();
         };
         dlg.ShowDialog(this);
+        // The chosen hold opens as a bill in a new tab.
+        if (dlg.DialogResult == DialogResult.OK && dlg.Tag is int pick && pick < shown.Count
+            && shown[pick].TryGetProperty("payload", out var held) && held.ValueKind == JsonValueKind.Object)
+        {
+            AddNewBillTab();
+            if (_currentBillTab != null)
+            {
+                var state = ParseHoldBillState(held);
+                state.FallbackTabTitle = _billStateByTab[_currentBillTab].FallbackTabTitle;
+                _billStateByTab[_currentBillTab] = state;
+                ApplyBillTabState(state, clearGridBeforeLoad: true);
+                UpdateBillTabCaption(_currentBillTab);
+            }
+        }
         // The button state is refreshed however the dialog was closed.
         _ = RefreshHoldButtonStateAsync();
     }
