@@ -276,4 +276,104 @@ public class BillingTests
             await SettleAsync(form);
         });
     }
+
+    private const string PrinterOutput = "/var/spool/cups-pdf/out";
+
+    private static List<string> PrintedFiles() => Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).ToList() : new List<string>();
+
+    /// <summary>The text of the next PDF the CUPS queue writes after <paramref name="before"/>.</summary>
+    private static string NextPrintedText(List<string> before)
+    {
+        string? pdf = null;
+        for (var i = 0; i < 150 && pdf == null; i++)
+        {
+            Thread.Sleep(200);
+            pdf = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => new FileInfo(f).Length > 0);
+        }
+        Assert.NotNull(pdf);
+        Thread.Sleep(500);
+        return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{pdf}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
+    }
+
+    private static int BillRows(Form form) => F<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow);
+
+    private static async Task<SalesInvoiceListForm> OpenBillListAsync(StandIn standIn, Action<int>? openBilling = null)
+    {
+        await standIn.SignInAsync("owner", "pw1");
+        var form = new SalesInvoiceListForm(standIn.Api, openBilling: openBilling, openBillingPartialReturn: null);
+        form.Show();
+        await Ui.Until(() => F<DataGridView>(form, "_grid").Columns.Contains("InvoiceNumber") && BillRows(form) == 1, "the bill list");
+        return form;
+    }
+
+    [Fact]
+    public void TheBillListSearchesOpensABillForEditAndDeletesItWithAReason()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var opened = 0;
+            var form = await OpenBillListAsync(standIn, id => opened = id);
+            var grid = F<DataGridView>(form, "_grid");
+            Assert.Equal("INV-0001", grid.Rows[0].Cells["InvoiceNumber"].Value?.ToString());
+            F<TextBox>(form, "_txtBillNo").Text = "INV-0001";
+            await Ui.Until(() => !F<bool>(form, "_reloadInFlight"), "the first load to finish");
+            Ui.Button(form, "Load").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/invoices" && r.Query.TryGetValue("billNo", out var b) && b == "INV-0001"), "the bill number search");
+
+            grid.CurrentCell = grid.Rows[0].Cells["PartyName"];
+            Ui.Invoke(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(grid.Columns["PartyName"].Index, 0));
+            Assert.Equal(1, opened);
+
+            var reason = ExpectReason("Delete bill — enter reason", "Entered twice");
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            F<Button>(form, "_btnDelete").PerformClick();
+            await Ui.Until(() => BillRows(form) == 0, "the list without the deleted bill");
+            Assert.True(reason.Seen && confirm.Seen);
+            Assert.Equal("Entered twice", JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == "DELETE").Body)!["reason"]!.GetValue<string>());
+            Assert.Equal("/sales/invoices/1", standIn.Server.Requests.Last(r => r.Method == "DELETE").Route);
+        });
+    }
+
+    [Fact]
+    public void TheBillListPrintsTheClassicInvoiceToThePrinter()
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillListAsync(standIn);
+            var grid = F<DataGridView>(form, "_grid");
+            grid.CurrentCell = grid.Rows[0].Cells["InvoiceNumber"];
+            F<Button>(form, "_btnPrint").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/invoices/1"), "the invoice fetch");
+            await Task.Delay(1500);
+        });
+        var text = NextPrintedText(before);
+        // Mono's print surface is drawn 100/72 larger than the page, so only the left part of the
+        // page is read back.
+        Assert.Contains("INV-0001", text);
+        Assert.Contains("Bill to: Arun Stores", text);
+        Assert.Contains("Rice 1kg", text);
+        Assert.Contains("Oil 1L", text);
+    }
+
+    [Fact]
+    public void ARenderedInvoiceTemplatePrintsThroughWebView2()
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var html = "<html><head><style>@page{size:148mm;margin:5mm 5mm 5mm 5mm}</style></head><body><div class='wrap'><h2>Test Traders</h2><p>Invoice INV-0001 for Arun Stores</p><p>Grand total 280.00</p></div></body></html>";
+            var preview = new InvoiceHtmlPreviewForm("Invoice Preview #1", html, "PDF", "A5");
+            preview.Show();
+            await Task.Delay(500);
+            Ui.Button(preview, "Print").PerformClick();
+            await Task.Delay(8000);
+        });
+        // The page comes back from chromium through the PDF queue (its text is not extractable).
+        Assert.NotEmpty(NextPrintedText(before));
+    }
 }
