@@ -1,3 +1,4 @@
+using System.Drawing.Printing;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using PelleVo.UI.Forms;
@@ -281,19 +282,44 @@ public class BillingTests
 
     private static List<string> PrintedFiles() => Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).ToList() : new List<string>();
 
-    /// <summary>The text of the next PDF the CUPS queue writes after <paramref name="before"/>.</summary>
-    private static string NextPrintedText(List<string> before)
+    /// <summary>
+    /// The text of the first PDF the CUPS queue writes after <paramref name="before"/> that holds
+    /// <paramref name="marker"/> (the queue is shared, other jobs may land meanwhile).
+    /// </summary>
+    private static string PrintedText(List<string> before, string marker)
     {
-        string? pdf = null;
-        for (var i = 0; i < 150 && pdf == null; i++)
+        var seen = new HashSet<string>(before);
+        for (var i = 0; i < 300; i++)
         {
             Thread.Sleep(200);
-            pdf = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => new FileInfo(f).Length > 0);
+            foreach (var pdf in Directory.GetFiles(PrinterOutput).Where(f => !seen.Contains(f) && new FileInfo(f).Length > 0))
+            {
+                Thread.Sleep(300);
+                var text = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{pdf}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
+                seen.Add(pdf);
+                if (text.Contains(marker))
+                    return text;
+            }
         }
-        Assert.NotNull(pdf);
-        Thread.Sleep(500);
-        return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{pdf}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
+        Assert.Fail("No printed page holds " + marker);
+        return "";
     }
+
+    /// <summary>Answers the next print preview by printing it once it has drawn its pages, as the user does with its Print button.</summary>
+    private static Ui.Dialog ExpectPreviewPrinted() => Ui.Expect(f => f is PrintPreviewDialog, f =>
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 800 };
+        timer.Tick += (_, _) =>
+        {
+            timer.Dispose();
+            var document = ((PrintPreviewDialog)f).Document;
+            // Mono's preview leaves its own preview controller on the document once it has drawn.
+            document.PrintController = new StandardPrintController();
+            document.Print();
+            f.Close();
+        };
+        timer.Start();
+    });
 
     private static int BillRows(Form form) => F<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow);
 
@@ -349,10 +375,9 @@ public class BillingTests
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/invoices/1"), "the invoice fetch");
             await Task.Delay(1500);
         });
-        var text = NextPrintedText(before);
+        var text = PrintedText(before, "INV-0001");
         // Mono's print surface is drawn 100/72 larger than the page, so only the left part of the
         // page is read back.
-        Assert.Contains("INV-0001", text);
         Assert.Contains("Bill to: Arun Stores", text);
         Assert.Contains("Rice 1kg", text);
         Assert.Contains("Oil 1L", text);
@@ -373,7 +398,300 @@ public class BillingTests
             Ui.Button(preview, "Print").PerformClick();
             await Task.Delay(8000);
         });
-        // The page comes back from chromium through the PDF queue (its text is not extractable).
-        Assert.NotEmpty(NextPrintedText(before));
+        // The page comes back from chromium through the PDF queue; its text is not extractable, so
+        // the job is recognised by its title (the file chromium printed).
+        string? job = null;
+        for (var i = 0; i < 150 && job == null; i++)
+        {
+            Thread.Sleep(200);
+            job = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0);
+        }
+        Assert.NotNull(job);
+    }
+
+    private static List<DataGridViewRow> DataRows(DataGridView grid) => grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).ToList();
+
+    [Fact]
+    public void ASalesOrderIsSavedFromTheSameScreenInOrderMode()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: true));
+            Assert.Equal("Sales Order", form.Text);
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Bala");
+            await AddBySearchAsync(form, "RICE1");
+            F<NumericUpDown>(form, "_numCollected").Value = 20;
+            var saved = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => saved.Seen, "the order save");
+            var body = LastBody(standIn, "POST", "/sales/orders");
+            Assert.Equal((2, "Bala Mart", 20m, 1m), (body["customerId"]!.GetValue<int>(), body["partyName"]!.GetValue<string>(), body["collectedAmount"]!.GetValue<decimal>(), body["lines"]![0]!["qty"]!.GetValue<decimal>()));
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void TheOrderBookOpensAnOrderToBillOrEditPrintsItAndCancelsItWithAReason()
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var opened = new List<(int, bool)>();
+            var form = new SalesOrderListForm(standIn.Api, openOrder: (id, orderMode) => opened.Add((id, orderMode)));
+            form.Show();
+            var grid = F<DataGridView>(form, "_grid");
+            await Ui.Until(() => grid.Columns.Contains("SalesOrderNumber") && DataRows(grid).Count == 1, "the order book");
+            Assert.Equal("SO-0001", grid.Rows[0].Cells["SalesOrderNumber"].Value?.ToString());
+            Assert.Contains(standIn.Server.Requests, r => r.Route == "/sales/orders" && r.Query.TryGetValue("status", out var st) && st == "Pending");
+            grid.CurrentCell = grid.Rows[0].Cells["SalesOrderNumber"];
+            await Ui.Until(() => F<Button>(form, "_btnConvert").Enabled, "the actions for the open order");
+            F<Button>(form, "_btnConvert").PerformClick();
+            F<Button>(form, "_btnEdit").PerformClick();
+            Assert.Equal(new[] { (1, false), (1, true) }, opened);
+
+            var preview = ExpectPreviewPrinted();
+            F<Button>(form, "_btnPrint").PerformClick();
+            await Ui.Until(() => preview.Seen, "the order preview");
+            await Task.Delay(1500);
+
+            var reason = ExpectReason("Reason to cancel sales order", "Customer called off");
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            F<Button>(form, "_btnCancel").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "DELETE"), "the cancel");
+            Assert.True(reason.Seen && confirm.Seen);
+            var delete = standIn.Server.Requests.Last(r => r.Method == "DELETE");
+            Assert.Equal(("/sales/orders/1", "Customer called off"), (delete.Route, JsonNode.Parse(delete.Body)!["reason"]!.GetValue<string>()));
+        });
+        Assert.Contains("Bill to: Bala Mart", PrintedText(before, "SO-0001"));
+    }
+
+    [Fact]
+    public void ACreditNoteReturnsTheTickedQuantityOfABillFoundByItsNumber()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new CreditNoteForm(standIn.Api);
+            form.Show();
+            F<TextBox>(form, "_txtBillNo").Text = "inv-0001";
+            Ui.Button(form, "Load bill lines").PerformClick();
+            var grid = F<DataGridView>(form, "_lines");
+            await Ui.Until(() => grid.DataSource is System.Data.DataTable { Rows.Count: 2 }, "the bill lines");
+            Assert.Equal(("INV-0001", "Party: Arun Stores"), (F<TextBox>(form, "_txtBillNo").Text, F<Label>(form, "_lblParty").Text));
+            var table = (System.Data.DataTable)grid.DataSource;
+            table.Rows[0]["Include"] = true;
+            table.Rows[0]["ReturnQty"] = 1m;
+            F<TextBox>(form, "_txtReason").Text = "Damaged pack";
+            var done = Ui.ExpectMessage();
+            Ui.Button(form, "Save credit note").PerformClick();
+            await Ui.Until(() => done.Seen, "the credit note message");
+            Assert.StartsWith("Credit note saved:", done.Message);
+            Assert.Contains("Rice 1kg: return 1.00 @ 50.00", done.Message);
+            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            Assert.Equal((1, "RETURN", "Damaged pack", "11:1:50"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>(),
+                $"{body["lines"]![0]!["invoiceLineId"]}:{body["lines"]![0]!["qty"]}:{body["lines"]![0]!["unitRate"]}"));
+        });
+    }
+
+    [Fact]
+    public void ADebitNoteAddsQuantityToABillLine()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new DebitNoteForm(standIn.Api);
+            form.Show();
+            F<TextBox>(form, "_txtBillNo").Text = "1";
+            var reasonMissing = Ui.ExpectMessage();
+            Ui.Button(form, "Load bill lines").PerformClick();
+            var grid = F<DataGridView>(form, "_lines");
+            await Ui.Until(() => grid.DataSource is System.Data.DataTable { Rows.Count: 2 }, "the bill lines");
+            Ui.Button(form, "Save debit note").PerformClick();
+            await Ui.Until(() => reasonMissing.Seen, "the reason message");
+            Assert.Equal("Reason required.", reasonMissing.Message);
+            ((System.Data.DataTable)grid.DataSource).Rows[1]["AdditionalQty"] = 2m;
+            F<TextBox>(form, "_txtReason").Text = "Short billed";
+            var done = Ui.ExpectMessage();
+            Ui.Button(form, "Save debit note").PerformClick();
+            await Ui.Until(() => done.Seen, "the debit note message");
+            Assert.Equal("Debit note saved.", done.Message);
+            var line = LastBody(standIn, "POST", "/sales/debit-notes")["lines"]![0]!;
+            Assert.Equal("12:2:180:2", $"{line["originalInvoiceLineId"]}:{line["qty"]}:{line["unitRate"]}:{line["finishedProductId"]}");
+        });
+    }
+
+    [Fact]
+    public void AnInvoiceIsCancelledWithAFullCreditNote()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new CancelInvoiceForm(standIn.Api);
+            form.Show();
+            F<TextBox>(form, "_txtBillNo").Text = "INV-0001";
+            Ui.Button(form, "Load bill").PerformClick();
+            await Ui.Until(() => F<Label>(form, "_lblInfo").Text.StartsWith("Bill #INV-0001"), "the bill");
+            Assert.Contains("Total 280", F<Label>(form, "_lblInfo").Text);
+            F<TextBox>(form, "_txtReason").Text = "Wrong party";
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            Ui.Button(form, "Cancel invoice").PerformClick();
+            await Ui.Until(() => confirm.Seen, "the confirmation");
+            var done = Ui.ExpectMessage();
+            await Ui.Until(() => done.Seen, "the cancel message");
+            Assert.StartsWith("Invoice cancelled. Credit note:", done.Message);
+            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            Assert.Equal((1, "CANCEL", "Wrong party"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>()));
+        });
+    }
+
+    [Theory]
+    [InlineData(true, "CN-0001", "Rice 1kg")]
+    [InlineData(false, "DN-0001", "Oil 1L")]
+    public void TheNoteReportListsTheNotesAndPrintsTheSelectedOne(bool creditNotes, string number, string product)
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new SalesNoteReportForm(standIn.Api, creditNotes);
+            form.Show();
+            var grid = F<DataGridView>(form, "_grid");
+            var numberColumn = creditNotes ? "CreditNoteNumber" : "DebitNoteNumber";
+            await Ui.Until(() => grid.Columns.Contains(numberColumn) && DataRows(grid).Count == 1, "the notes");
+            Assert.Equal(number, grid.Rows[0].Cells[numberColumn].Value?.ToString());
+            grid.CurrentCell = grid.Rows[0].Cells[numberColumn];
+            var lines = F<DataGridView>(form, "_lines");
+            await Ui.Until(() => DataRows(lines).Count == 1, "the note lines");
+            var preview = ExpectPreviewPrinted();
+            F<Button>(form, "_btnPrint").PerformClick();
+            await Ui.Until(() => preview.Seen, "the note preview");
+            await Task.Delay(1500);
+        });
+        Assert.Contains(product, PrintedText(before, number));
+    }
+
+    [Fact]
+    public void TheInvoiceSummaryShowsSaleTypesAndThePartiesOfTheChosenOne()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new InvoiceSummaryForm(standIn.Api);
+            form.Show();
+            Ui.Button(form, "Load").PerformClick();
+            var grids = Ui.All<DataGridView>(form).ToList();
+            await Ui.Until(() => grids.All(g => DataRows(g).Count > 0), "the summary grids");
+            Assert.Contains(standIn.Server.Requests, r => r.Route == "/sales/invoice-summary" && r.Query.ContainsKey("from") && r.Query.ContainsKey("to"));
+            var partyGrid = grids.First(g => g.Columns.Contains("PartyName"));
+            Assert.Equal(new[] { "Arun Stores", "Bala Mart" }, DataRows(partyGrid).Select(r => r.Cells["PartyName"].Value?.ToString()).Where(n => n != "Total").OrderBy(n => n));
+        });
+    }
+
+    [Fact]
+    public void CreditManagementRecordsAPaymentAgainstACustomersCredit()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new CreditManagementForm(standIn.Api);
+            form.Show();
+            DataGridView? grid = null;
+            await Ui.Until(() => (grid = Ui.All<DataGridView>(form).FirstOrDefault(g => g.Columns.Contains("CreditEntryId") && DataRows(g).Count == 1)) != null, "the customer credit");
+            grid!.CurrentCell = grid.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+            var dialog = Ui.Expect("Record payment — customer", dlg =>
+            {
+                var amount = Ui.Find<NumericUpDown>(dlg);
+                Assert.Equal((120m, 120m), (amount.Value, amount.Maximum));
+                amount.Value = 70;
+                Ui.Find<TextBox>(dlg, t => t.Multiline).Text = "Part payment";
+                Ui.Button(dlg, "OK").PerformClick();
+            });
+            var saved = Ui.ExpectMessage();
+            Ui.All<Button>(form).First(b => b.Text == "Edit").PerformClick();
+            await Ui.Until(() => dialog.Seen && saved.Seen, "the payment");
+            var put = standIn.Server.Requests.Last(r => r.Method == "PUT");
+            Assert.Equal("/finance/customer-credits/1", put.Route);
+            var body = JsonNode.Parse(put.Body)!;
+            Assert.Equal((70m, "Part payment"), (body["collectAmount"]!.GetValue<decimal>(), body["reason"]!.GetValue<string>()));
+        });
+    }
+
+    [Fact]
+    public void PaymentInListsPaymentsAndOpensTheRecordScreen()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var adds = 0;
+            var form = new PaymentInListForm(standIn.Api, openAdd: () => adds++);
+            form.Show();
+            var grid = Ui.Find<DataGridView>(form);
+            await Ui.Until(() => grid.Columns.Contains("PaymentNumber") && DataRows(grid).Count == 1, "the payments");
+            Assert.Equal("PI-0001", grid.Rows[0].Cells["PaymentNumber"].Value?.ToString());
+            F<TextBox>(form, "_txtSearch").Text = "Kumar";
+            Ui.Button(form, "Load").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/payment-ins" && r.Query.TryGetValue("search", out var q) && q == "Kumar"), "the search");
+            Ui.Button(form, "Record Payment In").PerformClick();
+            Assert.Equal(1, adds);
+        });
+    }
+
+    [Fact]
+    public void APaymentInIsRecordedAgainstTheDealersOldestBillsFirst()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new RecordPaymentInForm(standIn.Api);
+            form.Show();
+            var party = F<ComboBox>(form, "_cmbParty");
+            await Ui.Until(() => party.Items.Cast<object>().Any(i => i.ToString()!.Contains("Kumar")), "the dealers");
+            SelectParty(party, "Kumar");
+            var grid = F<DataGridView>(form, "_grid");
+            await Ui.Until(() => DataRows(grid).Count == 2, "the outstanding bills");
+            F<NumericUpDown>(form, "_numReceived").Value = 1000;
+            F<NumericUpDown>(form, "_numDiscount").Value = 100;
+            var rows = F<System.Collections.IEnumerable>(form, "_billRows").Cast<object>()
+                .Select(r => (string)r.GetType().GetProperty("InvoiceNumber")!.GetValue(r)! + ":" + r.GetType().GetProperty("AllocatedAmount")!.GetValue(r)).OrderBy(x => x);
+            // 900 net: the older bill (INV-0021, 500) is settled first, the rest goes to INV-0022.
+            Assert.Equal(new[] { "INV-0021:500", "INV-0022:400" }, rows);
+            var saved = Ui.ExpectMessage();
+            Ui.Button(form, "Save").PerformClick();
+            await Ui.Until(() => saved.Seen, "the payment save");
+            var body = LastBody(standIn, "POST", "/sales/payment-ins");
+            Assert.Equal((1, 1000m, 100m), (body["partyId"]!.GetValue<int>(), body["amountReceived"]!.GetValue<decimal>(), body["discount"]!.GetValue<decimal>()));
+        });
+    }
+
+    [Fact]
+    public void PaymentInBillsListTheSettledInvoicesAndPreviewOne()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new PaymentInInvoicesForm(standIn.Api);
+            form.Show();
+            var grid = F<DataGridView>(form, "_grid");
+            await Ui.Until(() => grid.Columns.Contains("PartyName") && DataRows(grid).Count == 1, "the settled bills");
+            Assert.Equal("Kumar Distributors", grid.Rows[0].Cells["PartyName"].Value?.ToString());
+            grid.CurrentCell = grid.Rows[0].Cells["PartyName"];
+            PrintDocument? document = null;
+            var preview = Ui.Expect(f => f is PrintPreviewDialog, f => { document = ((PrintPreviewDialog)f).Document; f.Close(); });
+            F<Button>(form, "_btnPreview").PerformClick();
+            await Ui.Until(() => preview.Seen, "the invoice preview");
+            Assert.Equal("Invoice INV-0001", document!.DocumentName);
+        });
     }
 }
