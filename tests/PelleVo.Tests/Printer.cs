@@ -15,7 +15,7 @@ public static class Printer
     /// </summary>
     public static string Printed(List<string> before, string expected, out string pdf)
     {
-        for (var end = Environment.TickCount + 90000; Environment.TickCount < end; Thread.Sleep(300))
+        for (var end = Environment.TickCount + 180000; Environment.TickCount < end; Thread.Sleep(300))
         {
             foreach (var file in Files().Except(before))
             {

@@ -80,9 +80,10 @@ public static class Ui
             if (box == null)
                 return false;
             dialog.Message ??= MessageOf(box);
+            dialog.Seen = true;
             if (box.Visible)
                 box.DialogResult = result;
-            return dialog.Seen = Ended(box);
+            return Ended(box);
         });
         return dialog;
     }

@@ -32,6 +32,7 @@ public sealed class ProductMasterImagePanel : Panel
 
     public ProductMasterImagePanel(DorreViaApiClient api, string masterKind, int productId, bool hasExistingImage = false, bool isCategory = false, bool allowUpload = true, bool showCapture = true, bool async = true, bool showChangeButton = true)
     {
+        _btnBrowse.Visible = showChangeButton;
         _api = api;
         _masterKind = masterKind;
         _productId = productId;

@@ -44,7 +44,7 @@ namespace PelleVo.UI.Forms
             _pnlSidebarTitleHost.BackColor = accent;
             // Measuring "Ag" covers both ascender and descender height, and 14 logical pixels of
             // padding are added at the current DPI.
-            _pnlSidebarTitleHost.Height = TextRenderer.MeasureText("Ag", _lblSidebarTitle.Font).Height + LogicalToDeviceUnits(14);
+            _pnlSidebarTitleHost.Height = TextRenderer.MeasureText("Ag", _lblSidebarTitle.Font).Height + 14;
             _btnCollapseSidebar.BackColor = accent;
             _btnCollapseSidebar.ForeColor = Color.White;
             _lblFooterPayableAmount.ForeColor = accent;
@@ -235,6 +235,22 @@ namespace PelleVo.UI.Forms
         }
 
         /// <summary>Shows the summary sidebar, or hides it and shows a slim tab to restore it.</summary>
+        private bool _sidebarCollapsed => !_paymentSidebarVisible;
+
+        private void SetSidebarCollapsed(bool collapsed) => SetPaymentSidebarVisible(!collapsed);
+
+        /// <summary>Lays the children of a one-line flow across its width, keeping their width ratio.</summary>
+        private static void FitHorizontalFlowChildDock(FlowLayoutPanel? flow)
+        {
+            if (flow == null || flow.Controls.Count != 2)
+                return;
+            var first = flow.Controls[0];
+            var second = flow.Controls[1];
+            var total = first.Width + second.Width;
+            if (total > 0)
+                SplitSidebarFlowWidth(flow, first, second, first.Width / (float)total);
+        }
+
         private void SetPaymentSidebarVisible(bool visible)
         {
             // The early return needs all three values to agree. If the flag and either panel have

@@ -1,0 +1,697 @@
+using System.Drawing.Printing;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using PelleVo.UI.Forms;
+using PelleVo.UI.Helpers;
+using Xunit;
+
+namespace PelleVo.Tests;
+
+/// <summary>The billing screen and the sales screens around it, against the API stand-in.</summary>
+public class BillingTests
+{
+    private const string Seed = "seeds/billing.json";
+
+    /// <summary>A control the screen keeps in a private field (the real control the user drives).</summary>
+    private static T F<T>(object form, string name) =>
+        (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+
+    private static List<DataGridViewRow> Lines(BillingFormErp form) =>
+        F<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>()
+            .Where(r => !r.IsNewRow && !string.IsNullOrEmpty(r.Cells["ProductName"].Value?.ToString())).ToList();
+
+    private static bool Priced(DataGridViewRow row) => decimal.TryParse(row.Cells["UnitRate"].Value?.ToString(), out var rate) && rate > 0;
+
+    private static async Task<BillingFormErp> OpenBillingAsync(StandIn standIn, Func<BillingFormErp>? create = null)
+    {
+        await standIn.SignInAsync("owner", "pw1");
+        var form = create?.Invoke() ?? new BillingFormErp(standIn.Api);
+        form.Show();
+        await Ui.Until(() => F<ComboBox>(form, "_cmbCustomer").Items.Count == 2 && F<System.Collections.IList>(form, "_productAll").Count == 3, "the parties and products");
+        return form;
+    }
+
+    private static void SelectParty(ComboBox combo, string name) =>
+        combo.SelectedItem = combo.Items.Cast<object>().First(i => i.ToString()!.Contains(name));
+
+    private static async Task AddBySearchAsync(BillingFormErp form, string text)
+    {
+        var before = Lines(form).Count;
+        var search = F<TextBox>(form, "_txtItemSearch");
+        search.Text = text;
+        Ui.Key(search, Keys.Enter);
+        await Ui.Until(() => Lines(form).Count > before && Priced(Lines(form).Last()), "the priced line for " + text);
+    }
+
+    private static Task SetPriceAsync(StandIn standIn, decimal price) =>
+        standIn.Api.PutJsonAsync("/pricing/options", new { options = new[] { new { key = "std", label = "Standard", price } } });
+
+    private static string Label(BillingFormErp form, string field) => F<Label>(form, field).Text;
+
+    /// <summary>Moves focus off the search box and lets the form settle, as a user clicking the grid does.</summary>
+    private static async Task SettleAsync(BillingFormErp form)
+    {
+        F<DataGridView>(form, "_grid").Focus();
+        await Task.Delay(200);
+    }
+
+    private static JsonObject LastBody(StandIn standIn, string method, string route) =>
+        JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!.AsObject();
+
+    [Fact]
+    public void ASaleWithSeveralLinesGstDiscountAndChargesIsSavedWithTheShownTotals()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn);
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Arun");
+            await AddBySearchAsync(form, "RICE1");
+            await SetPriceAsync(standIn, 180m);
+            await AddBySearchAsync(form, "8901000000028");
+            await SetPriceAsync(standIn, 40m);
+            // Typing in the search box filters the category catalog; the tile is then clicked.
+            F<TextBox>(form, "_txtItemSearch").Text = "Neem";
+            Panel? tile = null;
+            await Ui.Until(() => (tile = Ui.All<Panel>(form).FirstOrDefault(p => p.Tag is BillingCategoryCatalogHost.ProductTile t && t.ProductName == "Neem Soap")) != null, "the catalog tile");
+            Ui.Invoke(tile!, "OnClick", EventArgs.Empty);
+            await Ui.Until(() => Lines(form).Count == 3 && Priced(Lines(form)[2]), "the catalog line");
+            await SettleAsync(form);
+            Lines(form)[0].Cells["Qty"].Value = "2";
+            Assert.Equal(new[] { "Rice 1kg:2:50", "Oil 1L:1:180", "Neem Soap:1:40" },
+                Lines(form).Select(r => $"{r.Cells["ProductName"].Value}:{r.Cells["Qty"].Value}:{r.Cells["UnitRate"].Value}"));
+
+            F<ComboBox>(form, "_cmbDiscountMode").SelectedItem = "%";
+            F<NumericUpDown>(form, "_numDiscount").Value = 10;
+            F<ComboBox>(form, "_cmbPay").SelectedIndex = 1;
+            F<ComboBox>(form, "_cmbShippingMode").SelectedIndex = 1;
+            F<NumericUpDown>(form, "_numShippingAmount").Value = 30;
+            // Inclusive: 320 less 10% = 288, Card fee 2% = 5.76, shipping 30.
+            Assert.Equal(("320.00", "288.00", "323.76"), (Label(form, "_lblTotal"), Label(form, "_lblAfterDiscount"), Label(form, "_lblGrandTotal")));
+            F<RadioButton>(form, "_rbGstExclusive").Checked = true;
+            // Exclusive: taxable 320 less 32 = 288, tax 4.50 + 29.16 + 6.48, fee 2% of 328.14, shipping 30.
+            Assert.Equal(("288.00", "20.07", "328.14", "364.70"), (Label(form, "_lblTaxable"), Label(form, "_lblCgst"), Label(form, "_lblAfterDiscount"), Label(form, "_lblGrandTotal")));
+
+            F<NumericUpDown>(form, "_numPaid").Value = 364.70m;
+            var saved = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => saved.Seen, "the save message");
+            Assert.Equal("Saved.", saved.Message);
+            var body = LastBody(standIn, "POST", "/sales/invoices");
+            Assert.Equal((364.70m, false), (body["paid"]!.GetValue<decimal>(), body["isCredit"]!.GetValue<bool>()));
+            Assert.Equal((1, "Card", "Exclusive", "Charge", 30m, 32m),
+                (body["customerId"]!.GetValue<int>(), body["payment"]!.GetValue<string>(), body["gstCalculationMode"]!.GetValue<string>(),
+                 body["shippingChargeMode"]!.GetValue<string>(), body["shippingChargeAmount"]!.GetValue<decimal>(), body["billDiscount"]!.GetValue<decimal>()));
+            Assert.Equal(new[] { "1:0:2:50:2.5", "2:0:1:180:9", "0:1:1:40:9" },
+                body["items"]!.AsArray().Select(i => $"{i!["finishedProductId"]}:{i["resaleProductId"]}:{i["qty"]}:{i["unitRate"]}:{i["sgstPercent"]}"));
+            await Ui.Until(() => Lines(form).Count == 0, "the cleared bill");
+        });
+    }
+
+    private static string Names(BillingFormErp form) => string.Join(",", Lines(form).Select(r => r.Cells["ProductName"].Value));
+
+    [Fact]
+    public void BillsWaitInWorkspaceTabsAndAHeldBillIsRecalledIntoANewTab()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn);
+            var tabs = F<TabControl>(form, "_tabsBills");
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Bala");
+            await AddBySearchAsync(form, "RICE1");
+            F<Button>(form, "_btnNewBill").PerformClick();
+            Assert.Equal((2, ""), (tabs.TabCount, Names(form)));
+            await AddBySearchAsync(form, "OIL1");
+            tabs.SelectedIndex = 0;
+            Assert.Equal("Rice 1kg", Names(form));
+            Assert.Contains("Bala", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+            tabs.SelectedIndex = 1;
+            Assert.Equal("Oil 1L", Names(form));
+
+            F<Button>(form, "_btnBillHold").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "POST" && r.Route == "/sales/holds") && Names(form) == "", "the hold");
+            var hold = LastBody(standIn, "POST", "/sales/holds");
+            Assert.Equal("Oil 1L", hold["payload"]!["lines"]![0]!["productName"]!.GetValue<string>());
+
+            var recall = Ui.Expect("Recall hold bill", dlg =>
+            {
+                var grid = Ui.Find<DataGridView>(dlg);
+                Ui.Invoke(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 0));
+            });
+            F<Button>(form, "_btnRecall").PerformClick();
+            await Ui.Until(() => recall.Seen && tabs.TabCount == 3 && Names(form) == "Oil 1L", "the recalled bill in a new tab");
+            Assert.Equal(2, tabs.SelectedIndex);
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void ABillWithoutACustomerOrWithoutLinesGetsTheScreensMessage()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn);
+            await AddBySearchAsync(form, "RICE1");
+            F<ComboBox>(form, "_cmbCustomer").SelectedIndex = -1;
+            var noParty = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => noParty.Seen, "the party message");
+            Assert.Equal("Select a valid customer.", noParty.Message);
+
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Arun");
+            F<DataGridView>(form, "_grid").Rows.Remove(Lines(form)[0]);
+            await Task.Delay(800);
+            var noLines = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => noLines.Seen, "the empty bill message");
+            Assert.Equal("Add at least one product before saving.", noLines.Message);
+            Assert.DoesNotContain(standIn.Server.Requests, r => r.Route == "/sales/invoices");
+            await SettleAsync(form);
+        });
+    }
+
+    private static string Rows(BillingFormErp form) =>
+        string.Join(",", Lines(form).Select(r => $"{r.Cells["ProductName"].Value}:{r.Cells["Qty"].Value}:{r.Cells["UnitRate"].Value}"));
+
+    /// <summary>Answers the reason prompt (ReasonPromptDialog) with the given text.</summary>
+    private static Ui.Dialog ExpectReason(string title, string reason) => Ui.Expect(title, dlg =>
+    {
+        Ui.Find<TextBox>(dlg).Text = reason;
+        Ui.Button(dlg, "OK").PerformClick();
+    });
+
+    [Fact]
+    public void ASavedInvoiceOpensForEditAndIsSavedAgainWithTheReason()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, 1));
+            await Ui.Until(() => Lines(form).Count == 2 && F<NumericUpDown>(form, "_numPaid").Value == 280, "the invoice lines and payment");
+            Assert.Equal(("Billing (Edit INV-0001)", "Rice 1kg:2:50,Oil 1L:1:180", "280.00", "280.00"),
+                (form.Text, Rows(form), Label(form, "_lblGrandTotal"), F<NumericUpDown>(form, "_numPaid").Value.ToString("0.00")));
+            Assert.Contains("Arun", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+
+            Lines(form)[1].Cells["Qty"].Value = "2";
+            F<NumericUpDown>(form, "_numPaid").Value = 460;
+            Assert.Equal("460.00", Label(form, "_lblGrandTotal"));
+            var reason = ExpectReason("Reason to update bill", "One more oil");
+            var saved = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => reason.Seen && saved.Seen, "the reason and the save");
+            var body = LastBody(standIn, "POST", "/sales/invoices");
+            Assert.Equal((1, "One more oil", 460m), (body["convertFromInvoiceId"]!.GetValue<int>(), body["updateReason"]!.GetValue<string>(), body["paid"]!.GetValue<decimal>()));
+            Assert.Equal(new[] { "1:2:50", "2:2:180" }, body["items"]!.AsArray().Select(i => $"{i!["finishedProductId"]}:{i["qty"]}:{i["unitRate"]}"));
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void APartialReturnCreditsTheReturnedQuantityOfTheBill()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, 1, isPartialReturn: true));
+            await Ui.Until(() => Lines(form).Count == 2, "the returnable lines");
+            Assert.Equal(("Partial return — bill INV-0001", "Save return"), (form.Text, F<Button>(form, "_btnSave").Text));
+            Assert.Equal(new[] { "0", "0" }, Lines(form).Select(r => r.Cells["Qty"].Value?.ToString()));
+
+            Lines(form)[0].Cells["Qty"].Value = "5";
+            Assert.Equal("2", Lines(form)[0].Cells["Qty"].Value?.ToString());
+            Lines(form)[0].Cells["Qty"].Value = "1";
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            var reason = ExpectReason("Partial return — enter reason", "Damaged pack");
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => confirm.Seen && reason.Seen, "the confirmation and the reason");
+            Assert.Contains("Total credit: 50.00", confirm.Message);
+            var done = Ui.ExpectMessage();
+            await Ui.Until(() => done.Seen, "the return message");
+            Assert.Equal("Sales return saved for bill INV-0001.", done.Message);
+            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            Assert.Equal((1, "RETURN", "Damaged pack"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>()));
+            Assert.Equal("11:1:50", $"{body["lines"]![0]!["invoiceLineId"]}:{body["lines"]![0]!["qty"]}:{body["lines"]![0]!["unitRate"]}");
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void ASalesOrderBecomesABillForItsRemainingQuantity()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: false, fromSalesOrderId: 1));
+            await Ui.Until(() => Lines(form).Count == 1 && form.Text != "Billing", "the order line");
+            Assert.Equal(("Billing (from order SO-0001)", "Rice 1kg:2:50"), (form.Text, Rows(form)));
+            Assert.Contains("Bala", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+            F<NumericUpDown>(form, "_numPaid").Value = 100;
+            var saved = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => saved.Seen, "the save");
+            var body = LastBody(standIn, "POST", "/sales/invoices");
+            Assert.Equal((1, 2, 2m), (body["convertSalesOrderId"]!.GetValue<int>(), body["customerId"]!.GetValue<int>(), body["items"]![0]!["qty"]!.GetValue<decimal>()));
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void AB2bOrderBecomesACreditBillMarkedAsB2b()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: false, fromB2bOrderId: 1));
+            await Ui.Until(() => Lines(form).Count == 1 && form.Text != "Billing", "the B2B order line");
+            Assert.Equal(("Billing (from B2B order B2B-0001)", "Oil 1L:4:170", "Deliver Monday"), (form.Text, Rows(form), F<TextBox>(form, "_txtRemarks").Text));
+            Assert.True(F<CheckBox>(form, "_chkCredit").Checked);
+            var credit = Ui.ExpectMessage(DialogResult.Yes);
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => credit.Seen, "the credit question");
+            var saved = Ui.ExpectMessage();
+            await Ui.Until(() => saved.Seen, "the save");
+            var body = LastBody(standIn, "POST", "/sales/invoices");
+            Assert.Equal((1, "B2B", true, 1), (body["convertB2bOrderId"]!.GetValue<int>(), body["saleSource"]!.GetValue<string>(), body["isCredit"]!.GetValue<bool>(), body["customerId"]!.GetValue<int>()));
+            await SettleAsync(form);
+        });
+    }
+
+    private const string PrinterOutput = "/var/spool/cups-pdf/out";
+
+    private static List<string> PrintedFiles() => Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).ToList() : new List<string>();
+
+    /// <summary>
+    /// The text of the first PDF the CUPS queue writes after <paramref name="before"/> that holds
+    /// <paramref name="marker"/> (the queue is shared, other jobs may land meanwhile).
+    /// </summary>
+    private static string PrintedText(List<string> before, string marker)
+    {
+        var seen = new HashSet<string>(before);
+        for (var i = 0; i < 300; i++)
+        {
+            Thread.Sleep(200);
+            foreach (var pdf in Directory.GetFiles(PrinterOutput).Where(f => !seen.Contains(f) && new FileInfo(f).Length > 0))
+            {
+                Thread.Sleep(300);
+                var text = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{pdf}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
+                seen.Add(pdf);
+                if (text.Contains(marker))
+                    return text;
+            }
+        }
+        Assert.Fail("No printed page holds " + marker);
+        return "";
+    }
+
+    /// <summary>Answers the next print preview by printing it once it has drawn its pages, as the user does with its Print button.</summary>
+    private static Ui.Dialog ExpectPreviewPrinted() => Ui.Expect(f => f is PrintPreviewDialog, f =>
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 800 };
+        timer.Tick += (_, _) =>
+        {
+            timer.Dispose();
+            var document = ((PrintPreviewDialog)f).Document;
+            // Mono's preview leaves its own preview controller on the document once it has drawn.
+            document.PrintController = new StandardPrintController();
+            document.Print();
+            f.Close();
+        };
+        timer.Start();
+    });
+
+    private static int BillRows(Form form) => F<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow);
+
+    private static async Task<SalesInvoiceListForm> OpenBillListAsync(StandIn standIn, Action<int>? openBilling = null)
+    {
+        await standIn.SignInAsync("owner", "pw1");
+        var form = new SalesInvoiceListForm(standIn.Api, openBilling: openBilling, openBillingPartialReturn: null);
+        form.Show();
+        await Ui.Until(() => F<DataGridView>(form, "_grid").Columns.Contains("InvoiceNumber") && BillRows(form) == 1, "the bill list");
+        return form;
+    }
+
+    [Fact]
+    public void TheBillListSearchesOpensABillForEditAndDeletesItWithAReason()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var opened = 0;
+            var form = await OpenBillListAsync(standIn, id => opened = id);
+            var grid = F<DataGridView>(form, "_grid");
+            Assert.Equal("INV-0001", grid.Rows[0].Cells["InvoiceNumber"].Value?.ToString());
+            F<TextBox>(form, "_txtBillNo").Text = "INV-0001";
+            await Ui.Until(() => !F<bool>(form, "_reloadInFlight"), "the first load to finish");
+            Ui.Button(form, "Load").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/invoices" && r.Query.TryGetValue("billNo", out var b) && b == "INV-0001"), "the bill number search");
+
+            grid.CurrentCell = grid.Rows[0].Cells["PartyName"];
+            Ui.Invoke(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(grid.Columns["PartyName"].Index, 0));
+            Assert.Equal(1, opened);
+
+            var reason = ExpectReason("Delete bill — enter reason", "Entered twice");
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            F<Button>(form, "_btnDelete").PerformClick();
+            await Ui.Until(() => BillRows(form) == 0, "the list without the deleted bill");
+            Assert.True(reason.Seen && confirm.Seen);
+            Assert.Equal("Entered twice", JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == "DELETE").Body)!["reason"]!.GetValue<string>());
+            Assert.Equal("/sales/invoices/1", standIn.Server.Requests.Last(r => r.Method == "DELETE").Route);
+        });
+    }
+
+    [Fact]
+    public void TheBillListPrintsTheClassicInvoiceToThePrinter()
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillListAsync(standIn);
+            var grid = F<DataGridView>(form, "_grid");
+            grid.CurrentCell = grid.Rows[0].Cells["InvoiceNumber"];
+            F<Button>(form, "_btnPrint").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/invoices/1"), "the invoice fetch");
+            await Task.Delay(1500);
+        });
+        var text = PrintedText(before, "INV-0001");
+        // Mono's print surface is drawn 100/72 larger than the page, so only the left part of the
+        // page is read back.
+        Assert.Contains("Bill to: Arun Stores", text);
+        Assert.Contains("Rice 1kg", text);
+        Assert.Contains("Oil 1L", text);
+    }
+
+    [Fact]
+    public void ARenderedInvoiceTemplatePrintsThroughWebView2()
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var html = "<html><head><style>@page{size:148mm;margin:5mm 5mm 5mm 5mm}</style></head><body><div class='wrap'><h2>Test Traders</h2><p>Invoice INV-0001 for Arun Stores</p><p>Grand total 280.00</p></div></body></html>";
+            var preview = new InvoiceHtmlPreviewForm("Invoice Preview #1", html, "PDF", "A5");
+            preview.Show();
+            await Task.Delay(500);
+            Ui.Button(preview, "Print").PerformClick();
+            await Task.Delay(8000);
+        });
+        // The page comes back from chromium through the PDF queue; its text is not extractable, so
+        // the job is recognised by its title (the file chromium printed).
+        string? job = null;
+        for (var i = 0; i < 150 && job == null; i++)
+        {
+            Thread.Sleep(200);
+            job = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0);
+        }
+        Assert.NotNull(job);
+    }
+
+    private static List<DataGridViewRow> DataRows(DataGridView grid) => grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).ToList();
+
+    [Fact]
+    public void ASalesOrderIsSavedFromTheSameScreenInOrderMode()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: true));
+            Assert.Equal("Sales Order", form.Text);
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Bala");
+            await AddBySearchAsync(form, "RICE1");
+            F<NumericUpDown>(form, "_numCollected").Value = 20;
+            var saved = Ui.ExpectMessage();
+            F<Button>(form, "_btnSave").PerformClick();
+            await Ui.Until(() => saved.Seen, "the order save");
+            var body = LastBody(standIn, "POST", "/sales/orders");
+            Assert.Equal((2, "Bala Mart", 20m, 1m), (body["customerId"]!.GetValue<int>(), body["partyName"]!.GetValue<string>(), body["collectedAmount"]!.GetValue<decimal>(), body["lines"]![0]!["qty"]!.GetValue<decimal>()));
+            await SettleAsync(form);
+        });
+    }
+
+    [Fact]
+    public void TheOrderBookOpensAnOrderToBillOrEditPrintsItAndCancelsItWithAReason()
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var opened = new List<(int, bool)>();
+            var form = new SalesOrderListForm(standIn.Api, openOrder: (id, orderMode) => opened.Add((id, orderMode)));
+            form.Show();
+            var grid = F<DataGridView>(form, "_grid");
+            await Ui.Until(() => grid.Columns.Contains("SalesOrderNumber") && DataRows(grid).Count == 1, "the order book");
+            Assert.Equal("SO-0001", grid.Rows[0].Cells["SalesOrderNumber"].Value?.ToString());
+            Assert.Contains(standIn.Server.Requests, r => r.Route == "/sales/orders" && r.Query.TryGetValue("status", out var st) && st == "Pending");
+            grid.CurrentCell = grid.Rows[0].Cells["SalesOrderNumber"];
+            await Ui.Until(() => F<Button>(form, "_btnConvert").Enabled, "the actions for the open order");
+            F<Button>(form, "_btnConvert").PerformClick();
+            F<Button>(form, "_btnEdit").PerformClick();
+            Assert.Equal(new[] { (1, false), (1, true) }, opened);
+
+            var preview = ExpectPreviewPrinted();
+            F<Button>(form, "_btnPrint").PerformClick();
+            await Ui.Until(() => preview.Seen, "the order preview");
+            await Task.Delay(1500);
+
+            var reason = ExpectReason("Reason to cancel sales order", "Customer called off");
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            F<Button>(form, "_btnCancel").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "DELETE"), "the cancel");
+            Assert.True(reason.Seen && confirm.Seen);
+            var delete = standIn.Server.Requests.Last(r => r.Method == "DELETE");
+            Assert.Equal(("/sales/orders/1", "Customer called off"), (delete.Route, JsonNode.Parse(delete.Body)!["reason"]!.GetValue<string>()));
+        });
+        Assert.Contains("Bill to: Bala Mart", PrintedText(before, "SO-0001"));
+    }
+
+    [Fact]
+    public void ACreditNoteReturnsTheTickedQuantityOfABillFoundByItsNumber()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new CreditNoteForm(standIn.Api);
+            form.Show();
+            F<TextBox>(form, "_txtBillNo").Text = "inv-0001";
+            Ui.Button(form, "Load bill lines").PerformClick();
+            var grid = F<DataGridView>(form, "_lines");
+            await Ui.Until(() => grid.DataSource is System.Data.DataTable { Rows.Count: 2 }, "the bill lines");
+            Assert.Equal(("INV-0001", "Party: Arun Stores"), (F<TextBox>(form, "_txtBillNo").Text, F<Label>(form, "_lblParty").Text));
+            var table = (System.Data.DataTable)grid.DataSource;
+            table.Rows[0]["Include"] = true;
+            table.Rows[0]["ReturnQty"] = 1m;
+            F<TextBox>(form, "_txtReason").Text = "Damaged pack";
+            var done = Ui.ExpectMessage();
+            Ui.Button(form, "Save credit note").PerformClick();
+            await Ui.Until(() => done.Seen, "the credit note message");
+            Assert.StartsWith("Credit note saved:", done.Message);
+            Assert.Contains("Rice 1kg: return 1.00 @ 50.00", done.Message);
+            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            Assert.Equal((1, "RETURN", "Damaged pack", "11:1:50"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>(),
+                $"{body["lines"]![0]!["invoiceLineId"]}:{body["lines"]![0]!["qty"]}:{body["lines"]![0]!["unitRate"]}"));
+        });
+    }
+
+    [Fact]
+    public void ADebitNoteAddsQuantityToABillLine()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new DebitNoteForm(standIn.Api);
+            form.Show();
+            F<TextBox>(form, "_txtBillNo").Text = "1";
+            var reasonMissing = Ui.ExpectMessage();
+            Ui.Button(form, "Load bill lines").PerformClick();
+            var grid = F<DataGridView>(form, "_lines");
+            await Ui.Until(() => grid.DataSource is System.Data.DataTable { Rows.Count: 2 }, "the bill lines");
+            Ui.Button(form, "Save debit note").PerformClick();
+            await Ui.Until(() => reasonMissing.Seen, "the reason message");
+            Assert.Equal("Reason required.", reasonMissing.Message);
+            ((System.Data.DataTable)grid.DataSource).Rows[1]["AdditionalQty"] = 2m;
+            F<TextBox>(form, "_txtReason").Text = "Short billed";
+            var done = Ui.ExpectMessage();
+            Ui.Button(form, "Save debit note").PerformClick();
+            await Ui.Until(() => done.Seen, "the debit note message");
+            Assert.Equal("Debit note saved.", done.Message);
+            var line = LastBody(standIn, "POST", "/sales/debit-notes")["lines"]![0]!;
+            Assert.Equal("12:2:180:2", $"{line["originalInvoiceLineId"]}:{line["qty"]}:{line["unitRate"]}:{line["finishedProductId"]}");
+        });
+    }
+
+    [Fact]
+    public void AnInvoiceIsCancelledWithAFullCreditNote()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new CancelInvoiceForm(standIn.Api);
+            form.Show();
+            F<TextBox>(form, "_txtBillNo").Text = "INV-0001";
+            Ui.Button(form, "Load bill").PerformClick();
+            await Ui.Until(() => F<Label>(form, "_lblInfo").Text.StartsWith("Bill #INV-0001"), "the bill");
+            Assert.Contains("Total 280", F<Label>(form, "_lblInfo").Text);
+            F<TextBox>(form, "_txtReason").Text = "Wrong party";
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            Ui.Button(form, "Cancel invoice").PerformClick();
+            await Ui.Until(() => confirm.Seen, "the confirmation");
+            var done = Ui.ExpectMessage();
+            await Ui.Until(() => done.Seen, "the cancel message");
+            Assert.StartsWith("Invoice cancelled. Credit note:", done.Message);
+            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            Assert.Equal((1, "CANCEL", "Wrong party"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>()));
+        });
+    }
+
+    [Theory]
+    [InlineData(true, "CN-0001", "Rice 1kg")]
+    [InlineData(false, "DN-0001", "Oil 1L")]
+    public void TheNoteReportListsTheNotesAndPrintsTheSelectedOne(bool creditNotes, string number, string product)
+    {
+        using var standIn = new StandIn(Seed);
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new SalesNoteReportForm(standIn.Api, creditNotes);
+            form.Show();
+            var grid = F<DataGridView>(form, "_grid");
+            var numberColumn = creditNotes ? "CreditNoteNumber" : "DebitNoteNumber";
+            await Ui.Until(() => grid.Columns.Contains(numberColumn) && DataRows(grid).Count == 1, "the notes");
+            Assert.Equal(number, grid.Rows[0].Cells[numberColumn].Value?.ToString());
+            grid.CurrentCell = grid.Rows[0].Cells[numberColumn];
+            var lines = F<DataGridView>(form, "_lines");
+            await Ui.Until(() => DataRows(lines).Count == 1, "the note lines");
+            var preview = ExpectPreviewPrinted();
+            F<Button>(form, "_btnPrint").PerformClick();
+            await Ui.Until(() => preview.Seen, "the note preview");
+            await Task.Delay(1500);
+        });
+        Assert.Contains(product, PrintedText(before, number));
+    }
+
+    [Fact]
+    public void TheInvoiceSummaryShowsSaleTypesAndThePartiesOfTheChosenOne()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new InvoiceSummaryForm(standIn.Api);
+            form.Show();
+            Ui.Button(form, "Load").PerformClick();
+            var grids = Ui.All<DataGridView>(form).ToList();
+            await Ui.Until(() => grids.All(g => DataRows(g).Count > 0), "the summary grids");
+            Assert.Contains(standIn.Server.Requests, r => r.Route == "/sales/invoice-summary" && r.Query.ContainsKey("from") && r.Query.ContainsKey("to"));
+            var partyGrid = grids.First(g => g.Columns.Contains("PartyName"));
+            Assert.Equal(new[] { "Arun Stores", "Bala Mart" }, DataRows(partyGrid).Select(r => r.Cells["PartyName"].Value?.ToString()).Where(n => n != "Total").OrderBy(n => n));
+        });
+    }
+
+    [Fact]
+    public void CreditManagementRecordsAPaymentAgainstACustomersCredit()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new CreditManagementForm(standIn.Api);
+            form.Show();
+            DataGridView? grid = null;
+            await Ui.Until(() => (grid = Ui.All<DataGridView>(form).FirstOrDefault(g => g.Columns.Contains("CreditEntryId") && DataRows(g).Count == 1)) != null, "the customer credit");
+            grid!.CurrentCell = grid.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+            var dialog = Ui.Expect("Record payment — customer", dlg =>
+            {
+                var amount = Ui.Find<NumericUpDown>(dlg);
+                Assert.Equal((120m, 120m), (amount.Value, amount.Maximum));
+                amount.Value = 70;
+                Ui.Find<TextBox>(dlg, t => t.Multiline).Text = "Part payment";
+                Ui.Button(dlg, "OK").PerformClick();
+            });
+            var saved = Ui.ExpectMessage();
+            Ui.All<Button>(form).First(b => b.Text == "Edit").PerformClick();
+            await Ui.Until(() => dialog.Seen && saved.Seen, "the payment");
+            var put = standIn.Server.Requests.Last(r => r.Method == "PUT");
+            Assert.Equal("/finance/customer-credits/1", put.Route);
+            var body = JsonNode.Parse(put.Body)!;
+            Assert.Equal((70m, "Part payment"), (body["collectAmount"]!.GetValue<decimal>(), body["reason"]!.GetValue<string>()));
+        });
+    }
+
+    [Fact]
+    public void PaymentInListsPaymentsAndOpensTheRecordScreen()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var adds = 0;
+            var form = new PaymentInListForm(standIn.Api, openAdd: () => adds++);
+            form.Show();
+            var grid = Ui.Find<DataGridView>(form);
+            await Ui.Until(() => grid.Columns.Contains("PaymentNumber") && DataRows(grid).Count == 1, "the payments");
+            Assert.Equal("PI-0001", grid.Rows[0].Cells["PaymentNumber"].Value?.ToString());
+            F<TextBox>(form, "_txtSearch").Text = "Kumar";
+            Ui.Button(form, "Load").PerformClick();
+            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/payment-ins" && r.Query.TryGetValue("search", out var q) && q == "Kumar"), "the search");
+            Ui.Button(form, "Record Payment In").PerformClick();
+            Assert.Equal(1, adds);
+        });
+    }
+
+    [Fact]
+    public void APaymentInIsRecordedAgainstTheDealersOldestBillsFirst()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new RecordPaymentInForm(standIn.Api);
+            form.Show();
+            var party = F<ComboBox>(form, "_cmbParty");
+            await Ui.Until(() => party.Items.Cast<object>().Any(i => i.ToString()!.Contains("Kumar")), "the dealers");
+            SelectParty(party, "Kumar");
+            var grid = F<DataGridView>(form, "_grid");
+            await Ui.Until(() => DataRows(grid).Count == 2, "the outstanding bills");
+            F<NumericUpDown>(form, "_numReceived").Value = 1000;
+            F<NumericUpDown>(form, "_numDiscount").Value = 100;
+            var rows = F<System.Collections.IEnumerable>(form, "_billRows").Cast<object>()
+                .Select(r => (string)r.GetType().GetProperty("InvoiceNumber")!.GetValue(r)! + ":" + r.GetType().GetProperty("AllocatedAmount")!.GetValue(r)).OrderBy(x => x);
+            // 900 net: the older bill (INV-0021, 500) is settled first, the rest goes to INV-0022.
+            Assert.Equal(new[] { "INV-0021:500", "INV-0022:400" }, rows);
+            var saved = Ui.ExpectMessage();
+            Ui.Button(form, "Save").PerformClick();
+            await Ui.Until(() => saved.Seen, "the payment save");
+            var body = LastBody(standIn, "POST", "/sales/payment-ins");
+            Assert.Equal((1, 1000m, 100m), (body["partyId"]!.GetValue<int>(), body["amountReceived"]!.GetValue<decimal>(), body["discount"]!.GetValue<decimal>()));
+        });
+    }
+
+    [Fact]
+    public void PaymentInBillsListTheSettledInvoicesAndPreviewOne()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new PaymentInInvoicesForm(standIn.Api);
+            form.Show();
+            var grid = F<DataGridView>(form, "_grid");
+            await Ui.Until(() => grid.Columns.Contains("PartyName") && DataRows(grid).Count == 1, "the settled bills");
+            Assert.Equal("Kumar Distributors", grid.Rows[0].Cells["PartyName"].Value?.ToString());
+            grid.CurrentCell = grid.Rows[0].Cells["PartyName"];
+            PrintDocument? document = null;
+            var preview = Ui.Expect(f => f is PrintPreviewDialog, f => { document = ((PrintPreviewDialog)f).Document; f.Close(); });
+            F<Button>(form, "_btnPreview").PerformClick();
+            await Ui.Until(() => preview.Seen, "the invoice preview");
+            Assert.Equal("Invoice INV-0001", document!.DocumentName);
+        });
+    }
+}
