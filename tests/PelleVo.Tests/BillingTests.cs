@@ -283,26 +283,25 @@ public class BillingTests
     private static List<string> PrintedFiles() => Directory.Exists(PrinterOutput) ? Directory.GetFiles(PrinterOutput).ToList() : new List<string>();
 
     /// <summary>
-    /// The text of the first PDF the CUPS queue writes after <paramref name="before"/> that holds
-    /// <paramref name="marker"/> (the queue is shared, other jobs may land meanwhile).
+    /// Waits, with the screens still running, for the first PDF the CUPS queue writes after
+    /// <paramref name="before"/> that holds <paramref name="marker"/> (the queue is shared, other
+    /// jobs may land meanwhile), and answers its text.
     /// </summary>
-    private static string PrintedText(List<string> before, string marker)
+    private static async Task<string> PrintedTextAsync(List<string> before, string marker)
     {
         var seen = new HashSet<string>(before);
-        for (var i = 0; i < 300; i++)
+        var found = "";
+        await Ui.Until(() =>
         {
-            Thread.Sleep(200);
-            foreach (var pdf in Directory.GetFiles(PrinterOutput).Where(f => !seen.Contains(f) && new FileInfo(f).Length > 0))
+            foreach (var pdf in Directory.GetFiles(PrinterOutput).Where(f => !seen.Contains(f) && new FileInfo(f).Length > 0 && File.GetLastWriteTimeUtc(f) < DateTime.UtcNow.AddMilliseconds(-300)))
             {
-                Thread.Sleep(300);
-                var text = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{pdf}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
                 seen.Add(pdf);
-                if (text.Contains(marker))
-                    return text;
+                var text = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{pdf}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!.StandardOutput.ReadToEnd();
+                if (text.Contains(marker)) { found = text; return true; }
             }
-        }
-        Assert.Fail("No printed page holds " + marker);
-        return "";
+            return false;
+        }, "a printed page holding " + marker, 60000);
+        return found;
     }
 
     /// <summary>Answers the next print preview by printing it once it has drawn its pages, as the user does with its Print button.</summary>
@@ -366,16 +365,17 @@ public class BillingTests
     {
         using var standIn = new StandIn(Seed);
         var before = PrintedFiles();
+        var text = "";
         Ui.Run(async () =>
         {
             var form = await OpenBillListAsync(standIn);
             var grid = F<DataGridView>(form, "_grid");
             grid.CurrentCell = grid.Rows[0].Cells["InvoiceNumber"];
-            F<Button>(form, "_btnPrint").PerformClick();
-            await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/invoices/1"), "the invoice fetch");
-            await Task.Delay(1500);
+            var print = F<Button>(form, "_btnPrint");
+            await Ui.Until(() => print.Enabled && print.Visible, "the print button for the selected bill");
+            print.PerformClick();
+            text = await PrintedTextAsync(before, "INV-0001");
         });
-        var text = PrintedText(before, "INV-0001");
         // Mono's print surface is drawn 100/72 larger than the page, so only the left part of the
         // page is read back.
         Assert.Contains("Bill to: Arun Stores", text);
@@ -396,17 +396,10 @@ public class BillingTests
             preview.Show();
             await Task.Delay(500);
             Ui.Button(preview, "Print").PerformClick();
-            await Task.Delay(8000);
+            // The page comes back from chromium through the PDF queue; its text is not
+            // extractable, so the job is recognised by its title (the file chromium printed).
+            await Ui.Until(() => Directory.GetFiles(PrinterOutput).Except(before).Any(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0), "the printed template", 60000);
         });
-        // The page comes back from chromium through the PDF queue; its text is not extractable, so
-        // the job is recognised by its title (the file chromium printed).
-        string? job = null;
-        for (var i = 0; i < 150 && job == null; i++)
-        {
-            Thread.Sleep(200);
-            job = Directory.GetFiles(PrinterOutput).Except(before).FirstOrDefault(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0);
-        }
-        Assert.NotNull(job);
     }
 
     private static List<DataGridViewRow> DataRows(DataGridView grid) => grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).ToList();
@@ -455,7 +448,7 @@ public class BillingTests
             var preview = ExpectPreviewPrinted();
             F<Button>(form, "_btnPrint").PerformClick();
             await Ui.Until(() => preview.Seen, "the order preview");
-            await Task.Delay(1500);
+            Assert.Contains("Bill to: Bala Mart", await PrintedTextAsync(before, "SO-0001"));
 
             var reason = ExpectReason("Reason to cancel sales order", "Customer called off");
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
@@ -465,7 +458,6 @@ public class BillingTests
             var delete = standIn.Server.Requests.Last(r => r.Method == "DELETE");
             Assert.Equal(("/sales/orders/1", "Customer called off"), (delete.Route, JsonNode.Parse(delete.Body)!["reason"]!.GetValue<string>()));
         });
-        Assert.Contains("Bill to: Bala Mart", PrintedText(before, "SO-0001"));
     }
 
     [Fact]
@@ -569,12 +561,13 @@ public class BillingTests
             grid.CurrentCell = grid.Rows[0].Cells[numberColumn];
             var lines = F<DataGridView>(form, "_lines");
             await Ui.Until(() => DataRows(lines).Count == 1, "the note lines");
+            var print = F<Button>(form, "_btnPrint");
+            await Ui.Until(() => print.Enabled && print.Visible, "the print button for the selected note");
             var preview = ExpectPreviewPrinted();
-            F<Button>(form, "_btnPrint").PerformClick();
+            print.PerformClick();
             await Ui.Until(() => preview.Seen, "the note preview");
-            await Task.Delay(1500);
+            Assert.Contains(product, await PrintedTextAsync(before, number));
         });
-        Assert.Contains(product, PrintedText(before, number));
     }
 
     [Fact]
@@ -688,10 +681,131 @@ public class BillingTests
             Assert.Equal("Kumar Distributors", grid.Rows[0].Cells["PartyName"].Value?.ToString());
             grid.CurrentCell = grid.Rows[0].Cells["PartyName"];
             PrintDocument? document = null;
+            var previewButton = F<Button>(form, "_btnPreview");
+            await Ui.Until(() => previewButton.Enabled && previewButton.Visible, "the preview button for the selected bill");
             var preview = Ui.Expect(f => f is PrintPreviewDialog, f => { document = ((PrintPreviewDialog)f).Document; f.Close(); });
-            F<Button>(form, "_btnPreview").PerformClick();
+            previewButton.PerformClick();
             await Ui.Until(() => preview.Seen, "the invoice preview");
             Assert.Equal("Invoice INV-0001", document!.DocumentName);
+        });
+    }
+
+    // ---- Rules the jobs rest on ----
+
+    [Fact]
+    public void GstIsSplitAndRoundedWithoutDrift()
+    {
+        var inclusive = GstCalculationHelper.CalculateLine(118m, 9m, 9m, 18m, GstCalculationMode.Inclusive, true);
+        Assert.Equal((100m, 9m, 9m, 118m), (decimal.Round(inclusive.Taxable, 4), decimal.Round(inclusive.Cgst, 4), decimal.Round(inclusive.Sgst, 4), inclusive.LineTotal));
+        var exclusive = GstCalculationHelper.CalculateLine(100m, 9m, 9m, 18m, GstCalculationMode.Exclusive, true);
+        Assert.Equal((100m, 9m, 9m, 118m), (exclusive.Taxable, exclusive.Cgst, exclusive.Sgst, exclusive.LineTotal));
+        var interstate = GstCalculationHelper.CalculateLine(1000m, 9m, 9m, 18m, GstCalculationMode.Exclusive, true, useIgstAmounts: true);
+        Assert.Equal((0m, 180m, 1180m), (interstate.Cgst, interstate.Igst, interstate.LineTotal));
+        var untaxed = GstCalculationHelper.CalculateLine(100m, 9m, 9m, 18m, GstCalculationMode.WithoutGst, true);
+        Assert.Equal((100m, 0m, 100m), (untaxed.Taxable, untaxed.Cgst + untaxed.Sgst + untaxed.Igst, untaxed.LineTotal));
+        var gstOff = GstCalculationHelper.CalculateLine(100m, 9m, 9m, 18m, GstCalculationMode.Exclusive, false);
+        Assert.Equal(100m, gstOff.LineTotal);
+        // 100 inclusive of 5%: 95.2381 taxable and 4.7619 GST split 2.3810 / 2.3809, adding back to 100.
+        var net = GstCalculationHelper.CalculateFromInclusiveNet(100m, 2.5m, 2.5m, true);
+        Assert.Equal((95.2381m, 2.3810m, 2.3809m), (net.Taxable, net.Cgst, net.Sgst));
+        Assert.Equal(100m, net.Taxable + net.Cgst + net.Sgst);
+        Assert.Equal((GstCalculationMode.WithoutGst, "WithoutGst"), (GstCalculationHelper.Parse("Without GST"), GstCalculationHelper.ToApiValue(GstCalculationHelper.Parse("withoutgst"))));
+        Assert.Equal(GstCalculationMode.Inclusive, GstCalculationHelper.Parse(null));
+    }
+
+    [Fact]
+    public void TheScreenRoundsTheGrandTotalAndCountsDistinctProducts()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            await standIn.Api.PutJsonAsync("/settings", new { settings = new { BillingRoundOffGrandTotal = "true" } });
+            await SetPriceAsync(standIn, 50.5m);
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api));
+            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Arun");
+            await AddBySearchAsync(form, "RICE1");
+            await AddBySearchAsync(form, "OIL1");
+            await SettleAsync(form);
+            Lines(form)[0].Cells["Qty"].Value = "2";
+            Lines(form)[1].Cells["Qty"].Value = "2.5";
+            // Two Rice (101.00) and 2.5 Oil (126.25): 227.25 rounds to 227 with -0.25.
+            Assert.Equal(("227.25", "227.00", "-0.25"), (Label(form, "_lblTotal"), Label(form, "_lblGrandTotal"), Label(form, "_lblRoundOff")));
+            Assert.Equal("2/4.5", Label(form, "_lblProductCountSummary"));
+        });
+    }
+
+    [Fact]
+    public void ProductCountsTakeDistinctProductsAndCombosAndSkipEmptyLines()
+    {
+        var (count, qty) = BillProductCountHelper.Compute(new[] { (0, 1, 2m), (0, 1, 1m), (5, 0, 1m), (-3, 0, 2m), (0, 0, 4m), (0, 2, 0m), (0, 5, 1.25m) });
+        // Finished 1 (twice), product 5, combo 3 and finished 5 are four; the line with no product
+        // and the zero quantity line count for nothing.
+        Assert.Equal((4, 7.25m), (count, qty));
+        Assert.Equal("Product count/total: 4/7.25", BillProductCountHelper.FormatDisplay(count, qty));
+        Assert.Equal(("3", "1.2346"), (BillProductCountHelper.FormatQty(3.000m), BillProductCountHelper.FormatQty(1.23456m)));
+    }
+
+    [Fact]
+    public void ABillIsFoundByIdOrExactNumberAndAnUnclearNumberIsRefused()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            await standIn.Api.PostJsonAsync("/sales/invoices", new { InvoiceNumber = "INV-0002", GrandTotal = 90, invoice = new { InvoiceNumber = "INV-0002", InvoiceDate = "2025-02-01", GrandTotal = 90 } });
+            var form = new CancelInvoiceForm(standIn.Api);
+            form.Show();
+            var info = F<Label>(form, "_lblInfo");
+            var billNo = F<TextBox>(form, "_txtBillNo");
+            Ui.Dialog? message = null;
+            async Task<string> Load(string text)
+            {
+                billNo.Text = text;
+                info.Text = "";
+                // One message expectation stays armed until a message box uses it.
+                message ??= Ui.ExpectMessage();
+                Ui.Button(form, "Load bill").PerformClick();
+                await Ui.Until(() => info.Text.Length > 0 || message.Seen, "the lookup of " + text);
+                if (!message.Seen) return info.Text;
+                var shown = message.Message!;
+                message = null;
+                return shown;
+            }
+            Assert.StartsWith("Bill #INV-0002", await Load("inv-0002"));
+            Assert.StartsWith("Bill #INV-0001", await Load("1"));
+            Assert.Equal("Multiple bills match. Use the exact bill number (e.g. INV-0001).", await Load("INV"));
+            Assert.Equal("Enter a bill number or invoice ID.", await Load("  "));
+        });
+    }
+
+    [Fact]
+    public void APaymentSettlesOnlyTheTickedBillsAndNeedsAPositiveNetAmount()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var form = new RecordPaymentInForm(standIn.Api);
+            form.Show();
+            var party = F<ComboBox>(form, "_cmbParty");
+            await Ui.Until(() => party.Items.Cast<object>().Any(i => i.ToString()!.Contains("Kumar")), "the dealers");
+            SelectParty(party, "Kumar");
+            var grid = F<DataGridView>(form, "_grid");
+            await Ui.Until(() => DataRows(grid).Count == 2, "the outstanding bills");
+            var bills = F<System.Collections.IEnumerable>(form, "_billRows").Cast<RecordPaymentInForm.OutstandingBillRow>().ToList();
+            var newer = DataRows(grid).First(r => ((RecordPaymentInForm.OutstandingBillRow)r.DataBoundItem).InvoiceNumber == "INV-0022");
+            newer.Cells["Select"].Value = true;
+            F<NumericUpDown>(form, "_numReceived").Value = 700;
+            Assert.Equal((0m, 600m, 0m), (bills.Single(b => b.InvoiceNumber == "INV-0021").AllocatedAmount, bills.Single(b => b.InvoiceNumber == "INV-0022").AllocatedAmount, bills.Single(b => b.InvoiceNumber == "INV-0022").PendingAfter));
+
+            F<NumericUpDown>(form, "_numReceived").Value = 100;
+            F<NumericUpDown>(form, "_numDiscount").Value = 100;
+            var refused = Ui.ExpectMessage();
+            Ui.Button(form, "Save").PerformClick();
+            await Ui.Until(() => refused.Seen, "the refusal");
+            Assert.Equal("Applied amount after discount must be positive.", refused.Message);
+            Assert.DoesNotContain(standIn.Server.Requests, r => r.Method == "POST" && r.Route == "/sales/payment-ins");
         });
     }
 }

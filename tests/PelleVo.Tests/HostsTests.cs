@@ -83,6 +83,9 @@ public class HostsTests
             grid.DataSource = table;
             var preview = Ui.Expect(f => f is PrintPreviewDialog, f =>
             {
+                // Once Mono's preview has drawn (fast when an earlier preview ran in this
+                // process) it leaves its preview controller on the document.
+                ((PrintPreviewDialog)f).Document.PrintController = new System.Drawing.Printing.StandardPrintController();
                 ((PrintPreviewDialog)f).Document.Print();
                 f.Close();
             });
