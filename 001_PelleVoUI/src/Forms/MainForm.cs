@@ -1857,7 +1857,7 @@ public sealed class MainForm : Form
         if (invoiceId <= 0)
             return;
         var f = new BillingFormErp(_api, invoiceId, orderMode: false, fromSalesOrderId: null, fromB2bOrderId: null,
-            startPartialReturnOnLoad: true);
+            isPartialReturn: true);
         ShowScreenInMain(f, "BILLING");
     }
 
