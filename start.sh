@@ -1,14 +1,11 @@
 #!/usr/bin/env bash
-# Starts the API stand-in on 127.0.0.1:5080 and, once the UI builds as a program, the program
-# against it (under Xvfb when there is no display).
+# Starts the API stand-in on 127.0.0.1:5080 and the program against it (under Xvfb when there is
+# no display).
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build PelleVo.sln -nologo -v q
-exe=001_PelleVoUI/bin/Debug/PelleVo.UI.exe
-if [ ! -f "$exe" ]; then
-    exec mono stubs/ApiStandIn/bin/Debug/ApiStandIn.exe 5080 stubs/ApiStandIn/seed.json
-fi
 mono stubs/ApiStandIn/bin/Debug/ApiStandIn.exe 5080 stubs/ApiStandIn/seed.json &
 standin=$!
 trap 'kill $standin' EXIT
+exe=001_PelleVoUI/bin/Debug/PelleVo.UI.exe
 if [ -n "${DISPLAY:-}" ]; then mono "$exe"; else xvfb-run -a -s "-screen 0 1600x1000x24" mono "$exe"; fi

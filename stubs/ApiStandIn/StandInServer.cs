@@ -127,7 +127,7 @@ public sealed class StandInServer : IDisposable
 
         if (method == "POST" && route.Equals("/auth/login", StringComparison.OrdinalIgnoreCase))
             return Login(ParseObject(body));
-        if (!PublicRoutes.Contains(route, StringComparer.OrdinalIgnoreCase) && session == null)
+        if (!PublicRoutes.Concat(SeedList("publicRoutes")).Contains(route, StringComparer.OrdinalIgnoreCase) && session == null)
             return Fail(401, "Your session has ended. Please sign in again.");
         if (session != null && session.SelectionOnly && !route.Equals("/auth/select-business", StringComparison.OrdinalIgnoreCase))
             return Fail(401, "Choose a business first.");
@@ -294,7 +294,7 @@ public sealed class StandInServer : IDisposable
         {
             if (doc is not JsonArray list)
                 return Ok(doc?.DeepClone());
-            if (BareLists().Contains(route, StringComparer.OrdinalIgnoreCase))
+            if (SeedList("bareLists").Contains(route, StringComparer.OrdinalIgnoreCase))
                 return Ok(Page(list, new(query) { ["page"] = "1", ["pageSize"] = "0" })["items"]!.DeepClone());
             return Ok(Page(list, query));
         }
@@ -389,8 +389,11 @@ public sealed class StandInServer : IDisposable
         return reply;
     }
 
-    /// <summary>Routes whose callers read the list itself, not a page of it (seed "bareLists").</summary>
-    private IEnumerable<string> BareLists() => (_seed["bareLists"] as JsonArray ?? new JsonArray()).Select(n => n?.ToString() ?? "");
+    /// <summary>
+    /// A list of routes in the seed: "bareLists" (callers read the list itself, not a page of it)
+    /// or "publicRoutes" (answered without a token, like a catalogue read from another host).
+    /// </summary>
+    private IEnumerable<string> SeedList(string name) => (_seed[name] as JsonArray ?? new JsonArray()).Select(n => n?.ToString() ?? "");
 
     /// <summary>
     /// A write the server files under another route (seed "aliases", e.g.

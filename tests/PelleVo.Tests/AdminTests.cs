@@ -377,8 +377,8 @@ public class AdminTests
     }
 
     /// <summary>
-    /// The setting sends the catalogue request to this machine; the stand-in refuses it (no bearer
-    /// token, and it pages lists), so the screen reports that it could not load.
+    /// The setting sends the catalogue request to this machine, which answers it without a token;
+    /// the products show as cards in their display order.
     /// </summary>
     [Fact]
     public void SoftwareProductsReadTheCatalogueFromTheConfiguredServer()
@@ -386,21 +386,11 @@ public class AdminTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            AppConfiguration.SetSoftwareProductsBaseUrlForTests(standIn.BaseUrl + "?route=/shopAPI/");
-            try
-            {
-                var failed = Ui.ExpectMessage();
-                var form = new SoftwareProductsForm();
-                form.Show();
-                await Ui.Until(() => failed.Seen, "the load result");
-                Assert.Contains(standIn.Server.Requests, r => r.Method == "GET" && r.Route == "/shopAPI/software-products.php?all=1");
-                Assert.StartsWith("Unable to load DorreVia software products.", failed.Message);
-            }
-            finally
-            {
-                AppConfiguration.ReloadCachedSettings();
-                AppConfiguration.SetApiBaseUrlForTests(standIn.BaseUrl);
-            }
+            var form = new SoftwareProductsForm();
+            form.Show();
+            await Ui.Until(() => Ui.All<Label>(form).Any(l => l.Text == "2 products from storefront.example"), "the catalogue");
+            var names = Ui.All<Label>(form).Select(l => l.Text).Where(t => t is "Storefront" or "Billing Mobile").ToList();
+            Assert.Equal(new[] { "Storefront", "Billing Mobile" }, names);
         });
     }
 

@@ -30,6 +30,7 @@ public sealed class StandIn : IDisposable
         Server.Start();
         BaseUrl = $"http://127.0.0.1:{port}/index.php";
         AppConfiguration.SetApiBaseUrlForTests(BaseUrl);
+        AppConfiguration.SetSoftwareProductsBaseUrlForTests(BaseUrl + "?route=/shopAPI/");
         Api = new DorreViaApiClient();
     }
 

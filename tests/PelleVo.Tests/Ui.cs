@@ -46,8 +46,21 @@ public static class Ui
                     form.Dispose();
             }
         }, null);
-        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "The UI test did not finish in time.");
+        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "The UI test did not finish in time; open windows: "
+            + string.Join(", ", Application.OpenForms.Cast<Form>().ToList().Select(f => $"{f.GetType().Name} \"{f.Text}\"")));
         done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Shows the main window at a desktop's size, as its Maximized state does under a window
+    /// manager; Xvfb has none, and Mono lays screens out in a 300-pixel window recursively until
+    /// the stack runs out.
+    /// </summary>
+    public static void ShowMain(Form main)
+    {
+        main.WindowState = FormWindowState.Normal;
+        main.Bounds = new Rectangle(0, 0, 1560, 960);
+        main.Show();
     }
 
     /// <summary>Waits, letting the message loop run, until the condition holds.</summary>
