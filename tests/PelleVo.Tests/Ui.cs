@@ -46,9 +46,21 @@ public static class Ui
                     form.Dispose();
             }
         }, null);
-        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "The UI test did not finish in time; open windows: "
-            + string.Join(", ", Application.OpenForms.Cast<Form>().ToList().Select(f => $"{f.GetType().Name} \"{f.Text}\"")));
+        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "The UI test did not finish in time; open windows: " + OpenWindows());
         done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>The open windows, read from the test thread while the UI thread may still change them.</summary>
+    private static string OpenWindows()
+    {
+        try
+        {
+            return string.Join(", ", Application.OpenForms.Cast<Form>().ToList().Select(f => $"{f.GetType().Name} \"{f.Text}\""));
+        }
+        catch (InvalidOperationException)
+        {
+            return "(changing)";
+        }
     }
 
     /// <summary>
