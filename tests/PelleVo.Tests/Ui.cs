@@ -146,6 +146,9 @@ public static class Ui
     {
         if (!window.Modal || window.IsDisposed)
             return true;
+        // Given again: Mono's modal loop can miss a result set while the window was still settling.
+        if (window.Visible && window.DialogResult != DialogResult.None)
+            window.DialogResult = window.DialogResult;
         foreach (var shown in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f != window))
             shown.Invalidate();
         return false;
