@@ -21,9 +21,6 @@ public class AdminTests
 
     private static int Rows(Form form) => Grid(form).Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow);
 
-    private static JsonNode Body(StandIn standIn, string method, string route) =>
-        JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!;
-
     private static bool Got(StandIn standIn, string method, string route) =>
         standIn.Server.Requests.Any(r => r.Method == method && r.Route == route);
 
@@ -31,14 +28,7 @@ public class AdminTests
     private static async Task SignInAsPowerUserAsync(StandIn standIn)
     {
         await standIn.SignInAsync("owner", "pw1");
-        MakePowerUser();
-    }
-
-    private static void MakePowerUser()
-    {
-        var user = JsonNode.Parse(SessionContext.Bootstrap!.User!.Value.GetRawText())!.AsObject();
-        user["IsPowerUser"] = true;
-        SessionContext.Bootstrap.User = JsonDocument.Parse(user.ToJsonString()).RootElement;
+        StandIn.MakePowerUser();
     }
 
     /// <summary>Signs in a user of several businesses and opens the first, as the login form does.</summary>
@@ -50,7 +40,7 @@ public class AdminTests
         Assert.True(ok, message);
         SessionContext.BearerToken = result!.Token;
         SessionContext.Bootstrap = result.Bootstrap;
-        MakePowerUser();
+        StandIn.MakePowerUser();
     }
 
     private static Form Internal(string typeName, DorreViaApiClient api) =>
@@ -75,7 +65,7 @@ public class AdminTests
             Ui.Button(form, "Add user...").PerformClick();
             await Ui.Until(() => Rows(form) == 3, "the added user");
             Assert.Equal("Username is required.", required.Message);
-            var added = Body(standIn, "POST", "/admin/users");
+            var added = standIn.Body("POST", "/admin/users");
             Assert.Equal(("ravi", "ravi@example.com", 2, "secret1", 0),
                 (added["username"]!.GetValue<string>(), added["email"]!.GetValue<string>(), added["roleId"]!.GetValue<int>(), added["password"]!.GetValue<string>(), added["id"]!.GetValue<int>()));
 
@@ -85,7 +75,7 @@ public class AdminTests
             Ui.Expect("Edit user", dlg => _ = EditUser(dlg, d => saved = d));
             Ui.Key(grid, Keys.F2);
             await Ui.Until(() => saved?.Seen == true, "the saved edit");
-            var edited = Body(standIn, "POST", "/admin/users");
+            var edited = standIn.Body("POST", "/admin/users");
             Assert.Equal((3, "clerk", "Kumar K", 2), (edited["id"]!.GetValue<int>(), edited["username"]!.GetValue<string>(), edited["displayName"]!.GetValue<string>(), edited["roleId"]!.GetValue<int>()));
             Assert.Null(edited["password"]);
         });
@@ -134,7 +124,7 @@ public class AdminTests
             Ui.Button(roles, "Screen permissions...").PerformClick();
             var screens = Application.OpenForms.OfType<RolePermissionsForm>().Single();
             await SaveCashierAccess(screens, "USERS", "permissions");
-            var saved = Body(standIn, "PUT", "/admin/roles/2/permissions")["items"]!.AsArray();
+            var saved = standIn.Body("PUT", "/admin/roles/2/permissions")["items"]!.AsArray();
             Assert.Equal(("USERS", true, false), (saved[1]!["ScreenCode"]!.GetValue<string>(), saved[1]!["CanRead"]!.GetValue<bool>(), saved[1]!["CanWrite"]!.GetValue<bool>()));
             Assert.True(saved[0]!["CanWrite"]!.GetValue<bool>());
 
@@ -206,7 +196,7 @@ public class AdminTests
             });
             ClickCell(Grid(form), GridActionColumnHelper.ColApprove, 0);
             await Ui.Until(() => approvedMessage?.Seen == true, "the approval");
-            var approved = Body(standIn, "POST", "/admin/registration-resolve");
+            var approved = standIn.Body("POST", "/admin/registration-resolve");
             Assert.Equal((1, true, 2), (approved["registrationRequestId"]!.GetValue<int>(), approved["approve"]!.GetValue<bool>(), approved["roleId"]!.GetValue<int>()));
 
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
@@ -214,7 +204,7 @@ public class AdminTests
             var rejectedMessage = Ui.ExpectMessage();
             await Ui.Until(() => rejectedMessage.Seen, "the rejection");
             Assert.Equal("Reject “meena”?", confirm.Message);
-            var rejected = Body(standIn, "POST", "/admin/registration-resolve");
+            var rejected = standIn.Body("POST", "/admin/registration-resolve");
             Assert.Equal((2, false), (rejected["registrationRequestId"]!.GetValue<int>(), rejected["approve"]!.GetValue<bool>()));
         });
     }
@@ -239,7 +229,7 @@ public class AdminTests
             var approvedMessage = Ui.ExpectMessage();
             ClickCell(Grid(form), GridActionColumnHelper.ColApprove, 0);
             await Ui.Until(() => approvedMessage.Seen, "the approval");
-            var approved = Body(standIn, "POST", "/admin/business-registration-resolve");
+            var approved = standIn.Body("POST", "/admin/business-registration-resolve");
             Assert.Equal((1, true, 5, 1, 2), (approved["registrationRequestId"]!.GetValue<int>(), approved["approve"]!.GetValue<bool>(),
                 approved["maxUsers"]!.GetValue<int>(), approved["sourceBusinessRoleId"]!.GetValue<int>(), approved["sourceUserRoleId"]!.GetValue<int>()));
 
@@ -247,7 +237,7 @@ public class AdminTests
             ClickCell(Grid(form), GridActionColumnHelper.ColReject, 1);
             var rejectedMessage = Ui.ExpectMessage();
             await Ui.Until(() => rejectedMessage.Seen, "the rejection");
-            Assert.False(Body(standIn, "POST", "/admin/business-registration-resolve")["approve"]!.GetValue<bool>());
+            Assert.False(standIn.Body("POST", "/admin/business-registration-resolve")["approve"]!.GetValue<bool>());
         });
     }
 
@@ -454,7 +444,7 @@ public class AdminTests
             await Ui.Until(() => Rows(form) == 3, "the alerts");
             Ui.Button(form, "Mark all as read").PerformClick();
             await Ui.Until(() => Got(standIn, "POST", "/notifications/mark-read"), "the mark-read call");
-            Assert.Equal(new[] { 1L, 3L }, Body(standIn, "POST", "/notifications/mark-read")["notificationIds"]!.AsArray().Select(n => n!.GetValue<long>()));
+            Assert.Equal(new[] { 1L, 3L }, standIn.Body("POST", "/notifications/mark-read")["notificationIds"]!.AsArray().Select(n => n!.GetValue<long>()));
         });
     }
 
@@ -478,7 +468,7 @@ public class AdminTests
             var saved = Ui.ExpectMessage();
             Ui.Button(profile, "Save").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved profile");
-            var put = Body(standIn, "PUT", "/auth/profile");
+            var put = standIn.Body("PUT", "/auth/profile");
             Assert.Equal(("owner", "boss@example.com", "9000000009"), (put["Username"]!.GetValue<string>(), put["Email"]!.GetValue<string>(), put["Mobile"]!.GetValue<string>()));
             Assert.True(Got(standIn, "GET", "/auth/me"));
 
@@ -496,7 +486,7 @@ public class AdminTests
             var changed = Ui.ExpectMessage();
             Ui.Button(password, "Update password").PerformClick();
             await Ui.Until(() => changed.Seen, "the change");
-            var sent = Body(standIn, "POST", "/auth/change-password");
+            var sent = standIn.Body("POST", "/auth/change-password");
             Assert.Equal(("pw1", "newpass1"), (sent["currentPassword"]!.GetValue<string>(), sent["newPassword"]!.GetValue<string>()));
         });
     }
@@ -537,7 +527,7 @@ public class AdminTests
             grid.CurrentCell = grid.Rows[1].Cells["BranchName"];
             Ui.Button(form, "Switch to branch").PerformClick();
             await Ui.Until(() => host.Token != null, "the new session");
-            Assert.Equal(2, Body(standIn, "POST", "/auth/select-branch")["BranchId"]!.GetValue<int>());
+            Assert.Equal(2, standIn.Body("POST", "/auth/select-branch")["BranchId"]!.GetValue<int>());
             Assert.Equal("Town", host.Bootstrap!.Branch!.Value.GetProperty("BranchName").GetString());
         });
     }
@@ -622,7 +612,7 @@ public class AdminTests
             Ui.Button(form, "Copy configuration").PerformClick();
             var done = Ui.ExpectMessage();
             await Ui.Until(() => done.Seen, "the copy result");
-            var body = Body(standIn, "POST", "/admin/copy-business-configuration");
+            var body = standIn.Body("POST", "/admin/copy-business-configuration");
             Assert.Equal((1, 2, true, false, true), (body["sourceBusinessId"]!.GetValue<int>(), body["destBusinessId"]!.GetValue<int>(),
                 body["copySettings"]!.GetValue<bool>(), body["copyThemes"]!.GetValue<bool>(), body["copyRoles"]!.GetValue<bool>()));
         });
@@ -648,7 +638,7 @@ public class AdminTests
             copy.PerformClick();
             var done = Ui.ExpectMessage();
             await Ui.Until(() => done.Seen, "the copy result");
-            var body = Body(standIn, "POST", "/admin/copy-products");
+            var body = standIn.Body("POST", "/admin/copy-products");
             Assert.Equal((1, 2, "match_source"), (body["sourceBusinessId"]!.GetValue<int>(), body["destBusinessId"]!.GetValue<int>(), body["categoryMapping"]!.GetValue<string>()));
             var product = body["productIds"]!.AsArray().Single()!;
             Assert.Equal((2, "finished"), (product["id"]!.GetValue<int>(), product["sourceKind"]!.GetValue<string>()));
@@ -706,7 +696,7 @@ public class AdminTests
             var done = Ui.ExpectMessage();
             Ui.Button(form, "Generate invoice").PerformClick();
             await Ui.Until(() => done.Seen, "the generated invoice");
-            var body = Body(standIn, "POST", "/admin/bill-charges/invoices");
+            var body = standIn.Body("POST", "/admin/bill-charges/invoices");
             Assert.Equal((2, "2024-06-30", "2024-07-31"), (body["businessId"]!.GetValue<int>(), body["periodFrom"]!.GetValue<string>(), body["periodTo"]!.GetValue<string>()));
             Assert.StartsWith("Invoice ", done.Message);
         });

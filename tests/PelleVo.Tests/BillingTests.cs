@@ -12,12 +12,8 @@ public class BillingTests
 {
     private const string Seed = "seeds/billing.json";
 
-    /// <summary>A control the screen keeps in a private field (the real control the user drives).</summary>
-    private static T F<T>(object form, string name) =>
-        (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
     private static List<DataGridViewRow> Lines(BillingFormErp form) =>
-        F<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>()
+        Ui.Field<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>()
             .Where(r => !r.IsNewRow && !string.IsNullOrEmpty(r.Cells["ProductName"].Value?.ToString())).ToList();
 
     private static bool Priced(DataGridViewRow row) => decimal.TryParse(row.Cells["UnitRate"].Value?.ToString(), out var rate) && rate > 0;
@@ -27,7 +23,7 @@ public class BillingTests
         await standIn.SignInAsync("owner", "pw1");
         var form = create?.Invoke() ?? new BillingFormErp(standIn.Api);
         form.Show();
-        await Ui.Until(() => F<ComboBox>(form, "_cmbCustomer").Items.Count == 2 && F<System.Collections.IList>(form, "_productAll").Count == 3, "the parties and products");
+        await Ui.Until(() => Ui.Field<ComboBox>(form, "_cmbCustomer").Items.Count == 2 && Ui.Field<System.Collections.IList>(form, "_productAll").Count == 3, "the parties and products");
         return form;
     }
 
@@ -37,7 +33,7 @@ public class BillingTests
     private static async Task AddBySearchAsync(BillingFormErp form, string text)
     {
         var before = Lines(form).Count;
-        var search = F<TextBox>(form, "_txtItemSearch");
+        var search = Ui.Field<TextBox>(form, "_txtItemSearch");
         search.Text = text;
         Ui.Key(search, Keys.Enter);
         await Ui.Until(() => Lines(form).Count > before && Priced(Lines(form).Last()), "the priced line for " + text);
@@ -46,17 +42,14 @@ public class BillingTests
     private static Task SetPriceAsync(StandIn standIn, decimal price) =>
         standIn.Api.PutJsonAsync("/pricing/options", new { options = new[] { new { key = "std", label = "Standard", price } } });
 
-    private static string Label(BillingFormErp form, string field) => F<Label>(form, field).Text;
+    private static string Label(BillingFormErp form, string field) => Ui.Field<Label>(form, field).Text;
 
     /// <summary>Moves focus off the search box and lets the form settle, as a user clicking the grid does.</summary>
     private static async Task SettleAsync(BillingFormErp form)
     {
-        F<DataGridView>(form, "_grid").Focus();
+        Ui.Field<DataGridView>(form, "_grid").Focus();
         await Task.Delay(200);
     }
-
-    private static JsonObject LastBody(StandIn standIn, string method, string route) =>
-        JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!.AsObject();
 
     [Fact]
     public void ASaleWithSeveralLinesGstDiscountAndChargesIsSavedWithTheShownTotals()
@@ -65,13 +58,13 @@ public class BillingTests
         Ui.Run(async () =>
         {
             var form = await OpenBillingAsync(standIn);
-            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Arun");
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Arun");
             await AddBySearchAsync(form, "RICE1");
             await SetPriceAsync(standIn, 180m);
             await AddBySearchAsync(form, "8901000000028");
             await SetPriceAsync(standIn, 40m);
             // Typing in the search box filters the category catalog; the tile is then clicked.
-            F<TextBox>(form, "_txtItemSearch").Text = "Neem";
+            Ui.Field<TextBox>(form, "_txtItemSearch").Text = "Neem";
             Panel? tile = null;
             await Ui.Until(() => (tile = Ui.All<Panel>(form).FirstOrDefault(p => p.Tag is BillingCategoryCatalogHost.ProductTile t && t.ProductName == "Neem Soap")) != null, "the catalog tile");
             Ui.Invoke(tile!, "OnClick", EventArgs.Empty);
@@ -81,23 +74,23 @@ public class BillingTests
             Assert.Equal(new[] { "Rice 1kg:2:50", "Oil 1L:1:180", "Neem Soap:1:40" },
                 Lines(form).Select(r => $"{r.Cells["ProductName"].Value}:{r.Cells["Qty"].Value}:{r.Cells["UnitRate"].Value}"));
 
-            F<ComboBox>(form, "_cmbDiscountMode").SelectedItem = "%";
-            F<NumericUpDown>(form, "_numDiscount").Value = 10;
-            F<ComboBox>(form, "_cmbPay").SelectedIndex = 1;
-            F<ComboBox>(form, "_cmbShippingMode").SelectedIndex = 1;
-            F<NumericUpDown>(form, "_numShippingAmount").Value = 30;
+            Ui.Field<ComboBox>(form, "_cmbDiscountMode").SelectedItem = "%";
+            Ui.Field<NumericUpDown>(form, "_numDiscount").Value = 10;
+            Ui.Field<ComboBox>(form, "_cmbPay").SelectedIndex = 1;
+            Ui.Field<ComboBox>(form, "_cmbShippingMode").SelectedIndex = 1;
+            Ui.Field<NumericUpDown>(form, "_numShippingAmount").Value = 30;
             // Inclusive: 320 less 10% = 288, Card fee 2% = 5.76, shipping 30.
             Assert.Equal(("320.00", "288.00", "323.76"), (Label(form, "_lblTotal"), Label(form, "_lblAfterDiscount"), Label(form, "_lblGrandTotal")));
-            F<RadioButton>(form, "_rbGstExclusive").Checked = true;
+            Ui.Field<RadioButton>(form, "_rbGstExclusive").Checked = true;
             // Exclusive: taxable 320 less 32 = 288, tax 4.50 + 29.16 + 6.48, fee 2% of 328.14, shipping 30.
             Assert.Equal(("288.00", "20.07", "328.14", "364.70"), (Label(form, "_lblTaxable"), Label(form, "_lblCgst"), Label(form, "_lblAfterDiscount"), Label(form, "_lblGrandTotal")));
 
-            F<NumericUpDown>(form, "_numPaid").Value = 364.70m;
+            Ui.Field<NumericUpDown>(form, "_numPaid").Value = 364.70m;
             var saved = Ui.ExpectMessage();
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => saved.Seen, "the save message");
             Assert.Equal("Saved.", saved.Message);
-            var body = LastBody(standIn, "POST", "/sales/invoices");
+            var body = standIn.Body("POST", "/sales/invoices");
             Assert.Equal((364.70m, false), (body["paid"]!.GetValue<decimal>(), body["isCredit"]!.GetValue<bool>()));
             Assert.Equal((1, "Card", "Exclusive", "Charge", 30m, 32m),
                 (body["customerId"]!.GetValue<int>(), body["payment"]!.GetValue<string>(), body["gstCalculationMode"]!.GetValue<string>(),
@@ -117,21 +110,21 @@ public class BillingTests
         Ui.Run(async () =>
         {
             var form = await OpenBillingAsync(standIn);
-            var tabs = F<TabControl>(form, "_tabsBills");
-            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Bala");
+            var tabs = Ui.Field<TabControl>(form, "_tabsBills");
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Bala");
             await AddBySearchAsync(form, "RICE1");
-            F<Button>(form, "_btnNewBill").PerformClick();
+            Ui.Field<Button>(form, "_btnNewBill").PerformClick();
             Assert.Equal((2, ""), (tabs.TabCount, Names(form)));
             await AddBySearchAsync(form, "OIL1");
             tabs.SelectedIndex = 0;
             Assert.Equal("Rice 1kg", Names(form));
-            Assert.Contains("Bala", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+            Assert.Contains("Bala", Ui.Field<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
             tabs.SelectedIndex = 1;
             Assert.Equal("Oil 1L", Names(form));
 
-            F<Button>(form, "_btnBillHold").PerformClick();
+            Ui.Field<Button>(form, "_btnBillHold").PerformClick();
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "POST" && r.Route == "/sales/holds") && Names(form) == "", "the hold");
-            var hold = LastBody(standIn, "POST", "/sales/holds");
+            var hold = standIn.Body("POST", "/sales/holds");
             Assert.Equal("Oil 1L", hold["payload"]!["lines"]![0]!["productName"]!.GetValue<string>());
 
             var recall = Ui.Expect("Recall hold bill", dlg =>
@@ -139,7 +132,7 @@ public class BillingTests
                 var grid = Ui.Find<DataGridView>(dlg);
                 Ui.Invoke(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 0));
             });
-            F<Button>(form, "_btnRecall").PerformClick();
+            Ui.Field<Button>(form, "_btnRecall").PerformClick();
             await Ui.Until(() => recall.Seen && tabs.TabCount == 3 && Names(form) == "Oil 1L", "the recalled bill in a new tab");
             Assert.Equal(2, tabs.SelectedIndex);
             await SettleAsync(form);
@@ -154,17 +147,17 @@ public class BillingTests
         {
             var form = await OpenBillingAsync(standIn);
             await AddBySearchAsync(form, "RICE1");
-            F<ComboBox>(form, "_cmbCustomer").SelectedIndex = -1;
+            Ui.Field<ComboBox>(form, "_cmbCustomer").SelectedIndex = -1;
             var noParty = Ui.ExpectMessage();
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => noParty.Seen, "the party message");
             Assert.Equal("Select a valid customer.", noParty.Message);
 
-            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Arun");
-            F<DataGridView>(form, "_grid").Rows.Remove(Lines(form)[0]);
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Arun");
+            Ui.Field<DataGridView>(form, "_grid").Rows.Remove(Lines(form)[0]);
             await Task.Delay(800);
             var noLines = Ui.ExpectMessage();
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => noLines.Seen, "the empty bill message");
             Assert.Equal("Add at least one product before saving.", noLines.Message);
             Assert.DoesNotContain(standIn.Server.Requests, r => r.Route == "/sales/invoices");
@@ -189,19 +182,19 @@ public class BillingTests
         Ui.Run(async () =>
         {
             var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, 1));
-            await Ui.Until(() => Lines(form).Count == 2 && F<NumericUpDown>(form, "_numPaid").Value == 280, "the invoice lines and payment");
+            await Ui.Until(() => Lines(form).Count == 2 && Ui.Field<NumericUpDown>(form, "_numPaid").Value == 280, "the invoice lines and payment");
             Assert.Equal(("Billing (Edit INV-0001)", "Rice 1kg:2:50,Oil 1L:1:180", "280.00", "280.00"),
-                (form.Text, Rows(form), Label(form, "_lblGrandTotal"), F<NumericUpDown>(form, "_numPaid").Value.ToString("0.00")));
-            Assert.Contains("Arun", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+                (form.Text, Rows(form), Label(form, "_lblGrandTotal"), Ui.Field<NumericUpDown>(form, "_numPaid").Value.ToString("0.00")));
+            Assert.Contains("Arun", Ui.Field<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
 
             Lines(form)[1].Cells["Qty"].Value = "2";
-            F<NumericUpDown>(form, "_numPaid").Value = 460;
+            Ui.Field<NumericUpDown>(form, "_numPaid").Value = 460;
             Assert.Equal("460.00", Label(form, "_lblGrandTotal"));
             var reason = ExpectReason("Reason to update bill", "One more oil");
             var saved = Ui.ExpectMessage();
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => reason.Seen && saved.Seen, "the reason and the save");
-            var body = LastBody(standIn, "POST", "/sales/invoices");
+            var body = standIn.Body("POST", "/sales/invoices");
             Assert.Equal((1, "One more oil", 460m), (body["convertFromInvoiceId"]!.GetValue<int>(), body["updateReason"]!.GetValue<string>(), body["paid"]!.GetValue<decimal>()));
             Assert.Equal(new[] { "1:2:50", "2:2:180" }, body["items"]!.AsArray().Select(i => $"{i!["finishedProductId"]}:{i["qty"]}:{i["unitRate"]}"));
             await SettleAsync(form);
@@ -216,7 +209,7 @@ public class BillingTests
         {
             var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, 1, isPartialReturn: true));
             await Ui.Until(() => Lines(form).Count == 2, "the returnable lines");
-            Assert.Equal(("Partial return — bill INV-0001", "Save return"), (form.Text, F<Button>(form, "_btnSave").Text));
+            Assert.Equal(("Partial return — bill INV-0001", "Save return"), (form.Text, Ui.Field<Button>(form, "_btnSave").Text));
             Assert.Equal(new[] { "0", "0" }, Lines(form).Select(r => r.Cells["Qty"].Value?.ToString()));
 
             Lines(form)[0].Cells["Qty"].Value = "5";
@@ -224,13 +217,13 @@ public class BillingTests
             Lines(form)[0].Cells["Qty"].Value = "1";
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
             var reason = ExpectReason("Partial return — enter reason", "Damaged pack");
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => confirm.Seen && reason.Seen, "the confirmation and the reason");
             Assert.Contains("Total credit: 50.00", confirm.Message);
             var done = Ui.ExpectMessage();
             await Ui.Until(() => done.Seen, "the return message");
             Assert.Equal("Sales return saved for bill INV-0001.", done.Message);
-            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            var body = standIn.Body("POST", "/sales/credit-notes/from-invoice");
             Assert.Equal((1, "RETURN", "Damaged pack"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>()));
             Assert.Equal("11:1:50", $"{body["lines"]![0]!["invoiceLineId"]}:{body["lines"]![0]!["qty"]}:{body["lines"]![0]!["unitRate"]}");
             await SettleAsync(form);
@@ -246,12 +239,12 @@ public class BillingTests
             var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: false, fromSalesOrderId: 1));
             await Ui.Until(() => Lines(form).Count == 1 && form.Text != "Billing", "the order line");
             Assert.Equal(("Billing (from order SO-0001)", "Rice 1kg:2:50"), (form.Text, Rows(form)));
-            Assert.Contains("Bala", F<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
-            F<NumericUpDown>(form, "_numPaid").Value = 100;
+            Assert.Contains("Bala", Ui.Field<ComboBox>(form, "_cmbCustomer").SelectedItem!.ToString());
+            Ui.Field<NumericUpDown>(form, "_numPaid").Value = 100;
             var saved = Ui.ExpectMessage();
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => saved.Seen, "the save");
-            var body = LastBody(standIn, "POST", "/sales/invoices");
+            var body = standIn.Body("POST", "/sales/invoices");
             Assert.Equal((1, 2, 2m), (body["convertSalesOrderId"]!.GetValue<int>(), body["customerId"]!.GetValue<int>(), body["items"]![0]!["qty"]!.GetValue<decimal>()));
             await SettleAsync(form);
         });
@@ -265,14 +258,14 @@ public class BillingTests
         {
             var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: false, fromB2bOrderId: 1));
             await Ui.Until(() => Lines(form).Count == 1 && form.Text != "Billing", "the B2B order line");
-            Assert.Equal(("Billing (from B2B order B2B-0001)", "Oil 1L:4:170", "Deliver Monday"), (form.Text, Rows(form), F<TextBox>(form, "_txtRemarks").Text));
-            Assert.True(F<CheckBox>(form, "_chkCredit").Checked);
+            Assert.Equal(("Billing (from B2B order B2B-0001)", "Oil 1L:4:170", "Deliver Monday"), (form.Text, Rows(form), Ui.Field<TextBox>(form, "_txtRemarks").Text));
+            Assert.True(Ui.Field<CheckBox>(form, "_chkCredit").Checked);
             var credit = Ui.ExpectMessage(DialogResult.Yes);
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => credit.Seen, "the credit question");
             var saved = Ui.ExpectMessage();
             await Ui.Until(() => saved.Seen, "the save");
-            var body = LastBody(standIn, "POST", "/sales/invoices");
+            var body = standIn.Body("POST", "/sales/invoices");
             Assert.Equal((1, "B2B", true, 1), (body["convertB2bOrderId"]!.GetValue<int>(), body["saleSource"]!.GetValue<string>(), body["isCredit"]!.GetValue<bool>(), body["customerId"]!.GetValue<int>()));
             await SettleAsync(form);
         });
@@ -320,14 +313,14 @@ public class BillingTests
         timer.Start();
     });
 
-    private static int BillRows(Form form) => F<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow);
+    private static int BillRows(Form form) => Ui.Field<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow);
 
     private static async Task<SalesInvoiceListForm> OpenBillListAsync(StandIn standIn, Action<int>? openBilling = null)
     {
         await standIn.SignInAsync("owner", "pw1");
         var form = new SalesInvoiceListForm(standIn.Api, openBilling: openBilling, openBillingPartialReturn: null);
         form.Show();
-        await Ui.Until(() => F<DataGridView>(form, "_grid").Columns.Contains("InvoiceNumber") && BillRows(form) == 1, "the bill list");
+        await Ui.Until(() => Ui.Field<DataGridView>(form, "_grid").Columns.Contains("InvoiceNumber") && BillRows(form) == 1, "the bill list");
         return form;
     }
 
@@ -339,10 +332,10 @@ public class BillingTests
         {
             var opened = 0;
             var form = await OpenBillListAsync(standIn, id => opened = id);
-            var grid = F<DataGridView>(form, "_grid");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
             Assert.Equal("INV-0001", grid.Rows[0].Cells["InvoiceNumber"].Value?.ToString());
-            F<TextBox>(form, "_txtBillNo").Text = "INV-0001";
-            await Ui.Until(() => !F<bool>(form, "_reloadInFlight"), "the first load to finish");
+            Ui.Field<TextBox>(form, "_txtBillNo").Text = "INV-0001";
+            await Ui.Until(() => !Ui.Field<bool>(form, "_reloadInFlight"), "the first load to finish");
             Ui.Button(form, "Load").PerformClick();
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/invoices" && r.Query.TryGetValue("billNo", out var b) && b == "INV-0001"), "the bill number search");
 
@@ -352,7 +345,7 @@ public class BillingTests
 
             var reason = ExpectReason("Delete bill — enter reason", "Entered twice");
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
-            F<Button>(form, "_btnDelete").PerformClick();
+            Ui.Field<Button>(form, "_btnDelete").PerformClick();
             await Ui.Until(() => BillRows(form) == 0, "the list without the deleted bill");
             Assert.True(reason.Seen && confirm.Seen);
             Assert.Equal("Entered twice", JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == "DELETE").Body)!["reason"]!.GetValue<string>());
@@ -369,9 +362,9 @@ public class BillingTests
         Ui.Run(async () =>
         {
             var form = await OpenBillListAsync(standIn);
-            var grid = F<DataGridView>(form, "_grid");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
             grid.CurrentCell = grid.Rows[0].Cells["InvoiceNumber"];
-            var print = F<Button>(form, "_btnPrint");
+            var print = Ui.Field<Button>(form, "_btnPrint");
             await Ui.Until(() => print.Enabled && print.Visible, "the print button for the selected bill");
             print.PerformClick();
             text = await PrintedTextAsync(before, "INV-0001");
@@ -412,13 +405,13 @@ public class BillingTests
         {
             var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api, orderMode: true));
             Assert.Equal("Sales Order", form.Text);
-            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Bala");
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Bala");
             await AddBySearchAsync(form, "RICE1");
-            F<NumericUpDown>(form, "_numCollected").Value = 20;
+            Ui.Field<NumericUpDown>(form, "_numCollected").Value = 20;
             var saved = Ui.ExpectMessage();
-            F<Button>(form, "_btnSave").PerformClick();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
             await Ui.Until(() => saved.Seen, "the order save");
-            var body = LastBody(standIn, "POST", "/sales/orders");
+            var body = standIn.Body("POST", "/sales/orders");
             Assert.Equal((2, "Bala Mart", 20m, 1m), (body["customerId"]!.GetValue<int>(), body["partyName"]!.GetValue<string>(), body["collectedAmount"]!.GetValue<decimal>(), body["lines"]![0]!["qty"]!.GetValue<decimal>()));
             await SettleAsync(form);
         });
@@ -435,24 +428,24 @@ public class BillingTests
             var opened = new List<(int, bool)>();
             var form = new SalesOrderListForm(standIn.Api, openOrder: (id, orderMode) => opened.Add((id, orderMode)));
             form.Show();
-            var grid = F<DataGridView>(form, "_grid");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
             await Ui.Until(() => grid.Columns.Contains("SalesOrderNumber") && DataRows(grid).Count == 1, "the order book");
             Assert.Equal("SO-0001", grid.Rows[0].Cells["SalesOrderNumber"].Value?.ToString());
             Assert.Contains(standIn.Server.Requests, r => r.Route == "/sales/orders" && r.Query.TryGetValue("status", out var st) && st == "Pending");
             grid.CurrentCell = grid.Rows[0].Cells["SalesOrderNumber"];
-            await Ui.Until(() => F<Button>(form, "_btnConvert").Enabled, "the actions for the open order");
-            F<Button>(form, "_btnConvert").PerformClick();
-            F<Button>(form, "_btnEdit").PerformClick();
+            await Ui.Until(() => Ui.Field<Button>(form, "_btnConvert").Enabled, "the actions for the open order");
+            Ui.Field<Button>(form, "_btnConvert").PerformClick();
+            Ui.Field<Button>(form, "_btnEdit").PerformClick();
             Assert.Equal(new[] { (1, false), (1, true) }, opened);
 
             var preview = ExpectPreviewPrinted();
-            F<Button>(form, "_btnPrint").PerformClick();
+            Ui.Field<Button>(form, "_btnPrint").PerformClick();
             await Ui.Until(() => preview.Seen, "the order preview");
             Assert.Contains("Bill to: Bala Mart", await PrintedTextAsync(before, "SO-0001"));
 
             var reason = ExpectReason("Reason to cancel sales order", "Customer called off");
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
-            F<Button>(form, "_btnCancel").PerformClick();
+            Ui.Field<Button>(form, "_btnCancel").PerformClick();
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "DELETE"), "the cancel");
             Assert.True(reason.Seen && confirm.Seen);
             var delete = standIn.Server.Requests.Last(r => r.Method == "DELETE");
@@ -469,21 +462,21 @@ public class BillingTests
             await standIn.SignInAsync("owner", "pw1");
             var form = new CreditNoteForm(standIn.Api);
             form.Show();
-            F<TextBox>(form, "_txtBillNo").Text = "inv-0001";
+            Ui.Field<TextBox>(form, "_txtBillNo").Text = "inv-0001";
             Ui.Button(form, "Load bill lines").PerformClick();
-            var grid = F<DataGridView>(form, "_lines");
+            var grid = Ui.Field<DataGridView>(form, "_lines");
             await Ui.Until(() => grid.DataSource is System.Data.DataTable { Rows.Count: 2 }, "the bill lines");
-            Assert.Equal(("INV-0001", "Party: Arun Stores"), (F<TextBox>(form, "_txtBillNo").Text, F<Label>(form, "_lblParty").Text));
+            Assert.Equal(("INV-0001", "Party: Arun Stores"), (Ui.Field<TextBox>(form, "_txtBillNo").Text, Ui.Field<Label>(form, "_lblParty").Text));
             var table = (System.Data.DataTable)grid.DataSource;
             table.Rows[0]["Include"] = true;
             table.Rows[0]["ReturnQty"] = 1m;
-            F<TextBox>(form, "_txtReason").Text = "Damaged pack";
+            Ui.Field<TextBox>(form, "_txtReason").Text = "Damaged pack";
             var done = Ui.ExpectMessage();
             Ui.Button(form, "Save credit note").PerformClick();
             await Ui.Until(() => done.Seen, "the credit note message");
             Assert.StartsWith("Credit note saved:", done.Message);
             Assert.Contains("Rice 1kg: return 1.00 @ 50.00", done.Message);
-            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            var body = standIn.Body("POST", "/sales/credit-notes/from-invoice");
             Assert.Equal((1, "RETURN", "Damaged pack", "11:1:50"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>(),
                 $"{body["lines"]![0]!["invoiceLineId"]}:{body["lines"]![0]!["qty"]}:{body["lines"]![0]!["unitRate"]}"));
         });
@@ -498,21 +491,21 @@ public class BillingTests
             await standIn.SignInAsync("owner", "pw1");
             var form = new DebitNoteForm(standIn.Api);
             form.Show();
-            F<TextBox>(form, "_txtBillNo").Text = "1";
+            Ui.Field<TextBox>(form, "_txtBillNo").Text = "1";
             var reasonMissing = Ui.ExpectMessage();
             Ui.Button(form, "Load bill lines").PerformClick();
-            var grid = F<DataGridView>(form, "_lines");
+            var grid = Ui.Field<DataGridView>(form, "_lines");
             await Ui.Until(() => grid.DataSource is System.Data.DataTable { Rows.Count: 2 }, "the bill lines");
             Ui.Button(form, "Save debit note").PerformClick();
             await Ui.Until(() => reasonMissing.Seen, "the reason message");
             Assert.Equal("Reason required.", reasonMissing.Message);
             ((System.Data.DataTable)grid.DataSource).Rows[1]["AdditionalQty"] = 2m;
-            F<TextBox>(form, "_txtReason").Text = "Short billed";
+            Ui.Field<TextBox>(form, "_txtReason").Text = "Short billed";
             var done = Ui.ExpectMessage();
             Ui.Button(form, "Save debit note").PerformClick();
             await Ui.Until(() => done.Seen, "the debit note message");
             Assert.Equal("Debit note saved.", done.Message);
-            var line = LastBody(standIn, "POST", "/sales/debit-notes")["lines"]![0]!;
+            var line = standIn.Body("POST", "/sales/debit-notes")["lines"]![0]!;
             Assert.Equal("12:2:180:2", $"{line["originalInvoiceLineId"]}:{line["qty"]}:{line["unitRate"]}:{line["finishedProductId"]}");
         });
     }
@@ -526,18 +519,18 @@ public class BillingTests
             await standIn.SignInAsync("owner", "pw1");
             var form = new CancelInvoiceForm(standIn.Api);
             form.Show();
-            F<TextBox>(form, "_txtBillNo").Text = "INV-0001";
+            Ui.Field<TextBox>(form, "_txtBillNo").Text = "INV-0001";
             Ui.Button(form, "Load bill").PerformClick();
-            await Ui.Until(() => F<Label>(form, "_lblInfo").Text.StartsWith("Bill #INV-0001"), "the bill");
-            Assert.Contains("Total 280", F<Label>(form, "_lblInfo").Text);
-            F<TextBox>(form, "_txtReason").Text = "Wrong party";
+            await Ui.Until(() => Ui.Field<Label>(form, "_lblInfo").Text.StartsWith("Bill #INV-0001"), "the bill");
+            Assert.Contains("Total 280", Ui.Field<Label>(form, "_lblInfo").Text);
+            Ui.Field<TextBox>(form, "_txtReason").Text = "Wrong party";
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Cancel invoice").PerformClick();
             await Ui.Until(() => confirm.Seen, "the confirmation");
             var done = Ui.ExpectMessage();
             await Ui.Until(() => done.Seen, "the cancel message");
             Assert.StartsWith("Invoice cancelled. Credit note:", done.Message);
-            var body = LastBody(standIn, "POST", "/sales/credit-notes/from-invoice");
+            var body = standIn.Body("POST", "/sales/credit-notes/from-invoice");
             Assert.Equal((1, "CANCEL", "Wrong party"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>()));
         });
     }
@@ -554,14 +547,14 @@ public class BillingTests
             await standIn.SignInAsync("owner", "pw1");
             var form = new SalesNoteReportForm(standIn.Api, creditNotes);
             form.Show();
-            var grid = F<DataGridView>(form, "_grid");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
             var numberColumn = creditNotes ? "CreditNoteNumber" : "DebitNoteNumber";
             await Ui.Until(() => grid.Columns.Contains(numberColumn) && DataRows(grid).Count == 1, "the notes");
             Assert.Equal(number, grid.Rows[0].Cells[numberColumn].Value?.ToString());
             grid.CurrentCell = grid.Rows[0].Cells[numberColumn];
-            var lines = F<DataGridView>(form, "_lines");
+            var lines = Ui.Field<DataGridView>(form, "_lines");
             await Ui.Until(() => DataRows(lines).Count == 1, "the note lines");
-            var print = F<Button>(form, "_btnPrint");
+            var print = Ui.Field<Button>(form, "_btnPrint");
             await Ui.Until(() => print.Enabled && print.Visible, "the print button for the selected note");
             var preview = ExpectPreviewPrinted();
             print.PerformClick();
@@ -631,7 +624,7 @@ public class BillingTests
             var grid = Ui.Find<DataGridView>(form);
             await Ui.Until(() => grid.Columns.Contains("PaymentNumber") && DataRows(grid).Count == 1, "the payments");
             Assert.Equal("PI-0001", grid.Rows[0].Cells["PaymentNumber"].Value?.ToString());
-            F<TextBox>(form, "_txtSearch").Text = "Kumar";
+            Ui.Field<TextBox>(form, "_txtSearch").Text = "Kumar";
             Ui.Button(form, "Load").PerformClick();
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/sales/payment-ins" && r.Query.TryGetValue("search", out var q) && q == "Kumar"), "the search");
             Ui.Button(form, "Record Payment In").PerformClick();
@@ -648,21 +641,21 @@ public class BillingTests
             await standIn.SignInAsync("owner", "pw1");
             var form = new RecordPaymentInForm(standIn.Api);
             form.Show();
-            var party = F<ComboBox>(form, "_cmbParty");
+            var party = Ui.Field<ComboBox>(form, "_cmbParty");
             await Ui.Until(() => party.Items.Cast<object>().Any(i => i.ToString()!.Contains("Kumar")), "the dealers");
             SelectParty(party, "Kumar");
-            var grid = F<DataGridView>(form, "_grid");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
             await Ui.Until(() => DataRows(grid).Count == 2, "the outstanding bills");
-            F<NumericUpDown>(form, "_numReceived").Value = 1000;
-            F<NumericUpDown>(form, "_numDiscount").Value = 100;
-            var rows = F<System.Collections.IEnumerable>(form, "_billRows").Cast<object>()
+            Ui.Field<NumericUpDown>(form, "_numReceived").Value = 1000;
+            Ui.Field<NumericUpDown>(form, "_numDiscount").Value = 100;
+            var rows = Ui.Field<System.Collections.IEnumerable>(form, "_billRows").Cast<object>()
                 .Select(r => (string)r.GetType().GetProperty("InvoiceNumber")!.GetValue(r)! + ":" + r.GetType().GetProperty("AllocatedAmount")!.GetValue(r)).OrderBy(x => x);
             // 900 net: the older bill (INV-0021, 500) is settled first, the rest goes to INV-0022.
             Assert.Equal(new[] { "INV-0021:500", "INV-0022:400" }, rows);
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => saved.Seen, "the payment save");
-            var body = LastBody(standIn, "POST", "/sales/payment-ins");
+            var body = standIn.Body("POST", "/sales/payment-ins");
             Assert.Equal((1, 1000m, 100m), (body["partyId"]!.GetValue<int>(), body["amountReceived"]!.GetValue<decimal>(), body["discount"]!.GetValue<decimal>()));
         });
     }
@@ -676,12 +669,12 @@ public class BillingTests
             await standIn.SignInAsync("owner", "pw1");
             var form = new PaymentInInvoicesForm(standIn.Api);
             form.Show();
-            var grid = F<DataGridView>(form, "_grid");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
             await Ui.Until(() => grid.Columns.Contains("PartyName") && DataRows(grid).Count == 1, "the settled bills");
             Assert.Equal("Kumar Distributors", grid.Rows[0].Cells["PartyName"].Value?.ToString());
             grid.CurrentCell = grid.Rows[0].Cells["PartyName"];
             PrintDocument? document = null;
-            var previewButton = F<Button>(form, "_btnPreview");
+            var previewButton = Ui.Field<Button>(form, "_btnPreview");
             await Ui.Until(() => previewButton.Enabled && previewButton.Visible, "the preview button for the selected bill");
             var preview = Ui.Expect(f => f is PrintPreviewDialog, f => { document = ((PrintPreviewDialog)f).Document; f.Close(); });
             previewButton.PerformClick();
@@ -723,7 +716,7 @@ public class BillingTests
             await standIn.Api.PutJsonAsync("/settings", new { settings = new { BillingRoundOffGrandTotal = "true" } });
             await SetPriceAsync(standIn, 50.5m);
             var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api));
-            SelectParty(F<ComboBox>(form, "_cmbCustomer"), "Arun");
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Arun");
             await AddBySearchAsync(form, "RICE1");
             await AddBySearchAsync(form, "OIL1");
             await SettleAsync(form);
@@ -756,8 +749,8 @@ public class BillingTests
             await standIn.Api.PostJsonAsync("/sales/invoices", new { InvoiceNumber = "INV-0002", GrandTotal = 90, invoice = new { InvoiceNumber = "INV-0002", InvoiceDate = "2025-02-01", GrandTotal = 90 } });
             var form = new CancelInvoiceForm(standIn.Api);
             form.Show();
-            var info = F<Label>(form, "_lblInfo");
-            var billNo = F<TextBox>(form, "_txtBillNo");
+            var info = Ui.Field<Label>(form, "_lblInfo");
+            var billNo = Ui.Field<TextBox>(form, "_txtBillNo");
             Ui.Dialog? message = null;
             async Task<string> Load(string text)
             {
@@ -788,19 +781,19 @@ public class BillingTests
             await standIn.SignInAsync("owner", "pw1");
             var form = new RecordPaymentInForm(standIn.Api);
             form.Show();
-            var party = F<ComboBox>(form, "_cmbParty");
+            var party = Ui.Field<ComboBox>(form, "_cmbParty");
             await Ui.Until(() => party.Items.Cast<object>().Any(i => i.ToString()!.Contains("Kumar")), "the dealers");
             SelectParty(party, "Kumar");
-            var grid = F<DataGridView>(form, "_grid");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
             await Ui.Until(() => DataRows(grid).Count == 2, "the outstanding bills");
-            var bills = F<System.Collections.IEnumerable>(form, "_billRows").Cast<RecordPaymentInForm.OutstandingBillRow>().ToList();
+            var bills = Ui.Field<System.Collections.IEnumerable>(form, "_billRows").Cast<RecordPaymentInForm.OutstandingBillRow>().ToList();
             var newer = DataRows(grid).First(r => ((RecordPaymentInForm.OutstandingBillRow)r.DataBoundItem).InvoiceNumber == "INV-0022");
             newer.Cells["Select"].Value = true;
-            F<NumericUpDown>(form, "_numReceived").Value = 700;
+            Ui.Field<NumericUpDown>(form, "_numReceived").Value = 700;
             Assert.Equal((0m, 600m, 0m), (bills.Single(b => b.InvoiceNumber == "INV-0021").AllocatedAmount, bills.Single(b => b.InvoiceNumber == "INV-0022").AllocatedAmount, bills.Single(b => b.InvoiceNumber == "INV-0022").PendingAfter));
 
-            F<NumericUpDown>(form, "_numReceived").Value = 100;
-            F<NumericUpDown>(form, "_numDiscount").Value = 100;
+            Ui.Field<NumericUpDown>(form, "_numReceived").Value = 100;
+            Ui.Field<NumericUpDown>(form, "_numDiscount").Value = 100;
             var refused = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => refused.Seen, "the refusal");

@@ -141,26 +141,13 @@ public class MainFormScreensTests
 
     private const int Parts = 8;
 
-    private static T Field<T>(object owner, string name) =>
-        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
-
-    private static IEnumerable<ToolStripMenuItem> MenuItems(ToolStripItemCollection items)
-    {
-        foreach (var item in items.OfType<ToolStripMenuItem>())
-        {
-            yield return item;
-            foreach (var inner in MenuItems(item.DropDownItems))
-                yield return inner;
-        }
-    }
-
     /// <summary>
     /// The item tagged with the code; the two items MainForm adds without a tag are found by their
     /// label (the Help menu's "Subscription validity" and the top "DorreVia Products" menu).
     /// </summary>
     private static ToolStripMenuItem? MenuItem(MainForm main, string code)
     {
-        var items = MenuItems(main.MainMenuStrip!.Items).ToList();
+        var items = Ui.MenuItems(main.MainMenuStrip!.Items).ToList();
         return items.FirstOrDefault(i => string.Equals(i.Tag as string, code, StringComparison.OrdinalIgnoreCase))
                ?? code switch
                {
@@ -168,15 +155,6 @@ public class MainFormScreensTests
                    "SOFTWARE_PRODUCTS" => items.FirstOrDefault(i => i.Text.StartsWith("DorreVia Products", StringComparison.Ordinal)),
                    _ => null
                };
-    }
-
-    private static void MakePowerUser()
-    {
-        var copy = JsonSerializer.Deserialize<BootstrapPayload>(JsonSerializer.Serialize(SessionContext.Bootstrap))!;
-        var user = JsonNode.Parse(copy.User!.Value.GetRawText())!.AsObject();
-        user["IsPowerUser"] = true;
-        copy.User = JsonDocument.Parse(user.ToJsonString()).RootElement;
-        SessionContext.Bootstrap = copy;
     }
 
     public static IEnumerable<object[]> PartNumbers() => Enumerable.Range(0, Parts).Select(p => new object[] { p });
@@ -197,7 +175,7 @@ public class MainFormScreensTests
             Ui.Run(async () =>
             {
                 await standIn.SignInAsync("owner", "owner123");
-                MakePowerUser();
+                StandIn.MakePowerUser();
                 var main = new MainForm(standIn.Api);
                 _ = watcher.Run(main);
                 Ui.ShowMain(main);
@@ -276,15 +254,15 @@ public class MainFormScreensTests
             return;
         }
 
-        var screen = Field<Form?>(main, "_currentScreen");
-        if (screen?.GetType().Name != cls || !Field<Panel>(main, "_screenHost").Controls.Contains(screen))
+        var screen = Ui.Field<Form?>(main, "_currentScreen");
+        if (screen?.GetType().Name != cls || !Ui.Field<Panel>(main, "_screenHost").Controls.Contains(screen))
         {
             watcher.Problems.Add(code + ": the main window shows " + (screen?.GetType().Name ?? "no screen") + ", not " + cls);
             return;
         }
         if (!await SettleAsync(standIn, watcher))
             watcher.Problems.Add(code + ": its first load did not finish");
-        if (screen.IsDisposed || !ReferenceEquals(Field<Form?>(main, "_currentScreen"), screen))
+        if (screen.IsDisposed || !ReferenceEquals(Ui.Field<Form?>(main, "_currentScreen"), screen))
             watcher.Problems.Add(code + ": the screen closed itself while loading");
     }
 

@@ -33,28 +33,13 @@ public class PortalTests
         grid.DataSource is System.Data.DataTable t && t.Columns.Cast<System.Data.DataColumn>().Any(c => c.ColumnName == column)
         && t.Rows.Count > row && t.Rows[row][column] is string { Length: > 0 };
 
-    private static bool Sent(StandIn standIn, string method, string route) =>
-        standIn.Server.Requests.Any(r => r.Method == method && r.Route == route);
-
-    private static JsonNode Body(StandIn standIn, string method, string route) =>
-        JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!;
-
     private static JsonArray Stored(StandIn standIn, string route) => (JsonArray)standIn.Server.Document(route)!;
-
-    private static T Field<T>(object form, string name) =>
-        (T)form.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
 
     private static async Task<T> Open<T>(StandIn standIn, Func<T> make, bool powerUser = false) where T : Form
     {
         await standIn.SignInAsync("owner", "pw1");
         if (powerUser)
-        {
-            var copy = JsonSerializer.Deserialize<BootstrapPayload>(JsonSerializer.Serialize(SessionContext.Bootstrap))!;
-            var user = JsonNode.Parse(copy.User!.Value.GetRawText())!.AsObject();
-            user["IsPowerUser"] = true;
-            copy.User = JsonDocument.Parse(user.ToJsonString()).RootElement;
-            SessionContext.Bootstrap = copy;
-        }
+            StandIn.MakePowerUser();
         var form = make();
         form.Show();
         return form;
@@ -115,7 +100,7 @@ public class PortalTests
             Ui.Find<TabControl>(form).SelectedIndex = 1;
             await Ui.Until(() => Rows(grid) == 2 && Rows(Grid(form, 1)) == 1, "the orders and the first order's line");
             Assert.Equal("Ghee 500 ml", Cell(Grid(form, 1), 0, "productName"));
-            var filter = Field<ComboBox>(form, "_cmbFilterStatus");
+            var filter = Ui.Field<ComboBox>(form, "_cmbFilterStatus");
             Assert.Equal(new[] { "All", "Pending", "Shipped" }, filter.Items.Cast<object>().Select(i => i.ToString()));
 
             filter.SelectedIndex = 2;
@@ -126,14 +111,14 @@ public class PortalTests
             await Ui.Until(() => Rows(grid) == 2, "all orders");
 
             Select(grid, 0);
-            await Ui.Until(() => Field<Label>(form, "_lblHeader").Text.Contains("WEB-001"), "the order header");
-            Field<ComboBox>(form, "_cmbStatus").SelectedIndex = 1;
-            Field<TextBox>(form, "_txtStatusNotes").Text = "Sent by courier";
+            await Ui.Until(() => Ui.Field<Label>(form, "_lblHeader").Text.Contains("WEB-001"), "the order header");
+            Ui.Field<ComboBox>(form, "_cmbStatus").SelectedIndex = 1;
+            Ui.Field<TextBox>(form, "_txtStatusNotes").Text = "Sent by courier";
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Update status").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/ecomm/admin/orders/1"), "the status change");
+            await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/orders/1"), "the status change");
             Assert.Equal("Change status to \"Shipped\"?", confirm.Message);
-            Assert.Equal(("SHIPPED", "Sent by courier"), (Body(standIn, "PUT", "/ecomm/admin/orders/1")["statusCode"]!.GetValue<string>(), Body(standIn, "PUT", "/ecomm/admin/orders/1")["notes"]!.GetValue<string>()));
+            Assert.Equal(("SHIPPED", "Sent by courier"), (standIn.Body("PUT", "/ecomm/admin/orders/1")["statusCode"]!.GetValue<string>(), standIn.Body("PUT", "/ecomm/admin/orders/1")["notes"]!.GetValue<string>()));
             await Ui.Until(() => Rows(grid) == 2 && Cell(grid, 0, "statusCode") == "SHIPPED", "the new status in the list");
         });
     }
@@ -147,12 +132,12 @@ public class PortalTests
             var form = await Open(standIn, () => new EcommProductRequestsForm(standIn.Api));
             await Ui.Until(() => Rows(Grid(form)) == 1, "the request");
             Assert.Equal("Cold pressed oil", Cell(Grid(form), 0, "Product"));
-            Field<ComboBox>(form, "_cmbReplyStatus").SelectedItem = "Now available";
-            Field<TextBox>(form, "_txtReply").Text = "In stock from Monday";
+            Ui.Field<ComboBox>(form, "_cmbReplyStatus").SelectedItem = "Now available";
+            Ui.Field<TextBox>(form, "_txtReply").Text = "In stock from Monday";
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save response").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved message");
-            var body = Body(standIn, "PUT", "/ecomm/admin/product-requests/1");
+            var body = standIn.Body("PUT", "/ecomm/admin/product-requests/1");
             Assert.Equal(("Available", "In stock from Monday"), (body["status"]!.GetValue<string>(), body["businessResponse"]!.GetValue<string>()));
             Assert.Equal("Available", Stored(standIn, "/ecomm/admin/product-requests")[0]!["status"]!.GetValue<string>());
         });
@@ -173,16 +158,16 @@ public class PortalTests
             await Ui.Until(() => required.Seen, "the required message");
             Assert.Equal("Status code and name are required.", required.Message);
 
-            Field<TextBox>(form, "_txtCode").Text = " packed ";
-            Field<TextBox>(form, "_txtName").Text = "Packed";
+            Ui.Field<TextBox>(form, "_txtCode").Text = " packed ";
+            Ui.Field<TextBox>(form, "_txtName").Text = "Packed";
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 4, "the added status");
             Assert.Equal("PACKED", Stored(standIn, "/ecomm/admin/statuses")[3]!["statusCode"]!.GetValue<string>());
 
             Select(grid, 1);
-            Field<TextBox>(form, "_txtName").Text = "Dispatched";
+            Ui.Field<TextBox>(form, "_txtName").Text = "Dispatched";
             Ui.Button(form, "Save").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/ecomm/admin/statuses/2"), "the edit");
+            await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/statuses/2"), "the edit");
             await Ui.Until(() => Cell(grid, 1, "statusName") == "Dispatched", "the edited name in the list");
         });
     }
@@ -208,10 +193,10 @@ public class PortalTests
                 Ui.Button(dlg, "Save").PerformClick();
             });
             Ui.Button(form, "Add").PerformClick();
-            await Ui.Until(() => Rows(grid) == 2 && Sent(standIn, "POST", "/ecomm/admin/banners/2/image"), "the banner and its image");
+            await Ui.Until(() => Rows(grid) == 2 && standIn.Sent("POST", "/ecomm/admin/banners/2/image"), "the banner and its image");
             Assert.True(added.Seen);
             Assert.Equal("Choose the website image for a new banner.", needImage.Message);
-            Assert.Equal("Monsoon deals", Body(standIn, "POST", "/ecomm/admin/banners")["title"]!.GetValue<string>());
+            Assert.Equal("Monsoon deals", standIn.Body("POST", "/ecomm/admin/banners")["title"]!.GetValue<string>());
             var upload = Stored(standIn, "/ecomm/admin/banners/2/image")[0]!;
             Assert.Equal("web", upload["kind"]!.GetValue<string>());
             Assert.Equal(Path.GetFileNameWithoutExtension(image) + ".jpg", upload["file"]!["fileName"]!.GetValue<string>());
@@ -221,7 +206,7 @@ public class PortalTests
             Select(grid, 0);
             Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Delete").PerformClick();
-            await Ui.Until(() => Rows(grid) == 1 && Sent(standIn, "DELETE", "/ecomm/admin/banners/1"), "the deleted banner");
+            await Ui.Until(() => Rows(grid) == 1 && standIn.Sent("DELETE", "/ecomm/admin/banners/1"), "the deleted banner");
         });
         File.Delete(image);
     }
@@ -248,7 +233,7 @@ public class PortalTests
             Ui.Button(form, "Add").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the added offer");
             Assert.Equal("Title is required.", titleRequired.Message);
-            var body = Body(standIn, "POST", "/ecomm/admin/offers");
+            var body = standIn.Body("POST", "/ecomm/admin/offers");
             Assert.Equal("Pongal offer", body["title"]!.GetValue<string>());
             Assert.Equal(Path.GetFileNameWithoutExtension(image) + ".jpg", body["fileName"]!.GetValue<string>());
             Assert.True(Convert.FromBase64String(body["contentBase64"]!.GetValue<string>()).Length > 100);
@@ -261,8 +246,8 @@ public class PortalTests
                 Ui.Button(dlg, "Save").PerformClick();
             });
             Ui.Button(form, "Edit").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/ecomm/admin/offers/1"), "the edit");
-            Assert.Null(Body(standIn, "PUT", "/ecomm/admin/offers/1")["contentBase64"]);
+            await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/offers/1"), "the edit");
+            Assert.Null(standIn.Body("PUT", "/ecomm/admin/offers/1")["contentBase64"]);
             await Ui.Until(() => Cell(grid, 0, "title") == "Diwali mega offer", "the edited offer");
         });
         File.Delete(image);
@@ -278,22 +263,22 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 1, "the coupon");
             Ui.Button(form, "New").PerformClick();
-            Field<TextBox>(form, "_txtCode").Text = "flat50";
-            Field<ComboBox>(form, "_cmbType").SelectedItem = "FLAT";
-            Field<NumericUpDown>(form, "_numValue").Value = 50;
-            Field<NumericUpDown>(form, "_numMinOrder").Value = 499;
+            Ui.Field<TextBox>(form, "_txtCode").Text = "flat50";
+            Ui.Field<ComboBox>(form, "_cmbType").SelectedItem = "FLAT";
+            Ui.Field<NumericUpDown>(form, "_numValue").Value = 50;
+            Ui.Field<NumericUpDown>(form, "_numMinOrder").Value = 499;
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the added coupon");
             var added = Stored(standIn, "/ecomm/admin/coupons")[1]!;
             Assert.Equal(("FLAT50", "FLAT", 50m, 499m), (added["couponCode"]!.GetValue<string>(), added["discountType"]!.GetValue<string>(), added["discountValue"]!.GetValue<decimal>(), added["minOrderAmount"]!.GetValue<decimal>()));
 
             Select(grid, 0);
-            Assert.Equal("WELCOME10", Field<TextBox>(form, "_txtCode").Text);
-            Assert.True(Field<DateTimePicker>(form, "_validTo").Checked);
-            Field<NumericUpDown>(form, "_numValue").Value = 15;
+            Assert.Equal("WELCOME10", Ui.Field<TextBox>(form, "_txtCode").Text);
+            Assert.True(Ui.Field<DateTimePicker>(form, "_validTo").Checked);
+            Ui.Field<NumericUpDown>(form, "_numValue").Value = 15;
             Ui.Button(form, "Save").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/ecomm/admin/coupons/1"), "the edit");
-            Assert.Equal(("2030-12-31", 15m), (Body(standIn, "PUT", "/ecomm/admin/coupons/1")["validTo"]!.GetValue<string>(), Body(standIn, "PUT", "/ecomm/admin/coupons/1")["discountValue"]!.GetValue<decimal>()));
+            await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/coupons/1"), "the edit");
+            Assert.Equal(("2030-12-31", 15m), (standIn.Body("PUT", "/ecomm/admin/coupons/1")["validTo"]!.GetValue<string>(), standIn.Body("PUT", "/ecomm/admin/coupons/1")["discountValue"]!.GetValue<decimal>()));
 
             await Ui.Until(() => Cell(grid, 0, "discountValue").StartsWith("15"), "the reloaded list");
             Select(grid, 1);
@@ -323,13 +308,13 @@ public class PortalTests
             }
 
             await Save();
-            Field<TextBox>(form, "_txtCode").Text = "BIG";
+            Ui.Field<TextBox>(form, "_txtCode").Text = "BIG";
             await Save();
-            Field<NumericUpDown>(form, "_numValue").Value = 120;
+            Ui.Field<NumericUpDown>(form, "_numValue").Value = 120;
             await Save();
-            Field<NumericUpDown>(form, "_numValue").Value = 20;
-            var from = Field<DateTimePicker>(form, "_validFrom");
-            var to = Field<DateTimePicker>(form, "_validTo");
+            Ui.Field<NumericUpDown>(form, "_numValue").Value = 20;
+            var from = Ui.Field<DateTimePicker>(form, "_validFrom");
+            var to = Ui.Field<DateTimePicker>(form, "_validTo");
             from.Value = new DateTime(2024, 6, 10);
             from.Checked = true;
             to.Value = new DateTime(2024, 6, 9, 23, 0, 0);
@@ -343,8 +328,8 @@ public class PortalTests
 
             to.Value = new DateTime(2024, 6, 10);
             Ui.Button(form, "Save").PerformClick();
-            await Ui.Until(() => Sent(standIn, "POST", "/ecomm/admin/coupons"), "the coupon valid for one day");
-            Assert.Equal(("2024-06-10", "2024-06-10"), (Body(standIn, "POST", "/ecomm/admin/coupons")["validFrom"]!.GetValue<string>(), Body(standIn, "POST", "/ecomm/admin/coupons")["validTo"]!.GetValue<string>()));
+            await Ui.Until(() => standIn.Sent("POST", "/ecomm/admin/coupons"), "the coupon valid for one day");
+            Assert.Equal(("2024-06-10", "2024-06-10"), (standIn.Body("POST", "/ecomm/admin/coupons")["validFrom"]!.GetValue<string>(), standIn.Body("POST", "/ecomm/admin/coupons")["validTo"]!.GetValue<string>()));
         });
     }
 
@@ -358,20 +343,20 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 2, "the messages");
             Select(grid, 1);
-            Assert.Contains("Do you sell 5 kg packs?", Field<Label>(form, "_detail").Text);
-            Field<TextBox>(form, "_txtReply").Text = "Yes, from next week.";
+            Assert.Contains("Do you sell 5 kg packs?", Ui.Field<Label>(form, "_detail").Text);
+            Ui.Field<TextBox>(form, "_txtReply").Text = "Yes, from next week.";
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save reply").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved reply");
             Assert.Equal(("Yes, from next week.", "Replied"), (Stored(standIn, "/ecomm/admin/messages")[1]!["replyText"]!.GetValue<string>(), Stored(standIn, "/ecomm/admin/messages")[1]!["status"]!.GetValue<string>()));
 
-            Field<TextBox>(form, "_txtSearch").Text = "Kavya";
-            Ui.Key(Field<TextBox>(form, "_txtSearch"), Keys.Enter);
+            Ui.Field<TextBox>(form, "_txtSearch").Text = "Kavya";
+            Ui.Key(Ui.Field<TextBox>(form, "_txtSearch"), Keys.Enter);
             await Ui.Until(() => Rows(grid) == 1, "the search result");
             Select(grid, 0);
             Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Delete").PerformClick();
-            await Ui.Until(() => Sent(standIn, "DELETE", "/ecomm/admin/messages/1"), "the delete");
+            await Ui.Until(() => standIn.Sent("DELETE", "/ecomm/admin/messages/1"), "the delete");
             Assert.Single(Stored(standIn, "/ecomm/admin/messages"));
         });
     }
@@ -386,13 +371,13 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 1, "the domain");
             Ui.Button(form, "New").PerformClick();
-            Field<TextBox>(form, "_txtDomain").Text = "not a domain";
+            Ui.Field<TextBox>(form, "_txtDomain").Text = "not a domain";
             var bad = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => bad.Seen, "the domain message");
             Assert.Equal("Enter a domain name such as shop.example.com.", bad.Message);
 
-            Field<TextBox>(form, "_txtDomain").Text = "https://Organic.TestTraders.in/shop";
+            Ui.Field<TextBox>(form, "_txtDomain").Text = "https://Organic.TestTraders.in/shop";
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the added domain");
             Assert.Equal("organic.testtraders.in", Stored(standIn, "/ecomm/admin/domains")[1]!["domainName"]!.GetValue<string>());
@@ -413,7 +398,7 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new EcommProductImagesForm(standIn.Api));
-            await Ui.Until(() => Field<ComboBox>(form, "_cmbProduct").Items.Count == 2, "the products");
+            await Ui.Until(() => Ui.Field<ComboBox>(form, "_cmbProduct").Items.Count == 2, "the products");
             var grid = Grid(form);
             Ui.Button(form, "Load images").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the product's images");
@@ -421,14 +406,14 @@ public class PortalTests
             ChooseFile("Open", image);
             Ui.Button(form, "Upload").PerformClick();
             await Ui.Until(() => Rows(grid) == 3, "the uploaded image");
-            var upload = Body(standIn, "POST", "/ecomm/admin/product-images/organic/1");
+            var upload = standIn.Body("POST", "/ecomm/admin/product-images/organic/1");
             Assert.Equal(Path.GetFileNameWithoutExtension(image) + ".jpg", upload["fileName"]!.GetValue<string>());
             Assert.True(Convert.FromBase64String(upload["contentBase64"]!.GetValue<string>()).Length > 100);
 
             Select(grid, 0);
             Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Delete").PerformClick();
-            await Ui.Until(() => Sent(standIn, "DELETE", "/ecomm/admin/product-images/11"), "the delete");
+            await Ui.Until(() => standIn.Sent("DELETE", "/ecomm/admin/product-images/11"), "the delete");
             Assert.Single(Stored(standIn, "/ecomm/admin/product-images"));
         });
         File.Delete(image);
@@ -443,16 +428,16 @@ public class PortalTests
             var form = await Open(standIn, () => new EcommCustomersForm(standIn.Api));
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 2, "the customers");
-            Field<TextBox>(form, "_txtSearch").Text = "meena";
+            Ui.Field<TextBox>(form, "_txtSearch").Text = "meena";
             Ui.Button(form, "Load").PerformClick();
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/ecomm/admin/customers" && r.Query.TryGetValue("q", out var q) && q == "meena"), "the search");
 
             Select(grid, 0);
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Deactivate").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/ecomm/admin/customers/1/active"), "the deactivation");
+            await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/customers/1/active"), "the deactivation");
             Assert.Equal("Deactivate Kavya?", confirm.Message);
-            Assert.False(Body(standIn, "PUT", "/ecomm/admin/customers/1/active")["isActive"]!.GetValue<bool>());
+            Assert.False(standIn.Body("PUT", "/ecomm/admin/customers/1/active")["isActive"]!.GetValue<bool>());
 
             await Ui.Until(() => Rows(grid) == 2, "the reloaded list");
             Select(grid, 0);
@@ -460,7 +445,7 @@ public class PortalTests
             Ui.Button(form, "Resend code").PerformClick();
             await Ui.Until(() => sent.Count == 2, "the sent message");
             Assert.Equal("Resend verification code to Kavya?", sent[0]);
-            Assert.True(Sent(standIn, "POST", "/ecomm/admin/customers/1/resend-verification"));
+            Assert.True(standIn.Sent("POST", "/ecomm/admin/customers/1/resend-verification"));
 
             Select(grid, 1);
             var verified = Ui.ExpectMessage();
@@ -480,21 +465,21 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 3, "the pincode rows");
             Ui.Button(form, "New").PerformClick();
-            Field<TextBox>(form, "_txtPincode").Text = "641 001";
-            Field<ComboBox>(form, "_cmbWeight").SelectedIndex = 10;
-            Field<TextBox>(form, "_txtArea").Text = "Coimbatore";
-            Field<NumericUpDown>(form, "_numRate").Value = 60;
-            Field<NumericUpDown>(form, "_numAbove5").Value = 35;
+            Ui.Field<TextBox>(form, "_txtPincode").Text = "641 001";
+            Ui.Field<ComboBox>(form, "_cmbWeight").SelectedIndex = 10;
+            Ui.Field<TextBox>(form, "_txtArea").Text = "Coimbatore";
+            Ui.Field<NumericUpDown>(form, "_numRate").Value = 60;
+            Ui.Field<NumericUpDown>(form, "_numAbove5").Value = 35;
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 4, "the added row");
-            var added = Body(standIn, "POST", "/ecomm/admin/pincode-charges");
+            var added = standIn.Body("POST", "/ecomm/admin/pincode-charges");
             Assert.Equal(("641001", 5d, 60d, 35d), (added["pincode"]!.GetValue<string>(), added["weightKg"]!.GetValue<double>(), added["rate"]!.GetValue<double>(), added["ratePerKgAbove5Kg"]!.GetValue<double>()));
 
             Select(grid, 0);
-            Field<NumericUpDown>(form, "_numRate").Value = 12;
+            Ui.Field<NumericUpDown>(form, "_numRate").Value = 12;
             Ui.Button(form, "Save").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/ecomm/admin/pincode-charges/1"), "the edit");
-            Assert.Equal(("600001", 1d, 12d), (Body(standIn, "PUT", "/ecomm/admin/pincode-charges/1")["pincode"]!.GetValue<string>(), Body(standIn, "PUT", "/ecomm/admin/pincode-charges/1")["weightKg"]!.GetValue<double>(), Body(standIn, "PUT", "/ecomm/admin/pincode-charges/1")["rate"]!.GetValue<double>()));
+            await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/pincode-charges/1"), "the edit");
+            Assert.Equal(("600001", 1d, 12d), (standIn.Body("PUT", "/ecomm/admin/pincode-charges/1")["pincode"]!.GetValue<string>(), standIn.Body("PUT", "/ecomm/admin/pincode-charges/1")["weightKg"]!.GetValue<double>(), standIn.Body("PUT", "/ecomm/admin/pincode-charges/1")["rate"]!.GetValue<double>()));
 
             await Ui.Until(() => Written(grid, 0, "rate"), "the reloaded list");
             Select(grid, 2);
@@ -530,14 +515,14 @@ public class PortalTests
             var form = await Open(standIn, () => new EcommPincodeChargesForm(standIn.Api));
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 3, "the pincode rows");
-            var weight = Field<ComboBox>(form, "_cmbWeight");
+            var weight = Ui.Field<ComboBox>(form, "_cmbWeight");
             Select(grid, 1);
             Assert.Equal("2.5 kg", weight.Text);
             Select(grid, 2);
             Assert.Equal("1 kg", weight.Text);
 
             Ui.Button(form, "New").PerformClick();
-            Field<TextBox>(form, "_txtPincode").Text = "60001";
+            Ui.Field<TextBox>(form, "_txtPincode").Text = "60001";
             var sixDigits = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => sixDigits.Seen, "the pincode message");
@@ -547,7 +532,7 @@ public class PortalTests
             var imported = Ui.ExpectMessage();
             Ui.Button(form, "Import Excel").PerformClick();
             await Ui.Until(() => imported.Seen, "the import message");
-            var items = Body(standIn, "POST", "/ecomm/admin/pincode-charges/import")["items"]!.AsArray();
+            var items = standIn.Body("POST", "/ecomm/admin/pincode-charges/import")["items"]!.AsArray();
             var row = Assert.Single(items)!.AsObject();
             Assert.Equal(new[] { "Pincode", "WeightKg", "AreaName", "Rate", "RatePerKgAbove5Kg", "EstimatedDeliveryDays", "IsActive" }, row.Select(p => p.Key));
             Assert.Equal(("600002", 0.5, 15L), (row["Pincode"]!.GetValue<string>(), row["WeightKg"]!.GetValue<double>(), row["Rate"]!.GetValue<long>()));
@@ -569,11 +554,11 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new EcommAppearanceForm(standIn.Api));
-            var theme = Field<ComboBox>(form, "_theme");
+            var theme = Ui.Field<ComboBox>(form, "_theme");
             await Ui.Until(() => theme.Items.Count == 2, "the themes");
             Assert.Equal("Forest", theme.Text);
             theme.SelectedIndex = 1;
-            Assert.Equal("Ocean (ocean)  ·  forest #103050  ·  cream #f0f6fa  ·  bar ", Field<Label>(form, "_preview").Text);
+            Assert.Equal("Ocean (ocean)  ·  forest #103050  ·  cream #f0f6fa  ·  bar ", Ui.Field<Label>(form, "_preview").Text);
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save selection").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved message");
@@ -589,7 +574,7 @@ public class PortalTests
             var created = Ui.ExpectMessage();
             Ui.Button(form, "Add theme").PerformClick();
             await Ui.Until(() => created.Seen, "the created message");
-            var body = Body(standIn, "POST", "/ecomm/admin/themes");
+            var body = standIn.Body("POST", "/ecomm/admin/themes");
             Assert.Equal(("sunset", "Sunset", "#1b3022"), (body["themeCode"]!.GetValue<string>(), body["displayName"]!.GetValue<string>(), body["colors"]!["browserTheme"]!.GetValue<string>()));
         });
     }
@@ -601,13 +586,13 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new EcommStorefrontContentForm(standIn.Api));
-            var tagline = Field<TextBox>(form, "_tagline");
+            var tagline = Ui.Field<TextBox>(form, "_tagline");
             await Ui.Until(() => tagline.Text == "Pure and simple", "the tagline");
             tagline.Text = "Farm fresh, every day";
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved message");
-            var body = Body(standIn, "PUT", "/ecomm/admin/appearance");
+            var body = standIn.Body("PUT", "/ecomm/admin/appearance");
             Assert.Equal("Farm fresh, every day", body["tagline"]!.GetValue<string>());
             Assert.Equal(("Good food", "Healthy"), (body["homeHero"]!["title"]!.GetValue<string>(), body["homeHero"]!["badges"]![0]!["label"]!.GetValue<string>()));
             Assert.False(body["menuVisibility"]!["blog"]!.GetValue<bool>());
@@ -622,7 +607,7 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new EcommSeoForm(standIn.Api));
-            var fields = Field<Dictionary<string, TextBox>>(form, "_fields");
+            var fields = Ui.Field<Dictionary<string, TextBox>>(form, "_fields");
             await Ui.Until(() => fields["siteTitle"].Text == "Test Traders shop", "the SEO fields");
             fields["brandName"].Text = "TestTraders";
             var saved = Ui.ExpectMessage();
@@ -643,8 +628,8 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 2, "the businesses");
             grid.Rows[0].Cells["SeoEnabled"].Value = true;
-            await Ui.Until(() => Sent(standIn, "PUT", "/admin/ecomm-seo-access"), "the change");
-            var body = Body(standIn, "PUT", "/admin/ecomm-seo-access");
+            await Ui.Until(() => standIn.Sent("PUT", "/admin/ecomm-seo-access"), "the change");
+            var body = standIn.Body("PUT", "/admin/ecomm-seo-access");
             Assert.Equal((1L, true), (body["businessId"]!.GetValue<long>(), body["seoEnabled"]!.GetValue<bool>()));
         });
     }
@@ -679,13 +664,13 @@ public class PortalTests
             Assert.Equal(new[] { "C002 — Bala Mart  (9000000002)" }, offered);
             Assert.Equal("Username must be 3-40 characters: letters, digits, dot, underscore or hyphen.", messages[0]);
             Assert.Equal("Portal login created. The customer can sign in to the ERP app with username \"bala.mart\".", messages[1]);
-            var body = Body(standIn, "POST", "/b2b/portal-customers");
+            var body = standIn.Body("POST", "/b2b/portal-customers");
             Assert.Equal((2, "bala.mart", "secret1"), (body["customerId"]!.GetValue<int>(), body["username"]!.GetValue<string>(), body["password"]!.GetValue<string>()));
 
             Select(grid, 0);
             Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Activate / Deactivate").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/b2b/portal-customers/1"), "the deactivation");
+            await Ui.Until(() => standIn.Sent("PUT", "/b2b/portal-customers/1"), "the deactivation");
             Assert.False(Stored(standIn, "/b2b/portal-customers")[0]!["isActive"]!.GetValue<bool>());
 
             await Ui.Until(() => Rows(grid) == 2, "the reloaded list");
@@ -713,31 +698,31 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 2, "the statuses");
             Ui.Button(form, "New").PerformClick();
-            Field<TextBox>(form, "_txtCode").Text = "cancelled";
-            Field<TextBox>(form, "_txtName").Text = "Cancelled";
-            Field<CheckBox>(form, "_chkCancelled").Checked = true;
-            Field<CheckBox>(form, "_chkDelivered").Checked = true;
+            Ui.Field<TextBox>(form, "_txtCode").Text = "cancelled";
+            Ui.Field<TextBox>(form, "_txtName").Text = "Cancelled";
+            Ui.Field<CheckBox>(form, "_chkCancelled").Checked = true;
+            Ui.Field<CheckBox>(form, "_chkDelivered").Checked = true;
             var both = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => both.Seen, "the both-flags message");
             Assert.Equal("A status cannot be both Cancelled and Delivered.", both.Message);
-            Field<CheckBox>(form, "_chkDelivered").Checked = false;
+            Ui.Field<CheckBox>(form, "_chkDelivered").Checked = false;
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 3, "the added status");
-            var added = Body(standIn, "POST", "/b2b/order-statuses");
+            var added = standIn.Body("POST", "/b2b/order-statuses");
             Assert.Equal(("CANCELLED", true), (added["statusCode"]!.GetValue<string>(), added["isFinal"]!.GetValue<bool>()));
 
             Select(grid, 0);
-            Field<TextBox>(form, "_txtName").Text = "Awaiting";
+            Ui.Field<TextBox>(form, "_txtName").Text = "Awaiting";
             Ui.Button(form, "Save").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/b2b/order-statuses/1"), "the edit");
+            await Ui.Until(() => standIn.Sent("PUT", "/b2b/order-statuses/1"), "the edit");
             await Ui.Until(() => Cell(grid, 0, "statusName") == "Awaiting", "the edited status");
 
             Select(grid, 2);
             AnswerMessages(DialogResult.Yes, DialogResult.OK);
             Ui.Button(form, "Delete").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the list without the deleted status");
-            Assert.True(Sent(standIn, "DELETE", "/b2b/order-statuses/3"));
+            Assert.True(standIn.Sent("DELETE", "/b2b/order-statuses/3"));
         });
     }
 
@@ -748,22 +733,22 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var place = await Open(standIn, () => new B2bPlaceOrderForm(standIn.Api));
-            var product = Field<ComboBox>(place, "_cmbProduct");
+            var product = Ui.Field<ComboBox>(place, "_cmbProduct");
             await Ui.Until(() => product.Items.Count == 2, "the catalog");
             var lines = Grid(place);
             product.SelectedIndex = 0;
-            Field<NumericUpDown>(place, "_numQty").Value = 2;
+            Ui.Field<NumericUpDown>(place, "_numQty").Value = 2;
             Ui.Button(place, "Add line").PerformClick();
             product.SelectedIndex = 1;
-            Field<NumericUpDown>(place, "_numQty").Value = 3;
+            Ui.Field<NumericUpDown>(place, "_numQty").Value = 3;
             Ui.Button(place, "Add line").PerformClick();
-            Assert.Equal($"2 line(s)  |  Total ₹{1261.5m:N2}", Field<Label>(place, "_total").Text);
-            Field<TextBox>(place, "_txtNotes").Text = "Deliver before 10 am";
+            Assert.Equal($"2 line(s)  |  Total ₹{1261.5m:N2}", Ui.Field<Label>(place, "_total").Text);
+            Ui.Field<TextBox>(place, "_txtNotes").Text = "Deliver before 10 am";
             var placed = Ui.ExpectMessage();
             Ui.Button(place, "Place order").PerformClick();
             await Ui.Until(() => placed.Seen && Rows(lines) == 0, "the placed order and the cleared lines");
             Assert.Equal("Order placed.", placed.Message);
-            var body = Body(standIn, "POST", "/b2b/portal/orders");
+            var body = standIn.Body("POST", "/b2b/portal/orders");
             Assert.Equal("Deliver before 10 am", body["notes"]!.GetValue<string>());
             Assert.Equal("[{\"productId\":1,\"productKind\":\"Organic\",\"productName\":\"Ghee 500 ml\",\"quantity\":2,\"unitPrice\":450},{\"productId\":2,\"productKind\":\"Organic\",\"productName\":\"Honey 250 g\",\"quantity\":3,\"unitPrice\":120.5}]",
                 body["lines"]!.ToJsonString());
@@ -787,10 +772,10 @@ public class PortalTests
             edit.Show();
             var editLines = Grid(edit);
             await Ui.Until(() => Rows(editLines) == 2, "the order's lines");
-            Assert.Equal("Deliver before 10 am", Field<TextBox>(edit, "_txtNotes").Text);
+            Assert.Equal("Deliver before 10 am", Ui.Field<TextBox>(edit, "_txtNotes").Text);
             editLines.Rows[1].Cells["Qty"].Value = "5";
             Ui.Invoke(editLines, "OnCellEndEdit", new DataGridViewCellEventArgs(3, 1));
-            Assert.Equal($"2 line(s)  |  Total ₹{1502.5m:N2}", Field<Label>(edit, "_total").Text);
+            Assert.Equal($"2 line(s)  |  Total ₹{1502.5m:N2}", Ui.Field<Label>(edit, "_total").Text);
             var updated = Ui.ExpectMessage();
             Ui.Button(edit, "Save changes").PerformClick();
             await Ui.Until(() => updated.Seen, "the updated message");
@@ -807,8 +792,8 @@ public class PortalTests
         {
             var billed = new List<int>();
             var form = await Open(standIn, () => new B2bOrdersForm(standIn.Api, openBillingFromB2bOrder: billed.Add, openInvoice: _ => { }));
-            var grid = Field<DataGridView>(form, "_grid");
-            var header = Field<Label>(form, "_lblHeader");
+            var grid = Ui.Field<DataGridView>(form, "_grid");
+            var header = Ui.Field<Label>(form, "_lblHeader");
             await Ui.Until(() => Rows(grid) == 2 && header.Text.Contains("B2B-007"), "the orders and the first order", 5000);
             var convert = Ui.Button(form, "Convert to bill");
             Assert.True(convert.Enabled);
@@ -821,11 +806,11 @@ public class PortalTests
             await Ui.Until(() => header.Text.Contains("B2B-008"), "the cancelled order");
             Select(grid, 0);
             await Ui.Until(() => convert.Enabled && header.Text.Contains("B2B-007"), "the first order again");
-            Field<ComboBox>(form, "_cmbStatus").SelectedIndex = 1;
+            Ui.Field<ComboBox>(form, "_cmbStatus").SelectedIndex = 1;
             var messages = AnswerMessages(DialogResult.Yes, DialogResult.OK, DialogResult.Yes);
             Ui.Button(form, "Update status").PerformClick();
             await Ui.Until(() => messages.Count == 3, "the generate-bill question");
-            Assert.Equal("DELIVERED", Body(standIn, "PUT", "/b2b/orders/7/status")["statusCode"]!.GetValue<string>());
+            Assert.Equal("DELIVERED", standIn.Body("PUT", "/b2b/orders/7/status")["statusCode"]!.GetValue<string>());
             Assert.Equal(new[] { "Change status from \"Pending\" to \"Delivered (DELIVERED)\"?", "Status updated.", "Bill is not yet generated for this order. Do you want to generate it now?" }, messages);
             await Ui.Until(() => billed.Count == 2, "the order handed to billing");
             Assert.Equal(new[] { 7, 7 }, billed);
@@ -841,14 +826,14 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new MilkRateForm(standIn.Api));
-            var rate = Field<NumericUpDown>(form, "_rate");
+            var rate = Ui.Field<NumericUpDown>(form, "_rate");
             await Ui.Until(() => rate.Value == 52, "the rate");
             rate.Value = 54.5m;
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved message");
             Assert.Equal(54.5m, standIn.Server.Document("/aldefen-milk/config")!["milkRatePerLitre"]!.GetValue<decimal>());
-            Assert.Equal($"Saved. Current default rate is ₹{54.5m:N2} / Ltr.", Field<Label>(form, "_status").Text);
+            Assert.Equal($"Saved. Current default rate is ₹{54.5m:N2} / Ltr.", Ui.Field<Label>(form, "_status").Text);
         });
     }
 
@@ -861,11 +846,11 @@ public class PortalTests
             var form = await Open(standIn, () => new MilkPurchaseForm(standIn.Api));
             var grid = Grid(form, 1);
             var lines = Grid(form);
-            await Ui.Until(() => Rows(grid) == 1 && Field<ComboBox>(form, "_supplier").Items.Count == 2, "the purchase and suppliers");
+            await Ui.Until(() => Rows(grid) == 1 && Ui.Field<ComboBox>(form, "_supplier").Items.Count == 2, "the purchase and suppliers");
 
             Ui.Button(form, "New").PerformClick();
             Assert.Equal(52m, lines.Rows[0].Cells["RatePerLtr"].Value);
-            Field<ComboBox>(form, "_supplier").SelectedIndex = 0;
+            Ui.Field<ComboBox>(form, "_supplier").SelectedIndex = 0;
             lines.Rows[0].Cells["QtyLtr"].Value = "20";
             lines.Rows[0].Cells["FatPercent"].Value = "4.2";
             Ui.Invoke(lines, "OnCellEndEdit", new DataGridViewCellEventArgs(0, 0));
@@ -873,13 +858,13 @@ public class PortalTests
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => saved.Seen && Rows(grid) == 2, "the saved purchase");
-            var body = Body(standIn, "POST", "/aldefen-milk/purchases");
+            var body = standIn.Body("POST", "/aldefen-milk/purchases");
             Assert.Equal((1L, 20m, 4.2m, 52m, 1040m), (body["milkSupplierId"]!.GetValue<long>(), body["lines"]![0]!["qtyLtr"]!.GetValue<decimal>(),
                 body["lines"]![0]!["fatPercent"]!.GetValue<decimal>(), body["lines"]![0]!["ratePerLtr"]!.GetValue<decimal>(), body["lines"]![0]!["amount"]!.GetValue<decimal>()));
 
             Select(grid, 1);
             Select(grid, 0);
-            await Ui.Until(() => Field<ComboBox>(form, "_supplier").Text == "Hill Dairy" && Rows(lines) == 1, "the first purchase in the editor");
+            await Ui.Until(() => Ui.Field<ComboBox>(form, "_supplier").Text == "Hill Dairy" && Rows(lines) == 1, "the first purchase in the editor");
             lines.Rows[0].Cells["QtyLtr"].Value = "12";
             Ui.Invoke(lines, "OnCellEndEdit", new DataGridViewCellEventArgs(0, 0));
             var again = Ui.ExpectMessage();
@@ -895,7 +880,7 @@ public class PortalTests
             });
             Ui.Button(form, "Delete").PerformClick();
             await Ui.Until(() => Rows(grid) == 1, "the list without the deleted purchase");
-            Assert.Equal("Entered twice", Body(standIn, "DELETE", "/aldefen-milk/purchases/1")["reason"]!.GetValue<string>());
+            Assert.Equal("Entered twice", standIn.Body("DELETE", "/aldefen-milk/purchases/1")["reason"]!.GetValue<string>());
         });
     }
 
@@ -907,7 +892,7 @@ public class PortalTests
         {
             var form = await Open(standIn, () => new MilkPurchaseForm(standIn.Api));
             var lines = Grid(form);
-            await Ui.Until(() => Field<ComboBox>(form, "_supplier").Items.Count == 2, "the lookups");
+            await Ui.Until(() => Ui.Field<ComboBox>(form, "_supplier").Items.Count == 2, "the lookups");
             Ui.Button(form, "New").PerformClick();
             lines.Rows[0].Cells["QtyLtr"].Value = "10.5";
             lines.Rows[0].Cells["RatePerLtr"].Value = "48.35";
@@ -916,18 +901,18 @@ public class PortalTests
             Ui.Invoke(lines, "OnCellEndEdit", new DataGridViewCellEventArgs(0, 0));
             Assert.Equal(507.68m, lines.Rows[0].Cells["Amount"].Value);
             Assert.Equal(100m, lines.Rows[1].Cells["Amount"].Value);
-            Assert.Equal($"Total {12.5m:N2} Ltr  |  ₹{607.68m:N2}", Field<Label>(form, "_totals").Text);
+            Assert.Equal($"Total {12.5m:N2} Ltr  |  ₹{607.68m:N2}", Ui.Field<Label>(form, "_totals").Text);
 
             var sale = new StaffMilkSaleForm(standIn.Api);
             sale.Show();
-            var staff = Field<ComboBox>(sale, "_staff");
+            var staff = Ui.Field<ComboBox>(sale, "_staff");
             await Ui.Until(() => staff.Items.Count == 2, "the staff");
-            Assert.Equal(52m, Field<NumericUpDown>(sale, "_rate").Value);
-            Field<NumericUpDown>(sale, "_qty").Value = 2.5m;
-            Field<NumericUpDown>(sale, "_received").Value = 100m;
-            Assert.Equal($"Sale ₹{130m:N2}  |  Balance ₹{30m:N2}", Field<Label>(sale, "_amountHint").Text);
-            Field<NumericUpDown>(sale, "_received").Value = 200m;
-            Assert.Equal($"Sale ₹{130m:N2}  |  Balance ₹{0m:N2}", Field<Label>(sale, "_amountHint").Text);
+            Assert.Equal(52m, Ui.Field<NumericUpDown>(sale, "_rate").Value);
+            Ui.Field<NumericUpDown>(sale, "_qty").Value = 2.5m;
+            Ui.Field<NumericUpDown>(sale, "_received").Value = 100m;
+            Assert.Equal($"Sale ₹{130m:N2}  |  Balance ₹{30m:N2}", Ui.Field<Label>(sale, "_amountHint").Text);
+            Ui.Field<NumericUpDown>(sale, "_received").Value = 200m;
+            Assert.Equal($"Sale ₹{130m:N2}  |  Balance ₹{0m:N2}", Ui.Field<Label>(sale, "_amountHint").Text);
         });
     }
 
@@ -938,8 +923,8 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new MilkDashboardForm(standIn.Api));
-            await Ui.Until(() => Field<FlowLayoutPanel>(form, "_kpis").Controls.Count == 7, "the cards");
-            var texts = Ui.All<Label>(Field<FlowLayoutPanel>(form, "_kpis")).Select(l => l.Text).ToList();
+            await Ui.Until(() => Ui.Field<FlowLayoutPanel>(form, "_kpis").Controls.Count == 7, "the cards");
+            var texts = Ui.All<Label>(Ui.Field<FlowLayoutPanel>(form, "_kpis")).Select(l => l.Text).ToList();
             foreach (var expected in new[] { $"{140m:N2}", $"{200m:N2}", $"{60m:N2}", $"{3120m:N2}", $"{2500m:N2}", $"{620m:N2}", "3" })
                 Assert.Contains(expected, texts);
         });
@@ -953,11 +938,11 @@ public class PortalTests
         {
             var opened = new List<string>();
             var form = await Open(standIn, () => new StaffHomeForm(standIn.Api, opened.Add));
-            await Ui.Until(() => Field<Label>(form, "_welcome").Text == "Welcome, Ravi!", "the welcome");
-            var texts = Ui.All<Label>(Field<FlowLayoutPanel>(form, "_kpis")).Select(l => l.Text).ToList();
+            await Ui.Until(() => Ui.Field<Label>(form, "_welcome").Text == "Welcome, Ravi!", "the welcome");
+            var texts = Ui.All<Label>(Ui.Field<FlowLayoutPanel>(form, "_kpis")).Select(l => l.Text).ToList();
             Assert.Contains($"{40m:N2}", texts);
             Assert.Contains($"{520m:N2}", texts);
-            Assert.Equal("", Field<Label>(form, "_warn").Text);
+            Assert.Equal("", Ui.Field<Label>(form, "_warn").Text);
             Ui.Button(form, "Sales — Add / view milk sales").PerformClick();
             Assert.Equal(new[] { "STAFF_ADD_SALES" }, opened);
         });
@@ -970,31 +955,31 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new StaffMilkSaleForm(standIn.Api));
-            var staff = Field<ComboBox>(form, "_staff");
-            await Ui.Until(() => staff.Items.Count == 2 && Field<ComboBox>(form, "_customer").Items.Count == 2, "the lookups");
+            var staff = Ui.Field<ComboBox>(form, "_staff");
+            await Ui.Until(() => staff.Items.Count == 2 && Ui.Field<ComboBox>(form, "_customer").Items.Count == 2, "the lookups");
             staff.SelectedIndex = 1;
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/aldefen-milk/staff-home" && r.Query.TryGetValue("staffUserId", out var u) && u == "4"), "the milkman's stock");
-            await Ui.Until(() => Field<Label>(form, "_stock").Text.StartsWith("Remaining " + $"{40m:N2}"), "the stock line");
+            await Ui.Until(() => Ui.Field<Label>(form, "_stock").Text.StartsWith("Remaining " + $"{40m:N2}"), "the stock line");
 
             var noCustomer = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => noCustomer.Seen, "the customer message");
             Assert.Equal("Select customer.", noCustomer.Message);
 
-            Field<ComboBox>(form, "_customer").SelectedIndex = 1;
-            Field<NumericUpDown>(form, "_qty").Value = 3;
-            Field<NumericUpDown>(form, "_received").Value = 200;
+            Ui.Field<ComboBox>(form, "_customer").SelectedIndex = 1;
+            Ui.Field<NumericUpDown>(form, "_qty").Value = 3;
+            Ui.Field<NumericUpDown>(form, "_received").Value = 200;
             var tooMuch = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => tooMuch.Seen, "the received message");
             Assert.Equal("Received amount cannot be greater than the sale amount.", tooMuch.Message);
 
-            Field<NumericUpDown>(form, "_received").Value = 100;
-            Field<TextBox>(form, "_remarks").Text = "Evening";
+            Ui.Field<NumericUpDown>(form, "_received").Value = 100;
+            Ui.Field<TextBox>(form, "_remarks").Text = "Evening";
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved message");
-            var body = Body(standIn, "POST", "/aldefen-milk/staff-sales");
+            var body = standIn.Body("POST", "/aldefen-milk/staff-sales");
             Assert.Equal((4L, 2L, 3m, 52m, 100m, "Evening"), (body["staffUserId"]!.GetValue<long>(), body["customerId"]!.GetValue<long>(), body["qtyLtr"]!.GetValue<decimal>(),
                 body["ratePerLtr"]!.GetValue<decimal>(), body["receivedCash"]!.GetValue<decimal>(), body["remarks"]!.GetValue<string>()));
             Assert.Equal($"Sale saved.\nRemaining {37m:N2} Ltr.", saved.Message);
@@ -1013,7 +998,7 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 2, "the businesses");
             grid.Rows[1].Cells["RedeemLimit"].Value = "250";
-            await Ui.Until(() => Sent(standIn, "PUT", "/admin/referral-coupons/2"), "the limit");
+            await Ui.Until(() => standIn.Sent("PUT", "/admin/referral-coupons/2"), "the limit");
             grid.Rows[1].Cells["Enabled"].Value = true;
             await Ui.Until(() => Stored(standIn, "/admin/referral-coupons")[1]!["enableReferralCoupons"]!.GetValue<bool>(), "the business turned on");
             Assert.Equal(250m, Stored(standIn, "/admin/referral-coupons")[1]!["redeemLimit"]!.GetValue<decimal>());
@@ -1022,7 +1007,7 @@ public class PortalTests
             grid.Rows[0].Cells["RedeemLimit"].Value = "-5";
             await Ui.Until(() => bad.Seen, "the limit message");
             Assert.Equal("Redeem limit must be a number of zero or more.", bad.Message);
-            Assert.False(Sent(standIn, "PUT", "/admin/referral-coupons/1"));
+            Assert.False(standIn.Sent("PUT", "/admin/referral-coupons/1"));
         });
     }
 
@@ -1036,33 +1021,33 @@ public class PortalTests
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 2, "the plans");
             Ui.Button(form, "Clear").PerformClick();
-            Field<TextBox>(form, "_txtName").Text = "Ten percent";
-            Field<ComboBox>(form, "_cmbPlanType").SelectedIndex = 1;
-            Field<NumericUpDown>(form, "_numPercent").Value = 10;
-            Field<CheckBox>(form, "_chkMinBill").Checked = true;
+            Ui.Field<TextBox>(form, "_txtName").Text = "Ten percent";
+            Ui.Field<ComboBox>(form, "_cmbPlanType").SelectedIndex = 1;
+            Ui.Field<NumericUpDown>(form, "_numPercent").Value = 10;
+            Ui.Field<CheckBox>(form, "_chkMinBill").Checked = true;
             var minBill = Ui.ExpectMessage();
             Ui.Button(form, "Add plan").PerformClick();
             await Ui.Until(() => minBill.Seen, "the minimum bill message");
             Assert.Equal("Enter the minimum first bill amount, or uncheck the option.", minBill.Message);
-            Field<NumericUpDown>(form, "_numMinBill").Value = 2000;
+            Ui.Field<NumericUpDown>(form, "_numMinBill").Value = 2000;
             Ui.Button(form, "Add plan").PerformClick();
             await Ui.Until(() => Rows(grid) == 3, "the added plan");
-            var body = Body(standIn, "POST", "/referral-coupons/plans");
+            var body = standIn.Body("POST", "/referral-coupons/plans");
             Assert.Equal(("PERCENT_FIRST_BILL", 0m, 10m, 2000m), (body["planType"]!.GetValue<string>(), body["planAmount"]!.GetValue<decimal>(), body["commissionPercent"]!.GetValue<decimal>(), body["minFirstBillAmount"]!.GetValue<decimal>()));
 
             Select(grid, 0);
-            Assert.Equal("Flat 50", Field<TextBox>(form, "_txtName").Text);
-            Field<NumericUpDown>(form, "_numAmount").Value = 75;
+            Assert.Equal("Flat 50", Ui.Field<TextBox>(form, "_txtName").Text);
+            Ui.Field<NumericUpDown>(form, "_numAmount").Value = 75;
             Ui.Button(form, "Update selected").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/referral-coupons/plans/1"), "the update");
-            Assert.Equal(75m, Body(standIn, "PUT", "/referral-coupons/plans/1")["planAmount"]!.GetValue<decimal>());
+            await Ui.Until(() => standIn.Sent("PUT", "/referral-coupons/plans/1"), "the update");
+            Assert.Equal(75m, standIn.Body("PUT", "/referral-coupons/plans/1")["planAmount"]!.GetValue<decimal>());
 
             await Ui.Until(() => Written(grid, 0, "planAmount"), "the reloaded plans");
             Select(grid, 1);
             Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Deactivate").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the plans without the deactivated one");
-            Assert.True(Sent(standIn, "DELETE", "/referral-coupons/plans/2"));
+            Assert.True(standIn.Sent("DELETE", "/referral-coupons/plans/2"));
         });
     }
 
@@ -1075,12 +1060,12 @@ public class PortalTests
             var form = await Open(standIn, () => new ReferralCouponTransactionsForm(standIn.Api));
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 3, "the transactions");
-            Assert.Equal($"3 transaction(s)  |  Credited ₹{112.5m:N2}  |  Redeemed ₹{500m:N2}", Field<Label>(form, "_totals").Text);
+            Assert.Equal($"3 transaction(s)  |  Credited ₹{112.5m:N2}  |  Redeemed ₹{500m:N2}", Ui.Field<Label>(form, "_totals").Text);
             Assert.True(standIn.Server.Requests.Last(r => r.Route == "/referral-coupons/transactions").Query.ContainsKey("from"));
-            Field<TextBox>(form, "_txtSearch").Text = "Meena";
+            Ui.Field<TextBox>(form, "_txtSearch").Text = "Meena";
             Ui.Button(form, "Load").PerformClick();
             await Ui.Until(() => Rows(grid) == 1, "the search result");
-            Assert.Equal($"1 transaction(s)  |  Credited ₹{62.5m:N2}  |  Redeemed ₹{0m:N2}", Field<Label>(form, "_totals").Text);
+            Assert.Equal($"1 transaction(s)  |  Credited ₹{62.5m:N2}  |  Redeemed ₹{0m:N2}", Ui.Field<Label>(form, "_totals").Text);
         });
     }
 
@@ -1091,11 +1076,11 @@ public class PortalTests
         Ui.Run(async () =>
         {
             var form = await Open(standIn, () => new ReferralCouponRedeemForm(standIn.Api));
-            var customer = Field<ComboBox>(form, "_cmbCustomer");
+            var customer = Ui.Field<ComboBox>(form, "_cmbCustomer");
             await Ui.Until(() => customer.Items.Count == 2, "the redeemable customers");
-            var amount = Field<NumericUpDown>(form, "_numAmount");
+            var amount = Ui.Field<NumericUpDown>(form, "_numAmount");
             Assert.Equal(500m, amount.Value);
-            Assert.Equal($"Available: ₹750", Field<Label>(form, "_lblBal").Text);
+            Assert.Equal($"Available: ₹750", Ui.Field<Label>(form, "_lblBal").Text);
 
             amount.Value = 499;
             var belowLimit = Ui.ExpectMessage();
@@ -1112,12 +1097,12 @@ public class PortalTests
 
             customer.SelectedIndex = 0;
             amount.Value = 600;
-            Field<TextBox>(form, "_txtNotes").Text = "Ghee 1 L given";
+            Ui.Field<TextBox>(form, "_txtNotes").Text = "Ghee 1 L given";
             var messages = AnswerMessages(DialogResult.Yes, DialogResult.OK);
             Ui.Button(form, "Redeem").PerformClick();
             await Ui.Until(() => messages.Count == 2, "the redeemed message");
             Assert.Equal(new[] { "Redeem ₹600 for Arun Stores?", "Coupon redeemed." }, messages);
-            var body = Body(standIn, "POST", "/referral-coupons/redeem");
+            var body = standIn.Body("POST", "/referral-coupons/redeem");
             Assert.Equal((1, 600m, "Ghee 1 L given"), (body["customerId"]!.GetValue<int>(), body["amount"]!.GetValue<decimal>(), body["notes"]!.GetValue<string>()));
         });
     }

@@ -54,12 +54,6 @@ public class ProductsTests
         return table.GetControlFromPosition(1, table.GetPositionFromControl(lbl).Row)!;
     }
 
-    private static JsonNode Body(StandIn standIn, string method, string route) =>
-        JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!;
-
-    private static bool Sent(StandIn standIn, string method, string route) =>
-        standIn.Server.Requests.Any(r => r.Method == method && r.Route == route);
-
     [Fact]
     public void RawMaterialStockIsAddedEditedAndDeletedWithAReason()
     {
@@ -91,7 +85,7 @@ public class ProductsTests
             Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
             await Until(() => Rows(grid) == 3, "the added entry");
             Assert.Equal("Enter a valid quantity greater than zero.", zero.Message);
-            var added = Body(standIn, "POST", "/inventory/rm-stock");
+            var added = standIn.Body("POST", "/inventory/rm-stock");
             Assert.Equal((2, "2", "600", "KG"), ((int)added["rawMaterialId"]!, (string)added["enteredQuantity"]!, (string)added["unitPriceInDefaultUom"]!, (string)added["enteredUom"]!));
 
             grid.CurrentCell = grid.Rows[0].Cells["MaterialName"];
@@ -104,8 +98,8 @@ public class ProductsTests
             }
 
             Ui.Key(grid, Keys.F2);
-            await Until(() => Sent(standIn, "PUT", "/inventory/rm-stock/1"), "the update");
-            Assert.Equal("30", (string)Body(standIn, "PUT", "/inventory/rm-stock/1")["enteredQuantity"]!);
+            await Until(() => standIn.Sent("PUT", "/inventory/rm-stock/1"), "the update");
+            Assert.Equal("30", (string)standIn.Body("PUT", "/inventory/rm-stock/1")["enteredQuantity"]!);
 
             grid.CurrentCell = grid.Rows[1].Cells["MaterialName"];
             Ui.ExpectMessage(DialogResult.Yes);
@@ -115,8 +109,8 @@ public class ProductsTests
                 Ui.Button(dlg, "OK").PerformClick();
             });
             Ui.Key(grid, Keys.Delete);
-            await Until(() => Sent(standIn, "DELETE", "/inventory/rm-stock/2"), "the delete");
-            Assert.Equal("Wrong entry", (string)Body(standIn, "DELETE", "/inventory/rm-stock/2")["reason"]!);
+            await Until(() => standIn.Sent("DELETE", "/inventory/rm-stock/2"), "the delete");
+            Assert.Equal("Wrong entry", (string)standIn.Body("DELETE", "/inventory/rm-stock/2")["reason"]!);
         });
     }
 
@@ -151,7 +145,7 @@ public class ProductsTests
             var saved = Ui.ExpectMessage();
             Ui.Button(form, AppShortcuts.WithShortcut("Save", "Ctrl+S")).PerformClick();
             await Until(() => saved.Seen, "the save message");
-            var bom = Body(standIn, "POST", "/inventory/bom");
+            var bom = standIn.Body("POST", "/inventory/bom");
             Assert.Equal(1, (int)bom["finishedProductId"]!);
             Assert.Equal(("1.5", "KG", 1), ((string)bom["lines"]![0]!["quantity"]!, (string)bom["lines"]![0]!["uom"]!, (int)bom["lines"]![0]!["rawMaterialId"]!));
         });
@@ -180,7 +174,7 @@ public class ProductsTests
             Ui.Button(form, "Issue").PerformClick();
             await Until(() => shortStock.Seen, "the stock message");
             Assert.Equal("Not enough stock to issue:\nRM002: needs 10 KG, has 8 KG", shortStock.Message);
-            Assert.False(Sent(standIn, "POST", "/inventory/production-issues"));
+            Assert.False(standIn.Sent("POST", "/inventory/production-issues"));
             var preview = standIn.Server.Requests.Last(r => r.Route == "/inventory/production-issue-preview");
             Assert.Equal(("2", "2"), (preview.Query["finishedProductId"], preview.Query["plannedQty"]));
             Assert.Equal(2, Rows(Ui.All<DataGridView>(form).Last()));
@@ -260,7 +254,7 @@ public class ProductsTests
             Ui.Find<NumericUpDown>(form, n => n.DecimalPlaces == 2).Value = 25.5m;
             Ui.Button(form, "Allocate").PerformClick();
             await Until(() => Rows(grid) == 2, "the new allocation");
-            var body = Body(standIn, "POST", "/aldefen-milk/staff-stock");
+            var body = standIn.Body("POST", "/aldefen-milk/staff-stock");
             Assert.Equal((7L, 25.5m, "Ravi"), ((long)body["staffUserId"]!, (decimal)body["qtyLtr"]!, (string)body["staffName"]!));
         });
     }
@@ -293,7 +287,7 @@ public class ProductsTests
             Ui.Button(form, "Save adjustments").PerformClick();
             await Until(() => saved.Seen, "the saved message");
             Assert.Equal("1 adjustment(s) saved.", saved.Message);
-            var body = Body(standIn, "POST", "/inventory/rm-stock-adjustments");
+            var body = standIn.Body("POST", "/inventory/rm-stock-adjustments");
             Assert.Equal("Monthly count", (string)body["reason"]!);
             var item = body["items"]!.AsArray().Single()!;
             Assert.Equal((1, 25m, 23.5m, -1.5m), ((int)item["rawMaterialId"]!, (decimal)item["systemQty"]!, (decimal)item["physicalQty"]!, (decimal)item["difference"]!));
@@ -321,8 +315,8 @@ public class ProductsTests
             await Until(() => Ui.All<PictureBox>(form).Any(p => p.Image != null && p.Image.Width > 100), "the preview");
             Ui.Find<NumericUpDown>(form, n => n.Maximum == 999).Value = 2;
             Ui.Button(form, "Print Stickers").PerformClick();
-            await Until(() => Sent(standIn, "POST", "/label-prints"), "the print reservation");
-            var reserve = Body(standIn, "POST", "/label-prints");
+            await Until(() => standIn.Sent("POST", "/label-prints"), "the print reservation");
+            var reserve = standIn.Body("POST", "/label-prints");
             Assert.Equal(("Barcode", 4), ((string)reserve["labelKind"]!, (int)reserve["quantity"]!));
         });
         var text = Printer.Printed(before, "Murukku", out var pdf);
@@ -350,8 +344,8 @@ public class ProductsTests
             // One row of one 50 × 25 mm label at 8 px per mm.
             Assert.Equal(new Size(400, 200), Ui.Find<PictureBox>(form).Image!.Size);
             Ui.Button(form, "Print Stickers").PerformClick();
-            await Until(() => Sent(standIn, "POST", "/label-prints"), "the print reservation");
-            Assert.Equal("QR", (string)Body(standIn, "POST", "/label-prints")["labelKind"]!);
+            await Until(() => standIn.Sent("POST", "/label-prints"), "the print reservation");
+            Assert.Equal("QR", (string)standIn.Body("POST", "/label-prints")["labelKind"]!);
         });
         Printer.Printed(before, "Jaggery", out var pdf);
         // 50 × 25 mm is 141.7 × 70.9 pt.
@@ -418,7 +412,7 @@ public class ProductsTests
             Ui.Button(form, "Add").PerformClick();
             await Until(() => Rows(grid) == 2, "the new template");
             Assert.Equal("Enter a template name.", noName.Message);
-            var added = Body(standIn, "POST", "/sticker-templates");
+            var added = standIn.Body("POST", "/sticker-templates");
             Assert.Equal(("Price tag", "BARCODE", 50m, 30m), ((string)added["TemplateName"]!, (string)added["Kind"]!, (decimal)added["WidthMm"]!, (decimal)added["HeightMm"]!));
             Assert.Contains(added["BodyJson"]!["elements"]!.AsArray(), e => (string)e!["fieldKey"]! == "mrp" && (string)e["type"]! == "field");
 
@@ -434,7 +428,7 @@ public class ProductsTests
             }
 
             Ui.Button(form, "Edit").PerformClick();
-            await Until(() => Sent(standIn, "PUT", "/sticker-templates/1"), "the update");
+            await Until(() => standIn.Sent("PUT", "/sticker-templates/1"), "the update");
             var stored = standIn.Server.Document("/sticker-templates")![0]!;
             Assert.Equal(("Shelf tag", 40m), (stored["TemplateName"]!.GetValue<string>(), stored["HeightMm"]!.GetValue<decimal>()));
         });
@@ -456,7 +450,7 @@ public class ProductsTests
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Until(() => saved.Seen, "the saved message");
-            var body = Body(standIn, "PUT", "/sticker-templates/access");
+            var body = standIn.Body("PUT", "/sticker-templates/access");
             Assert.Equal("[1,2]", body["stickerTemplateIds"]!.ToJsonString());
         });
     }
@@ -489,7 +483,7 @@ public class ProductsTests
             Ui.Button(form, "Add field").PerformClick();
             await Until(() => Rows(grid) == 2, "the new field in the list");
             Assert.Equal("Field key is required: letters, digits and underscores only.", noKey.Message);
-            var field = Body(standIn, "POST", "/dynamic-fields/definitions");
+            var field = standIn.Body("POST", "/dynamic-fields/definitions");
             Assert.Equal(("fssaiNo", "FSSAI no", "numeric", true, 2L), ((string)field["fieldKey"]!, (string)field["label"]!, (string)field["allowedChars"]!, (bool)field["isMandatory"]!, (long)field["businessId"]!));
         });
     }
@@ -527,7 +521,7 @@ public class ProductsTests
             Ui.Button(form, "Upload").PerformClick();
             await Until(() => done.Seen, "the upload summary");
             Assert.StartsWith("Total 2 · Success", done.Message);
-            var body = Body(standIn, "POST", "/admin/bulk-products/import");
+            var body = standIn.Body("POST", "/admin/bulk-products/import");
             Assert.Equal(1L, (long)body["businessId"]!);
             var rows = body["rows"]!.AsArray();
             Assert.Equal(("Kara Boondi", "Til Oil 500ml"), (rows[0]!.AsObject().First(p => p.Key.StartsWith("Product Name")).Value!.ToString(), rows[1]!.AsObject().First(p => p.Key.StartsWith("Product Name")).Value!.ToString()));
@@ -572,7 +566,7 @@ public class ProductsTests
             Assert.Equal("Pick at least one product.", none.Message);
             // Combo 50 + 2 × 190 = 430, actual 60 + 2 × 210 = 480, cost 30 + 2 × 150 = 330.
             Assert.Equal("Items: 2   Combo: 430   Actual: 480   Saving: 50   Cost: 330", totals);
-            var pack = Body(standIn, "POST", "/combos/packs");
+            var pack = standIn.Body("POST", "/combos/packs");
             Assert.Equal(1, (int)pack["comboMasterId"]!);
             var lines = pack["lines"]!.AsArray().Select(l => $"{l!["productKind"]}:{l["productId"]} x{l["qty"]} @{l["comboPackPrice"]}");
             Assert.Equal(new[] { "Finished:1 x1 @50", "Finished:2 x2 @190" }, lines);
@@ -620,7 +614,7 @@ public class ProductsTests
             Assert.Equal("Copy 1 product(s)\nFrom \"Test Traders\" (finished)\nto \"Test Dairy\" as finished?", confirm.Message);
             var source = standIn.Server.Requests.Last(r => r.Route == "/admin/copy-products/source");
             Assert.Equal(("1", "finished"), (source.Query["sourceBusinessId"], source.Query["kind"]));
-            var body = Body(standIn, "POST", "/admin/copy-products");
+            var body = standIn.Body("POST", "/admin/copy-products");
             Assert.Equal((1L, 2L, "finished", "existing", 7L), ((long)body["sourceBusinessId"]!, (long)body["destBusinessId"]!, (string)body["destKind"]!, (string)body["categoryMapping"]!, (long)body["destCategoryId"]!));
             Assert.Equal("[{\"id\":1,\"sourceKind\":\"finished\"}]", body["productIds"]!.ToJsonString());
         });
@@ -682,13 +676,13 @@ public class ProductsTests
             }
 
             Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
-            await Until(() => Sent(standIn, "PUT", "/dynamic-fields/values/finished/3") && Rows(grid) == 3, "the saved product");
+            await Until(() => standIn.Sent("PUT", "/dynamic-fields/values/finished/3") && Rows(grid) == 3, "the saved product");
             Assert.Equal("Cert no is required.", required.Message);
-            var added = Body(standIn, "POST", "/masters/finished-products");
+            var added = standIn.Body("POST", "/masters/finished-products");
             Assert.Equal(("Ribbon Pakoda", "FP003", 45m, "PCS", 1), ((string)added["ProductName"]!, (string)added["ItemCode"]!, (decimal)added["Mrp"]!, (string)added["DefaultUom"]!, (int)added["CategoryId"]!));
-            var prices = Body(standIn, "PUT", "/pricing/product-special-prices/3");
+            var prices = standIn.Body("PUT", "/pricing/product-special-prices/3");
             Assert.Equal((1L, 40m), ((long)prices["items"]![0]!["FinishedProductsSpMasterId"]!, (decimal)prices["items"]![0]!["Amount"]!));
-            Assert.Equal("C-99", (string)Body(standIn, "PUT", "/dynamic-fields/values/finished/3")["certNo"]!);
+            Assert.Equal("C-99", (string)standIn.Body("PUT", "/dynamic-fields/values/finished/3")["certNo"]!);
 
             grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
             Ui.Expect("Edit finished product", Async(EditAsync));
@@ -702,8 +696,8 @@ public class ProductsTests
             }
 
             Ui.Key(grid, Keys.F2);
-            await Until(() => Sent(standIn, "POST", "/media/finished-products/1/image/clear"), "the image removal");
-            Assert.Equal(65m, (decimal)Body(standIn, "PUT", "/masters/finished-products/1")["Mrp"]!);
+            await Until(() => standIn.Sent("POST", "/media/finished-products/1/image/clear"), "the image removal");
+            Assert.Equal(65m, (decimal)standIn.Body("PUT", "/masters/finished-products/1")["Mrp"]!);
             Assert.Equal(65m, standIn.Server.Document("/masters/finished-products")![0]!["Mrp"]!.GetValue<decimal>());
         });
     }
@@ -741,7 +735,7 @@ public class ProductsTests
             Ui.Button(form, "Receive stock").PerformClick();
             await Until(() => Rows(grid) == 2, "the received entry");
             Assert.Equal("Enter a quantity greater than zero for at least one product.", none.Message);
-            var received = Body(standIn, "POST", "/inventory/product-stock");
+            var received = standIn.Body("POST", "/inventory/product-stock");
             Assert.Equal((1, "6", "72"), ((int)received["ProductId"]!, (string)received["Quantity"]!, (string)received["Price"]!));
 
             grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
@@ -754,8 +748,8 @@ public class ProductsTests
             }
 
             Ui.Key(grid, Keys.F2);
-            await Until(() => Sent(standIn, "PUT", "/inventory/product-stock/1"), "the update");
-            Assert.Equal("12", (string)Body(standIn, "PUT", "/inventory/product-stock/1")["Quantity"]!);
+            await Until(() => standIn.Sent("PUT", "/inventory/product-stock/1"), "the update");
+            Assert.Equal("12", (string)standIn.Body("PUT", "/inventory/product-stock/1")["Quantity"]!);
         });
     }
 
@@ -793,7 +787,7 @@ public class ProductsTests
             Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
             await Until(() => Rows(grid) == 2, "the new entry in the list");
             Assert.Equal("Select a category.", noCategory.Message);
-            var entry = Body(standIn, "POST", "/inventory/production-entry");
+            var entry = standIn.Body("POST", "/inventory/production-entry");
             Assert.Equal((1, 24m, 60m, 1), ((int)entry["finishedProductId"]!, (decimal)entry["qty"]!, (decimal)entry["mrp"]!, (int)entry["categoryId"]!));
             var preview = standIn.Server.Requests.Last(r => r.Route == "/inventory/production-issue-preview");
             Assert.Equal("1", preview.Query["finishedProductId"]);
@@ -816,7 +810,7 @@ public class ProductsTests
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save").PerformClick();
             await Until(() => saved.Seen, "the saved message");
-            var sizes = Body(standIn, "PUT", "/qr-label-sizes/access")["items"]![0]!["sizes"]!.AsArray();
+            var sizes = standIn.Body("PUT", "/qr-label-sizes/access")["items"]![0]!["sizes"]!.AsArray();
             Assert.Equal(new[] { "40x30:true:2", "50x50:true:20" }, sizes.Select(s => $"{s!["sizeId"]}:{s["enabled"]}:{s["defaultLabelsPerRow"]}"));
         });
     }

@@ -27,9 +27,6 @@ public class PurchaseTests
     private static int RowWhere(DataGridView grid, string column, string value) =>
         grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells[column].Value?.ToString() == value).Index;
 
-    private static JsonNode LastBody(StandIn standIn, string method, string route) =>
-        JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!;
-
     /// <summary>The list was read again after the write (so the window that made it has returned).</summary>
     private static bool ReloadedAfter(StandIn standIn, string method, string listRoute)
     {
@@ -196,7 +193,7 @@ public class PurchaseTests
             Pick(supplier, "Salem Mills");
             AddLine(Grid(form), "RM01", "Rice bag 25kg", "BAG", "10", "100", "9", "9");
             Assert.Equal("Saved.", await Message(() => Ui.Button(form, "Save").PerformClick()));
-            var body = LastBody(standIn, "POST", "/purchase/orders");
+            var body = standIn.Body("POST", "/purchase/orders");
             Assert.Equal((1, "Exclusive", 1000m, 180m, 1180m), (body["SupplierId"]!.GetValue<int>(), body["GstCalculationMode"]!.GetValue<string>(), Dec(body["SubTotal"]), Dec(body["TaxTotal"]), Dec(body["GrandTotal"])));
             Assert.Equal(("Rice bag 25kg", 1180m), (body["lines"]![0]!["Description"]!.GetValue<string>(), Dec(body["lines"]![0]!["LineTotal"])));
 
@@ -228,7 +225,7 @@ public class PurchaseTests
             });
             Ui.Button(list, "Cancel Order").PerformClick();
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/purchase/orders/1/cancel"), "the cancellation");
-            Assert.Equal("Rate changed", LastBody(standIn, "POST", "/purchase/orders/1/cancel")["reason"]!.GetValue<string>());
+            Assert.Equal("Rate changed", standIn.Body("POST", "/purchase/orders/1/cancel")["reason"]!.GetValue<string>());
 
             grid.CurrentCell = grid.Rows[RowWhere(grid, "Status", "Received")].Cells["PurchaseOrderNumber"];
             Assert.Equal("Order status \"Received\" cannot be cancelled.", await Message(() => Ui.Button(list, "Cancel Order").PerformClick()));
@@ -283,7 +280,7 @@ public class PurchaseTests
             Assert.Equal("Enter the supplier's invoice number.", await Message(() => Ui.Button(form, "Save").PerformClick()));
             Ui.Find<TextBox>(form).Text = "EO-31";
             Assert.Equal("Saved.", await Message(() => Ui.Button(form, "Save").PerformClick()));
-            var body = LastBody(standIn, "POST", "/purchase/bills");
+            var body = standIn.Body("POST", "/purchase/bills");
             Assert.Equal((2, "EO-31", 10000m, 250m, 250m, 10500m),
                 (body["SupplierId"]!.GetValue<int>(), body["SupplierInvoiceNumber"]!.GetValue<string>(), Dec(body["SubTotal"]), Dec(body["CgstTotal"]), Dec(body["SgstTotal"]), Dec(body["GrandTotal"])));
             Assert.Equal(0, Rows(Grid(form)));
@@ -332,7 +329,7 @@ public class PurchaseTests
             Pick(combos[0], "Salem Mills");
             Ui.Find<TextBox>(form).Text = "SM-9";
             await Message(() => Ui.Button(form, "Save").PerformClick());
-            var body = LastBody(standIn, "POST", "/purchase/bills");
+            var body = standIn.Body("POST", "/purchase/bills");
             Assert.Equal(("Inclusive", 394.21m, 25.38m, 444.97m), (body["GstCalculationMode"]!.GetValue<string>(), Dec(body["SubTotal"]), Dec(body["CgstTotal"]), Dec(body["GrandTotal"])));
             Assert.Equal((254.21m, 22.88m, 299.97m), (Dec(body["lines"]![0]!["TaxableAmount"]), Dec(body["lines"]![0]!["CgstAmount"]), Dec(body["lines"]![0]!["LineTotal"])));
         });
@@ -359,7 +356,7 @@ public class PurchaseTests
             Ui.Find<NumericUpDown>(form).Value = 2500;
             Assert.Equal("Applied to bills ₹1,800.00   Advance ₹700.00", LabelStarting(form, "Applied").Text);
             Assert.Equal("Saved.", await Message(() => Ui.Button(form, "Save").PerformClick()));
-            var body = LastBody(standIn, "POST", "/purchase/payment-outs");
+            var body = standIn.Body("POST", "/purchase/payment-outs");
             Assert.Equal((1, 2500m, 700m, "Cash"), (body["SupplierId"]!.GetValue<int>(), Dec(body["Amount"]), Dec(body["AdvanceAmount"]), body["PaymentMode"]!.GetValue<string>()));
             var applied = body["allocations"]!.AsArray().Select(a => (a!["PurchaseBillId"]!.GetValue<int>(), Dec(a["Amount"]))).ToList();
             Assert.Equal([(4, 1000m), (7, 800m)], applied.OrderBy(a => a.Item1));
@@ -488,7 +485,7 @@ public class PurchaseTests
             Ui.Button(form, "Add").PerformClick();
             await Answered(add, () => Rows(grid) == 3, "the added asset");
             Assert.Equal("Enter the asset name.", missing);
-            var added = LastBody(standIn, "POST", "/finance/fixed-assets");
+            var added = standIn.Body("POST", "/finance/fixed-assets");
             Assert.Equal(("Billing computer", 45000m, 1m, "UPI"), (added["AssetName"]!.GetValue<string>(), Dec(added["PurchaseAmount"]), Dec(added["Quantity"]), added["PaymentMode"]!.GetValue<string>()));
 
             grid.CurrentCell = grid.Rows[0].Cells["AssetName"];
@@ -500,7 +497,7 @@ public class PurchaseTests
             });
             Ui.Key(grid, Keys.F2);
             await Answered(edit, () => ReloadedAfter(standIn, "PUT", "/finance/fixed-assets"), "the update");
-            var edited = LastBody(standIn, "PUT", "/finance/fixed-assets/1");
+            var edited = standIn.Body("PUT", "/finance/fixed-assets/1");
             Assert.Equal(("Salem Motors Ltd", "Delivery van", 650000m, "2026-01-10"), (edited["VendorName"]!.GetValue<string>(), edited["AssetName"]!.GetValue<string>(), Dec(edited["PurchaseAmount"]), edited["PurchaseDate"]!.GetValue<string>()));
 
             grid.CurrentCell = grid.Rows[1].Cells["AssetName"];
@@ -528,7 +525,7 @@ public class PurchaseTests
             Ui.All<TextBox>(form).First(t => t.Width == 110).Text = "2300";
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the new expense");
-            var body = LastBody(standIn, "POST", "/finance/expenses");
+            var body = standIn.Body("POST", "/finance/expenses");
             Assert.Equal(("Electricity", 2300m, "Cash"), (body["ExpenseName"]!.GetValue<string>(), Dec(body["Amount"]), body["PaymentMode"]!.GetValue<string>()));
 
             grid.CurrentCell = grid.Rows[0].Cells["ExpenseName"];
@@ -554,14 +551,14 @@ public class PurchaseTests
             amount.Text = "5000";
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the new asset");
-            Assert.Equal(("Cash in hand", 5000m), (LastBody(standIn, "POST", "/finance/current-assets")["AssetName"]!.GetValue<string>(), Dec(LastBody(standIn, "POST", "/finance/current-assets")["Amount"])));
+            Assert.Equal(("Cash in hand", 5000m), (standIn.Body("POST", "/finance/current-assets")["AssetName"]!.GetValue<string>(), Dec(standIn.Body("POST", "/finance/current-assets")["Amount"])));
 
             Ui.Invoke(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0));
             Assert.Equal(("Bank balance", "Update"), (Ui.Find<ComboBox>(form).Text, Ui.Button(form, "Update").Text));
             amount.Text = "91000";
             Ui.Button(form, "Update").PerformClick();
             await Ui.Until(() => standIn.Server.Requests.Any(r => r.Method == "PUT"), "the update");
-            var edited = LastBody(standIn, "PUT", "/finance/current-assets/1");
+            var edited = standIn.Body("PUT", "/finance/current-assets/1");
             Assert.Equal(("Bank balance", 91000m, "2026-03-31"), (edited["AssetName"]!.GetValue<string>(), Dec(edited["Amount"]), edited["AsOnDate"]!.GetValue<string>()));
             await Ui.Until(() => Cell(grid, 0, "Amount").Contains("91"), "the changed amount in the list");
         });
@@ -622,7 +619,7 @@ public class PurchaseTests
             await Answered(add, () => Rows(grid) == 2, "the added transaction");
             Assert.Equal("Select a project.", missing);
             Assert.Equal(["Client advance"], heads);
-            var added = LastBody(standIn, "POST", "/construction/project-txns");
+            var added = standIn.Body("POST", "/construction/project-txns");
             Assert.Equal((1, "Income", "Client advance", 25000m), (added["ProjectId"]!.GetValue<int>(), added["TxnType"]!.GetValue<string>(), added["HeadName"]!.GetValue<string>(), Dec(added["Amount"])));
 
             grid.CurrentCell = grid.Rows[0].Cells["HeadName"];
@@ -634,7 +631,7 @@ public class PurchaseTests
             });
             Ui.Key(grid, Keys.F2);
             await Answered(edit, () => ReloadedAfter(standIn, "PUT", "/construction/project-txns"), "the update");
-            var edited = LastBody(standIn, "PUT", "/construction/project-txns/1");
+            var edited = standIn.Body("PUT", "/construction/project-txns/1");
             Assert.Equal(("Expense", "Labour", 9000m, "2026-04-03"), (edited["TxnType"]!.GetValue<string>(), edited["HeadName"]!.GetValue<string>(), Dec(edited["Amount"]), edited["TxnAt"]!.GetValue<string>()));
 
             Assert.Equal("Deleted.", (await Confirmed(() => Ui.Key(grid, Keys.Delete))).Result);
@@ -672,7 +669,7 @@ public class PurchaseTests
             Ui.Button(form, "Add").PerformClick();
             await Answered(add, () => Rows(grid) == 2, "the added transaction");
             Assert.Equal(["Select a customer.", "Add at least one material."], messages);
-            var added = LastBody(standIn, "POST", "/construction/transport-txns");
+            var added = standIn.Body("POST", "/construction/transport-txns");
             Assert.Equal((1, 9000m, 11000m), (added["CustomerId"]!.GetValue<int>(), Dec(added["PurchaseAmount"]), Dec(added["AmountReceived"])));
             Assert.Equal((2, 3m, "LOAD"), (added["lines"]![0]!["MaterialId"]!.GetValue<int>(), Dec(added["lines"]![0]!["Qty"]), added["lines"]![0]!["Uom"]!.GetValue<string>()));
 
@@ -686,7 +683,7 @@ public class PurchaseTests
             });
             Ui.Key(grid, Keys.F2);
             await Answered(edit, () => ReloadedAfter(standIn, "PUT", "/construction/transport-txns"), "the update");
-            var edited = LastBody(standIn, "PUT", "/construction/transport-txns/1");
+            var edited = standIn.Body("PUT", "/construction/transport-txns/1");
             Assert.Equal((1, 6000m, "2026-04-05", 1, 4m, "TON"), (edited["CustomerId"]!.GetValue<int>(), Dec(edited["PurchaseAmount"]), edited["AmtReceivedAt"]!.GetValue<string>(),
                 edited["lines"]![0]!["MaterialId"]!.GetValue<int>(), Dec(edited["lines"]![0]!["Qty"]), edited["lines"]![0]!["Uom"]!.GetValue<string>()));
 

@@ -18,25 +18,11 @@ public class SettingsTests
 {
     private const string Seed = "seeds/settings.json";
 
-    /// <summary>Behind the subscription check, as a power user (the stand-in never issues one).</summary>
-    private static void PowerUser()
-    {
-        var user = JsonNode.Parse(SessionContext.Bootstrap!.User!.Value.GetRawText())!.AsObject();
-        user["IsPowerUser"] = true;
-        SessionContext.Bootstrap.User = JsonDocument.Parse(user.ToJsonString()).RootElement;
-    }
-
     private static T Editor<T>(Control root, string key) where T : Control =>
         Ui.Find<T>(root, c => (c.Tag as string) == key);
 
     private static bool Has<T>(Control root, string key) where T : Control =>
         Ui.All<T>(root).Any(c => (c.Tag as string) == key);
-
-    private static JsonObject Body(StandIn standIn, string method, string route) =>
-        JsonNode.Parse(standIn.Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!.AsObject();
-
-    private static bool Sent(StandIn standIn, string method, string route) =>
-        standIn.Server.Requests.Any(r => r.Method == method && r.Route == route);
 
     /// <summary>The page the WebView2 stand-in was last given.</summary>
     private static string Page(WebView2 web) =>
@@ -107,12 +93,12 @@ public class SettingsTests
 
             var texts = Messages(DialogResult.OK);
             Ui.Button(form, "Save").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/business/profile") && standIn.Server.Requests.Count(r => r.Route == "/settings") == 3, "the save and the reload");
+            await Ui.Until(() => standIn.Sent("PUT", "/business/profile") && standIn.Server.Requests.Count(r => r.Route == "/settings") == 3, "the save and the reload");
             Assert.StartsWith("Settings saved.", texts.Single());
-            var entries = Body(standIn, "PUT", "/settings")["entries"]!.AsObject();
+            var entries = standIn.Body("PUT", "/settings")["entries"]!.AsObject();
             Assert.Equal(("true", "CX", "3"), (entries["EnableIgst"]!.GetValue<string>(), entries["CustomerCodePrefix"]!.GetValue<string>(), entries["NumberFractionDigits"]!.GetValue<string>()));
-            Assert.Equal("Coimbatore", Body(standIn, "PUT", "/business/profile")["City"]!.GetValue<string>());
-            var bank = Body(standIn, "PUT", "/business/bank-accounts")["items"]![0]!;
+            Assert.Equal("Coimbatore", standIn.Body("PUT", "/business/profile")["City"]!.GetValue<string>());
+            var bank = standIn.Body("PUT", "/business/bank-accounts")["items"]![0]!;
             Assert.Equal(("CITY0000123", true), (bank["bankIfsc"]!.GetValue<string>(), bank["isActive"]!.GetValue<bool>()));
             Assert.Equal("CX", standIn.Server.Document("/settings")!["settings"]!["CustomerCodePrefix"]!.GetValue<string>());
         });
@@ -170,7 +156,7 @@ public class SettingsTests
         Ui.Run(async () =>
         {
             await standIn.SignInAsync("owner", "pw1");
-            PowerUser();
+            StandIn.MakePowerUser();
             var form = new SettingsFormErp(standIn.Api);
             form.Show();
             await Ui.Until(() => Ui.All<Button>(form).Any(b => b.Text == "Printer"), "the Printer tab");
@@ -218,7 +204,7 @@ public class SettingsTests
             var texts = Messages(DialogResult.OK);
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => texts.Count == 1, "the save");
-            var entries = Body(standIn, "PUT", "/settings")["entries"]!.AsObject();
+            var entries = standIn.Body("PUT", "/settings")["entries"]!.AsObject();
             Assert.Equal(("384", "tspl", "PDF", "PDF"), (entries["PrinterThermalWidthDots"]!.GetValue<string>(), entries["PrinterThermalCommandMode"]!.GetValue<string>(),
                 entries["PrinterBillStandardPrinter"]!.GetValue<string>(), entries["BillingDefaultPrinter"]!.GetValue<string>()));
         });
@@ -246,8 +232,8 @@ public class SettingsTests
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => form.IsDisposed, "the saved theme");
             Assert.Equal("Theme saved for your user on this business.", texts.Single());
-            Assert.Equal("#203040", Body(standIn, "PUT", "/theme")["theme"]!["BackgroundColor"]!.GetValue<string>());
-            Assert.True(Sent(standIn, "GET", "/auth/me"));
+            Assert.Equal("#203040", standIn.Body("PUT", "/theme")["theme"]!["BackgroundColor"]!.GetValue<string>());
+            Assert.True(standIn.Sent("GET", "/auth/me"));
             Assert.Equal("#203040", SessionContext.CurrentTheme.BackgroundColor);
             Assert.Equal(Color.FromArgb(0x20, 0x30, 0x40), main.BackColor);
 
@@ -257,7 +243,7 @@ public class SettingsTests
             Ui.Button(again, "Reset to business default").PerformClick();
             await Ui.Until(() => texts.Count == 1, "the reset");
             Assert.Equal("Your theme was reset to the business default.", texts[0]);
-            Assert.True(Sent(standIn, "POST", "/theme/reset"));
+            Assert.True(standIn.Sent("POST", "/theme/reset"));
             Assert.Equal("#F4F6FA", SessionContext.CurrentTheme.BackgroundColor);
             Assert.Equal("#F4F6FA", Inside<TextBox>(Beside(again, "Screen / workspace background")).Text);
             Assert.Equal(Color.FromArgb(0xF4, 0xF6, 0xFA), main.BackColor);
@@ -300,7 +286,7 @@ public class SettingsTests
         Ui.Run(async () =>
         {
             await standIn.SignInAsync("owner", "pw1");
-            PowerUser();
+            StandIn.MakePowerUser();
             var form = new DashboardSettingsForm(standIn.Api);
             form.Show();
             var grid = Ui.Find<DataGridView>(form);
@@ -341,9 +327,9 @@ public class SettingsTests
             var form = new InvoiceTemplatesForm(standIn.Api);
             form.Show();
             var grid = Ui.Find<DataGridView>(form);
-            await Ui.Until(() => grid.Rows.Count == 1 && Sent(standIn, "POST", "/invoice-templates/preview"), "the designs and the preview");
+            await Ui.Until(() => grid.Rows.Count == 1 && standIn.Sent("POST", "/invoice-templates/preview"), "the designs and the preview");
             Assert.Equal(("Classic A5", "A5"), (grid.Rows[0].Cells[0].Value, grid.Rows[0].Cells[1].Value));
-            var preview = Body(standIn, "POST", "/invoice-templates/preview");
+            var preview = standIn.Body("POST", "/invoice-templates/preview");
             Assert.Equal(("A5", "modern"), (preview["paperSize"]!.GetValue<string>(), preview["bodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
             // The stand-in renders no page, so the preview pane says so.
             await Ui.Until(() => Page(Ui.Find<WebView2>(form)).Contains("Could not render the bill preview."), "the preview pane");
@@ -363,7 +349,7 @@ public class SettingsTests
             await Ui.Until(() => grid.Rows.Count == 2, "the added design");
             Assert.Equal("Design name is required.", texts[0]);
             Assert.StartsWith("Bill design (Sales Invoice) saved.", texts[1]);
-            var added = Body(standIn, "POST", "/invoice-templates");
+            var added = standIn.Body("POST", "/invoice-templates");
             Assert.Equal(("Thermal 80", "80mm", "classic"), (added["templateName"]!.GetValue<string>(), added["paperSize"]!.GetValue<string>(), added["bodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
 
             grid.CurrentCell = grid.Rows[0].Cells[0];
@@ -376,7 +362,7 @@ public class SettingsTests
                 Ui.Button(dlg, "Save Bill design").PerformClick();
             });
             Ui.Button(form, "Edit").PerformClick();
-            await Ui.Until(() => Sent(standIn, "PUT", "/invoice-templates/1"), "the edited design");
+            await Ui.Until(() => standIn.Sent("PUT", "/invoice-templates/1"), "the edited design");
             var edited = standIn.Server.Document("/invoice-templates")![0]!;
             Assert.Equal(("Counter bill, two copies", "modern"), (edited["description"]!.GetValue<string>(), edited["bodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
 
@@ -387,7 +373,7 @@ public class SettingsTests
                 editor.Close();
             });
             Ui.Button(form, "Print layout…").PerformClick();
-            var layout = Body(standIn, "POST", "/invoice-templates/preview");
+            var layout = standIn.Body("POST", "/invoice-templates/preview");
             Assert.Equal(("A5", "modern"), (layout["paperSize"]!.GetValue<string>(), layout["bodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
         });
     }
@@ -399,7 +385,7 @@ public class SettingsTests
         Ui.Run(async () =>
         {
             await standIn.SignInAsync("owner", "pw1");
-            PowerUser();
+            StandIn.MakePowerUser();
             var form = new BillingCardLayoutsForm(standIn.Api);
             form.Show();
             var grid = Ui.Find<DataGridView>(form);
@@ -416,9 +402,9 @@ public class SettingsTests
                 Ui.Button(dlg, "Save").PerformClick();
             });
             Ui.Button(form, "Add").PerformClick();
-            await Ui.Until(() => Sent(standIn, "POST", "/billing-card-layouts/create"), "the new layout");
+            await Ui.Until(() => standIn.Sent("POST", "/billing-card-layouts/create"), "the new layout");
             Assert.Equal("Template name is required.", texts.Single());
-            var created = Body(standIn, "POST", "/billing-card-layouts/create");
+            var created = standIn.Body("POST", "/billing-card-layouts/create");
             Assert.Equal(("Tablet cards", "Tablet", true), (created["templateName"]!.GetValue<string>(), created["deviceTarget"]!.GetValue<string>(), created["bodyJson"] is JsonObject));
 
             Ui.Expect("Assign card layout", dlg =>
@@ -429,8 +415,8 @@ public class SettingsTests
                 Ui.Button(dlg, "Assign").PerformClick();
             });
             Ui.Button(form, "Assign to business…").PerformClick();
-            await Ui.Until(() => Sent(standIn, "POST", "/billing-card-layouts/1/assign"), "the assignment");
-            var assigned = Body(standIn, "POST", "/billing-card-layouts/1/assign");
+            await Ui.Until(() => standIn.Sent("POST", "/billing-card-layouts/1/assign"), "the assignment");
+            var assigned = standIn.Body("POST", "/billing-card-layouts/1/assign");
             Assert.Equal((2L, "Billing", "Mobile"), (assigned["businessId"]!.GetValue<long>(), assigned["usage"]!.GetValue<string>(), assigned["deviceTarget"]!.GetValue<string>()));
         });
     }
@@ -442,7 +428,7 @@ public class SettingsTests
         Ui.Run(async () =>
         {
             await standIn.SignInAsync("owner", "pw1");
-            PowerUser();
+            StandIn.MakePowerUser();
             var form = new BillingColumnsForm(standIn.Api);
             form.Show();
             var grid = Ui.Find<DataGridView>(form);
@@ -457,7 +443,7 @@ public class SettingsTests
             Ui.Find<TextBox>(form).Text = "Colour / Shade";
             Ui.Button(form, "Add column").PerformClick();
             await Ui.Until(() => grid.Rows.Count == 2, "the added column");
-            var put = Body(standIn, "PUT", "/billing/custom-columns");
+            var put = standIn.Body("PUT", "/billing/custom-columns");
             Assert.Equal(new[] { "cx_batch_no", "cx_colour_shade" }, put["shownIds"]!.AsArray().Select(n => n!.GetValue<string>()));
             Assert.Equal("Colour / Shade", put["columns"]![1]!["label"]!.GetValue<string>());
 
@@ -496,7 +482,7 @@ public class SettingsTests
             var texts = Messages(DialogResult.OK);
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => texts.Count == 1, "the save");
-            var entries = Body(standIn, "PUT", "/settings")["entries"]!.AsObject();
+            var entries = standIn.Body("PUT", "/settings")["entries"]!.AsObject();
             string E(string key) => entries[key]!.GetValue<string>();
             Assert.Equal(("false", "true", "2", "576"), (E("EnableIgst"), E("BillingShowPdfButton"), E("NumberFractionDigits"), E("PrinterThermalWidthDots")));
             Assert.Equal(("CU", "D", "", "A5"), (E("CustomerCodePrefix"), E("DealerCodePrefix"), E("InvoiceNumberPrefix"), E("BillingPaperSize")));
@@ -529,7 +515,7 @@ public class SettingsTests
             var texts = Messages(DialogResult.OK);
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => texts.Count == 1, "the saved theme");
-            var saved = Body(standIn, "PUT", "/theme")["theme"]!;
+            var saved = standIn.Body("PUT", "/theme")["theme"]!;
             var defaults = new PelleVo.Models.Theme.AppTheme();
             Assert.Equal((defaults.ButtonColor, defaults.FontColor), (saved["ButtonColor"]!.GetValue<string>(), saved["FontColor"]!.GetValue<string>()));
             Assert.Equal(("#F0A", "1C3A70"), (saved["LabelColor"]!.GetValue<string>(), saved["BackgroundColor"]!.GetValue<string>()));

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using ApiStandIn;
 using PelleVo.ApiClient;
 using PelleVo.Models.Auth;
@@ -43,6 +45,21 @@ public sealed class StandIn : IDisposable
         SessionContext.BearerToken = result.Token;
         SessionContext.Bootstrap = result.Bootstrap;
         return result;
+    }
+
+    /// <summary>True once a request with this method and route has arrived.</summary>
+    public bool Sent(string method, string route) => Server.Requests.Any(r => r.Method == method && r.Route == route);
+
+    /// <summary>The JSON body of the last request with this method and route.</summary>
+    public JsonNode Body(string method, string route) =>
+        JsonNode.Parse(Server.Requests.Last(r => r.Method == method && r.Route == route).Body)!;
+
+    /// <summary>Makes the session user a power user, behind the subscription check (the stand-in never issues one).</summary>
+    public static void MakePowerUser()
+    {
+        var user = JsonNode.Parse(SessionContext.Bootstrap!.User!.Value.GetRawText())!.AsObject();
+        user["IsPowerUser"] = true;
+        SessionContext.Bootstrap.User = JsonDocument.Parse(user.ToJsonString()).RootElement;
     }
 
     public void Dispose()

@@ -18,16 +18,10 @@ public class StartTests
 
     private static TextBox Password(Form form) => Ui.Find<TextBox>(form, t => t.PasswordChar != 0);
 
-    private static T Field<T>(object owner, string name) =>
-        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
-
-    private static IEnumerable<ToolStripMenuItem> MenuItems(ToolStripItemCollection items) =>
-        items.OfType<ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(MenuItems(i.DropDownItems)));
-
     private static ToolStripMenuItem Item(MainForm main, string textOrCode) =>
-        MenuItems(Field<MenuStrip>(main, "_menu").Items).First(i => Equals(i.Tag, textOrCode) || i.Text == textOrCode);
+        Ui.MenuItems(Ui.Field<MenuStrip>(main, "_menu").Items).First(i => Equals(i.Tag, textOrCode) || i.Text == textOrCode);
 
-    private static Form? Screen(MainForm main) => Field<Form?>(main, "_currentScreen");
+    private static Form? Screen(MainForm main) => Ui.Field<Form?>(main, "_currentScreen");
 
     /// <summary>
     /// Signs in as the login form does (choosing the first business where the user has several),
@@ -44,9 +38,7 @@ public class StartTests
         SessionContext.Bootstrap = result.Bootstrap;
         if (result.Bootstrap!.Theme is { ValueKind: JsonValueKind.Object } theme)
             SessionContext.CurrentTheme = JsonSerializer.Deserialize<PelleVo.Models.Theme.AppTheme>(theme.GetRawText())!;
-        var user = JsonNode.Parse(SessionContext.Bootstrap!.User!.Value.GetRawText())!.AsObject();
-        user["IsPowerUser"] = true;
-        SessionContext.Bootstrap.User = JsonDocument.Parse(user.ToJsonString()).RootElement.Clone();
+        StandIn.MakePowerUser();
         var main = new MainForm(standIn.Api);
         Ui.ShowMain(main);
         await Ui.Until(() => standIn.Server.Requests.Any(r => r.Route == "/announcements/active"), "the first alerts and announcements");
@@ -118,16 +110,16 @@ public class StartTests
         Ui.Run(async () =>
         {
             var main = await OpenMainAsync(standIn);
-            var top = Field<MenuStrip>(main, "_menu").Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList();
+            var top = Ui.Field<MenuStrip>(main, "_menu").Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList();
             Assert.Equal(new[] { "Business", "Favourites", "System", "Masters", "Reports", "Admin", "Help" }, top.Take(7));
             Assert.Contains("Parties & credit", Item(main, "Reports").DropDownItems.OfType<ToolStripMenuItem>().Select(i => i.Text));
-            Assert.Contains(MenuItems(Item(main, "Admin").DropDownItems), i => Equals(i.Tag, "STICKER_TEMPLATE"));
+            Assert.Contains(Ui.MenuItems(Item(main, "Admin").DropDownItems), i => Equals(i.Tag, "STICKER_TEMPLATE"));
 
             Item(main, "UOM").PerformClick();
             await Ui.Until(() => Screen(main) is UnitsForm, "the units screen");
             Item(main, "RPT_CUSTOMERS").PerformClick();
             await Ui.Until(() => Screen(main) is CustomersReportForm, "the customers report");
-            Assert.Same(Screen(main), Field<Panel>(main, "_screenHost").Controls.OfType<Form>().Single());
+            Assert.Same(Screen(main), Ui.Field<Panel>(main, "_screenHost").Controls.OfType<Form>().Single());
         });
     }
 
@@ -159,7 +151,7 @@ public class StartTests
         {
             var main = await OpenMainAsync(standIn);
             typeof(MainForm).GetMethod("ShowShortcutsPopup", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, null);
-            var popup = Field<ContextMenuStrip>(main, "_shortcutsPopup");
+            var popup = Ui.Field<ContextMenuStrip>(main, "_shortcutsPopup");
             var texts = popup.Items.Cast<ToolStripItem>().Select(i => i.Text).ToList();
             Assert.Equal("Keyboard shortcuts", texts[0]);
             Assert.Contains("List and report screens", texts);
@@ -182,7 +174,7 @@ public class StartTests
             });
             Item(main, "Switch business…").PerformClick();
             await Ui.Until(() => SessionContext.BusinessId == 2, "the other business");
-            Assert.Equal("Test Dairy", Field<Label>(main, "_lblHeader").Text);
+            Assert.Equal("Test Dairy", Ui.Field<Label>(main, "_lblHeader").Text);
 
             Ui.Expect("Branches", dlg =>
             {
@@ -191,7 +183,7 @@ public class StartTests
                 Ui.Button(dlg, "Switch to branch").PerformClick();
             });
             Item(main, "Switch branch…").PerformClick();
-            await Ui.Until(() => Field<ToolStripStatusLabel>(main, "_branchLabel").Text == "Branch: Town", "the other branch");
+            await Ui.Until(() => Ui.Field<ToolStripStatusLabel>(main, "_branchLabel").Text == "Branch: Town", "the other branch");
         });
     }
 
@@ -206,13 +198,13 @@ public class StartTests
             await main.ImpersonateUserAsync(3);
             await Ui.Until(() => acting.Seen, "the acting-as message");
             Assert.Equal("GALRANIA ERP Pro — acting as Clerk Kumar (clerk)", main.Text);
-            Assert.True(Field<Panel>(main, "_impersonationBar").Visible);
+            Assert.True(Ui.Field<Panel>(main, "_impersonationBar").Visible);
 
-            Field<Button>(main, "_btnStopImpersonation").PerformClick();
+            Ui.Field<Button>(main, "_btnStopImpersonation").PerformClick();
             await Ui.Until(() => !SessionContext.IsImpersonating, "the return");
             Assert.Equal("multi", SessionContext.UserName);
             Assert.Equal("GALRANIA ERP Pro", main.Text);
-            Assert.False(Field<Panel>(main, "_impersonationBar").Visible);
+            Assert.False(Ui.Field<Panel>(main, "_impersonationBar").Visible);
         });
     }
 
@@ -241,7 +233,7 @@ public class StartTests
             var main = await OpenMainAsync(standIn);
             await standIn.Api.PutJsonAsync("/notifications", new { code = "BUSINESS_ACCESS_DENIED" });
             var blocked = Ui.ExpectMessage();
-            Field<ToolStripStatusLabel>(main, "_notifyRefresh").PerformClick();
+            Ui.Field<ToolStripStatusLabel>(main, "_notifyRefresh").PerformClick();
             await Ui.Until(() => main.IsDisposed || !main.Visible, "the signed-out main window");
             Assert.True(blocked.Seen);
             Assert.True(SessionContext.RequestRelogin);
@@ -258,9 +250,9 @@ public class StartTests
             var banner = Ui.Find<AnnouncementBannerHost>(main);
             await Ui.Until(() => banner.Visible, "the announcement banner");
             Assert.Contains("Maintenance tonight", Ui.Find<Label>(banner).Text);
-            await Ui.Until(() => Field<ToolStripStatusLabel>(main, "_notifyLabel").Text == "Unread alerts: 2", "the unread alerts");
+            await Ui.Until(() => Ui.Field<ToolStripStatusLabel>(main, "_notifyLabel").Text == "Unread alerts: 2", "the unread alerts");
             Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Text == "Alerts (2)");
-            Assert.Equal(ColorTranslator.FromHtml("#7A1F5C").ToArgb(), Field<MenuStrip>(main, "_menu").BackColor.ToArgb());
+            Assert.Equal(ColorTranslator.FromHtml("#7A1F5C").ToArgb(), Ui.Field<MenuStrip>(main, "_menu").BackColor.ToArgb());
 
             Ui.Invoke(Ui.Find<Label>(banner), "OnClick", EventArgs.Empty);
             await Ui.Until(() => Screen(main) is AnnouncementsListForm, "the announcements screen");

@@ -195,6 +195,14 @@ public static class Ui
         }
     }
 
+    /// <summary>A value a form or control keeps in a private field (the real control the user drives).</summary>
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    /// <summary>Every menu item of a menu, its submenus' items included.</summary>
+    public static IEnumerable<ToolStripMenuItem> MenuItems(ToolStripItemCollection items) =>
+        items.OfType<ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(MenuItems(i.DropDownItems)));
+
     public static Button Button(Control root, string text) => Find<Button>(root, b => b.Text == text);
 
     public sealed class Dialog
