@@ -10,12 +10,19 @@ namespace PelleVo.UI.Forms;
 /// Read-only report of customers registered in the chosen period, loaded from the server and then
 /// searched and paged entirely on the client.
 /// </summary>
-public sealed class CustomersReportForm : Form
+public class CustomersReportForm : Form
 {
     public CustomersReportForm(DorreViaApiClient api)
+        : this(api, "Customers")
     {
+    }
+
+    /// <summary>The same report for another party (<paramref name="party"/>, e.g. "Dealers").</summary>
+    protected CustomersReportForm(DorreViaApiClient api, string party)
+    {
+        var lower = party.ToLowerInvariant();
         Tag = "ReadOnlyDataOnly";
-        Text = "Report — Customers";
+        Text = "Report — " + party;
         Width = 1000;
         Height = 640;
 
@@ -23,7 +30,7 @@ public sealed class CustomersReportForm : Form
         var mode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 };
         // The item order matters: LoadAsync maps index 1 to mode COUNT and every other index to
         // DETAIL.
-        mode.Items.AddRange(new object[] { "Detail list (new customers in period)", "Count by day (registrations in period)" });
+        mode.Items.AddRange(new object[] { $"Detail list (new {lower} in period)", "Count by day (registrations in period)" });
         mode.SelectedIndex = 0;
 
         var (lblT, lblP) = ReportFormUtil.CreateReportHeadingLabels();
@@ -138,7 +145,7 @@ public sealed class CustomersReportForm : Form
             // asks for the detail list.
             var modeCode = mode.SelectedIndex == 1 ? "COUNT" : "DETAIL";
             q["mode"] = modeCode;
-            var r = await api.GetAsync("/reports/party/customers", default, q).ConfigureAwait(true);
+            var r = await api.GetAsync("/reports/party/" + lower, default, q).ConfigureAwait(true);
             // On failure the server message replaces the title and the cached table is cleared, so
             // old rows are not shown under an error.
             if (!r.Success || r.Data is not { } doc)
@@ -152,8 +159,8 @@ public sealed class CustomersReportForm : Form
 
             // A missing or non-string report name falls back to the fixed title.
             lblT.Text = doc.TryGetProperty("report", out var rep) && rep.ValueKind == System.Text.Json.JsonValueKind.String
-                ? rep.GetString() ?? "Customers"
-                : "Customers";
+                ? rep.GetString() ?? party
+                : party;
             // Each missing period end shows as blank, giving for example "Period: 2024-01-01 → "
             // when only from is present.
             lblP.Text = $"Period: {(doc.TryGetProperty("from", out var f) ? JsonDisplayHelper.ScalarToDisplayString(f) : "")} → {(doc.TryGetProperty("to", out var t) ? JsonDisplayHelper.ScalarToDisplayString(t) : "")}";
@@ -179,8 +186,8 @@ public sealed class CustomersReportForm : Form
         // grid updates on the UI thread.
         async void BtnLoad(object? _, EventArgs __) => await LoadAsync().ConfigureAwait(true);
         btnLoad.Click += BtnLoad;
-        btnCsv.Click += (_, _) => GridExportHelper.TryExportCsv(this, grid, "customers-report.csv");
-        btnXlsx.Click += (_, _) => GridExportHelper.TryExportExcel(this, grid, "Customers report", "customers-report.xlsx");
+        btnCsv.Click += (_, _) => GridExportHelper.TryExportCsv(this, grid, lower + "-report.csv");
+        btnXlsx.Click += (_, _) => GridExportHelper.TryExportExcel(this, grid, party + " report", lower + "-report.xlsx");
         btnPrint.Click += (_, _) => GridPrintHelper.PrintDataGridView(this, grid, Text);
 
         searchDeb = new SearchDebounceHelper(txtReportSearch, DebounceRefill, 380);
