@@ -304,6 +304,8 @@ public class BillingTests
         timer.Tick += (_, _) =>
         {
             timer.Dispose();
+            if (!f.Visible)
+                return; // closed meanwhile by a test that failed
             var document = ((PrintPreviewDialog)f).Document;
             // Mono's preview leaves its own preview controller on the document once it has drawn.
             document.PrintController = new StandardPrintController();

@@ -40,14 +40,40 @@ public static class Ui
             {
                 done.SetException(ex);
             }
-            finally
-            {
-                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
-                    form.Dispose();
-            }
         }, null);
-        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), "The UI test did not finish in time; open windows: " + OpenWindows());
+        var finished = Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromSeconds(timeoutSeconds))).Result == done.Task;
+        var open = finished ? "" : OpenWindows();
+        CloseAll();
+        Assert.True(finished, "The UI test did not finish in time; open windows: " + open);
         done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Closes every window a test left open, a modal one first by ending its loop (a window Mono
+    /// shows modally disables the others), so that the next test starts on a free UI thread.
+    /// </summary>
+    private static void CloseAll()
+    {
+        var closed = new TaskCompletionSource<bool>();
+        Context.Value.Post(async _ =>
+        {
+            for (var end = Environment.TickCount + 30000; Environment.TickCount < end; await Task.Delay(100))
+            {
+                var open = Application.OpenForms.Cast<Form>().ToList();
+                var modal = open.Where(f => f.Modal && f.Visible).ToList();
+                if (open.Count == 0)
+                    break;
+                foreach (var form in modal)
+                {
+                    form.DialogResult = DialogResult.Cancel;
+                    Ended(form);
+                }
+                if (modal.Count == 0)
+                    open.ForEach(f => f.Dispose());
+            }
+            closed.TrySetResult(true);
+        }, null);
+        closed.Task.Wait(TimeSpan.FromSeconds(40));
     }
 
     /// <summary>The open windows, read from the test thread while the UI thread may still change them.</summary>
