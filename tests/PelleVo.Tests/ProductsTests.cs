@@ -275,9 +275,13 @@ public class ProductsTests
             await Until(() => nothing.Seen, "the nothing-counted message");
             Assert.Equal("Enter a physical count that differs from the system stock for at least one material.", nothing.Message);
 
-            var table = (DataTable)grid.DataSource!;
-            table.Rows[0]["PhysicalQty"] = "23.5";
-            table.Rows[1]["PhysicalQty"] = "8";
+            // Counts typed into the grid's Physical qty cells, as a user types them.
+            foreach (var (row, count) in new[] { (0, "18.5"), (1, "8") })
+            {
+                grid.CurrentCell = grid.Rows[row].Cells["PhysicalQty"];
+                Assert.True(grid.BeginEdit(true));
+                grid.EditingControl!.Text = count;
+            }
             Ui.Expect(f => f.Text == "Reconcile reason", dlg =>
             {
                 Ui.Find<TextBox>(dlg).Text = "Monthly count";
@@ -290,7 +294,7 @@ public class ProductsTests
             var body = standIn.Body("POST", "/inventory/rm-stock-adjustments");
             Assert.Equal("Monthly count", (string)body["reason"]!);
             var item = body["items"]!.AsArray().Single()!;
-            Assert.Equal((1, 25m, 23.5m, -1.5m), ((int)item["rawMaterialId"]!, (decimal)item["systemQty"]!, (decimal)item["physicalQty"]!, (decimal)item["difference"]!));
+            Assert.Equal((1, 20m, 18.5m, -1.5m), ((int)item["rawMaterialId"]!, (decimal)item["systemQty"]!, (decimal)item["physicalQty"]!, (decimal)item["difference"]!));
         });
     }
 
@@ -749,7 +753,8 @@ public class ProductsTests
 
             Ui.Key(grid, Keys.F2);
             await Until(() => standIn.Sent("PUT", "/inventory/product-stock/1"), "the update");
-            Assert.Equal("12", (string)standIn.Body("PUT", "/inventory/product-stock/1")["Quantity"]!);
+            var edited = standIn.Body("PUT", "/inventory/product-stock/1");
+            Assert.Equal(("12", "NOS"), ((string)edited["Quantity"]!, (string)edited["Uom"]!));
         });
     }
 

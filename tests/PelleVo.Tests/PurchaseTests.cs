@@ -214,6 +214,12 @@ public class PurchaseTests
             var reopened = Grid(again);
             Assert.Equal(("Salem Mills", "10"), (Ui.Find<ComboBox>(again).Text, Cell(reopened, RowWhere(reopened, "Description", "Rice bag 25kg"), "Qty")));
             Assert.Contains("Total ₹1,180.00", LabelStarting(again, "Subtotal").Text);
+            // Moving to the quantity leaves the code cell the grid was editing, as a click does.
+            reopened.CurrentCell = reopened.Rows[0].Cells["Qty"];
+            reopened.Rows[0].Cells["Qty"].Value = "12";
+            Assert.Equal("Saved.", await Message(() => Ui.Button(again, "Save").PerformClick()));
+            var put = standIn.Body("PUT", "/purchase/orders/1");
+            Assert.Equal(("RM01", 12m), (put["lines"]![0]!["ItemCode"]!.GetValue<string>(), Dec(put["lines"]![0]!["Qty"])));
 
             Assert.Equal(("Mark the remaining quantity of this order as received?", "Saved."), await Confirmed(() => Ui.Button(list, "Receive").PerformClick()));
             Assert.Contains(standIn.Server.Requests, r => r.Method == "POST" && r.Route == "/purchase/orders/1/receive");
@@ -318,7 +324,8 @@ public class PurchaseTests
             var gst = combos[1];
 
             Pick(gst, "Exclusive");
-            Assert.Equal("Taxable ₹444.97   CGST ₹29.62   SGST ₹29.62   Total ₹504.21", LabelStarting(form, "Taxable").Text);
+            // The sums of the rounded lines: CGST 27.00 + 2.63 (2.625), not 26.9973 + 2.625 rounded.
+            Assert.Equal("Taxable ₹444.97   CGST ₹29.63   SGST ₹29.63   Total ₹504.23", LabelStarting(form, "Taxable").Text);
             Pick(gst, "Without GST");
             Assert.Equal("Taxable ₹444.97   CGST ₹0.00   SGST ₹0.00   Total ₹444.97", LabelStarting(form, "Taxable").Text);
             Pick(gst, "Inclusive");
@@ -670,7 +677,7 @@ public class PurchaseTests
             await Answered(add, () => Rows(grid) == 2, "the added transaction");
             Assert.Equal(["Select a customer.", "Add at least one material."], messages);
             var added = standIn.Body("POST", "/construction/transport-txns");
-            Assert.Equal((1, 9000m, 11000m), (added["CustomerId"]!.GetValue<int>(), Dec(added["PurchaseAmount"]), Dec(added["AmountReceived"])));
+            Assert.Equal((1, "Ravi Builders", 9000m, 11000m), (added["CustomerId"]!.GetValue<int>(), added["CustomerName"]!.GetValue<string>(), Dec(added["PurchaseAmount"]), Dec(added["AmountReceived"])));
             Assert.Equal((2, 3m, "LOAD"), (added["lines"]![0]!["MaterialId"]!.GetValue<int>(), Dec(added["lines"]![0]!["Qty"]), added["lines"]![0]!["Uom"]!.GetValue<string>()));
 
             grid.CurrentCell = grid.Rows[0].Cells["TxnAt"];
@@ -684,7 +691,7 @@ public class PurchaseTests
             Ui.Key(grid, Keys.F2);
             await Answered(edit, () => ReloadedAfter(standIn, "PUT", "/construction/transport-txns"), "the update");
             var edited = standIn.Body("PUT", "/construction/transport-txns/1");
-            Assert.Equal((1, 6000m, "2026-04-05", 1, 4m, "TON"), (edited["CustomerId"]!.GetValue<int>(), Dec(edited["PurchaseAmount"]), edited["AmtReceivedAt"]!.GetValue<string>(),
+            Assert.Equal((1, "Ravi Builders", 6000m, "2026-04-05", 1, 4m, "TON"), (edited["CustomerId"]!.GetValue<int>(), edited["CustomerName"]!.GetValue<string>(), Dec(edited["PurchaseAmount"]), edited["AmtReceivedAt"]!.GetValue<string>(),
                 edited["lines"]![0]!["MaterialId"]!.GetValue<int>(), Dec(edited["lines"]![0]!["Qty"]), edited["lines"]![0]!["Uom"]!.GetValue<string>()));
 
             Assert.Equal("Deleted.", (await Confirmed(() => ClickDelete(grid, 0))).Result);

@@ -222,11 +222,12 @@ namespace PelleVo.UI.Dialogs
         private void EnsureProductSelectedFromText()
         {
             var resolved = ResolveProductFromText();
-            if (resolved == null)
+            // A product already chosen in the list keeps the unit and fields shown (an edited
+            // entry keeps its stored unit); only typed text that names a product applies it.
+            if (resolved == null || ReferenceEquals(resolved, _cmbProduct.SelectedItem))
                 return;
             // The index is set with the handler muted, and the selection is then applied once
-            // explicitly below. This way it also applies when the index was already on that
-            // product.
+            // explicitly below.
             _suppressProductUom = true;
             try
             {

@@ -151,7 +151,8 @@ public sealed class TransportTxnEditDialog : Form
         {
             ProjectId = projectId > 0 ? projectId : (int?)null,
             CustomerId = customer.Id,
-            CustomerName = customer.Name,
+            // The list shows "code — name" (ConstructionLookupsHelper); the name alone is sent.
+            CustomerName = customer.Name.Split(new[] { " — " }, 2, StringSplitOptions.None).Last(),
             TxnAt = DatePickerHelper.ToApiDate(_dtpTxn),
             PurchaseAmount = purchase,
             AmountReceived = received,

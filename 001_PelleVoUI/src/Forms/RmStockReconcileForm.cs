@@ -41,6 +41,9 @@ public sealed class RmStockReconcileForm : LedgerListForm
             table.Columns.Add(Physical, typeof(string));
         if (!table.Columns.Contains(Difference))
             table.Columns.Add(Difference, typeof(string));
+        // Bound again: Mono's grid shows no column added to its table after binding.
+        Grid.DataSource = null;
+        Grid.DataSource = table;
     }
 
     private static decimal? Parse(object? value) =>

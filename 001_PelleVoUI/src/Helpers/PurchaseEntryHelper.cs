@@ -117,7 +117,15 @@ public static class PurchaseEntryHelper
             if (code.Length == 0 && item.Length == 0)
                 continue;
             decimal qty = Number(row, "Qty"), rate = Number(row, "UnitRate"), cgst = Number(row, "CgstPercent"), sgst = Number(row, "SgstPercent");
-            var amounts = GstCalculationHelper.CalculateLine(qty * rate, cgst, sgst, 0m, mode, true);
+            var exact = GstCalculationHelper.CalculateLine(qty * rate, cgst, sgst, 0m, mode, true);
+            // Rounded to paise here, line by line, so the grid, the saved lines and the totals
+            // (their sums) agree and each line's parts add to its amount: qty × rate stays the
+            // taxable amount (Exclusive; the amount adds the rounded CGST and SGST) or the amount
+            // (Inclusive; the taxable amount is what the rounded CGST and SGST leave of it).
+            decimal lineCgst = Round(exact.Cgst), lineSgst = Round(exact.Sgst);
+            var amounts = mode == GstCalculationMode.Inclusive
+                ? new GstCalculationHelper.LineResult { Taxable = Round(exact.LineTotal) - lineCgst - lineSgst, Cgst = lineCgst, Sgst = lineSgst, LineTotal = Round(exact.LineTotal) }
+                : new GstCalculationHelper.LineResult { Taxable = Round(exact.Taxable), Cgst = lineCgst, Sgst = lineSgst, LineTotal = Round(exact.Taxable) + lineCgst + lineSgst };
             lines.Add(new Line(code, item, Text(row, "Uom"), qty, rate, cgst, sgst, amounts));
             Set(row, "TaxableAmount", amounts.Taxable);
             Set(row, "GstAmount", amounts.Cgst + amounts.Sgst);
@@ -126,7 +134,7 @@ public static class PurchaseEntryHelper
         return lines;
     }
 
-    /// <summary>Taxable, GST and grand totals of the lines, each rounded to paise.</summary>
+    /// <summary>Taxable, GST and grand totals: the sums of the lines, which ReadLines rounds to paise.</summary>
     public static (decimal SubTotal, decimal CgstTotal, decimal SgstTotal, decimal GrandTotal) Totals(IEnumerable<Line> lines)
     {
         decimal sub = 0, cgst = 0, sgst = 0, grand = 0;
@@ -168,6 +176,9 @@ public static class PurchaseEntryHelper
             foreach (var name in new[] { "ItemCode", "Description", "Uom", "Qty", "UnitRate", "CgstPercent", "SgstPercent" })
                 grid.Rows[i].Cells[name].Value = ConstructionLookupsHelper.ReadString(l, name);
         }
+        // Mono's grid begins editing the first cell as the first row is added, before its value is
+        // written: the editor takes the written value, or leaving the cell would write back "".
+        grid.RefreshEdit();
     }
 
     public static string Money(decimal value) => value.ToString("N2", CultureInfo.CurrentCulture);
