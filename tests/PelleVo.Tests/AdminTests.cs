@@ -111,6 +111,31 @@ public class AdminTests
     }
 
     [Fact]
+    public void TheUsersScreenActsAsTheSelectedUserAndTheBarReturns()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await SignInAsPowerUserAsync(standIn);
+            var main = new MainForm(standIn.Api);
+            Ui.ShowMain(main);
+            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "USERS")).PerformClick();
+            var form = Ui.Field<Form>(main, "_currentScreen");
+            await Ui.Until(() => Rows(form) == 2, "the two users");
+            Grid(form).CurrentCell = Grid(form).Rows[1].Cells["Username"];
+
+            var acting = Ui.ExpectMessage();
+            Ui.Button(form, "Login as user").PerformClick();
+            await Ui.Until(() => acting.Seen, "the acting-as message");
+            Assert.Equal(("clerk", "GALRANIA ERP Pro — acting as Clerk Kumar (clerk)"), (SessionContext.UserName, main.Text));
+
+            Ui.Field<Button>(main, "_btnStopImpersonation").PerformClick();
+            await Ui.Until(() => !SessionContext.IsImpersonating, "the return");
+            Assert.Equal("owner", SessionContext.UserName);
+        });
+    }
+
+    [Fact]
     public void RoleScreenAndSettingPermissionsAreSavedFromTheRolesScreen()
     {
         using var standIn = new StandIn(Seed);

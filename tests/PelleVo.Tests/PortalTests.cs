@@ -254,6 +254,28 @@ public class PortalTests
     }
 
     [Fact]
+    public void AnEditedOfferKeepsItsDates()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var main = new MainForm(standIn.Api);
+            Ui.ShowMain(main);
+            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "ECOMM_OFFERS")).PerformClick();
+            var grid = Grid(Ui.Field<Form>(main, "_currentScreen"));
+            await Ui.Until(() => Rows(grid) == 1, "the offer");
+            Assert.Equal(("01-12-2026", "31-12-2026"), (Cell(grid, 0, "startsAtUtc"), Cell(grid, 0, "endsAtUtc")));
+            Select(grid, 0);
+            Ui.Expect("Edit offer", dlg => Ui.Button(dlg, "Save").PerformClick());
+            Ui.Button(Ui.Field<Form>(main, "_currentScreen"), "Edit").PerformClick();
+            await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/offers/1"), "the edit");
+            var body = standIn.Body("PUT", "/ecomm/admin/offers/1");
+            Assert.Equal(("2026-12-01 00:00:00", "2026-12-31 00:00:00"), (body["startsAt"]!.GetValue<string>(), body["endsAt"]!.GetValue<string>()));
+        });
+    }
+
+    [Fact]
     public void EcommCouponAddedEditedAndDeleted()
     {
         using var standIn = new StandIn(Seed);
@@ -1104,6 +1126,22 @@ public class PortalTests
             Assert.Equal(new[] { "Redeem ₹600 for Arun Stores?", "Coupon redeemed." }, messages);
             var body = standIn.Body("POST", "/referral-coupons/redeem");
             Assert.Equal((1, 600m, "Ghee 1 L given"), (body["customerId"]!.GetValue<int>(), body["amount"]!.GetValue<decimal>(), body["notes"]!.GetValue<string>()));
+        });
+    }
+
+    [Fact]
+    public void TheRedeemScreenCaptionsTheMoneyBalanceAsABalance()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var main = new MainForm(standIn.Api);
+            Ui.ShowMain(main);
+            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "REFERRAL_COUPON_REDEEM")).PerformClick();
+            var grid = Grid(Ui.Field<Form>(main, "_currentScreen"));
+            await Ui.Until(() => Rows(grid) == 2, "the redeemable customers");
+            Assert.Equal("Balance", grid.Columns["Balance"].HeaderText);
         });
     }
 }

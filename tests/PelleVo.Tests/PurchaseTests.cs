@@ -416,6 +416,25 @@ public class PurchaseTests
     }
 
     [Fact]
+    public void TheSupplierLedgerCaptionsItsRunningBalanceAsABalance()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var main = new MainForm(standIn.Api);
+            Ui.ShowMain(main);
+            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "SUPPLIER_LEDGER")).PerformClick();
+            var form = Ui.Field<Form>(main, "_currentScreen");
+            var supplier = Ui.Find<ComboBox>(form);
+            await Ui.Until(() => supplier.Items.Count == 2, "the suppliers");
+            Pick(supplier, "Salem Mills");
+            await Ui.Until(() => Rows(Grid(form)) == 3, "the ledger rows");
+            Assert.Equal("Balance", Grid(form).Columns["Balance"].HeaderText);
+        });
+    }
+
+    [Fact]
     public void InvestmentsAreListed()
     {
         using var standIn = new StandIn(Seed);

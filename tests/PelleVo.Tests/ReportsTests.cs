@@ -368,6 +368,35 @@ public class ReportsTests
         });
     }
 
+    [Fact]
+    public void PartyBalancesAndVoucherHeadingsReadTheNovemberPeriodAndTheVoucherCaptionsItsBalance()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            var main = new MainForm(standIn.Api);
+            Ui.ShowMain(main);
+            Form Screen(string code)
+            {
+                Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, code)).PerformClick();
+                return Ui.Field<Form>(main, "_currentScreen");
+            }
+            const string dated = "Dated: 01-11-2026 - 30-11-2026";
+
+            var balances = Screen("RPT_ALL_PARTY_BALANCES");
+            await Ui.Until(() => Rows(balances) == 2, "the party balances");
+            Assert.Equal(dated, Ui.Field<Label>(balances, "_lblP").Text);
+            AssertSheetHas(await ExportExcel(balances, "Excel file saved."), dated);
+
+            var voucher = Screen("RPT_VOUCHER");
+            await Ui.Until(() => Ui.All<ComboBox>(voucher).Any(c => c.Items.Count == 3), "the parties");
+            await Reload(standIn, voucher, "/reports/party/voucher-ledger", () => Pick(voucher, "[Customer] C001 — Arun Stores"), period: false);
+            Assert.Equal((dated + "   ·   Arun Stores", "Balance"), (Ui.Field<Label>(voucher, "_lblP").Text, Grid(voucher).Columns["Balance"].HeaderText));
+            AssertSheetHas(await ExportExcel(voucher, "Excel file saved."), dated);
+        });
+    }
+
     [Theory]
     [InlineData("RPT_SALES_ORDERS")]
     [InlineData("RPT_PURCHASE_ORDERS")]

@@ -372,19 +372,10 @@ public sealed class AllPartyBalancesReportForm : Form
     }
 
     /// <summary>
-    /// Dates are parsed with invariant culture and shown as dd-MMM-yyyy in the user's culture, e.g.
-    /// "2024-03-05" becomes "05-Mar-2024"; text that does not parse as a date is shown unchanged.
+    /// Dates are shown in the display text of <see cref="JsonDisplayHelper.ScalarToDisplayString"/>,
+    /// e.g. "2024-03-05" becomes "05-03-2024"; text that is not a date is shown unchanged.
     /// </summary>
-    internal static string Fmt(JsonElement el)
-    {
-        var s = JsonDisplayHelper.ScalarToDisplayString(el);
-        return DateTime.TryParse(
-            s,
-            System.Globalization.CultureInfo.InvariantCulture,
-            out var d)
-            ? d.ToString("dd-MMM-yyyy", System.Globalization.CultureInfo.CurrentCulture)
-            : s;
-    }
+    internal static string Fmt(JsonElement el) => JsonDisplayHelper.ScalarToDisplayString(el);
 
     /// <summary>
     /// Reads a money field that the server may send either as a JSON number or as a string; a

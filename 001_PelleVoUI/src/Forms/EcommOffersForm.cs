@@ -499,9 +499,9 @@ namespace PelleVo.UI.Forms
                     var s = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)?.Trim();
                     if (string.IsNullOrWhiteSpace(s))
                         return;
-                    // Tries the invariant culture first, treating the value as local time, then
-                    // falls back to the current culture's rules.
-                    if (!DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
+                    // The grid shows dates as dd-MM-yyyy (hh:mm tt where the server sent a time),
+                    // read day first as local time, then falls back to the current culture's rules.
+                    if (!DateTime.TryParseExact(s, ["dd-MM-yyyy hh:mm tt", .. DatePickerParseFormats.Patterns], System.Globalization.CultureInfo.InvariantCulture,
                             System.Globalization.DateTimeStyles.AssumeLocal, out dt)
                         && !DateTime.TryParse(s, out dt))
                         return;

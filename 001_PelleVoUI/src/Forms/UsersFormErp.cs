@@ -38,10 +38,12 @@ public sealed class UsersFormErp : Form
         var top = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(0, 4, 0, 4) };
         var btnAdd = new Button { Text = AppShortcuts.WithShortcut("Add user...", "Ctrl+N"), Tag = "Primary", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
         var btnClear = new Button { Text = AppShortcuts.ClearLabel, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+        var btnLoginAs = new Button { Text = "Login as user", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
         top.Controls.Add(new Label { Text = "Search", AutoSize = true, Padding = new Padding(0, 8, 8, 0) });
         top.Controls.Add(_txtSearch);
         top.Controls.Add(btnAdd);
         top.Controls.Add(btnClear);
+        top.Controls.Add(btnLoginAs);
         _searchDebounce = new SearchDebounceHelper(_txtSearch, () =>
         {
             _page = 1;
@@ -94,6 +96,12 @@ public sealed class UsersFormErp : Form
             using var dlg = new UserEditDialog(_api, 0, null);
             if (dlg.ShowDialog(this) == DialogResult.OK)
                 await ReloadAsync().ConfigureAwait(true);
+        };
+        btnLoginAs.Click += async (_, _) =>
+        {
+            if (_grid.CurrentRow is { } current && GridActionColumnHelper.TryGetRowData(_grid, current.Index, out var row) && row is not null
+                && int.TryParse(row["UserId"]?.ToString(), out var userId) && TopLevelControl is MainForm main)
+                await main.ImpersonateUserAsync(userId).ConfigureAwait(true);
         };
         btnClear.Click += async (_, _) =>
         {

@@ -289,23 +289,15 @@ public sealed class VoucherLedgerReportForm : Form
     }
 
     /// <summary>
-    /// Returns the value as dd/MM/yyyy when its display text parses as a date under the invariant
-    /// culture, e.g. "2024-03-05" becomes "05/03/2024"; otherwise the text is returned unchanged,
-    /// so bad input is shown as is rather than failing.
+    /// Returns the value's display text, which is already dd-MM-yyyy for a date, e.g. "2024-03-05"
+    /// becomes "05-03-2024"; other text is returned unchanged.
     /// </summary>
-    internal static string FormatDDMMYY(JsonElement el)
-    {
-        var s = JsonDisplayHelper.ScalarToDisplayString(el);
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-        {
-            return d.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
-        }
-        return s;
-    }
+    internal static string FormatDDMMYY(JsonElement el) => JsonDisplayHelper.ScalarToDisplayString(el);
 
     /// <summary>
-    /// Same rule as the JsonElement overload, applied to a raw string; an empty string comes back
-    /// empty.
+    /// Returns the value as dd/MM/yyyy when it parses as a date under the invariant culture, e.g.
+    /// "2024-03-05" becomes "05/03/2024"; otherwise the text is returned unchanged, so bad input is
+    /// shown as is rather than failing; an empty string comes back empty.
     /// </summary>
     internal static string FormatDDMMYY(string ymd)
     {

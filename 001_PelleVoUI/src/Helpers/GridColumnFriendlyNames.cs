@@ -67,7 +67,7 @@ public static class GridColumnFriendlyNames
             ["CategoryName"] = "Category name",
             ["SerialNumber"] = "Serial number",
             ["ProductCode"] = "Product code",
-            ["Balance"] = "Stock on selected date (qty on the date you picked)",
+            ["Balance"] = "Balance",
             ["BalanceQty"] = "Stock on selected date (qty on the date you picked)",
             ["AvailableStockBalance"] = "Stock available now (qty in hand today)",
             ["StockBy"] = "Stock by",
