@@ -12,7 +12,8 @@ namespace PelleVo.UI.Forms;
 /// <summary>
 /// List, search, page, add, edit and deactivate the rows of one master, <c>/masters/{resource}</c>,
 /// the way <see cref="UnitsForm"/> does for units. The key column is the first column whose name
-/// ends in "Id"; records are edited in <see cref="MasterEntityEditDialog"/>.
+/// ends in "Id"; records are edited in <see cref="MasterEntityEditDialog"/>, products and finished
+/// products in their own dialogs.
 /// </summary>
 public class MasterCrudForm : Form
 {
@@ -27,6 +28,32 @@ public class MasterCrudForm : Form
     private readonly Image _deleteGlyph = ActionGlyphFactory.CreateDeleteGlyph(20);
     private int _page = 1;
     private int _pageSize = 50;
+    private JsonElement _items;
+
+    /// <summary>
+    /// The fields of a new record of each master, named as the screens that read the master read
+    /// them (HSN rates as <see cref="HsnGstRateListHelper"/>, customers and dealers as billing,
+    /// suppliers as purchase, heads, projects and materials as <see cref="ConstructionLookupsHelper"/>),
+    /// the way <see cref="MasterQuickAddHelper"/> builds a new category or unit.
+    /// </summary>
+    private static readonly Dictionary<string, string> NewRecords = new()
+    {
+        ["expense-heads"] = """{"ExpenseName":""}""",
+        ["income-heads"] = """{"IncomeName":""}""",
+        ["construction-projects"] = """{"ProjectName":""}""",
+        ["construction-employees"] = """{"EmployeeName":""}""",
+        ["construction-materials"] = """{"MaterialName":""}""",
+        ["hsn-gst-rates"] = """{"HsnCode":"","SgstPercent":0,"CgstPercent":0,"IgstPercent":0}""",
+        ["uom-mappings"] = """{"BaseUomCode":"","RelatedUomCode":"","FactorToBase":1}""",
+        ["customers"] = """{"CustomerCode":"","CustomerName":"","Mobile":"","Email":"","CreditDays":0}""",
+        ["dealers"] = """{"DealerCode":"","DealerName":"","Mobile":"","Email":"","PaymentMode":"Cash","CreditDays":0}""",
+        ["raw-materials"] = """{"ItemCode":"","MaterialName":"","DefaultUom":"","HsnCode":"","SgstPercent":0,"CgstPercent":0,"IgstPercent":0,"Barcode":""}""",
+        ["finished-products"] = """{"ItemCode":"","ProductName":""}""",
+        ["products"] = """{"ItemCode":"","ProductName":""}""",
+        ["combo-masters"] = """{"ComboName":""}""",
+        ["suppliers"] = """{"SupplierName":"","Mobile":""}""",
+        ["milk-suppliers"] = """{"Name":""}""",
+    };
 
     /// <param name="route">The list's route when it is not <c>/masters/{resource}</c> (admin lists).</param>
     public MasterCrudForm(DorreViaApiClient api, string resource, string title, string? route = null)
@@ -153,7 +180,7 @@ public class MasterCrudForm : Form
             }
 
             if (data.TryGetProperty("items", out var items))
-                _grid.DataSource = JsonGridHelper.JsonArrayToDataTable(items);
+                _grid.DataSource = JsonGridHelper.JsonArrayToDataTable(_items = items.Clone());
             var returnedPage = data.TryGetProperty("page", out var p) ? p.GetInt32() : _page;
             var totalPages = data.TryGetProperty("totalPages", out var tp) ? tp.GetInt32() : 1;
             var totalCount = data.TryGetProperty("totalCount", out var tc) ? tc.GetInt32() : 0;
@@ -178,14 +205,15 @@ public class MasterCrudForm : Form
     }
 
     /// <summary>
-    /// A new record starts with the fields of the listed rows, blank (a flag off, a number 0), active,
-    /// and the next code the server previews for the first "…Code" field.
+    /// A new record starts with the master's fields (<see cref="NewRecords"/>), else with the fields
+    /// of the listed rows, blank (a flag off, a number 0), active, and the next code the server
+    /// previews for the first "…Code" field.
     /// </summary>
     private async Task AddAsync()
     {
-        var record = new JsonObject();
+        var record = NewRecords.TryGetValue(_resource, out var fields) ? JsonNode.Parse(fields)!.AsObject() : new JsonObject();
         var first = Table?.Rows.Count > 0 ? Table.Rows[0] : null;
-        foreach (DataColumn c in Table?.Columns ?? new DataTable().Columns)
+        foreach (DataColumn c in (fields == null ? Table : null)?.Columns ?? new DataTable().Columns)
         {
             if (c.ColumnName.EndsWith("Id", StringComparison.Ordinal))
                 continue;
@@ -200,7 +228,8 @@ public class MasterCrudForm : Form
         if (codeKey != null)
             record[codeKey] = await MasterQuickAddHelper.GetPreviewCodeAsync(_api, _resource).ConfigureAwait(true);
 
-        if (!MasterEntityEditDialog.ShowEdit(this, _resource, "Add — " + Text, record.ToJsonString(), out var json, null, null, ImageApi, 0, out var imageSync))
+        var (ok, json, imageSync, prices) = await ShowEditorAsync("Add — " + Text, record.ToJsonString(), 0).ConfigureAwait(true);
+        if (!ok)
             return;
         _api.SetBearerToken(SessionContext.BearerToken);
         var response = await _api.PostJsonRawAsync(Route, json).ConfigureAwait(true);
@@ -209,10 +238,9 @@ public class MasterCrudForm : Form
             MessageBox.Show(this, response.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        if (imageSync is { HasWork: true } && response.Data is { } data && data.TryGetProperty("item", out var item)
-            && item.TryGetPropertyInsensitive(KeyColumnOf(item), out var idEl) && idEl.TryGetInt32(out var newId))
-            await ProductImageUploadHelper.SyncAsync(_api, _resource, newId, imageSync).ConfigureAwait(true);
-        await ReloadAsync().ConfigureAwait(true);
+        var newId = response.Data is { } data && data.TryGetProperty("item", out var item)
+            && item.TryGetPropertyInsensitive(KeyColumnOf(item), out var idEl) && idEl.TryGetInt32(out var n) ? n : 0;
+        await AfterSaveAsync(newId, imageSync, prices).ConfigureAwait(true);
     }
 
     private async Task EditRowAsync(DataRow row)
@@ -221,10 +249,11 @@ public class MasterCrudForm : Form
         var id = row.Table.Columns.Contains(key) ? row[key]?.ToString() : null;
         if (string.IsNullOrWhiteSpace(id))
             return;
-        var dict = row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => row[c] is DBNull ? null : row[c]);
-        var json = JsonSerializer.Serialize(dict);
+        // The record as the list answered it: the grid's cells are display text (dates, ids, flags).
+        var json = _items[row.Table.Rows.IndexOf(row)].GetRawText();
         int.TryParse(id, out var recordId);
-        if (!MasterEntityEditDialog.ShowEdit(this, _resource, "Edit — " + Text, json, out var edited, null, null, ImageApi, recordId, out var imageSync))
+        var (ok, edited, imageSync, prices) = await ShowEditorAsync("Edit — " + Text, json, recordId).ConfigureAwait(true);
+        if (!ok)
             return;
         var node = JsonNode.Parse(edited) as JsonObject ?? new JsonObject();
         node.Remove(key);
@@ -235,8 +264,35 @@ public class MasterCrudForm : Form
             MessageBox.Show(this, response.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        if (imageSync is { HasWork: true })
-            await ProductImageUploadHelper.SyncAsync(_api, _resource, recordId, imageSync).ConfigureAwait(true);
+        await AfterSaveAsync(recordId, imageSync, prices).ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// Opens the record with the unit codes in its master's dialog: a finished product in
+    /// <see cref="FinishedProductEditDialog"/>, a product in <see cref="ProductEditDialog"/>, which
+    /// saves it itself (the list is then reloaded and there is nothing left to save), any other
+    /// record in <see cref="MasterEntityEditDialog"/>.
+    /// </summary>
+    private async Task<(bool Ok, string Json, ProductImageSyncRequest? ImageSync, IReadOnlyList<(long SpMasterId, decimal Amount)>? Prices)> ShowEditorAsync(string title, string json, int recordId)
+    {
+        var uoms = await UomListHelper.LoadUomCodesAsync(_api).ConfigureAwait(true);
+        if (_resource == "finished-products")
+            return (FinishedProductEditDialog.ShowEdit(this, _api, recordId, title, json, uoms, out var product, out var prices, out var image), product, image, prices);
+        if (_resource != "products")
+            return (MasterEntityEditDialog.ShowEdit(this, _resource, title, json, out var edited, uoms, null, ImageApi, recordId, out var imageSync), edited, imageSync, null);
+        if (ProductEditDialog.ShowEdit(this, _api, recordId, title, json, uoms, out _, out _))
+            await ReloadAsync().ConfigureAwait(true);
+        return (false, "", null, null);
+    }
+
+    /// <summary>After a save: the record's image change, a finished product's special prices, the list again.</summary>
+    private async Task AfterSaveAsync(int id, ProductImageSyncRequest? imageSync, IReadOnlyList<(long SpMasterId, decimal Amount)>? prices)
+    {
+        if (imageSync is { HasWork: true } && id > 0)
+            await ProductImageUploadHelper.SyncAsync(_api, _resource, id, imageSync).ConfigureAwait(true);
+        if (prices != null && id > 0)
+            await _api.PutJsonAsync($"/pricing/product-special-prices/{id}", new { items = prices.Select(p => new { FinishedProductsSpMasterId = p.SpMasterId, p.Amount }).ToList() },
+                extraHeaders: new Dictionary<string, string> { ["target"] = _resource }).ConfigureAwait(true);
         await ReloadAsync().ConfigureAwait(true);
     }
 
