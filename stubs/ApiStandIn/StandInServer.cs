@@ -162,7 +162,7 @@ public sealed class StandInServer : IDisposable
             "POST" when route.EndsWith("/reset", StringComparison.OrdinalIgnoreCase) => Reset(route.Substring(0, route.Length - 6)),
             "POST" => Add(route, ParseNode(body)),
             "PUT" => Put(route, ParseNode(body)),
-            "DELETE" => Delete(route),
+            "DELETE" => Delete(query.TryGetValue("id", out var id) ? route + "/" + id : route),
             _ => Fail(405, "Method not allowed.")
         };
     }
@@ -340,9 +340,74 @@ public sealed class StandInServer : IDisposable
         var idKey = IdKey(list.OfType<JsonObject>().FirstOrDefault() ?? item);
         if (item[idKey] == null || ReadLong(item, idKey) <= 0)
             item[idKey] = list.OfType<JsonObject>().Select(o => ReadLong(o, idKey)).DefaultIfEmpty(0).Max() + 1;
+        item = Kept(route, list, item);
         list.Add(item);
-        return Ok(Record(item), "Saved.");
+        var reply = Record(item);
+        // The new id also under the name the callers read ("InvoiceId" as "invoiceId").
+        reply[char.ToLowerInvariant(idKey[0]) + idKey.Substring(1)] = item[idKey]!.DeepClone();
+        return Ok(reply, "Saved.");
     }
+
+    /// <summary>
+    /// A bill posted to /sales/invoices or an order posted to /purchase/orders with its lines, kept
+    /// as the document its GET answers, as the seed holds its documents: the posted fields under the
+    /// seed's names, the next number in the seed's series and the party's name or fields, again under
+    /// "invoice" (beside "party") or "order", and "lines", the posted lines with their products' names.
+    /// </summary>
+    private JsonObject Kept(string route, JsonArray list, JsonObject item)
+    {
+        var bill = route.Equals("/sales/invoices", StringComparison.OrdinalIgnoreCase);
+        if (!bill && !route.Equals("/purchase/orders", StringComparison.OrdinalIgnoreCase) || item[bill ? "items" : "lines"] is not JsonArray posted)
+            return item;
+        var doc = Pascal(item);
+        var numberKey = bill ? "InvoiceNumber" : "PurchaseOrderNumber";
+        doc[numberKey] = NextNumber(list, numberKey);
+        var dealer = Str(doc, "SaleType").Equals("Dealer", StringComparison.OrdinalIgnoreCase);
+        var partyKey = bill ? (dealer ? "DealerId" : "CustomerId") : "SupplierId";
+        var party = Row(bill ? (dealer ? "/masters/dealers" : "/masters/customers") : "/masters/suppliers", partyKey, ReadLong(doc, partyKey)) ?? new JsonObject();
+        var lines = new JsonArray();
+        foreach (var line in posted.OfType<JsonObject>().Select(Pascal))
+        {
+            var product = ReadLong(line, "ProductId") > 0 ? Row("/masters/products", "ProductId", ReadLong(line, "ProductId"))
+                : Row("/masters/finished-products", "FinishedProductId", ReadLong(line, "FinishedProductId"));
+            if (product != null)
+                line["ProductName"] ??= product["ProductName"]?.DeepClone();
+            lines.Add(line);
+        }
+        if (bill)
+            doc["PartyName"] = Str(party, dealer ? "DealerName" : "CustomerName");
+        else
+            foreach (var kv in party.Where(kv => !kv.Key.StartsWith("Supplier", StringComparison.Ordinal)))
+                doc["Supplier" + kv.Key] = kv.Value?.DeepClone();
+        doc[bill ? "invoice" : "order"] = doc.DeepClone();
+        doc["lines"] = lines;
+        if (bill)
+            doc["party"] = party.DeepClone();
+        return doc;
+    }
+
+    /// <summary>Names the seed's documents use for the posted ones: "qty" as "Qty", "payment" as "PaymentMode"…; lists left out.</summary>
+    private static JsonObject Pascal(JsonObject posted)
+    {
+        var renamed = new Dictionary<string, string> { ["billingDate"] = "InvoiceDate", ["payment"] = "PaymentMode", ["paid"] = "PaidAmount", ["billDiscount"] = "DiscountTotal", ["resaleProductId"] = "ProductId" };
+        var doc = new JsonObject();
+        foreach (var kv in posted.Where(kv => kv.Value is not JsonArray))
+            doc[renamed.TryGetValue(kv.Key, out var name) ? name : char.ToUpperInvariant(kv.Key[0]) + kv.Key.Substring(1)] = kv.Value?.DeepClone();
+        return doc;
+    }
+
+    /// <summary>The number after the highest of the list's numbers, in their series ("INV-0001" → "INV-0002").</summary>
+    private static string NextNumber(JsonArray list, string key)
+    {
+        var last = list.OfType<JsonObject>().Select(o => System.Text.RegularExpressions.Regex.Match(Str(o, key), @"^(.*?)(\d+)$"))
+            .Where(m => m.Success).OrderBy(m => long.Parse(m.Groups[2].Value)).LastOrDefault();
+        return last == null ? (list.Count + 1).ToString() : last.Groups[1].Value + (long.Parse(last.Groups[2].Value) + 1).ToString().PadLeft(last.Groups[2].Length, '0');
+    }
+
+    /// <summary>The row of a seeded list with that id under that key, or null.</summary>
+    private JsonObject? Row(string route, string key, long id) =>
+        (_store.TryGetValue(route, out var doc) ? doc as JsonArray ?? (doc as JsonObject)?["items"] as JsonArray : null)?
+            .OfType<JsonObject>().FirstOrDefault(o => id > 0 && ReadLong(o, key) == id);
 
     private (int, JsonObject) Put(string route, JsonNode? body)
     {
@@ -441,9 +506,11 @@ public sealed class StandInServer : IDisposable
         if (items == null)
             return false;
         var id = route.Substring(route.LastIndexOf('/') + 1);
+        // The key the list's rows use, the one Add gives a new row's id under.
+        var key = items.OfType<JsonObject>().Select(IdKey).FirstOrDefault() ?? "Id";
         for (var i = 0; i < items.Count; i++)
         {
-            if (items[i] is JsonObject o && string.Equals(o[IdKey(o)]?.ToString(), id, StringComparison.OrdinalIgnoreCase))
+            if (items[i] is JsonObject o && string.Equals(o[key]?.ToString(), id, StringComparison.OrdinalIgnoreCase))
             {
                 index = i;
                 return true;

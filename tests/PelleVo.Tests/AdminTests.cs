@@ -153,6 +153,38 @@ public class AdminTests
     }
 
     [Fact]
+    public void ARoleAddedOnTheRolesScreenIsDeleted()
+    {
+        using var standIn = new StandIn("seeds/program.json");
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "owner123");
+            StandIn.MakePowerUser();
+            var main = new MainForm(standIn.Api);
+            Ui.ShowMain(main);
+            var roles = MainFormScreensTests.Open(main, "ROLES");
+            await Ui.Until(() => Rows(roles) == 3, "the roles");
+            Ui.Expect("New role", dlg =>
+            {
+                Ui.Find<TextBox>(dlg).Text = "Stock clerk";
+                Ui.Button(dlg, "Create").PerformClick();
+            });
+            var added = Ui.ExpectMessage();
+            Ui.Find<Button>(roles, b => b.Text.StartsWith("Add role", StringComparison.Ordinal)).PerformClick();
+            await Ui.Until(() => added.Seen && Rows(roles) == 4, "the added role");
+
+            Grid(roles).CurrentCell = Grid(roles).Rows[3].Cells["RoleId"];
+            var confirm = Ui.ExpectMessage(DialogResult.Yes);
+            Ui.Button(roles, "Delete role").PerformClick();
+            await Ui.Until(() => confirm.Seen, "the question");
+            var deleted = Ui.ExpectMessage();
+            await Ui.Until(() => deleted.Seen && Rows(roles) == 3, "the list without the added role");
+            Assert.Equal("Deleted.", deleted.Message);
+            Assert.Equal("4", standIn.Server.Requests.Last(r => r.Method == "DELETE").Query["id"]);
+        });
+    }
+
+    [Fact]
     public void MenuDisplayNamesSaveTheChangedNameAndRebuildTheMenu()
     {
         using var standIn = new StandIn(Seed);

@@ -376,6 +376,43 @@ public class BillingTests
         Assert.Contains("Oil 1L", text);
     }
 
+    /// <summary>
+    /// Signs in to the program's seed, keeps the given settings (signing in again for a bootstrap
+    /// that holds them) and opens BILLING from MainForm's menu item.
+    /// </summary>
+    private static async Task<BillingFormErp> OpenBillingFromMenuAsync(StandIn standIn, object settings)
+    {
+        await standIn.SignInAsync("owner", "owner123");
+        await standIn.Api.PutJsonAsync("/settings", new { settings });
+        await standIn.SignInAsync("owner", "owner123");
+        var main = new MainForm(standIn.Api);
+        Ui.ShowMain(main);
+        var form = (BillingFormErp)MainFormScreensTests.Open(main, "BILLING");
+        await Ui.Until(() => Ui.Field<ComboBox>(form, "_cmbCustomer").Items.Count == 2 && Ui.Field<System.Collections.IList>(form, "_productAll").Count >= 3, "the parties and products");
+        return form;
+    }
+
+    [Fact]
+    public void ABillSavedWithSaveAndPrintIsPrintedWithItsNewNumberPartyAndLines()
+    {
+        using var standIn = new StandIn("seeds/program.json");
+        var before = PrintedFiles();
+        var text = "";
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingFromMenuAsync(standIn, new { BillingSaveAction = "Save + Print", BillingDefaultPrinter = "PDF" });
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Bala");
+            await AddBySearchAsync(form, "FP001");
+            Ui.Field<NumericUpDown>(form, "_numPaid").Value = decimal.Parse(Label(form, "_lblGrandTotal"));
+            var saved = Ui.ExpectMessage();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
+            text = await PrintedTextAsync(before, "INV-0002");
+            Assert.Equal("Saved.", saved.Message);
+        });
+        Assert.Contains("Bill to: Bala Mart", text);
+        Assert.Contains("Murukku 200g", text);
+    }
+
     [Fact]
     public void ARenderedInvoiceTemplatePrintsThroughWebView2()
     {

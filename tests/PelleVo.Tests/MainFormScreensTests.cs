@@ -157,6 +157,13 @@ public class MainFormScreensTests
                };
     }
 
+    /// <summary>Opens the screen from its menu item, as the user does; the screen the main window shows.</summary>
+    internal static Form Open(MainForm main, string code)
+    {
+        MenuItem(main, code)!.PerformClick();
+        return Ui.Field<Form>(main, "_currentScreen");
+    }
+
     public static IEnumerable<object[]> PartNumbers() => Enumerable.Range(0, Parts).Select(p => new object[] { p });
 
     [Theory]

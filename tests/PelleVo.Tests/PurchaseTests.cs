@@ -264,6 +264,52 @@ public class PurchaseTests
         }, 180);
     }
 
+    /// <summary>Signs in to the program's seed and shows MainForm.</summary>
+    private static async Task<MainForm> OpenMainAsync(StandIn standIn)
+    {
+        await standIn.SignInAsync("owner", "owner123");
+        var main = new MainForm(standIn.Api);
+        Ui.ShowMain(main);
+        return main;
+    }
+
+    [Fact]
+    public void APurchaseOrderMadeOnItsScreenGivesItsPdfFromTheList()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "po-" + Guid.NewGuid().ToString("N") + ".pdf");
+        using var standIn = new StandIn("seeds/program.json");
+        Ui.Run(async () =>
+        {
+            var main = await OpenMainAsync(standIn);
+            var form = MainFormScreensTests.Open(main, "PURCHASE_ORDER");
+            var supplier = Ui.Find<ComboBox>(form);
+            await Ui.Until(() => supplier.Items.Count == 1, "the suppliers");
+            Pick(supplier, "Salem Mills");
+            AddLine(Grid(form), "RM01", "Rice bag 25kg", "BAG", "10", "100", "9", "9");
+            Assert.Equal("Saved.", await Message(() => Ui.Button(form, "Save").PerformClick()));
+
+            var list = MainFormScreensTests.Open(main, "PURCHASE_ORDER_LIST");
+            var grid = await Grid(list, "PurchaseOrderNumber");
+            await Ui.Until(() => Rows(grid) == 2, "the saved order in the list");
+            grid.CurrentCell = grid.Rows[RowWhere(grid, "PurchaseOrderNumber", "PO-2026-000002")].Cells["PurchaseOrderNumber"];
+            var save = Answer("Save purchase order PDF", dlg =>
+            {
+                Ui.Find<ComboBox>(dlg, c => c.Text.EndsWith(".pdf", StringComparison.Ordinal)).Text = path;
+                Ui.Button(dlg, "Save").PerformClick();
+                return Task.CompletedTask;
+            });
+            var done = ExpectMessages(DialogResult.OK);
+            Ui.Button(list, "PDF").PerformClick();
+            await Ui.Until(() => save.Failure != null || done.Closed == 1, "the saved PDF", 90000);
+            Assert.Null(save.Failure);
+            Assert.StartsWith("PDF saved to:", done.Messages[0]);
+        }, 180);
+        var text = Printer.Run("pdftotext", $"\"{path}\" -");
+        Assert.Contains("PO-2026-000002", text);
+        Assert.Contains("Salem Mills", text);
+        Assert.Contains("Rice bag 25kg", text);
+    }
+
     [Fact]
     public void APurchaseBillWithGstIsSavedListedAndAnUnpaidOneDeleted()
     {
@@ -637,6 +683,32 @@ public class PurchaseTests
             Assert.Equal("Deleted.", (await Confirmed(() => Ui.Key(grid, Keys.Delete))).Result);
             await Ui.Until(() => Rows(grid) == 1, "the list without the deleted transaction");
             Assert.Equal("Client advance", Cell(grid, 0, "HeadName"));
+        });
+    }
+
+    [Fact]
+    public void AProjectTransactionAddedOnItsScreenIsDeletedFromItsList()
+    {
+        using var standIn = new StandIn("seeds/program.json");
+        Ui.Run(async () =>
+        {
+            var form = MainFormScreensTests.Open(await OpenMainAsync(standIn), "PROJECT_TRANSACTION");
+            var grid = Grid(form);
+            await Ui.Until(() => Rows(grid) == 1, "the project transactions");
+            var add = Answer("Add — Project transaction", dlg =>
+            {
+                Pick(Ui.All<ComboBox>(dlg).First(), "Anna Nagar villa");
+                Boxes(dlg)[0].Text = "25000";
+                Ui.Button(dlg, "Save").PerformClick();
+                return Task.CompletedTask;
+            });
+            Ui.Button(form, "Add").PerformClick();
+            await Answered(add, () => Rows(grid) == 2, "the added transaction");
+
+            grid.CurrentCell = grid.Rows[RowWhere(grid, "HeadName", "Client advance")].Cells["HeadName"];
+            Assert.Equal("Deleted.", (await Confirmed(() => Ui.Key(grid, Keys.Delete))).Result);
+            await Ui.Until(() => Rows(grid) == 1, "the list without the added transaction");
+            Assert.Equal("Labour", Cell(grid, 0, "HeadName"));
         });
     }
 
