@@ -148,6 +148,8 @@ public sealed class StandInServer : IDisposable
                 return Ok(Bootstrap(session!));
             case "GET /auth/businesses":
                 return Ok(new JsonObject { ["businesses"] = new JsonArray(BusinessesOf(User(session!.UserId)!).Select(Summary).ToArray()) });
+            case "POST /invoice-templates/preview":
+                return Ok(new JsonObject { ["html"] = PreviewPage(ParseObject(body)["data"] as JsonObject ?? new JsonObject()) });
         }
 
         (method, route) = Alias(method, route);
@@ -285,6 +287,25 @@ public sealed class StandInServer : IDisposable
         ["State"] = Str(business, "State"),
         ["IsActive"] = business["IsActive"]?.DeepClone() ?? true
     };
+
+    /// <summary>
+    /// The page a bill design renders, which the server makes: here one plain page made from the
+    /// posted data (business, party, lines, totals), whatever the design.
+    /// </summary>
+    private static string PreviewPage(JsonObject data)
+    {
+        string T(JsonNode? value) => WebUtility.HtmlEncode(value?.ToString() ?? "");
+        var page = new StringBuilder("<html><head><meta charset='utf-8'><style>body{font-family:sans-serif}td,th{padding:2px 8px}</style></head><body>");
+        page.Append($"<h2>{T(data["businessName"])}</h2><p>{T(data["businessAddress"])}</p><h3>{T(data["invoiceTitle"])} {T(data["invoiceNo"])}</h3>");
+        page.Append($"<p>Date: {T(data["date"])}<br>Bill to: {T(data["customer"]?["name"])}</p><table><tr><th>#</th><th>Item</th><th>Qty</th><th>Rate</th><th>Amount</th></tr>");
+        foreach (var line in (data["items"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            page.Append($"<tr><td>{T(line["sno"])}</td><td>{T(line["description"])}</td><td>{T(line["qty"])}</td><td>{T(line["price"])}</td><td>{T(line["total"])}</td></tr>");
+        page.Append("</table><table>");
+        foreach (var (label, key) in new[] { ("Sub total", "subTotal"), ("Discount", "discountTotal"), ("SGST", "sgst"), ("CGST", "cgst"), ("IGST", "igst"), ("Grand total", "grandTotal"), ("Paid", "paidAmount") })
+            if (data[key] != null)
+                page.Append($"<tr><td>{label}</td><td>{T(data[key])}</td></tr>");
+        return page.Append("</table></body></html>").ToString();
+    }
 
     // ---- the document store --------------------------------------------------------------
 

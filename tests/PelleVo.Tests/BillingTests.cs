@@ -380,11 +380,14 @@ public class BillingTests
     /// Signs in to the program's seed, keeps the given settings (signing in again for a bootstrap
     /// that holds them) and opens BILLING from MainForm's menu item.
     /// </summary>
-    private static async Task<BillingFormErp> OpenBillingFromMenuAsync(StandIn standIn, object settings)
+    private static async Task<BillingFormErp> OpenBillingFromMenuAsync(StandIn standIn, object? settings = null)
     {
         await standIn.SignInAsync("owner", "owner123");
-        await standIn.Api.PutJsonAsync("/settings", new { settings });
-        await standIn.SignInAsync("owner", "owner123");
+        if (settings != null)
+        {
+            await standIn.Api.PutJsonAsync("/settings", new { settings });
+            await standIn.SignInAsync("owner", "owner123");
+        }
         var main = new MainForm(standIn.Api);
         Ui.ShowMain(main);
         var form = (BillingFormErp)MainFormScreensTests.Open(main, "BILLING");
@@ -411,6 +414,55 @@ public class BillingTests
         });
         Assert.Contains("Bill to: Bala Mart", text);
         Assert.Contains("Murukku 200g", text);
+    }
+
+    [Fact]
+    public void ABillSavedWithSaveAndPrintAndABillDesignIsPrintedThroughTheDesignsPage()
+    {
+        using var standIn = new StandIn("seeds/program.json");
+        var before = PrintedFiles();
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingFromMenuAsync(standIn, new { BillingSaveAction = "Save + Print", BillingDefaultPrinter = "PDF", InvoiceTemplateIdCustomer = "1" });
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Bala");
+            await AddBySearchAsync(form, "FP001");
+            Ui.Field<NumericUpDown>(form, "_numPaid").Value = decimal.Parse(Label(form, "_lblGrandTotal"));
+            var saved = Ui.ExpectMessage();
+            Ui.Field<Button>(form, "_btnSave").PerformClick();
+            // chromium's page comes back through the PDF queue without extractable text, so the job
+            // is recognised by its title (the file chromium printed) and the page by what it was made of.
+            await Ui.Until(() => Directory.GetFiles(PrinterOutput).Except(before).Any(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0), "the printed design", 90000);
+            var data = standIn.Body("POST", "/invoice-templates/preview")["data"]!;
+            Assert.Equal(("Saved.", "INV-0002", "Bala Mart", "Murukku 200g"), (saved.Message, data["invoiceNo"]!.GetValue<string>(),
+                data["customer"]!["name"]!.GetValue<string>(), data["items"]![0]!["description"]!.GetValue<string>()));
+        }, 180);
+    }
+
+    [Fact]
+    public void AHeldExclusiveGstUpiBillWithADiscountIsRecalledWithItsSettingsAndTotal()
+    {
+        using var standIn = new StandIn("seeds/program.json");
+        Ui.Run(async () =>
+        {
+            var form = await OpenBillingFromMenuAsync(standIn);
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbCustomer"), "Arun");
+            await AddBySearchAsync(form, "FP001");
+            await SettleAsync(form);
+            Lines(form)[0].Cells["Qty"].Value = "4";
+            Ui.Field<RadioButton>(form, "_rbGstExclusive").Checked = true;
+            SelectParty(Ui.Field<ComboBox>(form, "_cmbPay"), "UPI");
+            Ui.Field<NumericUpDown>(form, "_numDiscount").Value = 10;
+            var held = Label(form, "_lblGrandTotal");
+            Ui.Field<Button>(form, "_btnBillHold").PerformClick();
+            await Ui.Until(() => standIn.Sent("POST", "/sales/holds") && Names(form) == "", "the hold");
+
+            var recall = Ui.Expect("Recall hold bill", dlg => Ui.Invoke(Ui.Find<DataGridView>(dlg), "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 0)));
+            Ui.Field<Button>(form, "_btnRecall").PerformClick();
+            await Ui.Until(() => recall.Seen && Names(form) == "Murukku 200g", "the recalled bill");
+            await SettleAsync(form);
+            Assert.Equal((true, "UPI", 10m, held), (Ui.Field<RadioButton>(form, "_rbGstExclusive").Checked, Ui.Field<ComboBox>(form, "_cmbPay").SelectedItem!.ToString(),
+                Ui.Field<NumericUpDown>(form, "_numDiscount").Value, Label(form, "_lblGrandTotal")));
+        });
     }
 
     [Fact]

@@ -331,8 +331,8 @@ public class SettingsTests
             Assert.Equal(("Classic A5", "A5"), (grid.Rows[0].Cells[0].Value, grid.Rows[0].Cells[1].Value));
             var preview = standIn.Body("POST", "/invoice-templates/preview");
             Assert.Equal(("A5", "modern"), (preview["paperSize"]!.GetValue<string>(), preview["bodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
-            // The stand-in renders no page, so the preview pane says so.
-            await Ui.Until(() => Page(Ui.Find<WebView2>(form)).Contains("Could not render the bill preview."), "the preview pane");
+            // The stand-in's plain page for the design shows in the preview pane.
+            await Ui.Until(() => Page(Ui.Find<WebView2>(form)).Contains("<table><tr><th>#</th><th>Item</th>"), "the preview pane");
 
             var texts = Messages(DialogResult.OK, DialogResult.OK);
             Ui.Expect("Add Bill design (Sales Invoice)", async dlg =>

@@ -25,20 +25,20 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     {
         var state = new BillTabState
         {
-            SaleType = payload.TryGetProperty("saleType", out var st) ? st.GetString() ?? "Customer" : "Customer",
-            PayMode = payload.TryGetProperty("payMode", out var pm) ? pm.GetString() ?? "Cash" : "Cash",
-            ModeOfDelivery = payload.TryGetProperty("modeOfDelivery", out var mod) ? mod.GetString() ?? "" : "",
-            DiscountMode = payload.TryGetProperty("discountMode", out var dm) ? dm.GetString() ?? "%" : "%",
-            Discount = payload.TryGetProperty("discount", out var d) ? ScalarNumber(d) : 0,
-            Paid = payload.TryGetProperty("paid", out var paid) ? ScalarNumber(paid) : 0,
-            GstCalculationMode = payload.TryGetProperty("gstCalculationMode", out var gm) ? gm.GetString() ?? "Inclusive" : "Inclusive",
-            UseIgstOnBill = payload.TryGetProperty("useIgstOnBill", out var igst)
+            SaleType = payload.TryGetPropertyInsensitive("saleType", out var st) ? st.GetString() ?? "Customer" : "Customer",
+            PayMode = payload.TryGetPropertyInsensitive("payMode", out var pm) ? pm.GetString() ?? "Cash" : "Cash",
+            ModeOfDelivery = payload.TryGetPropertyInsensitive("modeOfDelivery", out var mod) ? mod.GetString() ?? "" : "",
+            DiscountMode = payload.TryGetPropertyInsensitive("discountMode", out var dm) ? dm.GetString() ?? "%" : "%",
+            Discount = payload.TryGetPropertyInsensitive("discount", out var d) ? ScalarNumber(d) : 0,
+            Paid = payload.TryGetPropertyInsensitive("paid", out var paid) ? ScalarNumber(paid) : 0,
+            GstCalculationMode = payload.TryGetPropertyInsensitive("gstCalculationMode", out var gm) ? gm.GetString() ?? "Inclusive" : "Inclusive",
+            UseIgstOnBill = payload.TryGetPropertyInsensitive("useIgstOnBill", out var igst)
                 ? JsonBool(igst, _enableIgstSetting)
                 : (_enableIgstSetting),
             InvoiceDate = payload.TryGetProperty("invoiceDate", out var inv) && DateTime.TryParse(inv.GetString(), CultureInfo.InvariantCulture,
                           DateTimeStyles.None, out var invDate)
                               ? invDate.Date : PelleVo.UI.Helpers.IstTimeHelper.Today,
-            Remarks = payload.TryGetProperty("remarks", out var rem) ? rem.GetString() ?? "" : ""
+            Remarks = payload.TryGetPropertyInsensitive("remarks", out var rem) ? rem.GetString() ?? "" : ""
         };
         // Party ids are looked up in the lists already loaded. An id of zero or below, or one no
         // longer in the list, leaves that party null instead of failing.
