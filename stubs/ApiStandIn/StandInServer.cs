@@ -358,9 +358,12 @@ public sealed class StandInServer : IDisposable
         if (list == null)
             _store[route] = list = new JsonArray();
         var item = body as JsonObject ?? new JsonObject { ["value"] = body };
-        var idKey = IdKey(list.OfType<JsonObject>().FirstOrDefault() ?? item);
+        var idKey = list.OfType<JsonObject>().Select(IdKey).FirstOrDefault() ?? RouteKey(route, item);
         if (item[idKey] == null || ReadLong(item, idKey) <= 0)
             item[idKey] = list.OfType<JsonObject>().Select(o => ReadLong(o, idKey)).DefaultIfEmpty(0).Max() + 1;
+        // An empty list's first row holds its key first, so that the list's rows are found by it.
+        if (list.Count == 0)
+            item = new JsonObject(item.OrderBy(p => p.Key != idKey).ToList().Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value?.DeepClone())));
         item = Kept(route, list, item);
         list.Add(item);
         var reply = Record(item);
@@ -538,6 +541,19 @@ public sealed class StandInServer : IDisposable
             }
         }
         return false;
+    }
+
+    /// <summary>
+    /// The key of an empty list: the body's "Id", else one named after the route, as the lists'
+    /// keys are ("/masters/finished-products" → "FinishedProductId", not the body's "CategoryId").
+    /// </summary>
+    private static string RouteKey(string route, JsonObject item)
+    {
+        if (item.Select(p => p.Key).FirstOrDefault(k => k.Equals("id", StringComparison.OrdinalIgnoreCase)) is { } id)
+            return id;
+        var name = route.Substring(route.LastIndexOf('/') + 1);
+        name = name.EndsWith("ies", StringComparison.Ordinal) ? name.Substring(0, name.Length - 3) + "y" : name.TrimEnd('s');
+        return string.Concat(name.Split('-').Where(w => w.Length > 0).Select(w => char.ToUpperInvariant(w[0]) + w.Substring(1))) + "Id";
     }
 
     /// <summary>"Id" in any case, else the first property whose name ends in "Id".</summary>

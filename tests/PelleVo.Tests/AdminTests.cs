@@ -119,8 +119,7 @@ public class AdminTests
             await SignInAsPowerUserAsync(standIn);
             var main = new MainForm(standIn.Api);
             Ui.ShowMain(main);
-            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "USERS")).PerformClick();
-            var form = Ui.Field<Form>(main, "_currentScreen");
+            var form = MainFormScreensTests.Open(main, "USERS");
             await Ui.Until(() => Rows(form) == 2, "the two users");
             Grid(form).CurrentCell = Grid(form).Rows[1].Cells["Username"];
 

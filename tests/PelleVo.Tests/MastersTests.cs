@@ -8,11 +8,7 @@ namespace PelleVo.Tests;
 /// <summary>The master screens, opened from MainForm's menu items or with the constructor calls MainForm.OpenScreen makes.</summary>
 public class MastersTests
 {
-    /// <summary>
-    /// A business whose master lists start empty, but the units, a category, a payment mode, the
-    /// business list and one product: on an empty list the stand-in files a new record's id under
-    /// the body's first "…Id" (CategoryId), and ProductEditDialog needs the new ProductId back.
-    /// </summary>
+    /// <summary>A business whose master lists start empty, but the units, a category, a payment mode and the business list.</summary>
     private const string Seed = "seeds/masters.json";
 
     /// <summary>
@@ -46,15 +42,7 @@ public class MastersTests
 
     private static JsonArray Stored(StandIn standIn, string route) => (JsonArray)standIn.Server.Document(route)!;
 
-    private static ToolStripMenuItem Item(MainForm main, string codeOrText) =>
-        Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, codeOrText) || i.Text == codeOrText);
-
-    /// <summary>Clicks the screen code's menu item and answers the screen it shows in the main window.</summary>
-    private static Form Open(MainForm main, string code)
-    {
-        Item(main, code).PerformClick();
-        return Ui.Field<Form>(main, "_currentScreen");
-    }
+    private static Form Open(MainForm main, string code) => MainFormScreensTests.Open(main, code);
 
     /// <summary>Signs in, sets the session behind the subscription check as a power user's and opens the main window.</summary>
     private static async Task<MainForm> MainAsync(StandIn standIn)
@@ -273,7 +261,7 @@ public class MastersTests
                 await Ui.Until(() => standIn.Sent("PUT", "/admin/businesses/1") && Cell(form, 0, "City") == "Madurai", "the updated business");
                 form.Close();
             }
-            Item(main, "Manage businesses…").PerformClick();
+            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => i.Text == "Manage businesses…").PerformClick();
 
             var sent = standIn.Body("PUT", "/admin/businesses/1");
             Assert.Equal(("Madurai", "2024-04-01", "2099-12-31", 1, true),

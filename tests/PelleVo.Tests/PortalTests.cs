@@ -262,13 +262,13 @@ public class PortalTests
             await standIn.SignInAsync("owner", "pw1");
             var main = new MainForm(standIn.Api);
             Ui.ShowMain(main);
-            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "ECOMM_OFFERS")).PerformClick();
-            var grid = Grid(Ui.Field<Form>(main, "_currentScreen"));
+            var offers = MainFormScreensTests.Open(main, "ECOMM_OFFERS");
+            var grid = Grid(offers);
             await Ui.Until(() => Rows(grid) == 1, "the offer");
             Assert.Equal(("01-12-2026", "31-12-2026"), (Cell(grid, 0, "startsAtUtc"), Cell(grid, 0, "endsAtUtc")));
             Select(grid, 0);
             Ui.Expect("Edit offer", dlg => Ui.Button(dlg, "Save").PerformClick());
-            Ui.Button(Ui.Field<Form>(main, "_currentScreen"), "Edit").PerformClick();
+            Ui.Button(offers, "Edit").PerformClick();
             await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/offers/1"), "the edit");
             var body = standIn.Body("PUT", "/ecomm/admin/offers/1");
             Assert.Equal(("2026-12-01 00:00:00", "2026-12-31 00:00:00"), (body["startsAt"]!.GetValue<string>(), body["endsAt"]!.GetValue<string>()));
@@ -1138,8 +1138,7 @@ public class PortalTests
             await standIn.SignInAsync("owner", "pw1");
             var main = new MainForm(standIn.Api);
             Ui.ShowMain(main);
-            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "REFERRAL_COUPON_REDEEM")).PerformClick();
-            var grid = Grid(Ui.Field<Form>(main, "_currentScreen"));
+            var grid = Grid(MainFormScreensTests.Open(main, "REFERRAL_COUPON_REDEEM"));
             await Ui.Until(() => Rows(grid) == 2, "the redeemable customers");
             Assert.Equal("Balance", grid.Columns["Balance"].HeaderText);
         });

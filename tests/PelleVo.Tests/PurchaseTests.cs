@@ -238,38 +238,6 @@ public class PurchaseTests
         });
     }
 
-    [Fact]
-    public void APurchaseOrderPdfIsSavedThroughWebView2()
-    {
-        var path = Path.Combine(Path.GetTempPath(), "po-" + Guid.NewGuid().ToString("N") + ".pdf");
-        using var standIn = new StandIn(Seed);
-        Ui.Run(async () =>
-        {
-            await standIn.SignInAsync("owner", "pw1");
-            var list = new PurchaseOrderListForm(standIn.Api);
-            list.Show();
-            var grid = await Grid(list, "PurchaseOrderNumber");
-            await Ui.Until(() => Rows(grid) == 2, "the orders");
-            grid.CurrentCell = grid.Rows[0].Cells["PurchaseOrderNumber"];
-            string? suggested = null;
-            var save = Answer("Save purchase order PDF", dlg =>
-            {
-                var name = Ui.Find<ComboBox>(dlg, c => c.Text.EndsWith(".pdf", StringComparison.Ordinal));
-                suggested = name.Text;
-                name.Text = path;
-                Ui.Button(dlg, "Save").PerformClick();
-                return Task.CompletedTask;
-            });
-            var done = ExpectMessages(DialogResult.OK);
-            Ui.Button(list, "PDF").PerformClick();
-            await Ui.Until(() => save.Failure != null || done.Closed == 1, "the saved PDF", 90000);
-            Assert.Null(save.Failure);
-            Assert.Equal("PO-2026-000001.pdf", suggested);
-            Assert.StartsWith("PDF saved to:", done.Messages[0]);
-            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 4));
-        }, 180);
-    }
-
     /// <summary>Signs in to the program's seed and shows MainForm.</summary>
     private static async Task<MainForm> OpenMainAsync(StandIn standIn)
     {
@@ -298,9 +266,12 @@ public class PurchaseTests
             var grid = await Grid(list, "PurchaseOrderNumber");
             await Ui.Until(() => Rows(grid) == 2, "the saved order in the list");
             grid.CurrentCell = grid.Rows[RowWhere(grid, "PurchaseOrderNumber", "PO-2026-000002")].Cells["PurchaseOrderNumber"];
+            string? suggested = null;
             var save = Answer("Save purchase order PDF", dlg =>
             {
-                Ui.Find<ComboBox>(dlg, c => c.Text.EndsWith(".pdf", StringComparison.Ordinal)).Text = path;
+                var name = Ui.Find<ComboBox>(dlg, c => c.Text.EndsWith(".pdf", StringComparison.Ordinal));
+                suggested = name.Text;
+                name.Text = path;
                 Ui.Button(dlg, "Save").PerformClick();
                 return Task.CompletedTask;
             });
@@ -308,6 +279,7 @@ public class PurchaseTests
             Ui.Button(list, "PDF").PerformClick();
             await Ui.Until(() => save.Failure != null || done.Closed == 1, "the saved PDF", 90000);
             Assert.Null(save.Failure);
+            Assert.Equal("PO-2026-000002.pdf", suggested);
             Assert.StartsWith("PDF saved to:", done.Messages[0]);
         }, 180);
         var text = Printer.Run("pdftotext", $"\"{path}\" -");
@@ -477,8 +449,7 @@ public class PurchaseTests
             await standIn.SignInAsync("owner", "pw1");
             var main = new MainForm(standIn.Api);
             Ui.ShowMain(main);
-            Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, "SUPPLIER_LEDGER")).PerformClick();
-            var form = Ui.Field<Form>(main, "_currentScreen");
+            var form = MainFormScreensTests.Open(main, "SUPPLIER_LEDGER");
             var supplier = Ui.Find<ComboBox>(form);
             await Ui.Until(() => supplier.Items.Count == 2, "the suppliers");
             Pick(supplier, "Salem Mills");

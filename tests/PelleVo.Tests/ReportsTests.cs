@@ -377,11 +377,7 @@ public class ReportsTests
             await standIn.SignInAsync("owner", "pw1");
             var main = new MainForm(standIn.Api);
             Ui.ShowMain(main);
-            Form Screen(string code)
-            {
-                Ui.MenuItems(main.MainMenuStrip!.Items).First(i => Equals(i.Tag, code)).PerformClick();
-                return Ui.Field<Form>(main, "_currentScreen");
-            }
+            Form Screen(string code) => MainFormScreensTests.Open(main, code);
             const string dated = "Dated: 01-11-2026 - 30-11-2026";
 
             var balances = Screen("RPT_ALL_PARTY_BALANCES");
