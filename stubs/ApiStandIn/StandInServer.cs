@@ -388,12 +388,12 @@ public sealed class StandInServer : IDisposable
         doc[numberKey] = NextNumber(list, numberKey);
         var dealer = Str(doc, "SaleType").Equals("Dealer", StringComparison.OrdinalIgnoreCase);
         var partyKey = bill ? (dealer ? "DealerId" : "CustomerId") : "SupplierId";
-        var party = Row(bill ? (dealer ? "/masters/dealers" : "/masters/customers") : "/masters/suppliers", partyKey, ReadLong(doc, partyKey)) ?? new JsonObject();
+        var party = Row(bill ? (dealer ? "/masters/dealers" : "/masters/customers") : "/masters/suppliers", ReadLong(doc, partyKey)) ?? new JsonObject();
         var lines = new JsonArray();
         foreach (var line in posted.OfType<JsonObject>().Select(Pascal))
         {
-            var product = ReadLong(line, "ProductId") > 0 ? Row("/masters/products", "ProductId", ReadLong(line, "ProductId"))
-                : Row("/masters/finished-products", "FinishedProductId", ReadLong(line, "FinishedProductId"));
+            var product = ReadLong(line, "ProductId") > 0 ? Row("/masters/products", ReadLong(line, "ProductId"))
+                : Row("/masters/finished-products", ReadLong(line, "FinishedProductId"));
             if (product != null)
                 line["ProductName"] ??= product["ProductName"]?.DeepClone();
             lines.Add(line);
@@ -428,10 +428,9 @@ public sealed class StandInServer : IDisposable
         return last == null ? (list.Count + 1).ToString() : last.Groups[1].Value + (long.Parse(last.Groups[2].Value) + 1).ToString().PadLeft(last.Groups[2].Length, '0');
     }
 
-    /// <summary>The row of a seeded list with that id under that key, or null.</summary>
-    private JsonObject? Row(string route, string key, long id) =>
-        (_store.TryGetValue(route, out var doc) ? doc as JsonArray ?? (doc as JsonObject)?["items"] as JsonArray : null)?
-            .OfType<JsonObject>().FirstOrDefault(o => id > 0 && ReadLong(o, key) == id);
+    /// <summary>The row of a list with that id, or null.</summary>
+    private JsonObject? Row(string route, long id) =>
+        id > 0 && FindItem(route + "/" + id, out var items, out var index) ? items![index] as JsonObject : null;
 
     private (int, JsonObject) Put(string route, JsonNode? body)
     {

@@ -297,6 +297,10 @@ public class BillingTests
         return found;
     }
 
+    /// <summary>Waits for a page that chromium printed to the CUPS queue after <paramref name="before"/>: cups-pdf names it after chromium's file.</summary>
+    private static Task ChromiumPrintedAsync(List<string> before, string what, int timeoutMs) =>
+        Ui.Until(() => Directory.GetFiles(PrinterOutput).Except(before).Any(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0), what, timeoutMs);
+
     /// <summary>Answers the next print preview by printing it once it has drawn its pages, as the user does with its Print button.</summary>
     private static Ui.Dialog ExpectPreviewPrinted() => Ui.Expect(f => f is PrintPreviewDialog, f =>
     {
@@ -384,15 +388,12 @@ public class BillingTests
     /// </summary>
     private static async Task<BillingFormErp> OpenBillingFromMenuAsync(StandIn standIn, object? settings = null)
     {
-        await standIn.SignInAsync("owner", "owner123");
         if (settings != null)
         {
-            await standIn.Api.PutJsonAsync("/settings", new { settings });
             await standIn.SignInAsync("owner", "owner123");
+            await standIn.Api.PutJsonAsync("/settings", new { settings });
         }
-        var main = new MainForm(standIn.Api);
-        Ui.ShowMain(main);
-        var form = (BillingFormErp)MainFormScreensTests.Open(main, "BILLING");
+        var form = (BillingFormErp)MainFormScreensTests.Open(await MainFormScreensTests.MainAsync(standIn, "owner", "owner123"), "BILLING");
         await Ui.Until(() => Ui.Field<ComboBox>(form, "_cmbCustomer").Items.Count == 2 && Ui.Field<System.Collections.IList>(form, "_productAll").Count >= 3, "the parties and products");
         return form;
     }
@@ -433,7 +434,7 @@ public class BillingTests
             Ui.Field<Button>(form, "_btnSave").PerformClick();
             // chromium's page comes back through the PDF queue without extractable text, so the job
             // is recognised by its title (the file chromium printed) and the page by what it was made of.
-            await Ui.Until(() => Directory.GetFiles(PrinterOutput).Except(before).Any(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0), "the printed design", 90000);
+            await ChromiumPrintedAsync(before, "the printed design", 90000);
             var data = standIn.Body("POST", "/invoice-templates/preview")["data"]!;
             Assert.Equal(("Saved.", "INV-0002", "Bala Mart", "Murukku 200g"), (saved.Message, data["invoiceNo"]!.GetValue<string>(),
                 data["customer"]!["name"]!.GetValue<string>(), data["items"]![0]!["description"]!.GetValue<string>()));
@@ -482,7 +483,7 @@ public class BillingTests
             Ui.Button(preview, "Print").PerformClick();
             // The page comes back from chromium through the PDF queue; its text is not
             // extractable, so the job is recognised by its title (the file chromium printed).
-            await Ui.Until(() => Directory.GetFiles(PrinterOutput).Except(before).Any(f => f.Contains(".pdf__generated_files") && new FileInfo(f).Length > 0), "the printed template", 60000);
+            await ChromiumPrintedAsync(before, "the printed template", 60000);
         });
     }
 

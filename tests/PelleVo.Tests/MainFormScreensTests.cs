@@ -157,6 +157,15 @@ public class MainFormScreensTests
                };
     }
 
+    /// <summary>Signs in and, behind the subscription check, shows the main window.</summary>
+    internal static async Task<MainForm> MainAsync(StandIn standIn, string username, string password)
+    {
+        await standIn.SignInAsync(username, password);
+        var main = new MainForm(standIn.Api);
+        Ui.ShowMain(main);
+        return main;
+    }
+
     /// <summary>Opens the screen from its menu item, as the user does; the screen the main window shows.</summary>
     internal static Form Open(MainForm main, string code)
     {

@@ -259,10 +259,7 @@ public class PortalTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "pw1");
-            var main = new MainForm(standIn.Api);
-            Ui.ShowMain(main);
-            var offers = MainFormScreensTests.Open(main, "ECOMM_OFFERS");
+            var offers = MainFormScreensTests.Open(await MainFormScreensTests.MainAsync(standIn, "owner", "pw1"), "ECOMM_OFFERS");
             var grid = Grid(offers);
             await Ui.Until(() => Rows(grid) == 1, "the offer");
             Assert.Equal(("01-12-2026", "31-12-2026"), (Cell(grid, 0, "startsAtUtc"), Cell(grid, 0, "endsAtUtc")));
@@ -1135,10 +1132,7 @@ public class PortalTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "pw1");
-            var main = new MainForm(standIn.Api);
-            Ui.ShowMain(main);
-            var grid = Grid(MainFormScreensTests.Open(main, "REFERRAL_COUPON_REDEEM"));
+            var grid = Grid(MainFormScreensTests.Open(await MainFormScreensTests.MainAsync(standIn, "owner", "pw1"), "REFERRAL_COUPON_REDEEM"));
             await Ui.Until(() => Rows(grid) == 2, "the redeemable customers");
             Assert.Equal("Balance", grid.Columns["Balance"].HeaderText);
         });

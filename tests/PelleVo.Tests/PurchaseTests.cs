@@ -238,15 +238,6 @@ public class PurchaseTests
         });
     }
 
-    /// <summary>Signs in to the program's seed and shows MainForm.</summary>
-    private static async Task<MainForm> OpenMainAsync(StandIn standIn)
-    {
-        await standIn.SignInAsync("owner", "owner123");
-        var main = new MainForm(standIn.Api);
-        Ui.ShowMain(main);
-        return main;
-    }
-
     [Fact]
     public void APurchaseOrderMadeOnItsScreenGivesItsPdfFromTheList()
     {
@@ -254,7 +245,7 @@ public class PurchaseTests
         using var standIn = new StandIn("seeds/program.json");
         Ui.Run(async () =>
         {
-            var main = await OpenMainAsync(standIn);
+            var main = await MainFormScreensTests.MainAsync(standIn, "owner", "owner123");
             var form = MainFormScreensTests.Open(main, "PURCHASE_ORDER");
             var supplier = Ui.Find<ComboBox>(form);
             await Ui.Until(() => supplier.Items.Count == 1, "the suppliers");
@@ -446,10 +437,7 @@ public class PurchaseTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "pw1");
-            var main = new MainForm(standIn.Api);
-            Ui.ShowMain(main);
-            var form = MainFormScreensTests.Open(main, "SUPPLIER_LEDGER");
+            var form = MainFormScreensTests.Open(await MainFormScreensTests.MainAsync(standIn, "owner", "pw1"), "SUPPLIER_LEDGER");
             var supplier = Ui.Find<ComboBox>(form);
             await Ui.Until(() => supplier.Items.Count == 2, "the suppliers");
             Pick(supplier, "Salem Mills");
@@ -689,7 +677,7 @@ public class PurchaseTests
         using var standIn = new StandIn("seeds/program.json");
         Ui.Run(async () =>
         {
-            var form = MainFormScreensTests.Open(await OpenMainAsync(standIn), "PROJECT_TRANSACTION");
+            var form = MainFormScreensTests.Open(await MainFormScreensTests.MainAsync(standIn, "owner", "owner123"), "PROJECT_TRANSACTION");
             var grid = Grid(form);
             await Ui.Until(() => Rows(grid) == 1, "the project transactions");
             var add = Answer("Add — Project transaction", dlg =>

@@ -374,9 +374,7 @@ public class ReportsTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "pw1");
-            var main = new MainForm(standIn.Api);
-            Ui.ShowMain(main);
+            var main = await MainFormScreensTests.MainAsync(standIn, "owner", "pw1");
             Form Screen(string code) => MainFormScreensTests.Open(main, code);
             const string dated = "Dated: 01-11-2026 - 30-11-2026";
 
