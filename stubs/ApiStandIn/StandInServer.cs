@@ -162,6 +162,7 @@ public sealed class StandInServer : IDisposable
         {
             "GET" => Get(route, query),
             "POST" when route.EndsWith("/reset", StringComparison.OrdinalIgnoreCase) => Reset(route.Substring(0, route.Length - 6)),
+            "POST" when route.EndsWith("/duplicate", StringComparison.OrdinalIgnoreCase) => Duplicate(route.Substring(0, route.Length - 10)),
             "POST" => Add(route, ParseNode(body)),
             "PUT" => Put(route, ParseNode(body)),
             "DELETE" => Delete(query.TryGetValue("id", out var id) ? route + "/" + id : route),
@@ -252,6 +253,12 @@ public sealed class StandInServer : IDisposable
             boot["settings"] = settings.DeepClone();
         if (Document("/theme") is JsonObject themeDoc && themeDoc["theme"] is JsonObject theme)
             boot["theme"] = theme.DeepClone();
+        // Each screen under the menu name saved for it on /admin/menu-display-names, where one is set.
+        var names = Document("/admin/menu-display-names") as JsonArray ?? new JsonArray();
+        foreach (var screen in (boot["screens"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            if (names.OfType<JsonObject>().FirstOrDefault(n => Str(n, "ScreenCode").Equals(Str(screen, "ScreenCode"), StringComparison.OrdinalIgnoreCase)) is { } named
+                && Str(named, "DisplayName") != "")
+                screen["DisplayName"] = Str(named, "DisplayName");
         boot["branches"] = new JsonArray(Branches().Select(b => b.DeepClone()).ToArray());
         boot["branch"] = Branches().FirstOrDefault(b => ReadLong(b, "BranchId") == session.BranchId)?.DeepClone();
         if (session.ImpersonatorUserId > 0)
@@ -313,6 +320,8 @@ public sealed class StandInServer : IDisposable
     {
         if (_store.TryGetValue(route, out var doc))
         {
+            if (query.ContainsKey("previewCode") && PreviewCode(doc as JsonArray ?? (doc as JsonObject)?["items"] as JsonArray) is { } code)
+                return Ok(code);
             if (doc is not JsonArray list)
                 return Ok(doc?.DeepClone());
             if (SeedList("bareLists").Contains(route, StringComparer.OrdinalIgnoreCase))
@@ -357,8 +366,15 @@ public sealed class StandInServer : IDisposable
         var list = doc as JsonArray ?? (doc as JsonObject)?["items"] as JsonArray;
         if (list == null)
             _store[route] = list = new JsonArray();
-        var item = body as JsonObject ?? new JsonObject { ["value"] = body };
+        var item = Named(list, body as JsonObject ?? new JsonObject { ["value"] = body });
         var idKey = list.OfType<JsonObject>().Select(IdKey).FirstOrDefault() ?? RouteKey(route, item);
+        // A POST that names one of the list's rows, under the list's key or "id", updates that row.
+        if (Row(route, ReadLong(item, idKey) is var named and > 0 ? named : ReadLong(item, "id")) is { } row)
+        {
+            item.Remove("id");
+            Merge(row, item);
+            return Ok(Record(row), "Saved.");
+        }
         if (item[idKey] == null || ReadLong(item, idKey) <= 0)
             item[idKey] = list.OfType<JsonObject>().Select(o => ReadLong(o, idKey)).DefaultIfEmpty(0).Max() + 1;
         // An empty list's first row holds its key first, so that the list's rows are found by it.
@@ -420,6 +436,28 @@ public sealed class StandInServer : IDisposable
         return doc;
     }
 
+    /// <summary>The fields under the names that the list's rows use for them, matched ignoring case; others as sent.</summary>
+    private static JsonObject Named(JsonArray list, JsonObject fields)
+    {
+        var names = list.OfType<JsonObject>().SelectMany(o => o.Select(p => p.Key)).Distinct().ToList();
+        var named = new JsonObject();
+        foreach (var kv in fields)
+            named[names.FirstOrDefault(n => n.Equals(kv.Key, StringComparison.OrdinalIgnoreCase)) ?? kv.Key] = kv.Value?.DeepClone();
+        return named;
+    }
+
+    /// <summary>
+    /// The code a new record of the list gets ("previewCode=1"): the next in the series of its code
+    /// field, where its codes end in a number ("C002" → "C003"); else null.
+    /// </summary>
+    private static JsonObject? PreviewCode(JsonArray? list)
+    {
+        var rows = (list ?? new JsonArray()).OfType<JsonObject>().ToList();
+        var key = rows.SelectMany(o => o.Select(p => p.Key)).FirstOrDefault(k => k.EndsWith("Code", StringComparison.Ordinal)
+            && rows.Any(o => System.Text.RegularExpressions.Regex.IsMatch(Str(o, k), @"\d$")));
+        return key == null ? null : new JsonObject { ["code"] = NextNumber(list!, key) };
+    }
+
     /// <summary>The number after the highest of the list's numbers, in their series ("INV-0001" → "INV-0002").</summary>
     private static string NextNumber(JsonArray list, string key)
     {
@@ -438,7 +476,7 @@ public sealed class StandInServer : IDisposable
         {
             var item = items![index]!.AsObject();
             if (body is JsonObject changes)
-                Merge(item, changes);
+                Merge(item, Named(items, changes));
             return Ok(Record(item), "Saved.");
         }
 
@@ -458,6 +496,16 @@ public sealed class StandInServer : IDisposable
         var removed = items![index];
         items.RemoveAt(index);
         return Ok(removed, "Deleted.");
+    }
+
+    /// <summary>A copy of the row "R/{id}" added to R under the next id.</summary>
+    private (int, JsonObject) Duplicate(string route)
+    {
+        if (!FindItem(route, out var items, out var index))
+            return Fail(404, "Record not found.");
+        var copy = items![index]!.DeepClone().AsObject();
+        copy[IdKey(copy)] = 0;
+        return Add(route.Substring(0, route.LastIndexOf('/')), copy);
     }
 
     private (int, JsonObject) Reset(string route)

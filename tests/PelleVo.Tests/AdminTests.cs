@@ -65,6 +65,7 @@ public class AdminTests
             Ui.Button(form, "Add user...").PerformClick();
             await Ui.Until(() => Rows(form) == 3, "the added user");
             Assert.Equal("Username is required.", required.Message);
+            Assert.Equal("ravi", Grid(form).Rows[2].Cells["Username"].Value);
             var added = standIn.Body("POST", "/admin/users");
             Assert.Equal(("ravi", "ravi@example.com", 2, "secret1", 0),
                 (added["username"]!.GetValue<string>(), added["email"]!.GetValue<string>(), added["roleId"]!.GetValue<int>(), added["password"]!.GetValue<string>(), added["id"]!.GetValue<int>()));
@@ -78,6 +79,8 @@ public class AdminTests
             var edited = standIn.Body("POST", "/admin/users");
             Assert.Equal((3, "clerk", "Kumar K", 2), (edited["id"]!.GetValue<int>(), edited["username"]!.GetValue<string>(), edited["displayName"]!.GetValue<string>(), edited["roleId"]!.GetValue<int>()));
             Assert.Null(edited["password"]);
+            await Ui.Until(() => Equals(Grid(form).Rows[1].Cells["DisplayName"].Value, "Kumar K"), "the edited user in the list");
+            Assert.Equal(3, Rows(form));
         });
 
         // The dialog loads its roles when it opens; it is answered once they are there.
@@ -177,7 +180,7 @@ public class AdminTests
     }
 
     [Fact]
-    public void ARoleAddedOnTheRolesScreenIsDeleted()
+    public void ARoleAddedOnTheRolesScreenIsRenamedAndDeleted()
     {
         using var standIn = new StandIn("seeds/program.json");
         Ui.Run(async () =>
@@ -196,6 +199,18 @@ public class AdminTests
             var added = Ui.ExpectMessage();
             Ui.Find<Button>(roles, b => b.Text.StartsWith("Add role", StringComparison.Ordinal)).PerformClick();
             await Ui.Until(() => added.Seen && Rows(roles) == 4, "the added role");
+            Assert.Equal("Stock clerk", Grid(roles).Rows[3].Cells["RoleName"].Value);
+
+            Grid(roles).CurrentCell = Grid(roles).Rows[3].Cells["RoleId"];
+            Ui.Expect("Edit role", dlg =>
+            {
+                Ui.Find<TextBox>(dlg).Text = "Stock keeper";
+                Ui.Button(dlg, "Update").PerformClick();
+            });
+            var renamed = Ui.ExpectMessage();
+            Ui.Button(roles, "Edit role...").PerformClick();
+            await Ui.Until(() => renamed.Seen && Equals(Grid(roles).Rows[3].Cells["RoleName"].Value, "Stock keeper"), "the renamed role");
+            Assert.Equal(4, Rows(roles));
 
             Grid(roles).CurrentCell = Grid(roles).Rows[3].Cells["RoleId"];
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
@@ -209,26 +224,25 @@ public class AdminTests
     }
 
     [Fact]
-    public void MenuDisplayNamesSaveTheChangedNameAndRebuildTheMenu()
+    public void MenuDisplayNamesSaveTheChangedNameAndRenameTheMenuItem()
     {
-        using var standIn = new StandIn(Seed);
+        using var standIn = new StandIn("seeds/program.json");
         Ui.Run(async () =>
         {
-            await SignInAsPowerUserAsync(standIn);
-            var rebuilt = 0;
-            var form = new MenuDisplayNamesForm(standIn.Api, () => rebuilt++);
-            form.Show();
+            await standIn.SignInAsync("owner", "owner123");
+            StandIn.MakePowerUser();
+            var main = new MainForm(standIn.Api);
+            Ui.ShowMain(main);
+            var form = MainFormScreensTests.Open(main, "MENU_DISPLAY_NAMES");
             await Ui.Until(() => Rows(form) == 2, "the screens");
 
-            Grid(form).Rows[1].Cells["name"].Value = "Team";
+            Grid(form).Rows[0].Cells["name"].Value = "Units of measure";
             var done = Ui.ExpectMessage();
             Ui.Button(form, "Save names").PerformClick();
             await Ui.Until(() => done.Seen, "the saved message");
             Assert.Equal("Menu names saved.", done.Message);
-            Assert.Equal(1, rebuilt);
             Assert.Single(standIn.Server.Requests, r => r.Method == "PUT");
-            Assert.Equal("Team", standIn.Server.Document("/admin/menu-display-names")![1]!["DisplayName"]!.GetValue<string>());
-            Assert.True(Got(standIn, "GET", "/auth/me"));
+            Assert.Equal("Units of measure", MainFormScreensTests.MenuItem(main, "UOM")!.Text);
         });
     }
 

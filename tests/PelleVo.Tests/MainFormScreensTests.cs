@@ -145,7 +145,7 @@ public class MainFormScreensTests
     /// The item tagged with the code; the two items MainForm adds without a tag are found by their
     /// label (the Help menu's "Subscription validity" and the top "DorreVia Products" menu).
     /// </summary>
-    private static ToolStripMenuItem? MenuItem(MainForm main, string code)
+    internal static ToolStripMenuItem? MenuItem(MainForm main, string code)
     {
         var items = Ui.MenuItems(main.MainMenuStrip!.Items).ToList();
         return items.FirstOrDefault(i => string.Equals(i.Tag as string, code, StringComparison.OrdinalIgnoreCase))

@@ -110,8 +110,10 @@ public class MastersTests
             await Ui.Until(() => Rows(form) == 6, "all customers again");
 
             var required = Ui.ExpectMessage();
+            var code = "";
             var added = Ui.Expect("Add — Customer Master", dlg =>
             {
+                code = Ui.Find<TextBox>(dlg, t => t.Name == "CustomerCode").Text;
                 Ui.Button(dlg, "Save").PerformClick();
                 Ui.Find<TextBox>(dlg, t => t.Name == "CustomerName").Text = "Gokul Mart";
                 Ui.Find<TextBox>(dlg, t => t.Name == "CreditDays").Text = "15";
@@ -120,7 +122,7 @@ public class MastersTests
             Ui.Button(form, AppShortcuts.AddLabel).PerformClick();
             await Ui.Until(() => Rows(form) == 7, "the added customer");
             Assert.True(added.Seen);
-            Assert.Equal("Customer name is required.", required.Message);
+            Assert.Equal(("Customer name is required.", "C007"), (required.Message, code));
             var customer = Stored(standIn, "/masters/customers").Last()!;
             Assert.Equal(("Gokul Mart", 15m, 7L), (customer["CustomerName"]!.GetValue<string>(), customer["CreditDays"]!.GetValue<decimal>(), customer["CustomerId"]!.GetValue<long>()));
 

@@ -29,9 +29,8 @@ public class PortalTests
     /// The bound row has a value under exactly this column name: the stand-in keeps the casing a
     /// write sends, so a reloaded list shows an update under the writer's key.
     /// </summary>
-    private static bool Written(DataGridView grid, int row, string column) =>
-        grid.DataSource is System.Data.DataTable t && t.Columns.Cast<System.Data.DataColumn>().Any(c => c.ColumnName == column)
-        && t.Rows.Count > row && t.Rows[row][column] is string { Length: > 0 };
+    private static bool Shows(DataGridView grid, int row, string column, string value) =>
+        grid.Rows.Count > row && Convert.ToString(grid.Rows[row].Cells[column].Value, System.Globalization.CultureInfo.InvariantCulture) == value;
 
     private static JsonArray Stored(StandIn standIn, string route) => (JsonArray)standIn.Server.Document(route)!;
 
@@ -500,7 +499,7 @@ public class PortalTests
             await Ui.Until(() => standIn.Sent("PUT", "/ecomm/admin/pincode-charges/1"), "the edit");
             Assert.Equal(("600001", 1d, 12d), (standIn.Body("PUT", "/ecomm/admin/pincode-charges/1")["pincode"]!.GetValue<string>(), standIn.Body("PUT", "/ecomm/admin/pincode-charges/1")["weightKg"]!.GetValue<double>(), standIn.Body("PUT", "/ecomm/admin/pincode-charges/1")["rate"]!.GetValue<double>()));
 
-            await Ui.Until(() => Written(grid, 0, "rate"), "the reloaded list");
+            await Ui.Until(() => Shows(grid, 0, "Rate", "12.00"), "the reloaded list");
             Select(grid, 2);
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Delete").PerformClick();
@@ -1056,12 +1055,13 @@ public class PortalTests
 
             Select(grid, 0);
             Assert.Equal("Flat 50", Ui.Field<TextBox>(form, "_txtName").Text);
+            Ui.Field<TextBox>(form, "_txtName").Text = "Flat 75";
             Ui.Field<NumericUpDown>(form, "_numAmount").Value = 75;
             Ui.Button(form, "Update selected").PerformClick();
             await Ui.Until(() => standIn.Sent("PUT", "/referral-coupons/plans/1"), "the update");
             Assert.Equal(75m, standIn.Body("PUT", "/referral-coupons/plans/1")["planAmount"]!.GetValue<decimal>());
 
-            await Ui.Until(() => Written(grid, 0, "planAmount"), "the reloaded plans");
+            await Ui.Until(() => Shows(grid, 0, "PlanName", "Flat 75"), "the renamed plan in the list");
             Select(grid, 1);
             Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Deactivate").PerformClick();

@@ -347,6 +347,7 @@ public class SettingsTests
             });
             Ui.Button(form, "Add").PerformClick();
             await Ui.Until(() => grid.Rows.Count == 2, "the added design");
+            Assert.Equal("Thermal 80", grid.Rows[1].Cells[0].Value);
             Assert.Equal("Design name is required.", texts[0]);
             Assert.StartsWith("Bill design (Sales Invoice) saved.", texts[1]);
             var added = standIn.Body("POST", "/invoice-templates");
@@ -364,7 +365,7 @@ public class SettingsTests
             Ui.Button(form, "Edit").PerformClick();
             await Ui.Until(() => standIn.Sent("PUT", "/invoice-templates/1"), "the edited design");
             var edited = standIn.Server.Document("/invoice-templates")![0]!;
-            Assert.Equal(("Counter bill, two copies", "modern"), (edited["description"]!.GetValue<string>(), edited["bodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
+            Assert.Equal(("Counter bill, two copies", "modern"), (edited["Description"]!.GetValue<string>(), edited["BodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
 
             var before = standIn.Server.Requests.Count(r => r.Route == "/invoice-templates/preview");
             Ui.Expect("Print layout editor — Classic A5", async editor =>
@@ -406,6 +407,13 @@ public class SettingsTests
             Assert.Equal("Template name is required.", texts.Single());
             var created = standIn.Body("POST", "/billing-card-layouts/create");
             Assert.Equal(("Tablet cards", "Tablet", true), (created["templateName"]!.GetValue<string>(), created["deviceTarget"]!.GetValue<string>(), created["bodyJson"] is JsonObject));
+            await Ui.Until(() => grid.Rows.Count == 2, "the added layout");
+            Assert.Equal("Tablet cards", grid.Rows[1].Cells[0].Value);
+            grid.CurrentCell = grid.Rows[1].Cells[0];
+            Ui.Button(form, "Duplicate").PerformClick();
+            await Ui.Until(() => grid.Rows.Count == 3, "the copy");
+            Assert.Equal("Tablet cards", grid.Rows[2].Cells[0].Value);
+            grid.CurrentCell = grid.Rows[0].Cells[0];
 
             Ui.Expect("Assign card layout", dlg =>
             {
