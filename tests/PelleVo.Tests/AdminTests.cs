@@ -806,7 +806,6 @@ public class AdminTests
             Assert.Equal(("2", "Generated"), (query["businessId"], query["status"]));
             Assert.Equal(("Test Dairy", "01-05-2024 to 31-05-2024", "0.50"), (grids[0].Rows[0].Cells["biz"].Value, grids[0].Rows[0].Cells["period"].Value, grids[0].Rows[0].Cells["amt"].Value));
 
-            grids[0].CurrentCell = grids[0].Rows[0].Cells["no"];
             Assert.Equal(new[] { "INV-1", "INV-2" }, grids[1].Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["no"].Value));
             grids[0].CurrentCell = grids[0].Rows[1].Cells["no"];
             Assert.Equal(("INV-9", "04-05-2024", "0.50"), (grids[1].Rows[0].Cells["no"].Value, grids[1].Rows[0].Cells["date"].Value, grids[1].Rows[0].Cells["amt"].Value));

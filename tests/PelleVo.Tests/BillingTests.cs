@@ -661,15 +661,17 @@ public class BillingTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "pw1");
-            var form = new InvoiceSummaryForm(standIn.Api);
-            form.Show();
-            Ui.Button(form, "Load").PerformClick();
+            var form = MainFormScreensTests.Open(await MainFormScreensTests.MainAsync(standIn, "owner", "pw1"), "INVOICE_SUMMARY");
             var grids = Ui.All<DataGridView>(form).ToList();
             await Ui.Until(() => grids.All(g => DataRows(g).Count > 0), "the summary grids");
             Assert.Contains(standIn.Server.Requests, r => r.Route == "/sales/invoice-summary" && r.Query.ContainsKey("from") && r.Query.ContainsKey("to"));
-            var partyGrid = grids.First(g => g.Columns.Contains("PartyName"));
-            Assert.Equal(new[] { "Arun Stores", "Bala Mart" }, DataRows(partyGrid).Select(r => r.Cells["PartyName"].Value?.ToString()).Where(n => n != "Total").OrderBy(n => n));
+            var (typeGrid, partyGrid) = (grids.First(g => g.Columns.Contains("SaleType") && !g.Columns.Contains("PartyName")), grids.First(g => g.Columns.Contains("PartyName")));
+            string[] Parties() => DataRows(partyGrid).Select(r => r.Cells["PartyName"].Value?.ToString() ?? "").Where(n => n != "Total").OrderBy(n => n).ToArray();
+            Assert.Equal(new[] { "Arun Stores", "Bala Mart" }, Parties());
+            Assert.Equal(typeGrid.Rows.Count, typeGrid.DisplayedRowCount(false));
+            typeGrid.CurrentCell = typeGrid.Rows[1].Cells["SaleType"];
+            Assert.Equal("Dealer", typeGrid.CurrentRow!.Cells["SaleType"].Value);
+            Assert.Equal(new[] { "Kumar Distributors" }, Parties());
         });
     }
 

@@ -124,19 +124,25 @@ public class PortalTests
     }
 
     [Fact]
-    public void EcommProductRequestSavesTheResponse()
+    public void EcommProductRequestSavesTheResponseAndKeepsTheChosenSort()
     {
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            var form = await Open(standIn, () => new EcommProductRequestsForm(standIn.Api));
-            await Ui.Until(() => Rows(Grid(form)) == 1, "the request");
-            Assert.Equal("Cold pressed oil", Cell(Grid(form), 0, "Product"));
+            var form = MainFormScreensTests.Open(await MainFormScreensTests.MainAsync(standIn, "owner", "pw1"), "ECOMM_PRODUCT_REQUESTS");
+            var grid = Grid(form);
+            await Ui.Until(() => Rows(grid) == 2, "the requests");
+            var sort = Ui.Find<ComboBox>(form, c => (string?)c.Tag == "ScreenSortCombo");
+            sort.SelectedItem = sort.Items.Cast<ScreenSortOption>().Single(o => o.Label == "Expected price (high to low)");
+            Assert.Equal(("Forest honey", "₹ 120.00"), (Cell(grid, 0, "Product"), Cell(grid, 0, "ExpectedPrice")));
+            Select(grid, 1);
+            Assert.Equal("Cold pressed oil", Cell(grid, 1, "Product"));
             Ui.Field<ComboBox>(form, "_cmbReplyStatus").SelectedItem = "Now available";
             Ui.Field<TextBox>(form, "_txtReply").Text = "In stock from Monday";
             var saved = Ui.ExpectMessage();
             Ui.Button(form, "Save response").PerformClick();
-            await Ui.Until(() => saved.Seen, "the saved message");
+            await Ui.Until(() => saved.Seen && Rows(grid) == 2 && Cell(grid, 1, "Status") == "Available", "both requests, reloaded after the save");
+            Assert.Equal(new[] { "₹ 120.00", "₹ 60.00" }, new[] { Cell(grid, 0, "ExpectedPrice"), Cell(grid, 1, "ExpectedPrice") });
             var body = standIn.Body("PUT", "/ecomm/admin/product-requests/1");
             Assert.Equal(("Available", "In stock from Monday"), (body["status"]!.GetValue<string>(), body["businessResponse"]!.GetValue<string>()));
             Assert.Equal("Available", Stored(standIn, "/ecomm/admin/product-requests")[0]!["status"]!.GetValue<string>());

@@ -122,8 +122,9 @@ public sealed class BillChargeReportForm : Form
                     _lineRows.Add(line.Clone());
             if (item.TryGetProperty("invoices", out var invoices) && invoices.ValueKind == JsonValueKind.Array)
             {
-                // Adding rows raises SelectionChanged, which calls ShowLines; the lines cache is
-                // filled before the invoice rows for that reason.
+                // The lines cache is filled before the invoice rows, so that a SelectionChanged
+                // raised while they are added shows that row's lines; Mono raises none then, so
+                // ShowLines runs once more below for the current row.
                 foreach (var row in invoices.EnumerateArray())
                     _invoices.Rows.Add(
                         BillChargeJson.Int(row, "ChargeInvoiceId"),
@@ -134,6 +135,7 @@ public sealed class BillChargeReportForm : Form
                         BillChargeJson.MoneyText(BillChargeJson.Money(row, "TotalAmount")),
                         BillChargeJson.Text(row, "Status"));
             }
+            ShowLines();
             return;
         }
         finally

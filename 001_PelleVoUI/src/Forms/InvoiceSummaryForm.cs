@@ -538,7 +538,8 @@ public sealed class InvoiceSummaryForm : Form
 
     /// <summary>
     /// This keeps both panes usable. The first time it sets the splitter to about 32% of the
-    /// height, and after that it only clamps the current position. It can run from SizeChanged,
+    /// height plus the sale-type pager, whose totals would otherwise leave the grid no room for a
+    /// row, and after that it only clamps the current position. It can run from SizeChanged,
     /// Shown and Load, so any of them may be first.
     /// </summary>
     private void EnsureSplitLayout()
@@ -569,11 +570,11 @@ public sealed class InvoiceSummaryForm : Form
             if (maxDistance < topMin)
                 return;
 
-            // Example: height 500 gives 160 on the first pass, clamped to [100, 336] with a 4 px
-            // splitter.
+            // Example: height 500 and a 94 px pager give 254 on the first pass, clamped to
+            // [100, 336] with a 4 px splitter.
             var distance = splitApplied
                 ? Math.Clamp(split.SplitterDistance, topMin, maxDistance)
-                : Math.Clamp(Math.Max(topMin, (int)(height * 0.32)), topMin, maxDistance);
+                : Math.Clamp(Math.Max(topMin, (int)(height * 0.32) + pagerType.Height), topMin, maxDistance);
             // The distance is set before the min sizes, because raising a min size can be rejected
             // while the current distance violates it.
             if (split.SplitterDistance != distance)

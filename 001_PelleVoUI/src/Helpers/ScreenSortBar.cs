@@ -61,7 +61,9 @@ public static class ScreenSortBar
                  !string.Equals((current.ExtendedProperties["ScreenSortApplied"] as string) ?? "auto",
                      selected.Id, StringComparison.OrdinalIgnoreCase))
         {
-            Apply(form, state, selected.Id, false);
+            // Mono's grid shows no rows when its DataSource is set again from inside its binding
+            // callback, so the sort is applied once that callback has returned.
+            grid.BeginInvoke(new Action(() => Apply(form, state, selected.Id, false)));
         }
     }
 

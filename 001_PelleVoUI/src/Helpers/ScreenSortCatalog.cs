@@ -45,7 +45,7 @@ public static class ScreenSortCatalog
 
     /// <summary>
     /// A sorted copy of the table, or the table itself for "auto", an unknown id or a missing
-    /// column. Numbers and dates held as text sort by value.
+    /// column. Numbers (a price shown as "₹ 120.00" too) and dates held as text sort by value.
     /// </summary>
     public static DataTable Order(DataTable source, string? sortId)
     {
@@ -60,7 +60,7 @@ public static class ScreenSortCatalog
             if (v is DBNull || v is null) return "";
             if (v is string s)
             {
-                if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
+                if (decimal.TryParse(s.Replace("₹", ""), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
                 if (DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var t)) return t;
                 return s;
             }
