@@ -185,10 +185,7 @@ public class AdminTests
         using var standIn = new StandIn("seeds/program.json");
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "owner123");
-            StandIn.MakePowerUser();
-            var main = new MainForm(standIn.Api);
-            Ui.ShowMain(main);
+            var main = await MainFormScreensTests.MainAsync(standIn, "owner", "owner123", powerUser: true);
             var roles = MainFormScreensTests.Open(main, "ROLES");
             await Ui.Until(() => Rows(roles) == 3, "the roles");
             Ui.Expect("New role", dlg =>
@@ -229,10 +226,7 @@ public class AdminTests
         using var standIn = new StandIn("seeds/program.json");
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "owner123");
-            StandIn.MakePowerUser();
-            var main = new MainForm(standIn.Api);
-            Ui.ShowMain(main);
+            var main = await MainFormScreensTests.MainAsync(standIn, "owner", "owner123", powerUser: true);
             var form = MainFormScreensTests.Open(main, "MENU_DISPLAY_NAMES");
             await Ui.Until(() => Rows(form) == 2, "the screens");
 

@@ -157,10 +157,12 @@ public class MainFormScreensTests
                };
     }
 
-    /// <summary>Signs in and, behind the subscription check, shows the main window.</summary>
-    internal static async Task<MainForm> MainAsync(StandIn standIn, string username, string password)
+    /// <summary>Signs in and, behind the subscription check (as a power user's where asked), shows the main window.</summary>
+    internal static async Task<MainForm> MainAsync(StandIn standIn, string username, string password, bool powerUser = false)
     {
         await standIn.SignInAsync(username, password);
+        if (powerUser)
+            StandIn.MakePowerUser();
         var main = new MainForm(standIn.Api);
         Ui.ShowMain(main);
         return main;

@@ -47,10 +47,7 @@ public class MastersTests
     /// <summary>Signs in, sets the session behind the subscription check as a power user's and opens the main window.</summary>
     private static async Task<MainForm> MainAsync(StandIn standIn)
     {
-        await standIn.SignInAsync("owner", "pw1");
-        StandIn.MakePowerUser();
-        var main = new MainForm(standIn.Api);
-        Ui.ShowMain(main);
+        var main = await MainFormScreensTests.MainAsync(standIn, "owner", "pw1", powerUser: true);
         await Ui.Until(() => standIn.Sent("GET", "/announcements/active"), "the main window's first requests");
         return main;
     }
