@@ -14,11 +14,11 @@ runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tool
 xml="$(mktemp)"
 cmd=(mono "$runner" tests/PelleVo.Tests/bin/Debug/PelleVo.Tests.dll -noshadow -xml "$xml" "$@")
 [ -n "${DISPLAY:-}" ] || cmd=(xvfb-run -a -s "-screen 0 1600x1000x24" "${cmd[@]}")
-# Mono 6.8 now and then aborts in its own runtime (a double free in mono_free_method) and its
-# crash dump can hang: such a run leaves no results and is run once more.
+# Mono 6.8 now and then aborts in its own runtime or in libgdiplus (a double free) and its
+# crash dump can hang, deaf to SIGTERM: such a run is killed, leaves no results and is run once more.
 for attempt in 1 2; do
     : > "$xml"
-    timeout 3000 "${cmd[@]}"
+    timeout -k 30 1500 "${cmd[@]}"
     rc=$?
     [ -s "$xml" ] && break
     echo "The test runner ended without results (exit $rc); running the tests again."

@@ -138,6 +138,11 @@ public class MastersTests
             Assert.DoesNotContain("CustomerId", standIn.Server.Requests.Last(r => r.Method == "PUT").Body);
 
             grid.CurrentCell = grid.Rows[0].Cells["CustomerName"];
+            var requests = standIn.Server.Requests.Count;
+            var kept = Ui.ExpectMessage(DialogResult.No);
+            Ui.Key(grid, Keys.Delete);
+            await Ui.Until(() => kept.Seen, "the question");
+            Assert.Equal((7, "Arun Stores", requests), (Rows(form), Cell(form, 0, "CustomerName"), standIn.Server.Requests.Count));
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
             Ui.Key(grid, Keys.Delete);
             await Ui.Until(() => Rows(form) == 6, "the list without the deleted customer");

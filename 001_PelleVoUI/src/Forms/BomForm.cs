@@ -503,6 +503,7 @@ public sealed class BomForm : Form
         _grid.ReadOnly = false;
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         _grid.MultiSelect = false;
+        _grid.AllowUserToDeleteRows = false;
         // Column widths are computed only from the displayed cells, which keeps autosizing cheap
         // for large pages.
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;

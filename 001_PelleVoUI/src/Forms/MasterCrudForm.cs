@@ -91,6 +91,7 @@ public class MasterCrudForm : Form
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         _grid.MultiSelect = false;
         _grid.AllowUserToAddRows = false;
+        _grid.AllowUserToDeleteRows = false;
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
         _grid.CellContentClick += async (_, e) => await OnCellClickAsync(e).ConfigureAwait(true);
         _grid.CellDoubleClick += async (_, e) =>

@@ -163,6 +163,7 @@ public sealed class ProductStockForm : Form
         _grid.ReadOnly = false;
         _grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
         _grid.MultiSelect = false;
+        _grid.AllowUserToDeleteRows = false;
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
         _grid.EditMode = DataGridViewEditMode.EditOnKeystrokeOrF2;
         _grid.CellClick += async (_, e) => await OnGridActionClickAsync(e).ConfigureAwait(true);

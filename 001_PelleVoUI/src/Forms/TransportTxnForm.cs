@@ -82,6 +82,7 @@ public sealed class TransportTxnForm : Form
         _grid.ReadOnly = false;
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         _grid.MultiSelect = false;
+        _grid.AllowUserToDeleteRows = false;
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
         _grid.CellContentClick += async (_, e) => await OnGridCellContentClickAsync(e).ConfigureAwait(true);
         _grid.CellDoubleClick += async (_, e) => await OnGridCellDoubleClickAsync(e).ConfigureAwait(true);

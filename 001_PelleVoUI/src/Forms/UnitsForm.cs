@@ -81,6 +81,7 @@ public sealed class UnitsForm : Form
         _grid.ReadOnly = false;
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         _grid.MultiSelect = false;
+        _grid.AllowUserToDeleteRows = false;
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
         _grid.CellContentClick += async (_, e) => await OnGridCellContentClickAsync(e).ConfigureAwait(true);
         _grid.CellDoubleClick += async (_, e) => await OnGridCellDoubleClickAsync(e).ConfigureAwait(true);
