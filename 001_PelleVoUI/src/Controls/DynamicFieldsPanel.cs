@@ -168,17 +168,19 @@ public sealed class DynamicFieldsPanel : Panel
                 Format = DateTimePickerFormat.Custom,
                 CustomFormat = "dd-MM-yyyy HH:mm",
                 ShowUpDown = false,
-                Dock = DockStyle.Fill
+                Dock = DockStyle.Fill,
+                ShowCheckBox = true,
+                Checked = false
             };
             // The round-trip parse is tried first; the exact formats are a fallback, and an empty
-            // or unparsed value keeps the picker's default time.
+            // or unparsed value leaves the picker unchecked, so it saves as "".
             if (!string.IsNullOrWhiteSpace(currentVal)
                 && DateTime.TryParse(currentVal, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var dvVal))
-                dtp.Value = dvVal;
+                { dtp.Value = dvVal; dtp.Checked = true; }
             else if (!string.IsNullOrWhiteSpace(currentVal)
                 && DateTime.TryParseExact(currentVal, ["yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-dd"], CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out var dv))
-                dtp.Value = dv;
+                { dtp.Value = dv; dtp.Checked = true; }
             return dtp;
         }
 
@@ -341,7 +343,7 @@ public sealed class DynamicFieldsPanel : Panel
         if (ctrl is PasteableDateField pasteDatePicker)
             return pasteDatePicker.ToApiDateOrNull() ?? "";
         if (ctrl is DateTimePicker dtp)
-            return dtp.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            return dtp.ShowCheckBox && !dtp.Checked ? "" : dtp.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         return (ctrl as TextBox)?.Text?.Trim() ?? "";
     }
 
