@@ -806,6 +806,9 @@ public sealed class BillingCardLayoutEditDialog : Form
         {
             switch (c)
             {
+                case ComboBox editable when editable.DropDownStyle == ComboBoxStyle.DropDown:
+                    editable.TextChanged += (s, e) => ApplyPropsToSelection();
+                    break;
                 case ComboBox combo:
                     combo.SelectedIndexChanged += (s, e) => ApplyPropsToSelection();
                     break;
