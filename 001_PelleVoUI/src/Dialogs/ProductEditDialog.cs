@@ -593,15 +593,15 @@ public sealed class ProductEditDialog : Form
             ProductJson = obj.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
 
             // Blank special-price boxes are skipped. Text that does not parse is dropped without
-            // any message. Here the current culture is tried before invariant, the reverse of the
+            // any message. Invariant culture is tried first, then the current culture, as for the
             // other amounts.
             var sp = new List<(long, decimal)>();
             foreach (var kv in _spAmountBoxes)
             {
                 var t = kv.Value.Text.Trim();
                 if (t.Length == 0) continue;
-                if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out var v) ||
-                    decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
+                if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ||
+                    decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out v))
                     sp.Add((kv.Key, v));
             }
             SpecialPrices = sp;
