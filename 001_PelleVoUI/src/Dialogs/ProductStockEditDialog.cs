@@ -207,16 +207,17 @@ namespace PelleVo.UI.Dialogs
             var t = _cmbProduct.Text.Trim();
             if (t.Length == 0)
                 return null;
-            // The first match in list order wins, and the list follows the server's custom order.
-            // Prefix matches count too, so typing "ab" picks the first product whose code or name
-            // starts with "ab".
+            // Exact matches are tried first, then prefix matches; within each, the first match in
+            // list order wins, and the list follows the server's custom order. So typing "ab"
+            // picks the first product whose code or name starts with "ab" when none equals it.
             return _productList.FirstOrDefault(e =>
                 string.Equals(e.ItemCode, t, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(e.ProductName, t, StringComparison.OrdinalIgnoreCase)
                 || (!string.IsNullOrWhiteSpace(e.Barcode) && string.Equals(e.Barcode, t, StringComparison.OrdinalIgnoreCase))
-                || string.Equals(e.ToString(), t, StringComparison.OrdinalIgnoreCase)
-                || (!string.IsNullOrEmpty(e.ItemCode) && e.ItemCode.StartsWith(t, StringComparison.OrdinalIgnoreCase))
-                || e.ProductName.StartsWith(t, StringComparison.OrdinalIgnoreCase));
+                || string.Equals(e.ToString(), t, StringComparison.OrdinalIgnoreCase))
+                ?? _productList.FirstOrDefault(e =>
+                (!string.IsNullOrEmpty(e.ItemCode) && e.ItemCode.StartsWith(t, StringComparison.OrdinalIgnoreCase))
+                || (!string.IsNullOrEmpty(e.ProductName) && e.ProductName.StartsWith(t, StringComparison.OrdinalIgnoreCase)));
         }
 
         private void EnsureProductSelectedFromText()
@@ -425,8 +426,9 @@ namespace PelleVo.UI.Dialogs
         private async System.Threading.Tasks.Task OnLoadAsync()
         {
             // Save stays disabled until the lists and any stored item have loaded. It is
-            // re-enabled in the finally block, even when loading fails.
+            // re-enabled in the finally block, unless a stored item was requested and not loaded.
             _btnSave.Enabled = false;
+            var canSave = !_editingEntryId.HasValue;
             FormBusy.Enter(this, "Loading…");
             try
             {
@@ -466,6 +468,7 @@ namespace PelleVo.UI.Dialogs
                     }
 
                     ApplyItemToForm(item);
+                    canSave = true;
                 }
                 else
                     ClearForNew();
@@ -474,7 +477,7 @@ namespace PelleVo.UI.Dialogs
             }
             finally
             {
-                _btnSave.Enabled = true;
+                _btnSave.Enabled = canSave;
                 FormBusy.Exit(this);
             }
         }
