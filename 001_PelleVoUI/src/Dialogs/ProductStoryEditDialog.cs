@@ -44,6 +44,7 @@ public sealed class ProductStoryEditDialog : Form
     /// </summary>
     string _defaultBodyHtml = DefaultBodyHtml;
     bool _busy;
+    bool _loaded;
 
     public ProductStoryEditDialog(DorreViaApiClient api, string kind, int productId)
     {
@@ -165,6 +166,7 @@ public sealed class ProductStoryEditDialog : Form
                 return;
             }
 
+            _loaded = true;
             var data = response.Data.Value;
             if (data.TryGetProperty("defaultBodyHtml", out var defEl) && defEl.ValueKind == JsonValueKind.String)
             {
@@ -398,20 +400,22 @@ public sealed class ProductStoryEditDialog : Form
     {
         foreach (var ui in _sections)
         {
-            // The checked boxes are the source of truth. Rebuilding from them drops stored keys
-            // that had no row in the list, such as inactive products.
-            ui.SelectedRelated.Clear();
-            foreach (var obj in ui.RelatedList.CheckedItems)
+            // The checked boxes decide only for the products that have a row. Stored keys with no
+            // row in the list, as when a product list failed to load, stay as loaded.
+            for (var i = 0; i < ui.RelatedList.Items.Count; i++)
             {
-                if (obj is RelatedPick p)
+                if (ui.RelatedList.Items[i] is not RelatedPick p) continue;
+                if (ui.RelatedList.GetItemChecked(i))
                     ui.SelectedRelated.Add($"{p.ProductKind}:{p.ProductId}");
+                else
+                    ui.SelectedRelated.Remove($"{p.ProductKind}:{p.ProductId}");
             }
         }
     }
 
     async Task SaveAsync()
     {
-        if (_busy)
+        if (_busy || !_loaded)
             return;
         _busy = true;
         UseWaitCursor = true;
