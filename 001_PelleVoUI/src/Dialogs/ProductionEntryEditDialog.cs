@@ -205,8 +205,10 @@ public sealed class ProductionEntryEditDialog : Form
         _cmbItemCode.Leave += (_, _) =>
         {
             if (_loadingEntry) return;
+            var before = _cmbItemCode.SelectedItem;
             EnsureFinishedProductSelectedFromText();
-            ApplyFinishedProductSelection();
+            if (_cmbItemCode.SelectedItem is null || !ReferenceEquals(before, _cmbItemCode.SelectedItem))
+                ApplyFinishedProductSelection();
         };
         ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
         // Stop first so the one-shot tick never repeats while the async evaluation is still
@@ -378,7 +380,8 @@ public sealed class ProductionEntryEditDialog : Form
         SelectProdCategoryById(e.CategoryId);
         // Fire-and-forget. The special-price boxes appear once both requests finish, after this
         // method has returned.
-        _ = LoadSpecialPriceBoxesAsync(e.FinishedProductId);
+        if (!_loadingEntry)
+            _ = LoadSpecialPriceBoxesAsync(e.FinishedProductId);
         RequestStockAlertEvaluation();
     }
 
@@ -539,6 +542,9 @@ public sealed class ProductionEntryEditDialog : Form
         if (catId > 0)
             SelectProdCategoryById(catId);
 
+        if (_cmbItemCode.SelectedItem is FinishedProductListHelper.Entry selFp)
+            await LoadSpecialPriceBoxesAsync(selFp.FinishedProductId).ConfigureAwait(true);
+
         if (root.TryGetProperty("specialPrices", out var sp) && sp.ValueKind == JsonValueKind.Array)
         {
             foreach (var row in sp.EnumerateArray())
@@ -644,10 +650,10 @@ public sealed class ProductionEntryEditDialog : Form
                         // The balance and limit may arrive as strings or numbers. A number is
                         // shown as its raw JSON text, for example 12.5.
                         var bal = ln.TryGetProperty("projectedBalance", out var balEl)
-                            ? balEl.GetString()?.Trim() ?? balEl.GetRawText()
+                            ? (balEl.ValueKind == JsonValueKind.String ? balEl.GetString()?.Trim() ?? "" : balEl.GetRawText())
                             : "";
                         var lim = ln.TryGetProperty("effectiveLowStockLimit", out var limEl)
-                            ? limEl.GetString()?.Trim() ?? limEl.GetRawText()
+                            ? (limEl.ValueKind == JsonValueKind.String ? limEl.GetString()?.Trim() ?? "" : limEl.GetRawText())
                             : "";
                         var disp = ic.Length > 0 ? ic : mn;
                         if (disp.Length == 0)
@@ -1006,7 +1012,7 @@ public sealed class ProductionEntryEditDialog : Form
 
     private static bool TryParseDecimal(string text, out decimal value)
     {
-        return decimal.TryParse(text.Trim(), System.Globalization.NumberStyles.Any,
+        return decimal.TryParse(text.Trim(), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                    System.Globalization.CultureInfo.CurrentCulture, out value) ||
                decimal.TryParse(text.Trim(), System.Globalization.NumberStyles.Any,
                    System.Globalization.CultureInfo.InvariantCulture, out value);
