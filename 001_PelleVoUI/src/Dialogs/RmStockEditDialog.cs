@@ -488,11 +488,12 @@ public sealed class RmStockEditDialog : Form
             {
                 var resp = await _api.GetAsync($"/inventory/rm-stock/{editId}").ConfigureAwait(true);
                 // The edit response must carry an "item" object. Otherwise the message is shown
-                // and the form stays in its add-style defaults, with _resolvedEditingId still
-                // null.
+                // and the dialog closes without saving.
                 if (!resp.Success || resp.Data is not { } el || !el.TryGetProperty("item", out var item) || item.ValueKind != JsonValueKind.Object)
                 {
                     MessageBox.Show(this, resp.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    DialogResult = DialogResult.Cancel;
+                    Close();
                     return;
                 }
                 ApplyItemToForm(item);
