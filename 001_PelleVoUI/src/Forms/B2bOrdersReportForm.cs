@@ -250,8 +250,8 @@ public sealed class B2bOrdersReportForm : Form
         var us = d.TryGetProperty("from", out var f) ? f.ToString() : "";
         var ut = d.TryGetProperty("to", out var t) ? t.ToString() : "";
         // Missing or non-numeric counts and totals show as 0 rather than failing the load.
-        var rc = d.TryGetProperty("rowCount", out var rcEl) && rcEl.TryGetInt32(out var rci) ? rci : 0;
-        var tot = d.TryGetProperty("totalGrandTotal", out var ag) && ag.TryGetDouble(out var ad) ? ad : 0;
+        var rc = d.TryGetProperty("rowCount", out var rcEl) && rcEl.ValueKind == JsonValueKind.Number && rcEl.TryGetInt32(out var rci) ? rci : 0;
+        var tot = d.TryGetProperty("totalGrandTotal", out var ag) && ag.ValueKind == JsonValueKind.Number && ag.TryGetDouble(out var ad) ? ad : 0;
         // Invariant culture keeps the total formatted with "." decimals regardless of the user's
         // locale.
         lblP.Text = $"Period: {us} → {ut} · {rc} order(s) · Total {tot.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)}";
