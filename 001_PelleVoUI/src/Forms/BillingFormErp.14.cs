@@ -582,6 +582,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
             {
                 MessageBox.Show(this, $"Bill {(billNo.Length > 0 ? billNo : "#" + invoiceId)} has nothing left to return.",
                     "Partial return", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                ExitPartialReturnMode();
                 return;
             }
 
