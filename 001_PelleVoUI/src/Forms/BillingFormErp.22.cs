@@ -45,7 +45,10 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
                         _customerPartyDisplayOrder));
                 }
 
+                var prevCustomerId = (_cmbCustomer.SelectedItem as PartyItem)?.Id ?? 0;
                 ResetPartyCombo(_cmbCustomer, _customerAll);
+                if (prevCustomerId > 0)
+                    _cmbCustomer.SelectedItem = _customerAll.FirstOrDefault(x => x.Id == prevCustomerId);
             }
 
             var dealers = await GetAllMasterRowsAsync("/masters/dealers");
@@ -64,7 +67,10 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
                         _dealerPartyDisplayOrder));
                 }
 
+                var prevDealerId = (_cmbDealer.SelectedItem as PartyItem)?.Id ?? 0;
                 ResetPartyCombo(_cmbDealer, _dealerAll);
+                if (prevDealerId > 0)
+                    _cmbDealer.SelectedItem = _dealerAll.FirstOrDefault(x => x.Id == prevDealerId);
             }
 
             // Runs after both party lists are rebuilt, because it filters _customerAll and
