@@ -352,6 +352,8 @@ namespace PelleVo.UI.Forms
             // load never stays selected.
             _cmbReferralPlan.SelectedIndex = 0;
             ResetPartyCombo(_cmbReferredBy, _customerAll);
+            _cmbReferredBy.SelectedIndex = -1;
+            _cmbReferredBy.Text = "";
             UpdateReferralCouponVisibility();
         }
 
