@@ -664,7 +664,7 @@ public sealed class BomForm : Form
 
     private async Task OnListGridCellDoubleClickAsync(DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex < 0) return;
+        if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
         if (GridActionColumnHelper.IsChromeColumn(_grid.Columns[e.ColumnIndex])) return;
         if (!GridActionColumnHelper.TryGetRowData(_grid, e.RowIndex, out var row)) return;
         await EditFromRowAsync(row).ConfigureAwait(true);
@@ -1316,16 +1316,20 @@ public sealed class BomForm : Form
                 return;
             }
 
+            string? savedOutUom = null;
             if (d.TryGetProperty("header", out var h) && h.ValueKind == JsonValueKind.Object)
             {
                 // GetRawText with quotes trimmed accepts the quantity whether the server sends it
                 // as a number or as a string.
                 var outQty = h.TryGetProperty("OutputQty", out var oq) ? oq.GetRawText().Trim('"') : "1";
-                _txtOutQty.Text = outQty;
+                _txtOutQty.Text = decimal.TryParse(outQty, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var oqd)
+                    ? oqd.ToString(System.Globalization.CultureInfo.CurrentCulture)
+                    : outQty;
                 var oUom = h.TryGetProperty("OutputUom", out var ou) && ou.ValueKind == JsonValueKind.String
                     ? ou.GetString() ?? "PCS"
                     : "PCS";
                 UomListHelper.SelectCodeInCombo(_cmbOutUom, oUom);
+                savedOutUom = oUom;
                 _txtNotes.Text = h.TryGetProperty("Notes", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() ?? "" : "";
             }
             else
@@ -1349,9 +1353,13 @@ public sealed class BomForm : Form
             }
 
             _suppressFp = false;
-            // ApplyFpSelection sets the output unit to the product's default unit, which replaces
-            // the OutputUom just read from the header.
+            // ApplyFpSelection sets the output unit to the product's default unit, so the
+            // OutputUom read from the header is selected again afterwards.
             ApplyFpSelection();
+            if (savedOutUom is not null)
+            {
+                UomListHelper.SelectCodeInCombo(_cmbOutUom, savedOutUom);
+            }
             ClearLines();
 
             if (d.TryGetProperty("lines", out var lines) && lines.ValueKind == JsonValueKind.Array)
@@ -1360,7 +1368,10 @@ public sealed class BomForm : Form
                 foreach (var ln in lines.EnumerateArray())
                 {
                     var rmId = ln.TryGetProperty("RawMaterialId", out var ridEl) && ridEl.TryGetInt32(out var ri) ? ri : 0;
-                    var qty = ln.TryGetProperty("Quantity", out var qEl) ? qEl.GetRawText().Trim('"') : "0";
+                    var qtyRaw = ln.TryGetProperty("Quantity", out var qEl) ? qEl.GetRawText().Trim('"') : "0";
+                    var qty = decimal.TryParse(qtyRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var qd)
+                        ? qd.ToString(System.Globalization.CultureInfo.CurrentCulture)
+                        : qtyRaw;
                     var uom = ln.TryGetProperty("Uom", out var uEl) && uEl.ValueKind == JsonValueKind.String ? uEl.GetString() ?? "" : "";
                     // A line whose material is no longer in the active list gets a null preset, so
                     // its material box starts empty and the row must be fixed before saving.
@@ -1483,7 +1494,12 @@ public sealed class BomForm : Form
                 continue;
             }
 
+            var hadRmSelection = rowEd.RmCombo.SelectedItem is RawMaterialListHelper.Entry;
             var rm = rowEd.ResolveRawMaterial();
+            if (rm is not null && !hadRmSelection)
+            {
+                await RefreshLineUomAsync(rowEd).ConfigureAwait(true);
+            }
             if (rm is null)
             {
                 MessageBox.Show(this, $"Row {lineNo}: select a valid raw material.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
