@@ -303,8 +303,10 @@ public sealed class BusinessRegistrationApprovalForm : System.Windows.Forms.Form
         // Selecting index 0 before the SelectedIndexChanged handler is attached means the first
         // role load runs once, through the explicit call below, not twice.
         cmbBusiness.SelectedIndex = 0;
+        var roleLoadVersion = 0;
         async Task LoadRolesAsync()
         {
+            var version = ++roleLoadVersion;
             // Roles are cleared first, so switching to a business whose load fails or returns
             // nothing leaves the role list empty and blocks approval at the final check.
             cmbRole.Items.Clear();
@@ -314,6 +316,10 @@ public sealed class BusinessRegistrationApprovalForm : System.Windows.Forms.Form
             }
 
             var rolesResponse = await _api.GetAsync("/admin/roles", default, new Dictionary<string, string> { ["businessId"] = business.Id.ToString() }).ConfigureAwait(true);
+            if (version != roleLoadVersion)
+            {
+                return;
+            }
             if (!rolesResponse.Success)
             {
                 // Warnings here are owned by the dialog, since this also runs while the dialog is
