@@ -65,6 +65,7 @@ public sealed class CancelInvoiceForm : System.Windows.Forms.Form
         // ConfigureAwait(true) keeps the continuation on the UI thread, so the handlers can touch
         // controls and show message boxes after the await.
         btnLoad.Click += async (_, _) => await LoadInvoiceAsync().ConfigureAwait(true);
+        _txtBillNo.TextChanged += (_, _) => _loadedInvoiceId = 0;
         btnCancel.Click += async (_, _) => await CancelAsync().ConfigureAwait(true);
         btnClose.Click += (_, _) => Close();
 
@@ -77,6 +78,7 @@ public sealed class CancelInvoiceForm : System.Windows.Forms.Form
 
     private async Task LoadInvoiceAsync()
     {
+        _loadedInvoiceId = 0;
         var (found, id, err) = await InvoiceLookupHelper.ResolveInvoiceIdAsync(_api, _txtBillNo.Text).ConfigureAwait(true);
         if (!found)
         {
@@ -89,7 +91,7 @@ public sealed class CancelInvoiceForm : System.Windows.Forms.Form
         _api.SetBearerToken(SessionContext.BearerToken);
         var det = await _api.GetAsync($"/sales/invoices/{id}").ConfigureAwait(true);
         // A response that reports success but has no "invoice" object is treated as a failure, and
-        // the previously loaded id stays as it was.
+        // no id stays loaded.
         if (!det.Success || det.Data is not { } data || !data.TryGetProperty("invoice", out var inv))
         {
             System.Windows.Forms.MessageBox.Show(this, det.Message, Text, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
@@ -97,10 +99,10 @@ public sealed class CancelInvoiceForm : System.Windows.Forms.Form
         }
 
         // The id is stored only after the details are confirmed. A failed lookup of a different
-        // number leaves the earlier bill selected.
-        _loadedInvoiceId = id;
+        // number leaves no bill selected.
         if (inv.TryGetProperty("InvoiceNumber", out var num))
             _txtBillNo.Text = JsonDisplayHelper.ScalarToDisplayString(num);
+        _loadedInvoiceId = id;
 
         var inum = inv.TryGetProperty("InvoiceNumber", out var n2) ? JsonDisplayHelper.ScalarToDisplayString(n2) : "";
         var inv2 = inv.TryGetProperty("InvoiceDate", out var d) ? JsonDisplayHelper.ScalarToDisplayString(d) : "";
