@@ -99,7 +99,7 @@ public sealed class ConstructionReportForm : Form
                 if (string.IsNullOrEmpty(prop))
                     continue;
                 if (prop.Equals("lines", StringComparison.OrdinalIgnoreCase)
-                    || prop.EndsWith("Id", StringComparison.OrdinalIgnoreCase))
+                    || prop.EndsWith("Id", StringComparison.Ordinal))
                 {
                     c.Visible = false;
                     continue;
