@@ -434,13 +434,14 @@ public sealed class CreditNoteForm : Form
 
         // The row index can run past the table while rows are being rebound, so such events are
         // ignored.
-        if (_lines.DataSource is not DataTable dt || e.RowIndex >= dt.Rows.Count)
+        if (_lines.DataSource is not DataTable dt || e.RowIndex >= dt.Rows.Count
+            || _lines.Rows[e.RowIndex].DataBoundItem is not DataRowView view)
         {
             return;
         }
 
         var columnName = _lines.Columns[e.ColumnIndex].Name;
-        var row = dt.Rows[e.RowIndex];
+        var row = view.Row;
         if (columnName == ColInclude)
         {
             var include = row[ColInclude] is bool b && b;
@@ -520,8 +521,8 @@ public sealed class CreditNoteForm : Form
             foreach (DataRow row in dt.Rows)
             {
                 // The pattern is true only for a boxed true, so an unticked row or a DBNull cell
-                // is skipped.
-                if (row[ColInclude] is not true)
+                // is skipped. A row added in the grid has no invoice line id and is skipped too.
+                if (row[ColInclude] is not true || row[ColInvoiceLineId] is DBNull)
                 {
                     continue;
                 }
