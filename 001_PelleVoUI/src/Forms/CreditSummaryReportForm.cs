@@ -119,7 +119,7 @@ public sealed class CreditSummaryReportForm : Form
             }
             // The count shown comes from the server's rowCount field, not from the rows array; a
             // missing or non-integer value shows 0.
-            var rc = doc.TryGetProperty("rowCount", out var rcEl) && rcEl.TryGetInt32(out var rcVal) ? rcVal : 0;
+            var rc = doc.TryGetProperty("rowCount", out var rcEl) && rcEl.ValueKind == System.Text.Json.JsonValueKind.Number && rcEl.TryGetInt32(out var rcVal) ? rcVal : 0;
             // N2 uses the current culture, so 1234.5 may display as "1,234.50".
             lblP.Text = $"Customers with a balance to pay: {rc}    Total still to pay: {totalBalance:N2}. Paid amounts are not included.";
 
