@@ -288,7 +288,7 @@ public sealed class CustomerAdvancesReportForm : Form
 
         // A missing or non-integer rowCount shows as 0; this is the server's count, not the number
         // of rows after search.
-        var rc = rep.TryGetProperty("rowCount", out var rcEl) && rcEl.TryGetInt32(out var ic) ? ic : 0;
+        var rc = rep.TryGetProperty("rowCount", out var rcEl) && rcEl.ValueKind == JsonValueKind.Number && rcEl.TryGetInt32(out var ic) ? ic : 0;
         var f = rep.TryGetProperty("from", out var fe)
             ? JsonDisplayHelper.ScalarToDisplayString(fe)
             : "";
