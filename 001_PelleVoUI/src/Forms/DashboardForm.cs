@@ -978,7 +978,7 @@ h3{margin:0 0 12px;font-size:14px;font-weight:600;color:#0D1E4D}
             if (type == "line" || type == "kpi_line")
             {
                 sb.Append("<div class='card'><h3>").Append(Html(title)).Append("</h3>");
-                if (!el.TryGetProperty("points", out var pts) || pts.GetArrayLength() == 0)
+                if (!el.TryGetProperty("points", out var pts) || pts.ValueKind != JsonValueKind.Array || pts.GetArrayLength() == 0)
                 {
                     sb.Append("<div class='empty'>No data in range</div>");
                 }
