@@ -256,6 +256,7 @@ public sealed class DashboardSettingsForm : Form
             }
         }
 
+        _selectedRoleId = 0;
         _roles.Clear();
         _cmbRole.Items.Clear();
         if (root.TryGetProperty("roles", out JsonElement roles) && roles.ValueKind == JsonValueKind.Array)
