@@ -209,9 +209,15 @@ public sealed class DebitNoteForm : Form
                 // or negative extra quantity are skipped, so a negative value never lowers the
                 // bill.
                 var add = row["AdditionalQty"] is DBNull ? 0m : Convert.ToDecimal(row["AdditionalQty"]);
-                if (add <= 0)
+                if (add <= 0 || row["InvoiceLineId"] is DBNull)
                 {
                     continue;
+                }
+
+                if (row["UnitRate"] is DBNull)
+                {
+                    MessageBox.Show(this, "Unit rate required.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
                 }
 
                 var finishedId = Convert.ToInt32(row["FinishedProductId"]);
