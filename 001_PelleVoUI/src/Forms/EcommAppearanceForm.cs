@@ -148,12 +148,8 @@ public sealed class EcommAppearanceForm : Form
                 {
                     t.Name = t.Code;
                 }
-                // The combo displays ThemeItem.ToString(), so the suffix is added to Name itself.
-                // This is also the name the edit dialog opens with.
-                if (!t.IsActive)
-                {
-                    t.Name += " (inactive)";
-                }
+                // The combo displays ThemeItem.ToString(), which adds the inactive suffix, so Name
+                // stays the stored name that the edit dialog opens with.
                 // _themes and the combo items are filled in the same order, so a combo index is
                 // also an index into _themes.
                 _themes.Add(t);
@@ -238,10 +234,10 @@ public sealed class EcommAppearanceForm : Form
         public Dictionary<string, string> Colors = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Both the combo text and the edit dialog's name box use Name, including any " (inactive)"
-        /// suffix.
+        /// The combo text is Name plus an " (inactive)" suffix for inactive themes; the edit
+        /// dialog's name box uses Name alone.
         /// </summary>
-        public override string ToString() => Name;
+        public override string ToString() => IsActive ? Name : Name + " (inactive)";
     }
 
     private sealed class ThemeEditDialog : Form
@@ -488,6 +484,8 @@ public sealed class EcommAppearanceForm : Form
                 // This flag is set only while the handler writes the bar box, so a nested forest
                 // change during that write is ignored.
                 var syncing = false;
+                // The Primary value before the current keystroke, so a linked bar keeps following.
+                var lastPrimary = forestBox.Text.Trim();
                 // The bar box starts out linked to Primary in four cases: a new theme, a blank
                 // bar, a bar already equal to Primary, or a stored bar that matched the stored
                 // forest. For example, stored forest #1b3022 with bar #1b3022 stays linked, but
@@ -512,17 +510,16 @@ public sealed class EcommAppearanceForm : Form
                     var primary = forestBox.Text.Trim();
                     var bar = browserBox.Text.Trim();
                     // The bar follows Primary if it is blank, equals the new Primary, or still
-                    // equals the forest value the theme was loaded with. The last case covers the
-                    // first keystroke: after it, Primary no longer matches the old bar value.
+                    // equals the Primary value before this keystroke.
                     if (string.IsNullOrWhiteSpace(bar)
                         || string.Equals(bar, primary, StringComparison.OrdinalIgnoreCase)
-                        || (existing?.Colors.TryGetValue("forest", out var before) == true
-                            && string.Equals(bar, before, StringComparison.OrdinalIgnoreCase)))
+                        || string.Equals(bar, lastPrimary, StringComparison.OrdinalIgnoreCase))
                     {
                         syncing = true;
                         browserBox.Text = primary;
                         syncing = false;
                     }
+                    lastPrimary = primary;
                 };
             }
 
