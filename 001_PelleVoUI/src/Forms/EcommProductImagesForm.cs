@@ -162,6 +162,8 @@ public sealed class EcommProductImagesForm : Form
         CancelButton = btnClose;
 
         _grid.DataBindingComplete += (_, _) => DataGridViewPresentationHelper.ApplyFriendlyHeaders(_grid);
+        // Images shown belong to the product they were loaded for, so a new pick clears them.
+        _cmbProduct.SelectedIndexChanged += (_, _) => _grid.DataSource = null;
         _cmbKind.SelectedIndexChanged += async (_, _) =>
         {
             // A locked form never reloads the product list when the kind changes.
