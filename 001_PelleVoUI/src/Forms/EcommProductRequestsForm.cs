@@ -98,8 +98,9 @@ public sealed class EcommProductRequestsForm : Form
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
-            SplitterDistance = 680,
         };
+        // The distance is set once the form has its real size, so both panes get usable height.
+        Load += (_, _) => split.SplitterDistance = split.Height / 2;
         split.Panel1.Controls.Add(gridFrame);
         split.Panel2.Controls.Add(detailPanel);
 
