@@ -87,13 +87,30 @@ public sealed class EcommSeoAccessForm : Form
         {
             // Both guards are needed: BindGrid refills the cells with _suppressGrid set, and the
             // revert after a failed save writes the cell again; either would otherwise start
-            // another save. _saving also drops clicks made while a PUT is still pending.
-            if (_suppressGrid || _saving || e.RowIndex < 0)
+            // another save. A click made while a PUT is still pending is put back to the saved value.
+            if (_suppressGrid || e.RowIndex < 0)
                 return;
             // Only the SEO column is editable; the other columns are read-only, so this just
             // guards against other value changes.
             if (e.ColumnIndex != _grid.Columns["SeoEnabled"]!.Index)
                 return;
+            if (_saving)
+            {
+                if (_grid.Rows[e.RowIndex].Tag is BizRow busy)
+                {
+                    _suppressGrid = true;
+                    try
+                    {
+                        _grid.Rows[e.RowIndex].Cells[e.ColumnIndex].Value = busy.SeoEnabled;
+                        _grid.RefreshEdit();
+                    }
+                    finally
+                    {
+                        _suppressGrid = false;
+                    }
+                }
+                return;
+            }
             await ToggleRowAsync(e.RowIndex).ConfigureAwait(true);
         };
 
@@ -219,7 +236,11 @@ public sealed class EcommSeoAccessForm : Form
                 _suppressGrid = true;
                 try
                 {
-                    _grid.Rows[rowIndex].Cells["SeoEnabled"].Value = row.SeoEnabled;
+                    foreach (DataGridViewRow r in _grid.Rows)
+                    {
+                        if (ReferenceEquals(r.Tag, row))
+                            r.Cells["SeoEnabled"].Value = row.SeoEnabled;
+                    }
                 }
                 finally
                 {
@@ -239,7 +260,11 @@ public sealed class EcommSeoAccessForm : Form
             _suppressGrid = true;
             try
             {
-                _grid.Rows[rowIndex].Cells["SeoEnabled"].Value = row.SeoEnabled;
+                foreach (DataGridViewRow r in _grid.Rows)
+                {
+                    if (ReferenceEquals(r.Tag, row))
+                        r.Cells["SeoEnabled"].Value = row.SeoEnabled;
+                }
             }
             finally
             {
