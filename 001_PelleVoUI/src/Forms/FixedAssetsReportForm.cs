@@ -108,6 +108,15 @@ public sealed class FixedAssetsReportForm : Form
             pager.SetClientPageInfo(gpage, tr, ps);
         }
 
+        // Binds every filtered row while the action runs, then puts the current page back.
+        void withAllFilteredRows(Action act)
+        {
+            var filtered = ReportDataFilterHelper.FilterRows(all, txtReportSearch.Text);
+            if (filtered is not null) grid.DataSource = filtered;
+            try { act(); }
+            finally { refreshLocalView(); }
+        }
+
         // Stops the debounce once the form is closed.
         FormClosed += (_, _) => searchDeb.Dispose();
 
@@ -143,9 +152,9 @@ public sealed class FixedAssetsReportForm : Form
             refreshLocalView();
         }
         btnLoad.Click += async (_, _) => await LoadAsync();
-        btnCsv.Click += (_, _) => GridExportHelper.TryExportCsv(this, grid, "fixed-assets-register.csv");
-        btnXlsx.Click += (_, _) => GridExportHelper.TryExportExcel(this, grid, "Fixed assets register", "fixed-assets-register.xlsx");
-        btnPrint.Click += (_, _) => GridPrintHelper.PrintDataGridView(this, grid, Text);
+        btnCsv.Click += (_, _) => withAllFilteredRows(() => GridExportHelper.TryExportCsv(this, grid, "fixed-assets-register.csv"));
+        btnXlsx.Click += (_, _) => withAllFilteredRows(() => GridExportHelper.TryExportExcel(this, grid, "Fixed assets register", "fixed-assets-register.xlsx"));
+        btnPrint.Click += (_, _) => withAllFilteredRows(() => GridPrintHelper.PrintDataGridView(this, grid, Text));
         ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
         ReportFormUtil.ApplyTitleTheme(lblT, SessionContext.CurrentTheme);
         period.ApplyFilterMode();
