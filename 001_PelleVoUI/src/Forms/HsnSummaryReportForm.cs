@@ -33,6 +33,7 @@ public sealed class HsnSummaryReportForm : Form
     private readonly Func<Dictionary<string, string>> _q;
     private Label _lblTitle = null!;
     private Label _lblPeriod = null!;
+    private int _loadSeq;
 
     public HsnSummaryReportForm(DorreViaApiClient api)
     {
@@ -248,7 +249,10 @@ public sealed class HsnSummaryReportForm : Form
             // The token is set again on every load, so a token refreshed in the session is picked
             // up without recreating the form.
             _api.SetBearerToken(SessionContext.BearerToken);
+            var seq = ++_loadSeq;
             var r = await _api.GetAsync("/finance/gst/hsn-summary", default, _q()).ConfigureAwait(true);
+            // A newer load was started while this one was waiting, so its result is discarded.
+            if (seq != _loadSeq) return;
             // On a failed call the API message is shown in the title label and the grid is
             // cleared, so stale rows from an earlier period are not left on screen.
             if (!r.Success || r.Data is not { } d)
