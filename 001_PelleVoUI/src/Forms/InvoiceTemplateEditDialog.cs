@@ -775,7 +775,7 @@ public sealed class InvoiceTemplateEditDialog : Form
                 _clrTitle.SetHex(ReadStr(c, "invoiceTitle", "#0D1E4D"));
                 _clrTableBg.SetHex(ReadStr(c, "tableHeaderBg", "#0D1E4D"));
                 _clrTableFg.SetHex(ReadStr(c, "tableHeaderFg", "#FFFFFF"));
-                _clrBorder.SetHex(ReadStr(c, "border", "#333333"));
+                _clrBorder.SetHex(ReadStr(c, "tableBorder", ReadStr(c, "border", "#333333")));
                 _clrGrandBg.SetHex(ReadStr(c, "grandTotalBg", "#F5F7FA"));
                 // A missing sectionLine falls back to the header colour, and only then to the
                 // built-in green.
