@@ -526,7 +526,7 @@ public sealed class MilkPurchaseForm : Form
         var text = Convert.ToString(v, CultureInfo.CurrentCulture) ?? "";
         // Text is parsed in the current culture first, then invariant, so both "12,5" under a
         // comma-decimal culture and "12.5" are accepted; unparseable text yields the fallback.
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out d)
+        return decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out d)
                || decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out d)
             ? d
             : fallback;
