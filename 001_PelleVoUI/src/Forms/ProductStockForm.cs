@@ -544,7 +544,7 @@ public sealed class ProductStockForm : Form
     /// </summary>
     private async Task OnGridCellDoubleClickAsync(DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex < 0)
+        if (e.RowIndex < 0 || e.ColumnIndex < 0)
             return;
         var col = _grid.Columns[e.ColumnIndex]!;
         if (GridActionColumnHelper.IsChromeColumn(col) || IsInlineEditableColumn(col))
