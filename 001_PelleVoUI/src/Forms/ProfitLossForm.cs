@@ -277,9 +277,10 @@ public sealed class ProfitLossForm : Form
                 var name = br.TryGetProperty("branchName", out var bn) ? bn.GetString() ?? "Branch" : "Branch";
                 var bProfit = br.TryGetProperty("netProfit", out var np) && np.TryGetDecimal(out var npv) ? npv : 0m;
                 var bSales = br.TryGetProperty("netSales", out var ns) && ns.TryGetDecimal(out var nsv) ? nsv : 0m;
-                AddHeaderRow(name,
+                var branchRow = _grid.Rows.Add(name,
                     FormatDecimal(bSales),
                     FormatDecimal(bProfit));
+                _grid.Rows[branchRow].Tag = new PlRowTag("branch", "", false);
             }
 
             // Marks where the combined statement starts below the branch rows; the section rows
