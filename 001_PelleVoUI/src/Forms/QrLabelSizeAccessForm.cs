@@ -118,7 +118,6 @@ public sealed class QrLabelSizeAccessForm : Form
                 return;
             if (_cmbBusiness.SelectedItem is BizItem bi)
             {
-                _selectedBusinessId = bi.Id;
                 await LoadAsync(bi.Id).ConfigureAwait(true);
             }
         };
