@@ -118,8 +118,11 @@ public sealed class RolesForm : Form
             cmbRole.Items.Add(new MimicRoleItem(0, "(None — start with no access)"));
             cmbRole.SelectedIndex = 0;
 
+            int roleLoadVersion = 0;
+
             async Task LoadRolesForSelectedBusinessAsync()
             {
+                int loadVersion = ++roleLoadVersion;
                 // Anything other than a business item, including no selection, is treated as
                 // business 0, which leaves only the "None" entry.
                 int selectedSourceBusinessId = cmbBusiness.SelectedItem is MimicBusinessItem sourceBiz ? sourceBiz.Id : 0;
@@ -136,6 +139,8 @@ public sealed class RolesForm : Form
                 {
                     ["businessId"] = selectedSourceBusinessId.ToString(CultureInfo.InvariantCulture)
                 });
+                // A newer business selection started its own load; this response is outdated.
+                if (loadVersion != roleLoadVersion) return;
                 if (!rolesRsp.Success || rolesRsp.Data == null || !rolesRsp.Data.Value.TryGetProperty("items", out var items) || items.ValueKind != JsonValueKind.Array)
                     return;
 
