@@ -165,7 +165,7 @@ public sealed class SalesInvoiceListForm : Form
         _grid.CellDoubleClick += (_, e) =>
         {
             if (e.RowIndex < 0) return;
-            if (_grid.Columns[e.ColumnIndex].Name == "InvoiceNumber")
+            if (e.ColumnIndex >= 0 && _grid.Columns[e.ColumnIndex].Name == "InvoiceNumber")
             {
                 CopySelectedInvoiceNumber();
                 return;
