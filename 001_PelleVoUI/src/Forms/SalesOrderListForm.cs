@@ -546,6 +546,11 @@ public sealed class SalesOrderListForm : Form
 
         _api.SetBearerToken(SessionContext.BearerToken);
         var response = await _api.GetAsync($"/sales/orders/{id}");
+        if (SelectedOrderId() != id)
+        {
+            return;
+        }
+
         if (!response.Success || response.Data is null || !response.Data.Value.TryGetProperty("lines", out var lines))
         {
             _lines.DataSource = null;
