@@ -227,8 +227,8 @@ namespace PelleVo.UI.Forms;
                 {
                     MessageBox.Show(this, "Password not saved — sign-in failed: " + err, Text,
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    // This return does not reset the checkbox, so it stays ticked even though
-                    // nothing was saved.
+                    // The refresh unticks the box, because nothing was saved.
+                    RefreshRememberLoginUi();
                     return;
                 }
 
@@ -243,6 +243,7 @@ namespace PelleVo.UI.Forms;
             {
                 MessageBox.Show(this, "Could not verify the password: " + ex.Message, Text,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
+                RefreshRememberLoginUi();
             }
             finally
             {
@@ -518,7 +519,7 @@ namespace PelleVo.UI.Forms;
 
             void ApplyVisibility()
             {
-                var on = allowCheck.Checked;
+                var on = !allowCheck.Checked;
                 showCtrl.Enabled = on;
                 if (showLabel != null)
                     showLabel.Enabled = on;
