@@ -137,6 +137,7 @@ namespace PelleVo.UI.Forms
                     list.Add(new TimeZoneOption { Value = v, Label = v });
                 // DisplayMember and ValueMember are set after DataSource, so binding first shows
                 // the default item text. SelectedValue is applied only once both members are set.
+                cb.BindingContext = new BindingContext();
                 cb.DataSource = list;
                 cb.DisplayMember = nameof(TimeZoneOption.Label);
                 cb.ValueMember = nameof(TimeZoneOption.Value);
