@@ -307,7 +307,7 @@ public sealed partial class SettingsFormErp : Form
             && _salesOrderTemplateCombo == null && _salesOrderThermalTemplateCombo == null)
             return;
         // The flag is set before the await, so a second call during the request returns at once. A
-        // failed load is not retried while the form is open.
+        // thrown request clears it again, so a later call retries the load.
         _invoiceTemplatesLoaded = true;
         try
         {
@@ -317,8 +317,26 @@ public sealed partial class SettingsFormErp : Form
         }
         catch
         {
-            // A thrown request still fills the pickers, with only the default layout.
-            ApplyInvoiceTemplatesFromResponse(new ApiResponseDto { Success = false });
+            // A thrown request still fills the pickers, with the default layout plus each saved id,
+            // so the saved choices stay selected.
+            _invoiceTemplatesLoaded = false;
+            List<InvoiceTemplateOption> options = new() { new(0, "Default Bill layout") };
+            foreach (string? p in new[] { _pendingInvoiceTemplateId, _pendingInvoiceThermalTemplateId,
+                         _pendingInvoiceTemplateCustomerId, _pendingInvoiceTemplateDealerId,
+                         _pendingInvoiceThermalTemplateCustomerId, _pendingInvoiceThermalTemplateDealerId,
+                         _pendingSalesOrderTemplateId, _pendingSalesOrderThermalTemplateId })
+            {
+                if (long.TryParse(p, out long pid) && pid > 0 && !options.Any(o => o.Id == pid))
+                    options.Add(new InvoiceTemplateOption(pid, $"Template #{pid}"));
+            }
+            FillTemplateCombo(_invoiceTemplateCombo, options, _pendingInvoiceTemplateId);
+            FillTemplateCombo(_invoiceThermalTemplateCombo, options, _pendingInvoiceThermalTemplateId);
+            FillTemplateCombo(_invoiceTemplateCustomerCombo, options, _pendingInvoiceTemplateCustomerId);
+            FillTemplateCombo(_invoiceTemplateDealerCombo, options, _pendingInvoiceTemplateDealerId);
+            FillTemplateCombo(_invoiceThermalTemplateCustomerCombo, options, _pendingInvoiceThermalTemplateCustomerId);
+            FillTemplateCombo(_invoiceThermalTemplateDealerCombo, options, _pendingInvoiceThermalTemplateDealerId);
+            FillTemplateCombo(_salesOrderTemplateCombo, options, _pendingSalesOrderTemplateId);
+            FillTemplateCombo(_salesOrderThermalTemplateCombo, options, _pendingSalesOrderThermalTemplateId);
         }
     }
 
