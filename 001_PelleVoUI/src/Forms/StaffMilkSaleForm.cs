@@ -85,7 +85,18 @@ public sealed class StaffMilkSaleForm : Form
         var saveButton = new Button { Text = "Save", Tag = "Primary", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
         // ConfigureAwait(true) keeps the continuation on the UI thread, which the control updates
         // in SaveAsync require.
-        saveButton.Click += async (_, _) => await SaveAsync().ConfigureAwait(true);
+        saveButton.Click += async (_, _) =>
+        {
+            saveButton.Enabled = false;
+            try
+            {
+                await SaveAsync().ConfigureAwait(true);
+            }
+            finally
+            {
+                saveButton.Enabled = true;
+            }
+        };
         root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         root.Controls.Add(saveButton, 1, row++);
         root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
