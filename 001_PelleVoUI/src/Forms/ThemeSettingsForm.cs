@@ -612,6 +612,10 @@ public sealed class ThemeSettingsForm : Form
             ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
             MessageBox.Show(this, "Your theme was reset to the business default.", null, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
+        catch (Exception ex)
+        {
+            ShowThemeMessage(ex.Message, MessageBoxIcon.Error);
+        }
         finally
         {
             // Runs on every path, including the early return after a failed reset.
