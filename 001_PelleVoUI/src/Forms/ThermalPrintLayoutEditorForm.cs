@@ -477,7 +477,7 @@ public sealed class ThermalPrintLayoutEditorForm : Form
         "      var u = t.toUpperCase();\n" +
         "      if (u==='WRAP'){ parts.push('.wrap'); rooted = true; continue; }\n" +
         "      if (u==='BODY'){ rooted = false; continue; }\n" +
-        "      var m = t.match(/^([a-z]+):nth\\((\\d+)\\)$/);\n" +
+        "      var m = t.match(/^([a-z][a-z0-9]*):nth\\((\\d+)\\)$/);\n" +
         "      if (m) parts.push(m[1]+':nth-of-type('+m[2]+')'); else parts.push(t);\n" +
         "    }\n" +
         "    if (!parts.length) return null;\n" +
