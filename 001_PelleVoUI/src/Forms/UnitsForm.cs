@@ -376,7 +376,7 @@ public sealed class UnitsForm : Form
 
         // Double-clicks on the edit and delete icon columns are ignored here. Those columns are
         // handled by the content-click handler, and skipping them avoids opening the editor twice.
-        if (GridActionColumnHelper.IsChromeColumn(_grid.Columns[e.ColumnIndex]))
+        if (e.ColumnIndex >= 0 && GridActionColumnHelper.IsChromeColumn(_grid.Columns[e.ColumnIndex]))
         {
             return;
         }
@@ -439,7 +439,7 @@ public sealed class UnitsForm : Form
             var dict = new Dictionary<string, object?>();
             foreach (DataColumn col in row.Table.Columns)
             {
-                dict[col.ColumnName] = row[col];
+                dict[col.ColumnName] = row.IsNull(col) ? null : row[col];
             }
 
             // The row values are held in an object-typed dictionary, so the serializer writes each
