@@ -106,42 +106,53 @@ public sealed class VoucherLedgerReportForm : Form
         _api.SetBearerToken(SessionContext.BearerToken);
         _cmbParty.Items.Clear();
         _cmbParty.Items.Add(new PartyPick { Key = "", Label = "(Select party)" });
-        // Both master lists are read from page 1 only with a page size of 500, so parties past the
-        // first 500 of each kind never appear in the list.
-        var q = new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = "1" };
-        var d = await _api.GetAsync("/masters/dealers", new CancellationToken(), q).ConfigureAwait(true);
-        if (d.Success && d.Data is { } ddd && ddd.TryGetProperty("items", out var di) && di.ValueKind == JsonValueKind.Array)
+        // Both master lists are read page by page with a page size of 500, moving on until a page
+        // comes back with fewer than 500 entries.
+        for (var page = 1; ; page++)
         {
-            foreach (var el in di.EnumerateArray())
+            var q = new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = page.ToString(CultureInfo.InvariantCulture) };
+            var d = await _api.GetAsync("/masters/dealers", new CancellationToken(), q).ConfigureAwait(true);
+            if (d.Success && d.Data is { } ddd && ddd.TryGetProperty("items", out var di) && di.ValueKind == JsonValueKind.Array)
             {
-                var id = el.TryGetProperty("DealerId", out var idi) ? idi.GetInt32() : 0;
-                // Entries without a positive id are skipped, since an id of 0 would produce a key
-                // that matches no party.
-                if (id <= 0) continue;
-                var code = el.TryGetProperty("DealerCode", out var cci) ? cci.GetString() ?? "" : "";
-                var nm = el.TryGetProperty("DealerName", out var nn) ? nn.GetString() ?? "" : "";
-                _cmbParty.Items.Add(new PartyPick
+                foreach (var el in di.EnumerateArray())
                 {
-                    Key = "D:" + id.ToString(),
-                    Label = "[Dealer] " + (string.IsNullOrWhiteSpace(code) ? nm : code + " — " + nm)
-                });
+                    var id = el.TryGetProperty("DealerId", out var idi) ? idi.GetInt32() : 0;
+                    // Entries without a positive id are skipped, since an id of 0 would produce a key
+                    // that matches no party.
+                    if (id <= 0) continue;
+                    var code = el.TryGetProperty("DealerCode", out var cci) ? cci.GetString() ?? "" : "";
+                    var nm = el.TryGetProperty("DealerName", out var nn) ? nn.GetString() ?? "" : "";
+                    _cmbParty.Items.Add(new PartyPick
+                    {
+                        Key = "D:" + id.ToString(),
+                        Label = "[Dealer] " + (string.IsNullOrWhiteSpace(code) ? nm : code + " — " + nm)
+                    });
+                }
+                if (di.GetArrayLength() >= 500) continue;
             }
+            break;
         }
-        var c = await _api.GetAsync("/masters/customers", new CancellationToken(), q).ConfigureAwait(true);
-        if (c.Success && c.Data is { } dd && dd.TryGetProperty("items", out var ci) && ci.ValueKind == JsonValueKind.Array)
+        for (var page = 1; ; page++)
         {
-            foreach (var el in ci.EnumerateArray())
+            var q = new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = page.ToString(CultureInfo.InvariantCulture) };
+            var c = await _api.GetAsync("/masters/customers", new CancellationToken(), q).ConfigureAwait(true);
+            if (c.Success && c.Data is { } dd && dd.TryGetProperty("items", out var ci) && ci.ValueKind == JsonValueKind.Array)
             {
-                var id = el.TryGetProperty("CustomerId", out var idi) ? idi.GetInt32() : 0;
-                if (id <= 0) continue;
-                var code = el.TryGetProperty("CustomerCode", out var cci) ? cci.GetString() ?? "" : "";
-                var nm = el.TryGetProperty("CustomerName", out var nn) ? nn.GetString() ?? "" : "";
-                _cmbParty.Items.Add(new PartyPick
+                foreach (var el in ci.EnumerateArray())
                 {
-                    Key = "C:" + id.ToString(),
-                    Label = "[Customer] " + (string.IsNullOrWhiteSpace(code) ? nm : code + " — " + nm)
-                });
+                    var id = el.TryGetProperty("CustomerId", out var idi) ? idi.GetInt32() : 0;
+                    if (id <= 0) continue;
+                    var code = el.TryGetProperty("CustomerCode", out var cci) ? cci.GetString() ?? "" : "";
+                    var nm = el.TryGetProperty("CustomerName", out var nn) ? nn.GetString() ?? "" : "";
+                    _cmbParty.Items.Add(new PartyPick
+                    {
+                        Key = "C:" + id.ToString(),
+                        Label = "[Customer] " + (string.IsNullOrWhiteSpace(code) ? nm : code + " — " + nm)
+                    });
+                }
+                if (ci.GetArrayLength() >= 500) continue;
             }
+            break;
         }
         // Selecting the placeholder leaves the form in the "no party" state until the user picks
         // one.
