@@ -322,8 +322,8 @@ namespace PelleVo.UI.Helpers
             JsonObject? el = SelectedElement;
             if (el == null) return;
             SortByZ();
-            // Reordering swaps neighbours in the sorted list; the new order only becomes zIndex
-            // values on the next BuildBody, which runs through PushUndo or when the body is saved.
+            // Reordering swaps neighbours in the sorted list and then rewrites each zIndex as its
+            // list position, so later sorts keep the new order.
             int i = _elements.IndexOf(el);
             // Already topmost (last after sorting) or not found: nothing changes and no undo step
             // is pushed.
@@ -331,6 +331,7 @@ namespace PelleVo.UI.Helpers
             PushUndo();
             _elements[i] = _elements[i + 1];
             _elements[i + 1] = el;
+            for (int k = 0; k < _elements.Count; k++) _elements[k]["zIndex"] = k;
             NotifyDocument();
             Invalidate();
         }
@@ -345,6 +346,7 @@ namespace PelleVo.UI.Helpers
             PushUndo();
             _elements[i] = _elements[i - 1];
             _elements[i - 1] = el;
+            for (int k = 0; k < _elements.Count; k++) _elements[k]["zIndex"] = k;
             NotifyDocument();
             Invalidate();
         }
@@ -453,12 +455,12 @@ namespace PelleVo.UI.Helpers
                 while (_undoStack.Count > MaxUndo)
                 {
                     // Trims the stack to the newest MaxUndo snapshots. Take enumerates from the
-                    // top (newest), so Take(40) keeps the 40 newest; reversing twice restores push
+                    // top (newest), so Take(40) keeps the 40 newest; reversing once restores push
                     // order so the newest ends up on top again. Only one pass ever runs, because
                     // the count is MaxUndo + 1 at most after a single push.
                     string[] arr = [.. _undoStack.Take(MaxUndo).Reverse()];
                     _undoStack.Clear();
-                    foreach (string item in arr.Reverse())
+                    foreach (string item in arr)
                         _undoStack.Push(item);
                 }
                 UndoStateChanged?.Invoke(this, EventArgs.Empty);
