@@ -889,7 +889,10 @@ public sealed class BillingCategoryCatalogHost : UserControl
             : _filteredProducts.Take(240).ToList();
 
         _products.SuspendLayout();
+        var oldTiles = _products.Controls.Cast<Control>().ToArray();
         _products.Controls.Clear();
+        foreach (var oldTile in oldTiles)
+            oldTile.Dispose();
         _loadMoreHint = null;
 
         foreach (var product in page)
