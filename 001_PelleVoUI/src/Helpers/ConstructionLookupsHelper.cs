@@ -164,10 +164,14 @@ public static class ConstructionLookupsHelper
         if (long.TryParse(raw, NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out id) && id > 0)
             return true;
 
-        // Last resort keeps only digits: "99.0" becomes "990" and "0099" becomes 99; a value of 0
-        // fails.
-        var digits = new string(raw.Where(char.IsDigit).ToArray());
-        return long.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out id) && id > 0;
+        // Last resort reads a whole decimal value: "99.0" becomes 99; fractions, negatives and 0
+        // fail.
+        id = 0;
+        if (!decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var d)
+            || d <= 0 || d != decimal.Truncate(d) || d > long.MaxValue)
+            return false;
+        id = (long)d;
+        return true;
     }
 
     public static string Cell(DataRow row, string col)
