@@ -10,7 +10,7 @@ internal static class DatePickerParseFormats
     /// </summary>
     internal static readonly string[] Patterns =
     [
-        "dd-MM-yyyy", "dd/MM/yyyy", "dd.MM.yyyy", "yyyy-MM-dd",
+        "dd-MM-yyyy", "dd/MM/yyyy", "d/M/yyyy", "dd.MM.yyyy", "yyyy-MM-dd",
         "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss", "dd-MM-yyyy HH:mm", "dd-MM-yyyy HH:mm:ss",
         "dd/MM/yyyy HH:mm", "dd/MM/yyyy HH:mm:ss", "M/d/yyyy", "MM/dd/yyyy"
     ];
