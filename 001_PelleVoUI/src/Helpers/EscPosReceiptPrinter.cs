@@ -628,10 +628,11 @@ return out;})()";
             if (txt.Length > maxChars2) txt = txt[..maxChars2].TrimEnd();
 
             if (txt.Length == 0) continue;
-            var cmd = $"TEXT {x},{yDot},\"{font}\",0,1,1,\"{txt}\"";
+            var escTxt = txt.Replace("\"", "\\[\"]");
+            var cmd = $"TEXT {x},{yDot},\"{font}\",0,1,1,\"{escTxt}\"";
             if (!first) { Trace("tspl-text first: " + cmd); first = true; }
             Cmd(cmd);
-            if (it.Flag == 1) Cmd($"TEXT {x + 1},{yDot},\"{font}\",0,1,1,\"{txt}\"");
+            if (it.Flag == 1) Cmd($"TEXT {x + 1},{yDot},\"{font}\",0,1,1,\"{escTxt}\"");
 
             // text-decoration lines drawn ourselves — fragment width px → printer dots
             var uw = Math.Max(8, Math.Min((int)Math.Round((it.W > 0 ? it.W : wDots / Math.Max(1, txt.Length)) * sxEff), maxChars - x));
