@@ -52,7 +52,15 @@ public static class GridExportHelper
 
         // Encoding.UTF8 writes a byte-order mark, and an existing file at the chosen path is
         // overwritten.
-        File.WriteAllLines(dlg.FileName, lines, Encoding.UTF8);
+        try
+        {
+            File.WriteAllLines(dlg.FileName, lines, Encoding.UTF8);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(owner, ex.Message, "Export", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return false;
+        }
         MessageBox.Show(owner, "Exported.", "Export", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return true;
     }
