@@ -185,18 +185,29 @@ public static class InvoiceComboDisplayHelper
     }
 
     /// <summary>
-    /// Adds the parts' percentages; IGST falls back to SGST + CGST per part and again for the total
-    /// when it is still zero.
+    /// Averages the parts' percentages weighted by taxable value (plain average when there is none);
+    /// IGST falls back to SGST + CGST per part and again for the total when it is still zero.
     /// </summary>
     private static (decimal sgst, decimal cgst, decimal igst)
         SumPartGst(List<Part> parts)
     {
-        decimal s = 0, c = 0, i = 0;
+        decimal s = 0, c = 0, i = 0, total = 0;
+        foreach (var p in parts)
+            total += p.Taxable;
         foreach (var p in parts)
         {
-            s += p.Sgst;
-            c += p.Cgst;
-            i += p.Igst > 0m ? p.Igst : p.Sgst + p.Cgst;
+            var w = total > 0m ? p.Taxable : 1m;
+            s += w * p.Sgst;
+            c += w * p.Cgst;
+            i += w * (p.Igst > 0m ? p.Igst : p.Sgst + p.Cgst);
+        }
+
+        var div = total > 0m ? total : parts.Count;
+        if (div > 0m)
+        {
+            s /= div;
+            c /= div;
+            i /= div;
         }
 
         if (i <= 0m)
