@@ -533,6 +533,7 @@ public static class InvoiceTemplatePrintHelper
         if (templateId <= 0)
             return (false, null);
 
+        bool gateHeld = false;
         try
         {
             string html;
@@ -547,6 +548,8 @@ public static class InvoiceTemplatePrintHelper
             if (string.IsNullOrEmpty(html))
                 return (true, "Could not render selected invoice template.");
 
+            await PrintGate.WaitAsync().ConfigureAwait(true);
+            gateHeld = true;
             WebView2 web = await GetPrintWebAsync().ConfigureAwait(true);
             // Arm navigation completion before navigating so the completion is not missed.
             Task navTask = WebView2HtmlNavigation.WaitNavigationAsync(web);
@@ -576,6 +579,10 @@ public static class InvoiceTemplatePrintHelper
         catch (Exception ex)
         {
             return (true, ex.Message);
+        }
+        finally
+        {
+            if (gateHeld) PrintGate.Release();
         }
     }
 
