@@ -53,8 +53,11 @@ public static class IstTimeHelper
             return "";
 
         var t = istDateTime.Trim();
-        // A trailing Z is dropped and the value is not converted, so a UTC instant prints its UTC
-        // clock time rather than IST.
+        // A trailing Z marks a UTC instant, which is converted to IST before formatting.
+        if (t.EndsWith("Z", StringComparison.OrdinalIgnoreCase)
+            && DateTime.TryParse(t, CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var utc))
+            return TimeZoneInfo.ConvertTimeFromUtc(utc, IstZone).ToString(format, CultureInfo.InvariantCulture);
         if (t.EndsWith("Z", StringComparison.OrdinalIgnoreCase))
             t = t[..^1].Trim();
 
