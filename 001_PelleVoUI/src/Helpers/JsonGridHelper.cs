@@ -186,11 +186,12 @@ public static class JsonGridHelper
         var t = text.Trim();
 
         // 1. Standard InvariantCulture parsing covers the common case (period as decimal sep).
-        if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+        //    A comma with one or two trailing digits and no dot is left to step 3.
+        if (!HasShortCommaDecimal(t) && decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
             return true;
 
         // 2. Current culture handles user-locale strings (e.g. en-IN with grouping).
-        if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
+        if (!HasShortCommaDecimal(t) && decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
             return true;
 
         // 3. Comma but no period: treat the last comma as the decimal separator
@@ -207,8 +208,9 @@ public static class JsonGridHelper
             {
                 // Dots cannot be present here, so only spaces are actually removed.
                 var noGroups = t.Replace(".", "").Replace(" ", "");
-                var whole    = noGroups[..lastComma].Replace(",", "");
-                var fract    = noGroups[(lastComma + 1)..];
+                var groupComma = noGroups.LastIndexOf(',');
+                var whole    = noGroups[..groupComma].Replace(",", "");
+                var fract    = noGroups[(groupComma + 1)..];
                 return decimal.TryParse(
                     whole + "." + fract,
                     NumberStyles.Any,
@@ -230,5 +232,12 @@ public static class JsonGridHelper
         }
 
         return false;
+    }
+
+    private static bool HasShortCommaDecimal(string t)
+    {
+        var lastComma = t.LastIndexOf(',');
+        var decimals  = t.Length - lastComma - 1;
+        return lastComma >= 0 && !t.Contains('.') && decimals is >= 1 and <= 2;
     }
 }
