@@ -166,7 +166,7 @@ internal static class PrintLayoutOverrides
             // The pattern is lowercase-only and case-sensitive, matching the lowercased tags the
             // JS builder emits; tag:nth(n) becomes nth-of-type, because the builder counts
             // siblings with the same tag.
-            var m = Regex.Match(part, @"^([a-z]+):nth\((\d+)\)$");
+            var m = Regex.Match(part, @"^([a-z][a-z0-9]*):nth\((\d+)\)$");
             if (m.Success)
                 css.Add(m.Groups[1].Value + ":nth-of-type(" + m.Groups[2].Value + ")");
             else if (Regex.IsMatch(part, @"^[a-z][a-z0-9-]*$"))
@@ -175,8 +175,8 @@ internal static class PrintLayoutOverrides
                 return string.Empty;
         }
 
-        // Example: "BODY>div:nth(2)>tr" becomes "body div:nth-of-type(2) > tr"; the WRAP form
+        // Example: "BODY>div:nth(2)>tr" becomes "body > div:nth-of-type(2) > tr"; the WRAP form
         // starts at ".wrap" with no body prefix.
-        return (fromWrap ? "" : "body ") + string.Join(" > ", css);
+        return (fromWrap ? "" : css.Count > 0 ? "body > " : "body ") + string.Join(" > ", css);
     }
 }
