@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using PelleVo.ApiClient;
 using PelleVo.Models.Api;
@@ -58,24 +59,11 @@ public static class ProductListHelper
     public static async Task<IReadOnlyList<Entry>> LoadActiveAsync(DorreViaApiClient api)
     {
         api.SetBearerToken(SessionContext.BearerToken);
-        // Only the first 500 rows are read; products past that are never loaded.
-        var response = await api.GetAsync("/masters/products", query: new Dictionary<string, string>
-        {
-            ["pageSize"] = "500",
-            ["page"] = "1",
-        }).ConfigureAwait(true);
+        // Rows are read page by page, 500 at a time, until a short page is returned.
+        var rows = await FetchProductRowsAsync(api).ConfigureAwait(true);
         var list = new List<Entry>();
-        if (!response.Success || response.Data is not JsonElement data || !data.TryGetProperty("items", out JsonElement items))
-        {
-            return list;
-        }
 
-        if (items.ValueKind != JsonValueKind.Array)
-        {
-            return list;
-        }
-
-        foreach (JsonElement el in items.EnumerateArray())
+        foreach (JsonElement el in rows)
         {
             // Only an explicit false hides a row; a missing or non-boolean IsActive counts as
             // active.
@@ -385,6 +373,38 @@ public static class ProductListHelper
         }
 
         return keys;
+    }
+
+    private static async Task<List<JsonElement>> FetchProductRowsAsync(DorreViaApiClient api)
+    {
+        const int pageSize = 500;
+        var rows = new List<JsonElement>();
+        for (var page = 1; ; page++)
+        {
+            var response = await api.GetAsync("/masters/products", query: new Dictionary<string, string>
+            {
+                ["pageSize"] = pageSize.ToString(CultureInfo.InvariantCulture),
+                ["page"] = page.ToString(CultureInfo.InvariantCulture),
+            }).ConfigureAwait(true);
+            if (!response.Success || response.Data is not JsonElement data
+                || !data.TryGetProperty("items", out JsonElement items)
+                || items.ValueKind != JsonValueKind.Array)
+            {
+                return rows;
+            }
+
+            var count = 0;
+            foreach (JsonElement el in items.EnumerateArray())
+            {
+                rows.Add(el);
+                count++;
+            }
+
+            if (count < pageSize)
+            {
+                return rows;
+            }
+        }
     }
 
     private static string ScalarToText(JsonElement el)
