@@ -378,8 +378,8 @@ public static class PurchaseOrderPdf
             settings.ShouldPrintBackgrounds = true;
             settings.ShouldPrintHeaderAndFooter = false;
             settings.ColorMode = CoreWebView2PrintColorMode.Color;
-            await web.CoreWebView2.PrintToPdfAsync(pdfPath, settings).ConfigureAwait(true);
-            return null;
+            bool printed = await web.CoreWebView2.PrintToPdfAsync(pdfPath, settings).ConfigureAwait(true);
+            return printed ? null : "Could not create the PDF.";
         }
         catch (Exception ex)
         {
