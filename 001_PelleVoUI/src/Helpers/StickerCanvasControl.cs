@@ -1435,9 +1435,9 @@ public sealed class StickerCanvasControl : Panel
             if (comma >= 0)
                 base64 = dataUrl[(comma + 1)..];
             var bytes = Convert.FromBase64String(base64);
-            using var ms = new MemoryStream(bytes);
-            // The stream is disposed right after the image is created. GDI+ normally needs the
-            // stream to stay open for the life of an Image made from it.
+            var ms = new MemoryStream(bytes);
+            // The stream is left open for the life of the image, because GDI+ needs the stream
+            // to stay open for the life of an Image made from it.
             var img = Image.FromStream(ms);
             _imageCache[dataUrl] = img;
             return img;
