@@ -91,9 +91,11 @@ public sealed class StickerDynFieldsHost
 
     public async Task LoadAsync(string productType, int productId)
     {
-        // Clear also discards stored values, so SetStored has to be called after every LoadAsync's
-        // Clear and before its lookups, not before LoadAsync.
+        // Clear also discards stored values, so they are kept aside and restored for the lookups
+        // below; SetStored is called before LoadAsync.
+        var stored = _stored;
         Clear();
+        _stored = stored;
         // A product ID of zero or below means no saved product, so no request is made and the
         // section only shows if KeepSectionVisible was called.
         if (productId <= 0)
