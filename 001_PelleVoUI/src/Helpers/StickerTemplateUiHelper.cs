@@ -425,11 +425,14 @@ public static class StickerTemplateUiHelper
         if (body["sections"] is JsonArray legacySections)
             return MigrateLegacySections(body, legacySections);
 
-        // A body with neither elements nor sections is replaced by the default, keeping only its
-        // size.
-        return DefaultBody(
-            (decimal)ReadDouble(body, "widthMm", 50),
-            (decimal)ReadDouble(body, "heightMm", 80));
+        // A body with neither elements nor sections is replaced by a starter layout, keeping only
+        // its size. The fixed default needs 66 mm of height (digit strip at 60 + 6), so shorter
+        // labels get the proportional starter.
+        double sizeW = ReadDouble(body, "widthMm", 50);
+        double sizeH = ReadDouble(body, "heightMm", 80);
+        return sizeH < 66
+            ? StarterBody((decimal)sizeW, (decimal)sizeH)
+            : DefaultBody((decimal)sizeW, (decimal)sizeH);
     }
 
     private static JsonObject MigrateLegacySections(JsonObject legacy, JsonArray sections)
