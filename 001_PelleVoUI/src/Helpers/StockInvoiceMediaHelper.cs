@@ -55,8 +55,8 @@ public static class StockInvoiceMediaHelper
         PelleVo.Models.Api.ApiResponseDto resp;
         try
         {
-            // The value returned next to the bytes is sent as mimeType.
-            resp = await api.PostJsonAsync(UploadRoute, new { base64 = b64, mimeType = dataUrl }, ct)
+            // CompressDocumentFile always encodes JPEG; its second value is a file name, not a type.
+            resp = await api.PostJsonAsync(UploadRoute, new { base64 = b64, mimeType = "image/jpeg" }, ct)
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
