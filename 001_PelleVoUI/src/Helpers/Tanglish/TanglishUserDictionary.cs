@@ -13,6 +13,7 @@ public static class TanglishUserDictionary
     private static readonly object Gate = new();
     private static Dictionary<string, string>? _map;
     private static List<KeyValuePair<string, string>>? _ordered;
+    private static bool _loadFailed;
 
     public static string DictionaryPath
         => Path.Combine(AppPaths.LocalDataRoot, "tanglish-dictionary.json");
@@ -95,13 +96,16 @@ public static class TanglishUserDictionary
         EnsureLoaded();
         lock (Gate)
         {
+            if (_loadFailed)
+                LoadUnlocked();
             _map![NormalizeKey(roman)] = tamil.Trim();
             // The ordered copy must be rebuilt after every change or Suggest would miss the new
             // key.
             RebuildOrderedUnlocked();
             // Each upsert writes the whole file while holding the lock, so concurrent callers are
             // serialized.
-            SaveUnlocked();
+            if (!_loadFailed)
+                SaveUnlocked();
         }
     }
 
@@ -110,6 +114,7 @@ public static class TanglishUserDictionary
         // Keys are normalized before insert, so ordinal comparison is enough; two file keys that
         // differ only in case or spaces collapse to one, the later winning.
         _map = new Dictionary<string, string>(StringComparer.Ordinal);
+        _loadFailed = false;
         try
         {
             Directory.CreateDirectory(AppPaths.LocalDataRoot);
@@ -122,10 +127,10 @@ public static class TanglishUserDictionary
             {
                 foreach (var prop in entries.EnumerateObject())
                 {
+                    if (prop.Value.ValueKind != JsonValueKind.String)
+                        continue;
                     var v = prop.Value.GetString();
-                    // Entries whose value is null, empty or whitespace are dropped; GetString
-                    // throws on a non-string value, which falls to the catch and leaves only the
-                    // built-ins.
+                    // Entries whose value is null, empty, whitespace or not a string are dropped.
                     if (!string.IsNullOrWhiteSpace(v))
                         _map[NormalizeKey(prop.Name)] = v.Trim();
                 }
@@ -140,7 +145,8 @@ public static class TanglishUserDictionary
         {
             // Any read or parse failure falls back to the built-in list in memory; the file on
             // disk is left as it was.
-            ApplyBuiltinSeedUnlocked();
+            _loadFailed = true;
+            MergeMissingBuiltinsUnlocked();
         }
 
         RebuildOrderedUnlocked();
