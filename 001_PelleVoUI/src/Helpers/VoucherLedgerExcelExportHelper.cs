@@ -99,7 +99,7 @@ public static class VoucherLedgerExcelExportHelper
 
         // Width is fitted to content between 1 and 80 characters; payment mode is then kept at
         // least 22 wide even when its values are short.
-        ws.Columns(1, 9).AdjustToContents(1, 80);
+        ws.Columns(1, 9).AdjustToContents(1d, 80d);
         ws.Column(4).Width = Math.Max(ws.Column(4).Width, 22);
         wb.SaveAs(filePath);
     }
