@@ -548,7 +548,17 @@ public static class ThemeEngine
                         btn.FlatAppearance.BorderSize = 0;
                         // A compact button keeps a BackColor set beforehand and only falls back to
                         // the theme button colour when none was set.
-                        btn.BackColor = btn.BackColor == Color.Empty ? primaryBtn : btn.BackColor;
+                        var themedBack = CompactThemedBackButtons.TryGetValue(btn, out _) ||
+                            System.ComponentModel.TypeDescriptor.GetProperties(btn)["BackColor"]?.ShouldSerializeValue(btn) != true ||
+                            // Mono only compares BackColor with the default colour, so a colour
+                            // inherited from the parent also counts as none set.
+                            btn.Parent != null && btn.BackColor == btn.Parent.BackColor;
+                        if (themedBack)
+                        {
+                            btn.BackColor = primaryBtn;
+                            if (!CompactThemedBackButtons.TryGetValue(btn, out _))
+                                CompactThemedBackButtons.Add(btn, null);
+                        }
                         btn.ForeColor = primaryBtnFore;
                         btn.FlatAppearance.MouseOverBackColor = ControlPaint.Light(btn.BackColor, 0.06f);
                         btn.FlatAppearance.MouseDownBackColor = ControlPaint.Dark(btn.BackColor, 0.06f);
@@ -829,6 +839,7 @@ public static class ThemeEngine
     /// </summary>
     private static readonly ConditionalWeakTable<DataGridView, object?> ResponsiveGridHooks = new();
     private static readonly ConditionalWeakTable<DataGridView, object?> NumberFormatHooks = new();
+    private static readonly ConditionalWeakTable<Button, object?> CompactThemedBackButtons = new();
 
     private sealed class ButtonGradientPaintState
     {
@@ -1412,8 +1423,8 @@ public static class ThemeEngine
             // Numeric values may arrive as formatted strings ("184.0000"); normalize those too.
             if (e.Value is string raw && raw.Contains('.'))
             {
-                if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsedCurrent) ||
-                    decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out parsedCurrent))
+                if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedCurrent) ||
+                    decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out parsedCurrent))
                 {
                     e.Value = NumberDisplayHelper.FormatDecimal(parsedCurrent, key);
                     e.FormattingApplied = true;
