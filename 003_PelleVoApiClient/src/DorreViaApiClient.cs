@@ -350,7 +350,7 @@ public sealed class DorreViaApiClient : IDisposable
     private ApiResponseDto ParseResponse(string text, int? httpStatus = null, string requestUrl = null, string responseDebug = null)
     {
         // Every return path goes through here, so HttpStatus is always set. When the reply has no
-        // ErrorCode but its data is an object with "code" or "Code", that value becomes ErrorCode.
+        // ErrorCode but its data is an object with a string "code" or "Code", that value becomes ErrorCode.
         // GetString accepts only a JSON string or null.
         ApiResponseDto Finish(ApiResponseDto dto)
         {
@@ -359,7 +359,8 @@ public sealed class DorreViaApiClient : IDisposable
             {
                 var data = dto.Data.Value;
                 if (data.ValueKind == JsonValueKind.Object &&
-                    (data.TryGetProperty("code", out var ce) || data.TryGetProperty("Code", out ce)))
+                    (data.TryGetProperty("code", out var ce) || data.TryGetProperty("Code", out ce)) &&
+                    ce.ValueKind == JsonValueKind.String)
                 {
                     dto.ErrorCode = ce.GetString();
                 }
