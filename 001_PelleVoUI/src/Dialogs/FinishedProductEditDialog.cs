@@ -704,13 +704,12 @@ public sealed class FinishedProductEditDialog : Form
                 JsonNode? lowNode = null;
                 if (lowRaw.Length > 0)
                 {
-                    // Tries the current culture first, then invariant. MRP, pack weight and combo
-                    // price try invariant first, so the same text can parse differently in locales
-                    // where '.' is a group separator.
+                    // Tries invariant first, then the current culture, as for MRP, pack weight and
+                    // combo price.
                     if (!decimal.TryParse(lowRaw, System.Globalization.NumberStyles.Any,
-                            System.Globalization.CultureInfo.CurrentCulture, out var lowDec)
+                            System.Globalization.CultureInfo.InvariantCulture, out var lowDec)
                         && !decimal.TryParse(lowRaw, System.Globalization.NumberStyles.Any,
-                            System.Globalization.CultureInfo.InvariantCulture, out lowDec))
+                            System.Globalization.CultureInfo.CurrentCulture, out lowDec))
                         throw new InvalidOperationException("Low stock alert limit must be a valid number.");
                     lowNode = lowDec;
                 }
@@ -820,9 +819,9 @@ public sealed class FinishedProductEditDialog : Form
                     if (t.Length == 0)
                         continue;
                     if (!decimal.TryParse(t, System.Globalization.NumberStyles.Any,
-                            System.Globalization.CultureInfo.CurrentCulture, out var a)
+                            System.Globalization.CultureInfo.InvariantCulture, out var a)
                         && !decimal.TryParse(t, System.Globalization.NumberStyles.Any,
-                            System.Globalization.CultureInfo.InvariantCulture, out a))
+                            System.Globalization.CultureInfo.CurrentCulture, out a))
                         continue;
                     apl.Add((kv.Key, a));
                 }
