@@ -609,11 +609,11 @@ public sealed class ComboPackEditDialog : Form
 
     private static decimal ParseQty(object? value)
     {
-        // Thousands separators are stripped before parsing, and the current culture is tried
-        // first, then the invariant one.
+        // Thousands separators are stripped before parsing, and the invariant culture is tried
+        // first, then the current one.
         var text = Convert.ToString(value, CultureInfo.CurrentCulture)?.Trim().Replace(",", "") ?? "";
-        if (!decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out var qty)
-            && !decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out qty))
+        if (!decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var qty)
+            && !decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out qty))
         {
             qty = 0;
         }
@@ -1065,8 +1065,8 @@ public sealed class ComboPackEditDialog : Form
         {
             price = 0m;
         }
-        else if (!decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out price)
-            && !decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out price))
+        else if (!decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out price)
+            && !decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out price))
         {
             // On invalid input the cell is put back to the product's current price before the
             // message is shown.
