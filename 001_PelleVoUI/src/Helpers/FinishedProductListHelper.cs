@@ -58,19 +58,26 @@ public static class FinishedProductListHelper
     public static async Task<IReadOnlyList<Entry>> LoadActiveAsync(DorreViaApiClient api)
     {
         api.SetBearerToken(SessionContext.BearerToken);
-        // Only the first 500 rows are requested, so products beyond that never appear in the list.
-        var res = await api.GetAsync(
-            "/masters/finished-products",
-            default,
-            new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = "1" });
-        var list = new List<Entry>();
-        // Any failed call or a body with no "items" array gives an empty list rather than an
-        // error.
-        if (!res.Success || res.Data is not { } data || !data.TryGetProperty("items", out var items) ||
-            items.ValueKind != JsonValueKind.Array)
-            return list;
+        // Rows are read page by page, 500 at a time, until a short page is returned.
+        var rows = new List<JsonElement>();
+        for (var page = 1; ; page++)
+        {
+            var res = await api.GetAsync(
+                "/masters/finished-products",
+                default,
+                new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = page.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+            // Any failed call or a body with no "items" array ends the list with the rows read so
+            // far rather than an error.
+            if (!res.Success || res.Data is not { } data || !data.TryGetProperty("items", out var items) ||
+                items.ValueKind != JsonValueKind.Array)
+                break;
+            rows.AddRange(items.EnumerateArray());
+            if (items.GetArrayLength() < 500)
+                break;
+        }
 
-        foreach (var row in items.EnumerateArray())
+        var list = new List<Entry>();
+        foreach (var row in rows)
         {
             // Only an explicit false skips a row; a missing or null IsActive counts as active.
             if (row.TryGetProperty("IsActive", out var ae) && ae.ValueKind == JsonValueKind.False)
