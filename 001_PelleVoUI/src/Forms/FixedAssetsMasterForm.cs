@@ -267,7 +267,7 @@ public sealed class FixedAssetsMasterForm : Form
 
     private async Task OnGridCellDoubleClickAsync(DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex < 0)
+        if (e.RowIndex < 0 || e.ColumnIndex < 0)
         {
             return;
         }
