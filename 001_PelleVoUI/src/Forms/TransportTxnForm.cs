@@ -232,7 +232,7 @@ public sealed class TransportTxnForm : Form
 
     private async Task OnGridCellDoubleClickAsync(DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex < 0)
+        if (e.RowIndex < 0 || e.ColumnIndex < 0)
             return;
         // A double-click on an edit or delete icon is ignored here, since CellContentClick already
         // handles it.
