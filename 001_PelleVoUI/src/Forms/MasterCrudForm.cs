@@ -96,7 +96,7 @@ public class MasterCrudForm : Form
         _grid.CellContentClick += async (_, e) => await OnCellClickAsync(e).ConfigureAwait(true);
         _grid.CellDoubleClick += async (_, e) =>
         {
-            if (e.RowIndex >= 0 && !GridActionColumnHelper.IsChromeColumn(_grid.Columns[e.ColumnIndex])
+            if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && !GridActionColumnHelper.IsChromeColumn(_grid.Columns[e.ColumnIndex])
                 && GridActionColumnHelper.TryGetRowData(_grid, e.RowIndex, out var row))
                 await EditRowAsync(row!).ConfigureAwait(true);
         };
