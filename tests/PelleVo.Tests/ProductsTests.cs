@@ -687,6 +687,8 @@ public class ProductsTests
             var prices = standIn.Body("PUT", "/pricing/product-special-prices/3");
             Assert.Equal((1L, 40m), ((long)prices["items"]![0]!["FinishedProductsSpMasterId"]!, (decimal)prices["items"]![0]!["Amount"]!));
             Assert.Equal("C-99", (string)standIn.Body("PUT", "/dynamic-fields/values/finished/3")["certNo"]!);
+            // A date-time field left empty is saved empty, not as the time the dialog opened.
+            Assert.Equal("", (string)standIn.Body("PUT", "/dynamic-fields/values/finished/3")["packedOn"]!);
 
             grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
             Ui.Expect("Edit finished product", Async(EditAsync));
@@ -755,6 +757,25 @@ public class ProductsTests
             await Until(() => standIn.Sent("PUT", "/inventory/product-stock/1"), "the update");
             var edited = standIn.Body("PUT", "/inventory/product-stock/1");
             Assert.Equal(("12", "NOS"), ((string)edited["Quantity"]!, (string)edited["Uom"]!));
+
+            // A typed name that one product has exactly picks that product, not an earlier one
+            // whose name starts with it.
+            await standIn.Api.PostJsonAsync("/masters/products", new { ItemCode = "PR002", ProductName = "Organic", DefaultUom = "KG", IsActive = true });
+            await Until(() => Rows(grid) == 2, "the reloaded entries");
+            grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
+            Ui.Expect(f => f is ProductStockEditDialog, Async(RetypeAsync));
+            async Task RetypeAsync(Form dlg)
+            {
+                await Until(() => Field(dlg, "Quantity").Text == "12", "the edited entry");
+                var product = (ComboBox)Field(dlg, "Product");
+                product.SelectedIndex = -1;
+                product.Text = "Organic";
+                Ui.Button(dlg, "Save").PerformClick();
+            }
+
+            Ui.Key(grid, Keys.F2);
+            await Until(() => standIn.Server.Requests.Count(r => r.Method == "PUT" && r.Route == "/inventory/product-stock/1") == 2, "the second update");
+            Assert.Equal(2, (int)standIn.Body("PUT", "/inventory/product-stock/1")["ProductId"]!);
         });
     }
 
