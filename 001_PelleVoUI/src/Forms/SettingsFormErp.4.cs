@@ -413,12 +413,12 @@ public sealed partial class SettingsFormErp : Form
         if (ofd.ShowDialog(this) != DialogResult.OK)
             return;
 
-        // The chosen file is compressed by the helper, which also supplies the MIME type; the
-        // bytes are sent base64-encoded.
+        // The chosen file is compressed by the helper, whose file name (.png or .jpg) gives the
+        // MIME type; the bytes are sent base64-encoded.
         var (bytes, mime) = ImageCompressionHelper.CompressBusinessMarkFile(ofd.FileName);
         var dataBase64 = Convert.ToBase64String(bytes);
         _api.SetBearerToken(SessionContext.BearerToken);
-        var r = await _api.PostJsonAsync("/business/profile/signature", new { dataBase64, mimeType = mime })
+        var r = await _api.PostJsonAsync("/business/profile/signature", new { dataBase64, mimeType = mime.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg" })
             .ConfigureAwait(true);
         MessageBox.Show(this, r.Message, r.Success ? Text : "Error", MessageBoxButtons.OK,
             r.Success ? MessageBoxIcon.Information : MessageBoxIcon.Error);
@@ -469,7 +469,7 @@ public sealed partial class SettingsFormErp : Form
         var (bytes, mime) = ImageCompressionHelper.CompressBusinessMarkFile(ofd.FileName);
         var dataBase64 = Convert.ToBase64String(bytes);
         _api.SetBearerToken(SessionContext.BearerToken);
-        var r = await _api.PostJsonAsync("/business/profile/logo", new { dataBase64, mimeType = mime })
+        var r = await _api.PostJsonAsync("/business/profile/logo", new { dataBase64, mimeType = mime.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg" })
             .ConfigureAwait(true);
         MessageBox.Show(this, r.Message, r.Success ? Text : "Error", MessageBoxButtons.OK,
             r.Success ? MessageBoxIcon.Information : MessageBoxIcon.Error);
