@@ -35,6 +35,10 @@ public class ApiClientTests
         Assert.Equal(7, ok.Data!.Value.GetProperty("id").GetInt32());
         Assert.Equal(200, ok.HttpStatus);
 
+        var item = await Client(HttpStatusCode.OK, "{\"success\":true,\"data\":{\"code\":1042}}").Api.GetAsync("/x");
+        Assert.True(item.Success);
+        Assert.Equal(1042, item.Data!.Value.GetProperty("code").GetInt32());
+
         var plain = await Client(HttpStatusCode.BadRequest, "{\"success\":false,\"message\":\"Name is required.\"}").Api.GetAsync("/x");
         Assert.Equal("Name is required.", plain.Message);
 
