@@ -426,6 +426,12 @@ public class PortalTests
             var grid = Grid(form);
             Ui.Button(form, "Load images").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the product's images");
+            // Another product's pick clears the images, so none is moved under the wrong product.
+            Ui.Field<ComboBox>(form, "_cmbProduct").SelectedIndex = 1;
+            Assert.Equal(0, Rows(grid));
+            Ui.Field<ComboBox>(form, "_cmbProduct").SelectedIndex = 0;
+            Ui.Button(form, "Load images").PerformClick();
+            await Ui.Until(() => Rows(grid) == 2, "the product's images");
 
             ChooseFile("Open", image);
             Ui.Button(form, "Upload").PerformClick();
