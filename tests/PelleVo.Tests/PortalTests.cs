@@ -606,6 +606,23 @@ public class PortalTests
             await Ui.Until(() => created.Seen, "the created message");
             var body = standIn.Body("POST", "/ecomm/admin/themes");
             Assert.Equal(("sunset", "Sunset", "#1b3022"), (body["themeCode"]!.GetValue<string>(), body["displayName"]!.GetValue<string>(), body["colors"]!["browserTheme"]!.GetValue<string>()));
+
+            // An inactive theme is edited under its stored name, and a linked bar follows Primary.
+            await standIn.Api.PutJsonAsync("/ecomm/admin/appearance", new { themeCode = "forest", themes = new[] { new { themeId = 2, themeCode = "ocean", displayName = "Ocean", isActive = false, colors = new { forest = "#103050", browserTheme = "#103050" } } } });
+            Ui.Button(form, "Reload").PerformClick();
+            await Ui.Until(() => theme.Text == "Ocean (inactive)", "the inactive theme");
+            Ui.Expect("Edit theme", dlg =>
+            {
+                var primary = Ui.All<TextBox>(dlg).First(b => b.Text == "#103050");
+                primary.Text = "#2";
+                primary.Text = "#2233aa";
+                Ui.Button(dlg, "Save").PerformClick();
+            });
+            var updated = Ui.ExpectMessage();
+            Ui.Button(form, "Edit theme").PerformClick();
+            await Ui.Until(() => updated.Seen, "the updated message");
+            body = standIn.Body("PUT", "/ecomm/admin/themes/2");
+            Assert.Equal(("Ocean", "#2233aa"), (body["displayName"]!.GetValue<string>(), body["colors"]!["browserTheme"]!.GetValue<string>()));
         });
     }
 
