@@ -188,7 +188,7 @@ public class StockTxnHistoryReportForm : Form
             lblP.Text = $"Period: {(x.TryGetProperty("from", out var a) ? JsonDisplayHelper.ScalarToDisplayString(a) : "")} → {(x.TryGetProperty("to", out var b) ? JsonDisplayHelper.ScalarToDisplayString(b) : "")}";
             // "rowCount" comes from the service and is shown as is; it is not recounted from
             // "rows" and does not follow the search filter.
-            var n = x.TryGetProperty("rowCount", out var rc) && rc.TryGetInt32(out var ival) ? ival : 0;
+            var n = x.TryGetProperty("rowCount", out var rc) && rc.ValueKind == JsonValueKind.Number && rc.TryGetInt32(out var ival) ? ival : 0;
             lblSum.Text = $"Rows: {n}";
 
             // An absent, non-array or empty "rows" clears the table instead of building a
@@ -366,7 +366,7 @@ public sealed class RmConsumedReportForm : Form
             var x = r.Data.Value;
             lblT.Text = x.TryGetProperty("report", out var rep) && rep.ValueKind == JsonValueKind.String ? rep.GetString() ?? "Raw material consumed" : "Raw material consumed";
             lblP.Text = $"Period: {(x.TryGetProperty("from", out var a) ? JsonDisplayHelper.ScalarToDisplayString(a) : "")} → {(x.TryGetProperty("to", out var b) ? JsonDisplayHelper.ScalarToDisplayString(b) : "")}";
-            var n = x.TryGetProperty("rowCount", out var rc) && rc.TryGetInt32(out var ival) ? ival : 0;
+            var n = x.TryGetProperty("rowCount", out var rc) && rc.ValueKind == JsonValueKind.Number && rc.TryGetInt32(out var ival) ? ival : 0;
             // Totals are shown as the service sends them and default to "0" when absent; they
             // cover the whole period, not the filtered or paged rows.
             var sumQty = x.TryGetProperty("totalQty", out var tq) ? JsonDisplayHelper.ScalarToDisplayString(tq) : "0";
