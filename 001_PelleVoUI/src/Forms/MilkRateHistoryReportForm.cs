@@ -280,7 +280,7 @@ public sealed class MilkRateHistoryReportForm : Form
 
         // rowCount is the server's count and can differ from the rows left after the client-side
         // search filter.
-        var rowCount = d.TryGetProperty("rowCount", out var rc) && rc.TryGetInt32(out var n) ? n : 0;
+        var rowCount = d.TryGetProperty("rowCount", out var rc) && rc.ValueKind == System.Text.Json.JsonValueKind.Number && rc.TryGetInt32(out var n) ? n : 0;
         var curRate = d.TryGetProperty("currentRatePerLitre", out var cr) ? JsonDisplayHelper.ScalarToDisplayString(cr) : "";
         // The rupee prefix and "/ Ltr" suffix are added only when the server returns a current
         // rate.
