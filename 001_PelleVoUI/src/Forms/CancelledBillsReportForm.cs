@@ -198,7 +198,7 @@ public sealed class CancelledBillsReportForm : Form
             $"Period: {(d.TryGetProperty("from", out var f) ? JsonDisplayHelper.ScalarToDisplayString(f) : "")} → {(d.TryGetProperty("to", out var t) ? JsonDisplayHelper.ScalarToDisplayString(t) : "")}";
         // rowCount comes from the server summary, not from the rows loaded; a missing value or one
         // outside int range shows 0.
-        var rc = d.TryGetProperty("rowCount", out var rcEl) && rcEl.TryGetInt32(out var rci) ? rci : 0;
+        var rc = d.TryGetProperty("rowCount", out var rcEl) && rcEl.ValueKind == JsonValueKind.Number && rcEl.TryGetInt32(out var rci) ? rci : 0;
         var amt = d.TryGetProperty("totalAmount", out var ta) ? JsonDisplayHelper.ScalarToDisplayString(ta) : "0";
         lblSum.Text = $"Rows: {rc}  |  Total amount: {amt}";
 
