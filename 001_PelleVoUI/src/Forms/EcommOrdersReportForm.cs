@@ -241,10 +241,10 @@ namespace PelleVo.UI.Forms
                 lblT.Text = data.TryGetProperty("report", out var rt) && rt.ValueKind == System.Text.Json.JsonValueKind.String ? rt.GetString() ?? "Ecommerce orders" : "Ecommerce orders";
                 var from = data.TryGetProperty("from", out var f) ? f.ToString() : "";
                 var to = data.TryGetProperty("to", out var t) ? t.ToString() : "";
-                var count = data.TryGetProperty("rowCount", out var rc) && rc.TryGetInt32(out var n) ? n : 0;
+                var count = data.TryGetProperty("rowCount", out var rc) && rc.ValueKind == System.Text.Json.JsonValueKind.Number && rc.TryGetInt32(out var n) ? n : 0;
                 // The total is formatted with the invariant culture, so 1234.5 always shows as
                 // "1,234.50" whatever the machine's regional settings.
-                var tot = data.TryGetProperty("totalGrandTotal", out var tg) && tg.TryGetDouble(out var d) ? d : 0;
+                var tot = data.TryGetProperty("totalGrandTotal", out var tg) && tg.ValueKind == System.Text.Json.JsonValueKind.Number && tg.TryGetDouble(out var d) ? d : 0;
                 lblP.Text = "Period: " + from + " → " + to + " · " + count + " order(s) · Total " + tot.ToString("N2", CultureInfo.InvariantCulture);
                 if (data.TryGetProperty("rows", out var rows) && rows.ValueKind == System.Text.Json.JsonValueKind.Array && rows.GetArrayLength() > 0)
                 {
