@@ -212,7 +212,7 @@ public sealed class DeletedStockReportForm : Form
         // The period shown is the one the server sends back, not the toolbar values, and a missing
         // end is left blank.
         lblP.Text = $"Period: {(data.TryGetProperty("from", out var fE) ? JsonDisplayHelper.ScalarToDisplayString(fE) : "")} → {(data.TryGetProperty("to", out var tE) ? JsonDisplayHelper.ScalarToDisplayString(tE) : "")}";
-        var rowCount = data.TryGetProperty("rowCount", out var trE) && trE.TryGetInt32(out var trI) ? trI : 0;
+        var rowCount = data.TryGetProperty("rowCount", out var trE) && trE.ValueKind == JsonValueKind.Number && trE.TryGetInt32(out var trI) ? trI : 0;
         // The total is shown as the server formats it, not added up from the rows, so it covers
         // the full result and not only the current page or search.
         var totalQty = data.TryGetProperty("totalDeletedQty", out var toE) ? JsonDisplayHelper.ScalarToDisplayString(toE) : "0";
