@@ -216,7 +216,7 @@ public sealed class EditedInvoicesReportForm : Form
             // The row count and total come from the response header, not from the rows held
             // locally, so they ignore the search filter. A missing or non-integer rowCount shows
             // as 0.
-            var rc = root.TryGetProperty("rowCount", out var rcv) && rcv.TryGetInt32(out var n) ? n : 0;
+            var rc = root.TryGetProperty("rowCount", out var rcv) && rcv.ValueKind == JsonValueKind.Number && rcv.TryGetInt32(out var n) ? n : 0;
             var tot = root.TryGetProperty("totalAmount", out var tv) ? JsonDisplayHelper.ScalarToDisplayString(tv) : "0";
             lblSum.Text = $"Rows: {rc}  |  Total amount: {tot}";
 
