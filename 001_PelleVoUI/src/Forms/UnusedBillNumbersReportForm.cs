@@ -194,8 +194,8 @@ public sealed class UnusedBillNumbersReportForm : Form
             : "Unused bill numbers";
         lblP.Text = "Bill numbers missing from the live sequence (e.g. after a power-user delete).";
         // A missing or non-integer count shows as 0 and does not stop the load.
-        var rowCount = data.TryGetProperty("rowCount", out var trE) && trE.TryGetInt32(out var trI) ? trI : 0;
-        var seriesCount = data.TryGetProperty("seriesCount", out var soE) && soE.TryGetInt32(out var soI) ? soI : 0;
+        var rowCount = data.TryGetProperty("rowCount", out var trE) && trE.ValueKind == JsonValueKind.Number && trE.TryGetInt32(out var trI) ? trI : 0;
+        var seriesCount = data.TryGetProperty("seriesCount", out var soE) && soE.ValueKind == JsonValueKind.Number && soE.TryGetInt32(out var soI) ? soI : 0;
         // Only a JSON true counts as set; false, a missing field or any other kind reads as off.
         var reuse = data.TryGetProperty("reuseEnabled", out var reE) && reE.ValueKind == JsonValueKind.True;
         var capped = data.TryGetProperty("capped", out var capE) && capE.ValueKind == JsonValueKind.True;
