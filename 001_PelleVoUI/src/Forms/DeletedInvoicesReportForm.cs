@@ -202,7 +202,7 @@ public sealed class DeletedInvoicesReportForm : Form
             lblP.Text = $"Period: {(root.TryGetProperty("from", out var f) ? JsonDisplayHelper.ScalarToDisplayString(f) : "")} → {(root.TryGetProperty("to", out var t) ? JsonDisplayHelper.ScalarToDisplayString(t) : "")}";
             // The totals are taken from the server summary and do not change as the search text
             // filters the grid. An unparsable rowCount shows as 0.
-            var rc = root.TryGetProperty("rowCount", out var rcv) && rcv.TryGetInt32(out var n) ? n : 0;
+            var rc = root.TryGetProperty("rowCount", out var rcv) && rcv.ValueKind == JsonValueKind.Number && rcv.TryGetInt32(out var n) ? n : 0;
             var tot = root.TryGetProperty("totalAmount", out var tv) ? JsonDisplayHelper.ScalarToDisplayString(tv) : "0";
             lblSum.Text = $"Rows: {rc}  |  Total amount: {tot}";
 
