@@ -371,7 +371,7 @@ public sealed class AdvancedTransactionHistoryForm : Form
             var to = d.TryGetProperty("to", out var tp) ? JsonDisplayHelper.ScalarToDisplayString(tp) : "";
             // The row count shown comes from the server's rowCount, not from the table. A missing
             // or non-integer value shows 0.
-            var rowCount = d.TryGetProperty("rowCount", out var cnt) && cnt.TryGetInt32(out var n) ? n : 0;
+            var rowCount = d.TryGetProperty("rowCount", out var cnt) && cnt.ValueKind == JsonValueKind.Number && cnt.TryGetInt32(out var n) ? n : 0;
             _lblP.Text = $"Period: {from} → {to}  ·  Rows: {rowCount.ToString(CultureInfo.InvariantCulture)}";
 
             // Server instructions replace the built-in help only when at least one non-blank
