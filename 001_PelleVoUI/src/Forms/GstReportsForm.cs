@@ -36,6 +36,7 @@ namespace PelleVo.UI.Forms
         private readonly Func<Dictionary<string, string>?> q;
         private readonly Label lblG1Title;
         private readonly Label lblG1Period;
+        private int loadSeq;
 
         public GstReportsForm(ApiClient.DorreViaApiClient api)
         {
@@ -392,7 +393,10 @@ namespace PelleVo.UI.Forms
             // The token is set before every request so that a token renewed during the session is
             // picked up.
             api.SetBearerToken(SessionContext.BearerToken);
+            var seq = ++loadSeq;
             var d = await api.GetAsync("/finance/gst/gstr1", default, q()).ConfigureAwait(true);
+            // A newer load was started while this one was waiting, so its result is discarded.
+            if (seq != loadSeq) return;
 
             // On failure the API message goes in the title and the old data is dropped, so stale
             // rows are never left on screen.
