@@ -74,7 +74,7 @@ public static class PartyBalanceExcelExportHelper
 
         // Caps auto-fit at 50 so long addresses do not produce very wide columns; the address
         // column is then kept at least 28 wide.
-        ws.Columns(1, 7).AdjustToContents(1, 50);
+        ws.Columns(1, 7).AdjustToContents(1d, 50d);
         ws.Column(3).Width = Math.Max(ws.Column(3).Width, 28);
         wb.SaveAs(filePath);
     }
