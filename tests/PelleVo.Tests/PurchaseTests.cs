@@ -620,6 +620,13 @@ public class PurchaseTests
             await Answered(sourceDialog, () => true, "the source transactions");
             Assert.Equal(3, rows);
             Assert.Equal("prev_fy", standIn.Server.Requests.Last(r => r.Route == "/finance/profit-loss/source-ledger").Query["compare"]);
+
+            var branches = new[] { new { branchName = "Main", netSales = 30000, netProfit = 21000 }, new { branchName = "Town", netSales = 20000, netProfit = 14000 } };
+            await standIn.Api.PutJsonAsync("/finance/profit-loss", new { summary = new { byBranch = branches }, sections = Array.Empty<object>() });
+            Ui.Button(form, "Load").PerformClick();
+            await Ui.Until(() => Rows(grid) == 4, "the branch rows");
+            var main = grid.Rows[RowWhere(grid, "Particulars", "Main")];
+            Assert.Equal((30000m.ToString("N2"), 21000m.ToString("N2")), (main.Cells["Amount"].FormattedValue, main.Cells["Compare"].FormattedValue));
         });
     }
 
