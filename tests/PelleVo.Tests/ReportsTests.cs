@@ -416,6 +416,14 @@ public class ReportsTests
             q = await Reload(standIn, form, route, rows: 1);
             Assert.Equal(first, q["search"]);
             AssertSheetHas(await ExportExcel(form), first);
+            if (code == "RPT_B2B_ORDERS")
+            {
+                // A period without orders comes back with a null grand total, shown as 0.
+                await standIn.Api.PutJsonAsync(route, new { rowCount = 0, totalGrandTotal = (int?)null, rows = Array.Empty<object>() });
+                Ui.Button(form, "Load").PerformClick();
+                await Ui.Until(() => Rows(form) == 0, "the empty period");
+                Assert.EndsWith("0 order(s) · Total 0.00", Ui.Field<Label>(form, "lblP").Text);
+            }
         });
     }
 
