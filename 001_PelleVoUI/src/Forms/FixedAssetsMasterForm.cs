@@ -426,6 +426,13 @@ public sealed class FixedAssetsMasterForm : Form
             return true;
         }
 
+        // A whole decimal value such as "99.0" is read as 99; a fraction, negative or zero fails.
+        if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var d))
+        {
+            id = d > 0 && d == decimal.Truncate(d) && d <= long.MaxValue ? (long)d : 0;
+            return id > 0;
+        }
+
         // NumberStyles.None rejects an empty digit string, so text with no digits fails here.
         var digits = new string(s.Where(char.IsDigit).ToArray());
         return long.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out id) && id > 0;
