@@ -328,7 +328,7 @@ namespace PelleVo.UI.Forms
                     var dict = new System.Collections.Generic.Dictionary<string, object?>();
                     // Each row becomes a name-to-value map keyed by column name, and that includes
                     // the totals row.
-                    foreach (DataColumn col in data.Columns) dict[col.ColumnName] = r[col];
+                    foreach (DataColumn col in data.Columns) dict[col.ColumnName] = r.IsNull(col) ? null : r[col];
                     list.Add(dict);
                 }
                 var json = System.Text.Json.JsonSerializer.Serialize(list, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
