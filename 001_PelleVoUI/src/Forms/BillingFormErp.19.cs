@@ -401,7 +401,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
     // The current culture is tried first, then invariant. For example, "1,5" is 1.5 under a
     // comma-decimal culture. Text that neither culture accepts, including null, gives 0.
     var s = Convert.ToString(v) ?? "";
-    if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var d))
+    if (decimal.TryParse(s, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var d))
       return d;
     if (decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out d))
       return d;
