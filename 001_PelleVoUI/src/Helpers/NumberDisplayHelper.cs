@@ -147,7 +147,7 @@ public static class NumberDisplayHelper
     {
         if (string.IsNullOrWhiteSpace(fieldName))
             return false;
-        return fieldName.Trim().EndsWith("Id", StringComparison.OrdinalIgnoreCase);
+        return fieldName.Trim().EndsWith("Id", StringComparison.Ordinal) || fieldName.Trim().Equals("id", StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool IsFlagField(string? fieldName)
