@@ -1024,8 +1024,11 @@ public class PortalTests
             Ui.Field<NumericUpDown>(form, "_received").Value = 100;
             Ui.Field<TextBox>(form, "_remarks").Text = "Evening";
             var saved = Ui.ExpectMessage();
+            // A second click while the first save is pending posts nothing more.
+            Ui.Button(form, "Save").PerformClick();
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => saved.Seen, "the saved message");
+            Assert.Single(standIn.Server.Requests, r => r.Method == "POST" && r.Route == "/aldefen-milk/staff-sales");
             var body = standIn.Body("POST", "/aldefen-milk/staff-sales");
             Assert.Equal((4L, 2L, 3m, 52m, 100m, "Evening"), (body["staffUserId"]!.GetValue<long>(), body["customerId"]!.GetValue<long>(), body["qtyLtr"]!.GetValue<decimal>(),
                 body["ratePerLtr"]!.GetValue<decimal>(), body["receivedCash"]!.GetValue<decimal>(), body["remarks"]!.GetValue<string>()));
