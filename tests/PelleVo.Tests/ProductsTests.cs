@@ -111,6 +111,19 @@ public class ProductsTests
             Ui.Key(grid, Keys.Delete);
             await Until(() => standIn.Sent("DELETE", "/inventory/rm-stock/2"), "the delete");
             Assert.Equal("Wrong entry", (string)standIn.Body("DELETE", "/inventory/rm-stock/2")["reason"]!);
+
+            // An entry removed elsewhere fails to load: the dialog closes and posts no new entry.
+            await standIn.Api.DeleteAsync("/inventory/rm-stock/1");
+            grid.CurrentCell = grid.Rows[0].Cells["MaterialName"];
+            var gone = Ui.ExpectMessage();
+            Ui.Expect("Edit — Raw material stock", dlg =>
+            {
+                Field(dlg, "Quantity").Text = "5";
+                Ui.Button(dlg, "Save").PerformClick();
+            });
+            Ui.Key(grid, Keys.F2);
+            await Until(() => gone.Seen && !Application.OpenForms.Cast<Form>().Any(f => f.Text == "Edit — Raw material stock"), "the closed dialog");
+            Assert.Single(standIn.Server.Requests, r => r.Method == "POST" && r.Route == "/inventory/rm-stock");
         });
     }
 
