@@ -573,8 +573,8 @@ public static class InvoiceTemplatePrintHelper
             printSettings.MarginLeft = 0.0;
             printSettings.MarginRight = 0.0;
 
-            await web.CoreWebView2.PrintToPdfAsync(pdfPath, printSettings).ConfigureAwait(true);
-            return (true, null);
+            bool printed = await web.CoreWebView2.PrintToPdfAsync(pdfPath, printSettings).ConfigureAwait(true);
+            return (true, printed ? null : "Could not create the PDF.");
         }
         catch (Exception ex)
         {
