@@ -481,7 +481,7 @@ public sealed class ThermalPrintLayoutEditorForm : Form
         "      if (m) parts.push(m[1]+':nth-of-type('+m[2]+')'); else parts.push(t);\n" +
         "    }\n" +
         "    if (!parts.length) return null;\n" +
-        "    return (rooted ? '' : 'body ') + parts.join(' > ');\n" +
+        "    return (rooted ? '' : 'body > ') + parts.join(' > ');\n" +
         "  }\n" +
         "  function matchEls(path){\n" +
         "    var sel = cssSel(path);\n" +
