@@ -366,6 +366,7 @@ public class SettingsTests
             await Ui.Until(() => standIn.Sent("PUT", "/invoice-templates/1"), "the edited design");
             var edited = standIn.Server.Document("/invoice-templates")![0]!;
             Assert.Equal(("Counter bill, two copies", "modern"), (edited["Description"]!.GetValue<string>(), edited["BodyJson"]!["print"]!["layoutStyle"]!.GetValue<string>()));
+            Assert.Equal("#AA0000", edited["BodyJson"]!["colors"]!["tableBorder"]!.GetValue<string>());
 
             var before = standIn.Server.Requests.Count(r => r.Route == "/invoice-templates/preview");
             Ui.Expect("Print layout editor — Classic A5", async editor =>
@@ -496,6 +497,7 @@ public class SettingsTests
             Assert.Equal(("CU", "D", "", "A5"), (E("CustomerCodePrefix"), E("DealerCodePrefix"), E("InvoiceNumberPrefix"), E("BillingPaperSize")));
             Assert.Equal(("1", "1", "Counter", "Counter"), (E("InvoiceTemplateIdCustomer"), E("InvoiceTemplateId"), E("PrinterBillStandardPrinter"), E("BillingDefaultPrinter")));
             Assert.Equal("true", E("ReuseCancelledBillNumbers"));
+            Assert.Equal("UTC", E("BusinessTimeZone"));
             Assert.False(entries.ContainsKey("ReuseCancelledReturnedBillNumbers"));
             Assert.False(entries.ContainsKey("InvoiceSequenceScope"));
         });
