@@ -125,26 +125,25 @@ public class SettingsTests
                 Ui.Button(dlg, "Remember").PerformClick();
             });
 
-            var texts = Messages(DialogResult.OK, DialogResult.OK, DialogResult.OK, DialogResult.OK, DialogResult.OK, DialogResult.OK);
+            var texts = Messages(DialogResult.OK, DialogResult.OK, DialogResult.OK, DialogResult.OK, DialogResult.OK);
             Setup("wrong");
             remember.Checked = true;
-            await Ui.Until(() => texts.Count == 2, "the failed sign-in");
+            await Ui.Until(() => texts.Count == 2 && !remember.Checked, "the failed sign-in");
             Assert.Null(RememberedLoginStore.TryLoad(out _));
-            remember.Checked = false;
             Setup("pw1");
             remember.Checked = true;
-            await Ui.Until(() => texts.Count == 5, "the remembered login");
+            await Ui.Until(() => texts.Count == 4, "the remembered login");
             Assert.StartsWith("Your login password will be stored", texts[0]);
             Assert.StartsWith("Password not saved — sign-in failed: ", texts[1]);
-            Assert.Equal("Remembered login removed from this computer.", texts[2]);
-            Assert.Equal("Login will be remembered on this computer for 30 days. It is removed automatically when the period ends.", texts[4]);
+            Assert.Equal("Login will be remembered on this computer for 30 days. It is removed automatically when the period ends.", texts[3]);
             var entry = RememberedLoginStore.TryLoad(out var password);
             Assert.Equal(("owner", "pw1", 30), (entry!.UserName, password, entry.Days));
             Assert.StartsWith("Remembered for owner until ", status.Text);
             Assert.Equal(3, standIn.Server.Requests.Count(r => r.Route == "/auth/login"));
 
             remember.Checked = false;
-            await Ui.Until(() => texts.Count == 6, "the removal");
+            await Ui.Until(() => texts.Count == 5, "the removal");
+            Assert.Equal("Remembered login removed from this computer.", texts[4]);
             Assert.Null(RememberedLoginStore.TryLoad(out _));
         });
     }
