@@ -185,54 +185,66 @@ public sealed class AllPartyBalancesReportForm : Form
         _api.SetBearerToken(SessionContext.BearerToken);
         _cmbParty.Items.Clear();
         _cmbParty.Items.Add(new PartyPick { Key = "ALL", Label = "(All parties)" });
-        // Only the first 500 customers and the first 500 dealers are listed; parties beyond that
-        // cannot be picked here, though they still appear when all parties are loaded.
+        // Customers and dealers are each read page by page, 500 at a time, until a page comes back
+        // with fewer than 500 entries.
         var q = new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = "1" };
 
-        var rc = await _api.GetAsync("/masters/customers", query: q).ConfigureAwait(true);
-        if (rc.Success
-            && rc.Data is { } cd
-            && cd.TryGetProperty("items", out var ci)
-            && ci.ValueKind == JsonValueKind.Array)
+        for (var page = 1; ; page++)
         {
-            foreach (var e in ci.EnumerateArray())
+            q["page"] = page.ToString();
+            var rc = await _api.GetAsync("/masters/customers", query: q).ConfigureAwait(true);
+            if (rc.Success
+                && rc.Data is { } cd
+                && cd.TryGetProperty("items", out var ci)
+                && ci.ValueKind == JsonValueKind.Array)
             {
-                // Entries with no positive id are skipped, since their key would not name a real
-                // party.
-                var id = e.TryGetProperty("CustomerId", out var a) ? a.GetInt32() : 0;
-                if (id <= 0)
+                foreach (var e in ci.EnumerateArray())
                 {
-                    continue;
-                }
+                    // Entries with no positive id are skipped, since their key would not name a real
+                    // party.
+                    var id = e.TryGetProperty("CustomerId", out var a) ? a.GetInt32() : 0;
+                    if (id <= 0)
+                    {
+                        continue;
+                    }
 
-                var code = e.TryGetProperty("CustomerCode", out var p) ? p.GetString() ?? "" : "";
-                var nm = e.TryGetProperty("CustomerName", out var n) ? n.GetString() ?? "" : "";
-                var label = "[Customer] " + (string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}");
-                _cmbParty.Items.Add(new PartyPick { Key = "C:" + id, Label = label });
+                    var code = e.TryGetProperty("CustomerCode", out var p) ? p.GetString() ?? "" : "";
+                    var nm = e.TryGetProperty("CustomerName", out var n) ? n.GetString() ?? "" : "";
+                    var label = "[Customer] " + (string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}");
+                    _cmbParty.Items.Add(new PartyPick { Key = "C:" + id, Label = label });
+                }
+                if (ci.GetArrayLength() >= 500) continue;
             }
+            break;
         }
 
-        var rd = await _api.GetAsync("/masters/dealers", query: q).ConfigureAwait(true);
-        if (rd.Success
-            && rd.Data is { } dd
-            && dd.TryGetProperty("items", out var di)
-            && di.ValueKind == JsonValueKind.Array)
+        for (var page = 1; ; page++)
         {
-            foreach (var e in di.EnumerateArray())
+            q["page"] = page.ToString();
+            var rd = await _api.GetAsync("/masters/dealers", query: q).ConfigureAwait(true);
+            if (rd.Success
+                && rd.Data is { } dd
+                && dd.TryGetProperty("items", out var di)
+                && di.ValueKind == JsonValueKind.Array)
             {
-                // Entries with no positive id are skipped, since their key would not name a real
-                // party.
-                var id = e.TryGetProperty("DealerId", out var a) ? a.GetInt32() : 0;
-                if (id <= 0)
+                foreach (var e in di.EnumerateArray())
                 {
-                    continue;
-                }
+                    // Entries with no positive id are skipped, since their key would not name a real
+                    // party.
+                    var id = e.TryGetProperty("DealerId", out var a) ? a.GetInt32() : 0;
+                    if (id <= 0)
+                    {
+                        continue;
+                    }
 
-                var code = e.TryGetProperty("DealerCode", out var p) ? p.GetString() ?? "" : "";
-                var nm = e.TryGetProperty("DealerName", out var n) ? n.GetString() ?? "" : "";
-                var label = "[Dealer] " + (string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}");
-                _cmbParty.Items.Add(new PartyPick { Key = "D:" + id, Label = label });
+                    var code = e.TryGetProperty("DealerCode", out var p) ? p.GetString() ?? "" : "";
+                    var nm = e.TryGetProperty("DealerName", out var n) ? n.GetString() ?? "" : "";
+                    var label = "[Dealer] " + (string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}");
+                    _cmbParty.Items.Add(new PartyPick { Key = "D:" + id, Label = label });
+                }
+                if (di.GetArrayLength() >= 500) continue;
             }
+            break;
         }
 
         // Index 0 is always the "(All parties)" entry added first, so the initial load covers
