@@ -324,8 +324,8 @@ public sealed class SalesNoteReportForm : Form
     {
         JsonElement items;
         _api.SetBearerToken(SessionContext.BearerToken);
-        // Only the first 500 dealers and the first 500 customers are offered. There is no paging
-        // beyond that.
+        // Dealers and customers are each read page by page, 500 at a time, until a page comes back
+        // with fewer than 500 entries.
         var paramsMap = new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = "1" };
         var definitions = new[]
         {
@@ -334,24 +334,29 @@ public sealed class SalesNoteReportForm : Form
         };
         foreach ((string endpoint, string prefix, string idField, string codeField, string nameField) in definitions)
         {
-            ApiResponseDto resp = await _api.GetAsync(endpoint, default, paramsMap).ConfigureAwait(true);
-            // A failed call or a response without "items" skips that party type only. The other
-            // type still loads, with no message shown.
-            if (!resp.Success || resp.Data is not { } root || !root.TryGetProperty("items", out items))
-                continue;
-            foreach (var it in items.EnumerateArray())
+            for (var page = 1; ; page++)
             {
-                var id = ReadJsonInt(it, idField);
-                // Entries without a positive id are dropped, since the key would not identify
-                // anyone.
-                if (id <= 0) continue;
-                var code = it.TryGetProperty(codeField, out var cEl) ? cEl.GetString() ?? "" : "";
-                var name = it.TryGetProperty(nameField, out var nEl) ? nEl.GetString() ?? "" : "";
-                // The code is shown before the name only when it is not blank.
-                var label = (prefix == "D" ? "[Dealer] " : "[Customer] ") + (string.IsNullOrWhiteSpace(code) ? name : $"{code} — {name}");
-                // The key has the form "D:12" or "C:7". The prefix tells dealers and customers
-                // apart when the same number exists in both lists.
-                _cmbParty.Items.Add(new PartyPick { Key = prefix + ":" + id, Label = label });
+                paramsMap["page"] = page.ToString(CultureInfo.InvariantCulture);
+                ApiResponseDto resp = await _api.GetAsync(endpoint, default, paramsMap).ConfigureAwait(true);
+                // A failed call or a response without "items" ends that party type. The other type
+                // still loads, with no message shown.
+                if (!resp.Success || resp.Data is not { } root || !root.TryGetProperty("items", out items))
+                    break;
+                foreach (var it in items.EnumerateArray())
+                {
+                    var id = ReadJsonInt(it, idField);
+                    // Entries without a positive id are dropped, since the key would not identify
+                    // anyone.
+                    if (id <= 0) continue;
+                    var code = it.TryGetProperty(codeField, out var cEl) ? cEl.GetString() ?? "" : "";
+                    var name = it.TryGetProperty(nameField, out var nEl) ? nEl.GetString() ?? "" : "";
+                    // The code is shown before the name only when it is not blank.
+                    var label = (prefix == "D" ? "[Dealer] " : "[Customer] ") + (string.IsNullOrWhiteSpace(code) ? name : $"{code} — {name}");
+                    // The key has the form "D:12" or "C:7". The prefix tells dealers and customers
+                    // apart when the same number exists in both lists.
+                    _cmbParty.Items.Add(new PartyPick { Key = prefix + ":" + id, Label = label });
+                }
+                if (items.GetArrayLength() < 500) break;
             }
         }
     }
