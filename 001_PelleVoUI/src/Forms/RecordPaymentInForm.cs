@@ -500,38 +500,43 @@ public sealed class RecordPaymentInForm : Form {
 
     private async Task LoadPartiesAsync() {
         _api.SetBearerToken(SessionContext.BearerToken);
-        var resp = await _api.GetAsync(
-            "/masters/dealers",
-            default,
-            new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = "1" }).ConfigureAwait(true);
-
         _partyAll.Clear();
         _cmbParty.Items.Clear();
-        if (!resp.Success || resp.Data?.TryGetProperty("items", out var items) != true || items.ValueKind != JsonValueKind.Array) {
-            return;
-        }
-
-        foreach (var it in items.EnumerateArray()) {
-            var active = true;
-            // For dealers, IsActive may be true or a nonzero number. Any other value, including
-            // false, zero or a string, excludes the dealer.
-            if (it.TryGetProperty("IsActive", out var ia)) {
-                active = ia.ValueKind == JsonValueKind.True || (ia.ValueKind == JsonValueKind.Number && ia.GetInt32() != 0);
+        for (var page = 1; ; page++) {
+            var resp = await _api.GetAsync(
+                "/masters/dealers",
+                default,
+                new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = page.ToString() }).ConfigureAwait(true);
+            if (!resp.Success || resp.Data?.TryGetProperty("items", out var items) != true || items.ValueKind != JsonValueKind.Array) {
+                break;
             }
 
-            if (!active) {
-                continue;
+            foreach (var it in items.EnumerateArray()) {
+                var active = true;
+                // For dealers, IsActive may be true or a nonzero number. Any other value, including
+                // false, zero or a string, excludes the dealer.
+                if (it.TryGetProperty("IsActive", out var ia)) {
+                    active = ia.ValueKind == JsonValueKind.True || (ia.ValueKind == JsonValueKind.Number && ia.GetInt32() != 0);
+                }
+
+                if (!active) {
+                    continue;
+                }
+
+                var id = it.TryGetProperty("DealerId", out var iid) ? iid.GetInt32() : 0;
+                var code = it.TryGetProperty("DealerCode", out var cd) ? cd.GetString() ?? "" : "";
+                var name = it.TryGetProperty("DealerName", out var nm) ? nm.GetString() ?? "" : "";
+                var mobile = it.TryGetProperty("Mobile", out var mob) ? mob.GetString() ?? "" : "";
+                var p = new PartyItem(id, code, name, mobile, _partyDisplayOrder);
+                // Dealers without a positive DealerId are dropped, because every later call depends on
+                // that id.
+                if (p.Id > 0) {
+                    _partyAll.Add(p);
+                }
             }
 
-            var id = it.TryGetProperty("DealerId", out var iid) ? iid.GetInt32() : 0;
-            var code = it.TryGetProperty("DealerCode", out var cd) ? cd.GetString() ?? "" : "";
-            var name = it.TryGetProperty("DealerName", out var nm) ? nm.GetString() ?? "" : "";
-            var mobile = it.TryGetProperty("Mobile", out var mob) ? mob.GetString() ?? "" : "";
-            var p = new PartyItem(id, code, name, mobile, _partyDisplayOrder);
-            // Dealers without a positive DealerId are dropped, because every later call depends on
-            // that id.
-            if (p.Id > 0) {
-                _partyAll.Add(p);
+            if (items.GetArrayLength() < 500) {
+                break;
             }
         }
 
