@@ -263,46 +263,51 @@ public sealed class PaymentInInvoicesForm : Form
             ["pageSize"] = "500",
             ["page"] = "1"
         };
-        var r = await _api.GetAsync("/masters/dealers", default, dealersQ).ConfigureAwait(true);
+        var list = new System.Collections.Generic.List<PartyPick>();
+        for (var page = 1; ; page++)
+        {
+            dealersQ["page"] = page.ToString();
+            var r = await _api.GetAsync("/masters/dealers", default, dealersQ).ConfigureAwait(true);
+            if (r.Success
+                && r.Data is { } data
+                && data.TryGetProperty("items", out var items)
+                && items.ValueKind == JsonValueKind.Array)
+            {
+                foreach (var o in items.EnumerateArray())
+                {
+                    // A dealer without an IsActive property is kept. One that has it is kept only when
+                    // it is JSON true or a non-zero number; false, 0, strings and null are all
+                    // skipped.
+                    if (o.TryGetProperty("IsActive", out var act)
+                        && act.ValueKind != JsonValueKind.True
+                        && !(act.ValueKind == JsonValueKind.Number && act.GetInt32() != 0))
+                        continue;
+
+                    // GetInt32 throws if DealerId is present but not an integer number. Ids of zero or
+                    // below, including a missing id, are dropped below, so Id 0 stays reserved for
+                    // "(All parties)".
+                    var dealerId = o.TryGetProperty("DealerId", out var idEl) ? idEl.GetInt32() : 0;
+                    var name = o.TryGetProperty("DealerName", out var nEl) ? nEl.GetString() ?? "" : "";
+                    var code = o.TryGetProperty("DealerCode", out var cEl) ? cEl.GetString() ?? "" : "";
+                    if (dealerId <= 0) continue;
+
+                    list.Add(new PartyPick
+                    {
+                        Id = dealerId,
+                        Name = string.IsNullOrWhiteSpace(code) ? name : $"{code} — {name}"
+                    });
+                }
+                if (items.GetArrayLength() >= 500) continue;
+            }
+            break;
+        }
         _cmbParty.Items.Clear();
         _cmbParty.Items.Add(new PartyPick { Id = 0, Name = "(All parties)" });
 
-        if (r.Success
-            && r.Data is { } data
-            && data.TryGetProperty("items", out var items)
-            && items.ValueKind == JsonValueKind.Array)
-        {
-            var list = new System.Collections.Generic.List<PartyPick>();
-            foreach (var o in items.EnumerateArray())
-            {
-                // A dealer without an IsActive property is kept. One that has it is kept only when
-                // it is JSON true or a non-zero number; false, 0, strings and null are all
-                // skipped.
-                if (o.TryGetProperty("IsActive", out var act)
-                    && act.ValueKind != JsonValueKind.True
-                    && !(act.ValueKind == JsonValueKind.Number && act.GetInt32() != 0))
-                    continue;
-
-                // GetInt32 throws if DealerId is present but not an integer number. Ids of zero or
-                // below, including a missing id, are dropped below, so Id 0 stays reserved for
-                // "(All parties)".
-                var dealerId = o.TryGetProperty("DealerId", out var idEl) ? idEl.GetInt32() : 0;
-                var name = o.TryGetProperty("DealerName", out var nEl) ? nEl.GetString() ?? "" : "";
-                var code = o.TryGetProperty("DealerCode", out var cEl) ? cEl.GetString() ?? "" : "";
-                if (dealerId <= 0) continue;
-
-                list.Add(new PartyPick
-                {
-                    Id = dealerId,
-                    Name = string.IsNullOrWhiteSpace(code) ? name : $"{code} — {name}"
-                });
-            }
-
-            // Sorted by the displayed text, so dealers with a code sort by code first, and those
-            // without sort by bare name in the same list.
-            foreach (var p in list.OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
-                _cmbParty.Items.Add(p);
-        }
+        // Sorted by the displayed text, so dealers with a code sort by code first, and those
+        // without sort by bare name in the same list.
+        foreach (var p in list.OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
+            _cmbParty.Items.Add(p);
 
         // Rebuilding the list always resets the selection to "(All parties)", dropping any earlier
         // pick.
