@@ -265,32 +265,38 @@ public sealed class CreditManagementForm : Form
                 ["pageSize"] = "500",
                 ["page"] = "1",
             };
-            var r = await api.GetAsync("/masters/customers", CancellationToken.None, q);
             // Clearing the items and then setting SelectedIndex raises SelectedIndexChanged. The
             // flag stops each of those changes from starting a data load while the list is being
             // rebuilt. It is cleared only after index 0 is set.
             suppressCustPartyEvent = true;
             cmbCustomer.Items.Clear();
             cmbCustomer.Items.Add(new PartyPick { Id = 0, Label = "All customers" });
-            if (r.Success && r.Data is { } root
-                && root.TryGetProperty("items", out var items)
-                && items.ValueKind == JsonValueKind.Array)
+            for (var page = 1; ; page++)
             {
-                foreach (var row in items.EnumerateArray())
+                q["page"] = page.ToString(CultureInfo.InvariantCulture);
+                var r = await api.GetAsync("/masters/customers", CancellationToken.None, q);
+                if (r.Success && r.Data is { } root
+                    && root.TryGetProperty("items", out var items)
+                    && items.ValueKind == JsonValueKind.Array)
                 {
-                    var cid = row.TryGetProperty("CustomerId", out var cidEl) ? JsonElementToInt32(cidEl) : 0;
-                    if (cid <= 0)
+                    foreach (var row in items.EnumerateArray())
                     {
-                        continue;
-                    }
+                        var cid = row.TryGetProperty("CustomerId", out var cidEl) ? JsonElementToInt32(cidEl) : 0;
+                        if (cid <= 0)
+                        {
+                            continue;
+                        }
 
-                    var code = row.TryGetProperty("CustomerCode", out var cc) ? cc.GetString() ?? "" : "";
-                    var nm = row.TryGetProperty("CustomerName", out var cn) ? cn.GetString() ?? "" : "";
-                    // With code "C01" and name "North", the label is "C01 — North". With a blank
-                    // code, the label is just the name.
-                    var label = string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}";
-                    cmbCustomer.Items.Add(new PartyPick { Id = cid, Label = label });
+                        var code = row.TryGetProperty("CustomerCode", out var cc) ? cc.GetString() ?? "" : "";
+                        var nm = row.TryGetProperty("CustomerName", out var cn) ? cn.GetString() ?? "" : "";
+                        // With code "C01" and name "North", the label is "C01 — North". With a blank
+                        // code, the label is just the name.
+                        var label = string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}";
+                        cmbCustomer.Items.Add(new PartyPick { Id = cid, Label = label });
+                    }
+                    if (items.GetArrayLength() >= 500) continue;
                 }
+                break;
             }
 
             cmbCustomer.SelectedIndex = 0;
@@ -521,29 +527,35 @@ public sealed class CreditManagementForm : Form
                 ["pageSize"] = "500",
                 ["page"] = "1",
             };
-            var r = await api.GetAsync("/masters/dealers", CancellationToken.None, q);
             // Same suppression as for the customer picklist. Without it, rebuilding the combo
             // would fire LoadDealerDataAsync in the middle of the rebuild.
             suppressDealerPartyEvent = true;
             cmbDealer.Items.Clear();
             cmbDealer.Items.Add(new PartyPick { Id = 0, Label = "All dealers" });
-            if (r.Success && r.Data is { } root
-                && root.TryGetProperty("items", out var items)
-                && items.ValueKind == JsonValueKind.Array)
+            for (var page = 1; ; page++)
             {
-                foreach (var row in items.EnumerateArray())
+                q["page"] = page.ToString(CultureInfo.InvariantCulture);
+                var r = await api.GetAsync("/masters/dealers", CancellationToken.None, q);
+                if (r.Success && r.Data is { } root
+                    && root.TryGetProperty("items", out var items)
+                    && items.ValueKind == JsonValueKind.Array)
                 {
-                    var did = row.TryGetProperty("DealerId", out var didEl) ? JsonElementToInt32(didEl) : 0;
-                    if (did <= 0)
+                    foreach (var row in items.EnumerateArray())
                     {
-                        continue;
-                    }
+                        var did = row.TryGetProperty("DealerId", out var didEl) ? JsonElementToInt32(didEl) : 0;
+                        if (did <= 0)
+                        {
+                            continue;
+                        }
 
-                    var code = row.TryGetProperty("DealerCode", out var dc) ? dc.GetString() ?? "" : "";
-                    var nm = row.TryGetProperty("DealerName", out var dn) ? dn.GetString() ?? "" : "";
-                    var label = string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}";
-                    cmbDealer.Items.Add(new PartyPick { Id = did, Label = label });
+                        var code = row.TryGetProperty("DealerCode", out var dc) ? dc.GetString() ?? "" : "";
+                        var nm = row.TryGetProperty("DealerName", out var dn) ? dn.GetString() ?? "" : "";
+                        var label = string.IsNullOrWhiteSpace(code) ? nm : $"{code} — {nm}";
+                        cmbDealer.Items.Add(new PartyPick { Id = did, Label = label });
+                    }
+                    if (items.GetArrayLength() >= 500) continue;
                 }
+                break;
             }
 
             cmbDealer.SelectedIndex = 0;
