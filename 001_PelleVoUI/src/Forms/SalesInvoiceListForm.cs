@@ -1025,6 +1025,7 @@ public sealed class SalesInvoiceListForm : Form
 
         _api.SetBearerToken(SessionContext.BearerToken);
         var response = await _api.GetAsync($"/sales/invoices/{id}");
+        if (SelectedInvoiceId() != id) return;
         if (!response.Success || response.Data is null ||
             !response.Data.Value.TryGetProperty("lines", out var lines))
         {
