@@ -472,6 +472,7 @@ public sealed class PaymentInInvoicesForm : Form
 
         _api.SetBearerToken(SessionContext.BearerToken);
         var r = await _api.GetAsync("/sales/invoices/" + invoiceId, default, InvoiceQuery()).ConfigureAwait(true);
+        if (SelectedInvoiceId() != invoiceId) return;
         if (!r.Success || r.Data is not { } payload || !payload.TryGetProperty("lines", out var lines))
         {
             _lines.DataSource = null;
