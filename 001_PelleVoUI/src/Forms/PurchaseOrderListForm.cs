@@ -135,6 +135,7 @@ public sealed partial class PurchaseOrderListForm : Form
         }
         _api.SetBearerToken(SessionContext.BearerToken);
         var r = await _api.GetAsync("/purchase/orders/" + id).ConfigureAwait(true);
+        if (SelectedOrderId() != id) return;
         _lines.DataSource = r.Success && r.Data is { } data && data.TryGetProperty("lines", out var lines)
             ? JsonGridHelper.JsonArrayToDataTable(lines)
             : null;
