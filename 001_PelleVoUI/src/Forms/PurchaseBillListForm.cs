@@ -101,6 +101,7 @@ public sealed class PurchaseBillListForm : Form
         }
         _api.SetBearerToken(SessionContext.BearerToken);
         var r = await _api.GetAsync("/purchase/bills/" + id).ConfigureAwait(true);
+        if ((int)Cell("PurchaseBillId") != id) return;
         _lines.DataSource = r.Success && r.Data is { } data && data.TryGetProperty("lines", out var lines)
             ? JsonGridHelper.JsonArrayToDataTable(lines)
             : null;
