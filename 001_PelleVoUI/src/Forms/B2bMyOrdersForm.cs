@@ -107,6 +107,7 @@ public sealed class B2bMyOrdersForm : Form
         }
         _api.SetBearerToken(SessionContext.BearerToken);
         var r = await _api.GetAsync($"/b2b/portal/orders/{id}").ConfigureAwait(true);
+        if (SelectedOrderId() != id) return;
         _gridLines.DataSource = r.Success && r.Data is { } data && data.TryGetProperty("lines", out var lines) && lines.ValueKind == JsonValueKind.Array
             ? JsonGridHelper.JsonArrayToDataTable(lines)
             : null;
