@@ -487,7 +487,9 @@ public sealed class SalesNoteReportForm : Form
 
     private async Task LoadSelectedLinesAsync()
     {
+        var id = SelectedNoteId();
         var payloadOpt = await FetchPayloadAsync().ConfigureAwait(true);
+        if (SelectedNoteId() != id) return;
         // A missing note or a payload without "lines" clears the lines grid and refreshes the
         // buttons, so they disable when the selection is gone.
         if (payloadOpt is not { } payload || !payload.TryGetProperty("lines", out var lines))
