@@ -173,6 +173,7 @@ public sealed class EcommOrdersForm : Form
         _selectedOrderId = orderId;
         _api.SetBearerToken(SessionContext.BearerToken);
         var r = await _api.GetAsync($"/ecomm/admin/orders/{orderId}").ConfigureAwait(true);
+        if (orderId != _selectedOrderId) return;
         if (!r.Success || r.Data is not { } data)
         {
             MessageBox.Show(this, r.Message ?? "Failed to load order.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
