@@ -560,6 +560,8 @@ public class BillingTests
             await Ui.Until(() => grid.DataSource is System.Data.DataTable { Rows.Count: 2 }, "the bill lines");
             Assert.Equal(("INV-0001", "Party: Arun Stores"), (Ui.Field<TextBox>(form, "_txtBillNo").Text, Ui.Field<Label>(form, "_lblParty").Text));
             var table = (System.Data.DataTable)grid.DataSource;
+            grid.Sort(grid.Columns["Description"], System.ComponentModel.ListSortDirection.Ascending);
+            grid.Rows[0].Cells["Include"].Value = true;
             table.Rows[0]["Include"] = true;
             table.Rows[0]["ReturnQty"] = 1m;
             Ui.Field<TextBox>(form, "_txtReason").Text = "Damaged pack";
@@ -571,6 +573,7 @@ public class BillingTests
             var body = standIn.Body("POST", "/sales/credit-notes/from-invoice");
             Assert.Equal((1, "RETURN", "Damaged pack", "11:1:50"), (body["invoiceId"]!.GetValue<int>(), body["noteType"]!.GetValue<string>(), body["reason"]!.GetValue<string>(),
                 $"{body["lines"]![0]!["invoiceLineId"]}:{body["lines"]![0]!["qty"]}:{body["lines"]![0]!["unitRate"]}"));
+            Assert.Equal("12:1:180", $"{body["lines"]![1]!["invoiceLineId"]}:{body["lines"]![1]!["qty"]}:{body["lines"]![1]!["unitRate"]}");
         });
     }
 
