@@ -619,6 +619,15 @@ public class BillingTests
             await Ui.Until(() => Ui.Field<Label>(form, "_lblInfo").Text.StartsWith("Bill #INV-0001"), "the bill");
             Assert.Contains("Total 280", Ui.Field<Label>(form, "_lblInfo").Text);
             Ui.Field<TextBox>(form, "_txtReason").Text = "Wrong party";
+            Ui.Field<TextBox>(form, "_txtBillNo").Text = "INV-0002";
+            var notLoaded = Ui.ExpectMessage();
+            Ui.Button(form, "Cancel invoice").PerformClick();
+            await Ui.Until(() => notLoaded.Seen, "the load-first message");
+            Assert.Equal("Load a bill first.", notLoaded.Message);
+            Ui.Field<TextBox>(form, "_txtBillNo").Text = "INV-0001";
+            Ui.Field<Label>(form, "_lblInfo").Text = "";
+            Ui.Button(form, "Load bill").PerformClick();
+            await Ui.Until(() => Ui.Field<Label>(form, "_lblInfo").Text.StartsWith("Bill #INV-0001"), "the bill again");
             var confirm = Ui.ExpectMessage(DialogResult.Yes);
             Ui.Button(form, "Cancel invoice").PerformClick();
             await Ui.Until(() => confirm.Seen, "the confirmation");
