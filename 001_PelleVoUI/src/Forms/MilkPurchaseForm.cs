@@ -251,6 +251,11 @@ public sealed class MilkPurchaseForm : Form
 
         _api.SetBearerToken(SessionContext.BearerToken);
         var res = await _api.GetAsync($"/aldefen-milk/purchases/{id}");
+        if (_grid.CurrentRow is null || ReadGridId(_grid.CurrentRow, "MilkPurchaseId") != id)
+        {
+            return;
+        }
+
         if (!res.Success || res.Data is not { } data)
         {
             return;
