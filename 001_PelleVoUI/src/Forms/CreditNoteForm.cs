@@ -172,6 +172,7 @@ public sealed class CreditNoteForm : Form
         };
 
         loadBtn.Click += async (_, _) => await LoadInvoiceLinesAsync().ConfigureAwait(true);
+        _txtBillNo.TextChanged += (_, _) => _invoiceId = 0;
         saveBtn.Click += async (_, _) => await SaveAsync().ConfigureAwait(true);
         _txtBillNo.KeyDown += async (_, e) =>
         {
@@ -240,7 +241,8 @@ public sealed class CreditNoteForm : Form
     private async Task LoadInvoiceLinesAsync()
     {
         // The helper turns the typed bill number into an invoice id. When it fails, its message is
-        // shown and the grid and current invoice stay as they were.
+        // shown and the grid stays as it was, with no invoice loaded.
+        _invoiceId = 0;
         var (resolved, id, resolveMessage) = await InvoiceLookupHelper.ResolveInvoiceIdAsync(_api, _txtBillNo.Text).ConfigureAwait(true);
         if (!resolved)
         {
@@ -259,13 +261,13 @@ public sealed class CreditNoteForm : Form
         }
 
         var root = res.Data.Value;
-        _invoiceId = id;
         if (root.TryGetProperty("invoice", out var inv) && inv.TryGetProperty("InvoiceNumber", out var inum))
         {
             // The number returned by the server replaces the typed text. If the server sends null,
             // the trimmed typed text is kept.
             _txtBillNo.Text = inum.GetString() ?? _txtBillNo.Text.Trim();
         }
+        _invoiceId = id;
 
         if (root.TryGetProperty("party", out var party) && party.TryGetProperty("name", out var pname))
         {
