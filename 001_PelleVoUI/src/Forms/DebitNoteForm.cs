@@ -96,11 +96,13 @@ public sealed class DebitNoteForm : Form
         // The handlers are async void lambdas. An exception thrown inside the load or save call is
         // not caught here.
         btnLoad.Click += async (_, _) => await LoadInvoiceLinesAsync();
+        _txtBillNo.TextChanged += (_, _) => _invoiceId = 0;
         save.Click += async (_, _) => await SaveAsync();
     }
 
     private async Task LoadInvoiceLinesAsync()
     {
+        _invoiceId = 0;
         var (ok, id, error) = await InvoiceLookupHelper.ResolveInvoiceIdAsync(_api, _txtBillNo.Text);
         if (!ok)
         {
@@ -116,15 +118,15 @@ public sealed class DebitNoteForm : Form
             return;
         }
 
-        // The id is stored only after the fetch succeeds. If a lookup or fetch fails, the
-        // previously loaded bill stays active, and Save still posts against it.
-        _invoiceId = id;
+        // The id is stored only after the fetch succeeds. If a lookup or fetch fails, no bill
+        // stays loaded, so Save posts nothing.
         if (root.TryGetProperty("invoice", out var inv) && inv.TryGetProperty("InvoiceNumber", out var num))
         {
             // The number from the server replaces what the user typed. If the server sends a JSON
             // null, the trimmed input is kept instead.
             _txtBillNo.Text = num.GetString() ?? _txtBillNo.Text.Trim();
         }
+        _invoiceId = id;
 
         if (root.TryGetProperty("party", out var party) && party.TryGetProperty("name", out var pn))
         {
