@@ -235,7 +235,7 @@ public sealed class HsnSummaryReportForm : Form
                 {
                     var d = new Dictionary<string, object?>();
                     foreach (DataColumn c in dt.Columns)
-                        d[c.ColumnName] = r[c];
+                        d[c.ColumnName] = r.IsNull(c) ? null : r[c];
                     list.Add(d);
                 }
                 var json = System.Text.Json.JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true });
