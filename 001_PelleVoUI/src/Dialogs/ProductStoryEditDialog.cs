@@ -634,14 +634,15 @@ public sealed class ProductStoryEditDialog : Form
         {
             // The file is compressed before upload, and the same compressed bytes become the local
             // thumbnail, so no download is needed afterwards.
-            var (bytes, mime) = ImageCompressionHelper.CompressImageFile(ofd.FileName);
+            // CompressImageFile always encodes JPEG; its second value is a file name, not a type.
+            var (bytes, _) = ImageCompressionHelper.CompressImageFile(ofd.FileName);
             // The caption box text is sent with a new upload, so whatever caption is typed applies
             // to the added image.
             var caption = ui.CaptionBox.Text.Trim();
             _api.SetBearerToken(SessionContext.BearerToken);
             var response = await _api.PostJsonAsync(
                 $"/product-story/{_kind}/{_productId}/images",
-                new { section_key = ui.SectionKey, image = Convert.ToBase64String(bytes), mime, caption }).ConfigureAwait(true);
+                new { section_key = ui.SectionKey, image = Convert.ToBase64String(bytes), mime = "image/jpeg", caption }).ConfigureAwait(true);
 
             if (!response.Success || response.Data is null)
             {
