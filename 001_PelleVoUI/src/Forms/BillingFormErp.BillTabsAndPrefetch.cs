@@ -151,7 +151,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
         foreach (DataGridViewRow row in _grid.Rows)
         {
             if (row.IsNewRow) continue;
-            var finId = int.TryParse(Convert.ToString(row.Cells[ColFinishedProductId].Value), out var fcol) ? fcol : 0;
+            var finId = int.TryParse(Convert.ToString(row.Cells[ColFinishedProductId].Value), out var fpId) ? fpId : 0;
             var proId = int.TryParse(Convert.ToString(row.Cells[ColProductId].Value), out var pcol) ? pcol : 0;
             var comboPackId = int.TryParse(Convert.ToString(row.Cells[ColComboPackId].Value), out var cpid) ? cpid : 0;
 

@@ -293,13 +293,13 @@ namespace PelleVo.UI.Forms
                 return;
             }
 
-            var modern = MessageBox.Show(
+            var answer = MessageBox.Show(
                 this,
                 message + Environment.NewLine + Environment.NewLine + "Add stock for this organic product?",
                 "Not enough stock",
                 MessageBoxButtons.YesNo,
                 MessageBoxIcon.Warning);
-            if (modern != DialogResult.Yes)
+            if (answer != DialogResult.Yes)
                 return;
 
             // The reload runs only when the receive dialog reports that stock was saved; a

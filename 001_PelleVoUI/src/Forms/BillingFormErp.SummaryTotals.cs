@@ -92,23 +92,23 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
 
             var q = DecimalCell(row.Cells[ColQty].Value);
             var r = DecimalCell(row.Cells[ColRate].Value);
-            var nodLineTotal = q * r;
-            SetLineTotalCell(row, nodLineTotal.ToString("0.00", CultureInfo.InvariantCulture));
-            sub += nodLineTotal;
+            var lineTotal = q * r;
+            SetLineTotalCell(row, lineTotal.ToString("0.00", CultureInfo.InvariantCulture));
+            sub += lineTotal;
 
             var s = mode == GstCalculationMode.WithoutGst ? 0m : DecimalCell(row.Cells[ColSgst].Value);
             var c = mode == GstCalculationMode.WithoutGst ? 0m : DecimalCell(row.Cells[ColCgst].Value);
-            var eye = GstPercentHelper.DeriveIgstPercent(s, c);
+            var igst = GstPercentHelper.DeriveIgstPercent(s, c);
             if (s > 0) sgstPct = s;
             if (c > 0) cgstPct = c;
-            if (_chkUseIgstOnBill.Checked && eye > 0) igstPct = eye;
+            if (_chkUseIgstOnBill.Checked && igst > 0) igstPct = igst;
             if (_grid.Columns.Contains(ColIgst))
             {
-                SetCellTextIfChanged(row.Cells[ColIgst], eye.ToString("0.##", CultureInfo.InvariantCulture));
+                SetCellTextIfChanged(row.Cells[ColIgst], igst.ToString("0.##", CultureInfo.InvariantCulture));
             }
             var billIgst = mode != GstCalculationMode.WithoutGst && _chkUseIgstOnBill.Checked;
-            var itemLine = GstCalculationHelper.CalculateLine(nodLineTotal, c, s, eye, mode, _enableGstSetting, billIgst);
-            lines.Add((itemLine.Taxable, nodLineTotal, c, s, billIgst));
+            var itemLine = GstCalculationHelper.CalculateLine(lineTotal, c, s, igst, mode, _enableGstSetting, billIgst);
+            lines.Add((itemLine.Taxable, lineTotal, c, s, billIgst));
         }
 
         var grossItemsTaxable = 0m;

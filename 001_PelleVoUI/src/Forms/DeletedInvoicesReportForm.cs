@@ -91,11 +91,11 @@ public sealed class DeletedInvoicesReportForm : Form
 
             // There is a single GrandTotal column here, unlike the old and new totals on the
             // edited report. It may be absent, hence the null check.
-            var ggt = _grid.Columns["GrandTotal"];
-            if (ggt is not null)
+            var grandTotalCol = _grid.Columns["GrandTotal"];
+            if (grandTotalCol is not null)
             {
-                ggt.DefaultCellStyle.Format = "N2";
-                ggt.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+                grandTotalCol.DefaultCellStyle.Format = "N2";
+                grandTotalCol.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             }
         };
 

@@ -253,7 +253,7 @@ namespace PelleVo.UI.Forms
 
                 // Appends one label and field pair as a new table row; the row index is taken from
                 // the current number of row styles, so rows appear in call order.
-                void tbf(string label, Control field, bool autoSize = false, float absoluteHeight = 36f)
+                void AddFieldRow(string label, Control field, bool autoSize = false, float absoluteHeight = 36f)
                 {
                     var row = table.RowStyles.Count;
                     table.RowStyles.Add(autoSize
@@ -277,12 +277,12 @@ namespace PelleVo.UI.Forms
                     table.Controls.Add(field, 1, row);
                 }
 
-                tbf("Title", _title, false, 40f);
-                tbf("Body HTML", _bodyHtml, false, 110f);
-                tbf("CTA label", _ctaLabel, false, 40f);
-                tbf("CTA URL", _ctaUrl, false, 40f);
-                tbf("Valid from IST", WrapDatePicker(_startsAt), false, 40f);
-                tbf("Valid to IST", WrapDatePicker(_endsAt), false, 40f);
+                AddFieldRow("Title", _title, false, 40f);
+                AddFieldRow("Body HTML", _bodyHtml, false, 110f);
+                AddFieldRow("CTA label", _ctaLabel, false, 40f);
+                AddFieldRow("CTA URL", _ctaUrl, false, 40f);
+                AddFieldRow("Valid from IST", WrapDatePicker(_startsAt), false, 40f);
+                AddFieldRow("Valid to IST", WrapDatePicker(_endsAt), false, 40f);
                 var flagsRow = new FlowLayoutPanel
                 {
                     Dock = DockStyle.Top,
@@ -299,13 +299,13 @@ namespace PelleVo.UI.Forms
                 _active.AutoSize = true;
                 flagsRow.Controls.Add(_showOnOpen);
                 flagsRow.Controls.Add(_active);
-                tbf("Flags", flagsRow, false, 42f);
-                tbf("Popup", _repeatEveryVisit, false, 40f);
+                AddFieldRow("Flags", flagsRow, false, 42f);
+                AddFieldRow("Popup", _repeatEveryVisit, false, 40f);
                 // Image rows size to their content because the hint text and status label wrap to
                 // a varying height.
-                tbf("Website", BuildImageRow(PickWebImage, _webImgLabel,
+                AddFieldRow("Website", BuildImageRow(PickWebImage, _webImgLabel,
                     "Website popup: 880 × 640 px (landscape). Max 8 MB — JPG/PNG/WebP/GIF. Aim ~100–300 KB."), true);
-                tbf("Mobile app", BuildImageRow(PickMobileImage, _mobileImgLabel,
+                AddFieldRow("Mobile app", BuildImageRow(PickMobileImage, _mobileImgLabel,
                     "Mobile app popup: 1080 × 660 px (landscape). Max 8 MB — JPG/PNG/WebP/GIF. Aim ~80–250 KB."), true);
 
                 var save = new Button { Text = "Save", DialogResult = DialogResult.OK };

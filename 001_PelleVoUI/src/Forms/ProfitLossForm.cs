@@ -54,15 +54,15 @@ public sealed class ProfitLossForm : Form
             Padding = new Padding(0, 4, 0, 2)
         };
         topRow.Controls.Add(_period.RDate);
-        topRow.Controls.Add(fdd("From", 0));
+        topRow.Controls.Add(FieldLabel("From", 0));
         topRow.Controls.Add(_period.From);
-        topRow.Controls.Add(fdd("To", 4));
+        topRow.Controls.Add(FieldLabel("To", 4));
         topRow.Controls.Add(_period.To);
         topRow.Controls.Add(_period.RQuarter);
         topRow.Controls.Add(_period.CmbQuarter);
         topRow.Controls.Add(_period.RFy);
         topRow.Controls.Add(_period.CmbFy);
-        topRow.Controls.Add(fdd("Compare", 8));
+        topRow.Controls.Add(FieldLabel("Compare", 8));
         topRow.Controls.Add(_cmbCompare);
         topRow.Controls.Add(_chkDetail);
         topRow.Controls.Add(new ReportBranchPicker());
@@ -456,7 +456,7 @@ public sealed class ProfitLossForm : Form
     private static string FormatDecimal(decimal d) => d.ToString("N2", System.Globalization.CultureInfo.CurrentCulture);
 
     /// <summary>Field name label for filter row.</summary>
-    internal static Label fdd(string text, int leftPad = 0) => new()
+    internal static Label FieldLabel(string text, int leftPad = 0) => new()
     {
         Text = text,
         AutoSize = true,

@@ -1429,12 +1429,12 @@ public sealed class SalesInvoiceListForm : Form
             FormBusy.Exit(this);
             var released = false;
             var relOrig = "";
-            if (response.Data is { } rokSr)
+            if (response.Data is { } okData)
             {
-                if (rokSr.TryGetProperty("billNumberReleased", out var rel))
+                if (okData.TryGetProperty("billNumberReleased", out var rel))
                     released = rel.ValueKind == JsonValueKind.True || string.Equals(Helpers.JsonDisplayHelper.ScalarToDisplayString(rel), "1", StringComparison.OrdinalIgnoreCase)
                                 || string.Equals(Helpers.JsonDisplayHelper.ScalarToDisplayString(rel), "true", StringComparison.OrdinalIgnoreCase);
-                if (rokSr.TryGetProperty("originalInvoiceNumber", out var relOrig0))
+                if (okData.TryGetProperty("originalInvoiceNumber", out var relOrig0))
                     relOrig = Helpers.JsonDisplayHelper.ScalarToDisplayString(relOrig0);
             }
             var msg = string.IsNullOrEmpty(noteNo) ? "Sales return saved." : $"Sales return {noteNo} saved.";

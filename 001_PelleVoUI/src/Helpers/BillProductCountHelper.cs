@@ -27,12 +27,12 @@ public static class BillProductCountHelper
     public static string FormatQty(int qty) => qty.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// Distinct SKU count per product. A negative first id marks a CBB product, a positive
-    /// one a product id; otherwise the fix id identifies the product.
+    /// Distinct SKU count per product. A negative product id is a negated combo pack id, a
+    /// positive one a product id; otherwise the finished product id identifies the product.
     /// Quantity totals are the sum of all lines that have an identity.
     /// </summary>
     public static (int Distinct, decimal TotalQty) Compute(
-        IEnumerable<(int Cbb, int Fix, decimal Qty)> lines)
+        IEnumerable<(int ProductId, int FinishedProductId, decimal Qty)> lines)
     {
         var skus = new HashSet<string>(StringComparer.Ordinal);
         decimal total = 0m;
@@ -43,19 +43,20 @@ public static class BillProductCountHelper
             // total.
             if (line.Qty <= 0.0000001m) continue;
 
-            // The sign is dropped for the key, but the "C:" prefix keeps CBB products apart from
+            // The sign is dropped for the key, but the "C:" prefix keeps combo packs apart from
             // product ids with the same number.
-            if (line.Cbb < 0)
+            if (line.ProductId < 0)
             {
                 total += line.Qty;
-                skus.Add("C:" + (-line.Cbb).ToString(CultureInfo.InvariantCulture));
+                skus.Add("C:" + (-line.ProductId).ToString(CultureInfo.InvariantCulture));
             }
-            else if (line.Cbb > 0 || line.Fix > 0)
+            else if (line.ProductId > 0 || line.FinishedProductId > 0)
             {
                 total += line.Qty;
-                // A positive Cbb wins over Fix. Prefixes keep Cbb 5 and Fix 5 as two SKUs.
+                // A positive ProductId wins over FinishedProductId. Prefixes keep ProductId 5 and
+                // FinishedProductId 5 as two SKUs.
                 // Example: (-3,0,2), (-3,0,1), (5,9,1) gives 2 distinct with a total of 4.
-                string key = line.Cbb > 0 ? "P:" + line.Cbb.ToString() : "F:" + line.Fix.ToString();
+                string key = line.ProductId > 0 ? "P:" + line.ProductId.ToString() : "F:" + line.FinishedProductId.ToString();
                 skus.Add(key);
             }
         }
