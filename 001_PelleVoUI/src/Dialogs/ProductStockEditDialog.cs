@@ -665,15 +665,15 @@ namespace PelleVo.UI.Dialogs
                 Price = price.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Quantity = qty.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Uom = _cmbUom.SelectedItem?.ToString() ?? "PCS",
-                Barcode = string.IsNullOrWhiteSpace(_tBarcode.Text) ? (string?)null : _tBarcode.Text.Trim(),
+                Barcode = string.IsNullOrWhiteSpace(_tBarcode.Text) ? null : _tBarcode.Text.Trim(),
                 StockEntryDate = DatePickerHelper.ToApiDate(_dtpEntry),
                 ExpiryDate = DatePickerHelper.ToApiDateOrNull(_dtpExp),
-                SgstPercent = string.IsNullOrWhiteSpace(_tSg.Text) ? (string?)null : _tSg.Text.Trim(),
-                CgstPercent = string.IsNullOrWhiteSpace(_tCg.Text) ? (string?)null : _tCg.Text.Trim(),
-                IgstPercent = string.IsNullOrWhiteSpace(_tIg.Text) ? (string?)null : _tIg.Text.Trim(),
-                InvoiceImagePath1 = string.IsNullOrWhiteSpace(_tInv1.Text) ? (string?)null : _tInv1.Text.Trim(),
-                InvoiceImagePath2 = string.IsNullOrWhiteSpace(_tInv2.Text) ? (string?)null : _tInv2.Text.Trim(),
-                InvoiceImagePath3 = string.IsNullOrWhiteSpace(_tInv3.Text) ? (string?)null : _tInv3.Text.Trim()
+                SgstPercent = string.IsNullOrWhiteSpace(_tSg.Text) ? null : _tSg.Text.Trim(),
+                CgstPercent = string.IsNullOrWhiteSpace(_tCg.Text) ? null : _tCg.Text.Trim(),
+                IgstPercent = string.IsNullOrWhiteSpace(_tIg.Text) ? null : _tIg.Text.Trim(),
+                InvoiceImagePath1 = string.IsNullOrWhiteSpace(_tInv1.Text) ? null : _tInv1.Text.Trim(),
+                InvoiceImagePath2 = string.IsNullOrWhiteSpace(_tInv2.Text) ? null : _tInv2.Text.Trim(),
+                InvoiceImagePath3 = string.IsNullOrWhiteSpace(_tInv3.Text) ? null : _tInv3.Text.Trim()
             };
 
             FormBusy.Enter(this, "Saving…");

@@ -175,7 +175,7 @@ public sealed class StickerTemplateEditDialog : Form
         _cmbKind.SelectedItem = StickerTemplateUiHelper.ReadStr(item, "Kind", "BARCODE").ToUpperInvariant();
         _txtDescription.Text = StickerTemplateUiHelper.ReadStr(item, "Description");
         _chkActive.Checked = StickerTemplateUiHelper.ReadBool(item, "IsActive", true);
-        var body = StickerTemplateUiHelper.ParseBodyJson(item.TryGetProperty("BodyJson", out var bj) ? bj : (JsonElement?)null);
+        var body = StickerTemplateUiHelper.ParseBodyJson(item.TryGetProperty("BodyJson", out var bj) ? bj : null);
         _canvas.LoadBody(body);
         _numWidth.Value = Math.Min(_numWidth.Maximum, Math.Max(_numWidth.Minimum, (decimal)_canvas.WidthMm));
         _numHeight.Value = Math.Min(_numHeight.Maximum, Math.Max(_numHeight.Minimum, (decimal)_canvas.HeightMm));

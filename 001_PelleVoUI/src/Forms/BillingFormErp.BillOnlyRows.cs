@@ -466,8 +466,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
                 foreach (var col in otherCustomCols)
                 {
                     var sub = new ToolStripMenuItem(col.Label);
-                    var target = col;
-                    sub.Click += async (_, _) => await RemoveCustomColumnFromGridAsync(target).ConfigureAwait(true);
+                    sub.Click += async (_, _) => await RemoveCustomColumnFromGridAsync(col).ConfigureAwait(true);
                     removeRoot.DropDownItems.Add(sub);
                 }
                 menu.Items.Add(removeRoot);

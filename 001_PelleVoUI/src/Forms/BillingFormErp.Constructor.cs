@@ -491,7 +491,7 @@ namespace PelleVo.UI.Forms
             Shown += (_, _) =>
             {
                 // Reapply sidebar input heights and grid column layout once the form is presented.
-                BeginInvoke((Action)(() =>
+                BeginInvoke(() =>
                 {
                     FitSidebarInputHeights();
                     ApplyBillingGridColumnLayout();
@@ -500,7 +500,7 @@ namespace PelleVo.UI.Forms
                     {
                         EnsureBillingGridFillsFrame(framePanel);
                     }
-                }));
+                });
             };
 
             // The handler is async void. ConfigureAwait(true) brings each continuation back to the

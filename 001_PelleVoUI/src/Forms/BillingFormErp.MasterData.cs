@@ -112,7 +112,7 @@ public sealed partial class BillingFormErp : Form, IAppBarShortcutsProvider
                     SgstPercent = row.TryGetProperty(ColSgst, out var sg) ? ScalarNumber(sg) : 0m,
                     CgstPercent = row.TryGetProperty(ColCgst, out var cg) ? ScalarNumber(cg) : 0m,
                     Mrp = row.TryGetProperty("Mrp", out var mrpVal) ? ScalarNumber(mrpVal) : 0m,
-                    StockQty = row.TryGetProperty(ColQty, out var qy) ? (decimal?)ScalarNumber(qy) : null,
+                    StockQty = row.TryGetProperty(ColQty, out var qy) ? ScalarNumber(qy) : null,
                     StockMeasureMode = JsonString(row, ColStockMeasureMode, "COUNT"),
                     SellPriceUom = JsonString(row, ColSellPriceUom, ""),
                     DefaultUom = JsonString(row, "DefaultUom", "")

@@ -150,7 +150,7 @@ namespace PelleVo.UI.Forms;
                     _numRememberDays.Enabled = false;
                     // Stored days are clamped to the spinner's 1–365 range, because assigning a
                     // Value outside Minimum/Maximum throws.
-                    _numRememberDays.Value = Math.Clamp((decimal)entry.Days, _numRememberDays.Minimum, _numRememberDays.Maximum);
+                    _numRememberDays.Value = Math.Clamp(entry.Days, _numRememberDays.Minimum, _numRememberDays.Maximum);
                     var daysLeft = entry.ExpiresUtc - DateTime.UtcNow;
                     // The remaining time is rounded up, so 2.1 days left shows as 3 and anything
                     // under one day shows as 1.

@@ -44,8 +44,7 @@ public sealed class StaffMilkSaleForm : Form
         _rate = new NumericUpDown { DecimalPlaces = 2, Minimum = 0m, Maximum = 999999m, Increment = 0.5m, Width = 120 };
         _received = new NumericUpDown { DecimalPlaces = 2, Minimum = 0m, Maximum = 9999999m, Increment = 1m, Width = 140, ThousandsSeparator = true };
 
-        var remarksText = new TextBox { BorderStyle = BorderStyle.FixedSingle, Width = 360, Height = 28 };
-        _remarks = remarksText;
+        _remarks = new TextBox { BorderStyle = BorderStyle.FixedSingle, Width = 360, Height = 28 };
         _stock = new Label { AutoSize = true, Padding = new Padding(0, 8, 0, 0) };
         _amountHint = new Label { AutoSize = true, Padding = new Padding(0, 8, 0, 0), Tag = "Welcome" };
         _status = new Label { AutoSize = true, MaximumSize = new Size(640, 0), Tag = "Welcome" };

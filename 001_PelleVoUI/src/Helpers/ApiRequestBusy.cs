@@ -83,7 +83,7 @@ internal static class ApiRequestBusy
         // so run it on the UI thread instead of mutating state off-thread.
         var anchor = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
         if (anchor is not null && !anchor.IsDisposed && anchor.InvokeRequired)
-            anchor.Invoke((Action)Start);
+            anchor.Invoke(Start);
         else
             Start();
         return scope;

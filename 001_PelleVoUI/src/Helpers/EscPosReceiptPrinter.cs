@@ -523,7 +523,7 @@ return out;})()";
         var textCount = items.Count(i => i.Flag != 2);
         if (textCount < 3) { Trace($"tspl text walk: only {textCount} text fragments"); return false; }
 
-        var sx = contentW > 10 ? (double)dots / contentW : 1.0;
+        var sx = contentW > 10 ? dots / contentW : 1.0;
         var stream = BuildTsplTextStream(items, dots, sx);
         // Same RawPrinterHelper output path as the ESC/POS stream.
         var ok = RawPrinterHelper.SendBytesToPrinter(printerName.Trim(), stream, out var werr, "Invoice receipt (TSPL text)");

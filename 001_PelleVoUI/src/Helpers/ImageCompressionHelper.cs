@@ -84,7 +84,7 @@ public static class ImageCompressionHelper
         using var src = Image.FromFile(sourcePath);
         // Always a fresh image, so both branches can be disposed here without touching src.
         using var working = trimNearWhite
-            ? (Image)TrimNearWhiteMargins(src)
+            ? TrimNearWhiteMargins(src)
             : (Image)src.Clone();
         using var img = ResizeIfNeeded(working, maxEdgePx);
         var baseName = Path.GetFileNameWithoutExtension(sourcePath);
