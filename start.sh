@@ -7,5 +7,5 @@ dotnet build PelleVo.sln -nologo -v q
 mono stubs/ApiStandIn/bin/Debug/ApiStandIn.exe 5080 stubs/ApiStandIn/seed.json &
 standin=$!
 trap 'kill $standin' EXIT
-exe=001_PelleVoUI/bin/Debug/PelleVo.UI.exe
+exe=PelleVo.UI/bin/Debug/PelleVo.UI.exe
 if [ -n "${DISPLAY:-}" ]; then mono "$exe"; else xvfb-run -a -s "-screen 0 1600x1000x24" mono "$exe"; fi
