@@ -58,23 +58,9 @@ public static class FinishedProductListHelper
     public static async Task<IReadOnlyList<Entry>> LoadActiveAsync(DorreViaApiClient api)
     {
         api.SetBearerToken(SessionContext.BearerToken);
-        // Rows are read page by page, 500 at a time, until a short page is returned.
-        var rows = new List<JsonElement>();
-        for (var page = 1; ; page++)
-        {
-            var res = await api.GetAsync(
-                "/masters/finished-products",
-                default,
-                new Dictionary<string, string> { ["pageSize"] = "500", ["page"] = page.ToString(System.Globalization.CultureInfo.InvariantCulture) });
-            // Any failed call or a body with no "items" array ends the list with the rows read so
-            // far rather than an error.
-            if (!res.Success || res.Data is not { } data || !data.TryGetProperty("items", out var items) ||
-                items.ValueKind != JsonValueKind.Array)
-                break;
-            rows.AddRange(items.EnumerateArray());
-            if (items.GetArrayLength() < 500)
-                break;
-        }
+        // Rows are read page by page, 500 at a time, until a short page is returned; a failed
+        // call or a body with no "items" array ends the list with the rows read so far.
+        var rows = await ProductListHelper.FetchAllRowsAsync(api, "/masters/finished-products");
 
         var list = new List<Entry>();
         foreach (var row in rows)

@@ -60,7 +60,7 @@ public static class ProductListHelper
     {
         api.SetBearerToken(SessionContext.BearerToken);
         // Rows are read page by page, 500 at a time, until a short page is returned.
-        var rows = await FetchProductRowsAsync(api).ConfigureAwait(true);
+        var rows = await FetchAllRowsAsync(api, "/masters/products").ConfigureAwait(true);
         var list = new List<Entry>();
 
         foreach (JsonElement el in rows)
@@ -375,13 +375,14 @@ public static class ProductListHelper
         return keys;
     }
 
-    private static async Task<List<JsonElement>> FetchProductRowsAsync(DorreViaApiClient api)
+    /// <summary>Every row of a paged master list, read 500 a page until a short page or a failed call.</summary>
+    internal static async Task<List<JsonElement>> FetchAllRowsAsync(DorreViaApiClient api, string route)
     {
         const int pageSize = 500;
         var rows = new List<JsonElement>();
         for (var page = 1; ; page++)
         {
-            var response = await api.GetAsync("/masters/products", query: new Dictionary<string, string>
+            var response = await api.GetAsync(route, query: new Dictionary<string, string>
             {
                 ["pageSize"] = pageSize.ToString(CultureInfo.InvariantCulture),
                 ["page"] = page.ToString(CultureInfo.InvariantCulture),
