@@ -32,10 +32,14 @@ public sealed class FinishedProductEditDialog : Form
         out string productJson,
         out IReadOnlyList<(long SpMasterId, decimal Amount)> specialPrices,
         out ProductImageSyncRequest? imageSync,
+        out long? ecommSpMasterId,
+        out string dynValues,
         bool itemCodeReadOnly = false)
     {
-        // Set first so the out parameter is assigned on the cancel path too.
+        // Set first so the out parameters are assigned on the cancel path too.
         imageSync = null;
+        ecommSpMasterId = null;
+        dynValues = "{}";
         using var dlg = new FinishedProductEditDialog(api, finishedProductId, title, initialJson, uomCodes, itemCodeReadOnly);
         if (dlg.ShowDialog(owner) != DialogResult.OK)
         {
@@ -46,9 +50,11 @@ public sealed class FinishedProductEditDialog : Form
 
         productJson = dlg.ProductJson;
         specialPrices = dlg.SpecialPrices;
-        // A fresh sync request is built here, after the dialog has closed but before it is
-        // disposed, because the panel goes away with the dialog.
+        ecommSpMasterId = dlg.EcommSpMasterId;
+        // A fresh sync request and the dynamic field values are read here, after the dialog has
+        // closed but before it is disposed, because the panels go away with the dialog.
         imageSync = dlg._imagePanel?.BuildSyncRequest();
+        dynValues = dlg._dynFields.CollectValues();
         return true;
     }
 

@@ -29,6 +29,9 @@ public class MasterCrudForm : Form
     private int _page = 1;
     private int _pageSize = 50;
     private JsonElement _items;
+    /// <summary>A finished product's ecommerce price pick and dynamic field values from its dialog, saved with its id.</summary>
+    private long? _ecommSpMasterId;
+    private string _dynValues = "{}";
 
     /// <summary>
     /// The fields of a new record of each master, named as the screens that read the master read
@@ -278,7 +281,7 @@ public class MasterCrudForm : Form
     {
         var uoms = await UomListHelper.LoadUomCodesAsync(_api).ConfigureAwait(true);
         if (_resource == "finished-products")
-            return (FinishedProductEditDialog.ShowEdit(this, _api, recordId, title, json, uoms, out var product, out var prices, out var image), product, image, prices);
+            return (FinishedProductEditDialog.ShowEdit(this, _api, recordId, title, json, uoms, out var product, out var prices, out var image, out _ecommSpMasterId, out _dynValues), product, image, prices);
         if (_resource != "products")
             return (MasterEntityEditDialog.ShowEdit(this, _resource, title, json, out var edited, uoms, null, ImageApi, recordId, out var imageSync), edited, imageSync, null);
         if (ProductEditDialog.ShowEdit(this, _api, recordId, title, json, uoms, out _, out _))
@@ -286,14 +289,22 @@ public class MasterCrudForm : Form
         return (false, "", null, null);
     }
 
-    /// <summary>After a save: the record's image change, a finished product's special prices, the list again.</summary>
+    /// <summary>
+    /// After a save: the record's image change, a finished product's special prices with its
+    /// ecommerce pick (sent only when ecommerce is on) and its dynamic field values, the list again.
+    /// </summary>
     private async Task AfterSaveAsync(int id, ProductImageSyncRequest? imageSync, IReadOnlyList<(long SpMasterId, decimal Amount)>? prices)
     {
         if (imageSync is { HasWork: true } && id > 0)
             await ProductImageUploadHelper.SyncAsync(_api, _resource, id, imageSync).ConfigureAwait(true);
         if (prices != null && id > 0)
-            await _api.PutJsonAsync($"/pricing/product-special-prices/{id}", new { items = prices.Select(p => new { FinishedProductsSpMasterId = p.SpMasterId, p.Amount }).ToList() },
+        {
+            var items = prices.Select(p => new { FinishedProductsSpMasterId = p.SpMasterId, p.Amount }).ToList();
+            await _api.PutJsonAsync($"/pricing/product-special-prices/{id}", UiProductImageSettings.EcommerceFeatureEnabled() ? new { items, ecommSpMasterId = _ecommSpMasterId } : (object)new { items },
                 extraHeaders: new Dictionary<string, string> { ["target"] = _resource }).ConfigureAwait(true);
+            if (_dynValues != "{}")
+                await _api.PutJsonRawAsync($"/dynamic-fields/values/finished/{id}", _dynValues).ConfigureAwait(true);
+        }
         await ReloadAsync().ConfigureAwait(true);
     }
 

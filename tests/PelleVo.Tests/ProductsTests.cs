@@ -722,6 +722,36 @@ public class ProductsTests
     }
 
     [Fact]
+    public void FinishedProductMasterSavesAnEditedProductsEcommercePriceAndDynamicFields()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            PelleVo.Services.SessionContext.Bootstrap!.Settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["EcommEnabled"] = "true" };
+            // Opened as MainForm opens FINISHED_PRODUCT.
+            var form = new MasterCrudForm(standIn.Api, "finished-products", "Finished Product Master");
+            form.Show();
+            var grid = Grid(form);
+            await Until(() => Rows(grid) == 2, "the two finished products");
+            grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
+            Ui.Expect("Edit finished product", Async(EditAsync));
+            async Task EditAsync(Form dlg)
+            {
+                await Until(() => Ui.All<Label>(dlg).Any(l => l.Text == "Cert no") && Ui.All<CheckBox>(dlg).Any(c => c.Text == "Ecommerce"), "the dynamic field and the ecommerce pick");
+                Field(dlg, "Cert no").Text = "C-18";
+                Ui.Find<CheckBox>(dlg, c => c.Text == "Ecommerce").Checked = true;
+                Ui.Button(dlg, "Save").PerformClick();
+            }
+
+            Ui.Key(grid, Keys.F2);
+            await Until(() => standIn.Sent("PUT", "/pricing/product-special-prices/1") && standIn.Sent("PUT", "/dynamic-fields/values/finished/1"), "the prices and fields");
+            Assert.Equal(1L, (long)standIn.Body("PUT", "/pricing/product-special-prices/1")["ecommSpMasterId"]!);
+            Assert.Equal("C-18", (string)standIn.Body("PUT", "/dynamic-fields/values/finished/1")["certNo"]!);
+        });
+    }
+
+    [Fact]
     public void ProductStockIsReceivedAndAnEntryEdited()
     {
         using var standIn = new StandIn(Seed);
