@@ -364,7 +364,8 @@ public sealed class EcommPincodeChargesForm : Form
 
         _api.SetBearerToken(SessionContext.BearerToken);
         // A positive _editingId means update that row; zero means create a new one. ClearEditor
-        // resets it to zero after a successful save.
+        // resets it to zero after a successful save, once the reload has stopped selecting rows
+        // into the editor.
         var resp = _editingId > 0
             ? await _api.PutJsonAsync($"/ecomm/admin/pincode-charges/{_editingId}", dto).ConfigureAwait(true)
             : await _api.PostJsonAsync("/ecomm/admin/pincode-charges", dto).ConfigureAwait(true);
@@ -374,8 +375,8 @@ public sealed class EcommPincodeChargesForm : Form
             return;
         }
 
-        ClearEditor();
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 
     private async Task DeleteAsync()
@@ -401,8 +402,8 @@ public sealed class EcommPincodeChargesForm : Form
             return;
         }
 
-        ClearEditor();
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 
     private void DownloadTemplate()

@@ -502,6 +502,8 @@ public class PortalTests
             Ui.Field<NumericUpDown>(form, "_numAbove5").Value = 35;
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 4, "the added row");
+            // The reload selects a row; the editor is left clear for the next new row.
+            Assert.Equal("", Ui.Field<TextBox>(form, "_txtPincode").Text);
             var added = standIn.Body("POST", "/ecomm/admin/pincode-charges");
             Assert.Equal(("641001", 5d, 60d, 35d), (added["pincode"]!.GetValue<string>(), added["weightKg"]!.GetValue<double>(), added["rate"]!.GetValue<double>(), added["ratePerKgAbove5Kg"]!.GetValue<double>()));
 
