@@ -115,14 +115,15 @@ public static class ReportDataFilterHelper
         // Blank, unparsable and DBNull cells count as zero.
         if (s.Length == 0)
             return 0;
-        // Invariant culture is tried first, so "1,234.50" reads as 1234.50 even under a culture
-        // that uses a comma decimal separator.
-        if (decimal.TryParse(s, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out var inv))
-            return inv;
+        // The current culture is tried first, because the grid's amounts are written with it
+        // (NumberDisplayHelper.FormatDecimal), so "12,50" reads as 12.50 under a culture that uses
+        // a comma decimal separator; invariant text that it cannot read is tried next.
         if (decimal.TryParse(s, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.CurrentCulture, out var cur))
             return cur;
+        if (decimal.TryParse(s, System.Globalization.NumberStyles.Any,
+                System.Globalization.CultureInfo.InvariantCulture, out var inv))
+            return inv;
         return 0;
     }
 }

@@ -604,6 +604,19 @@ public class ReportsTests
             Assert.Equal("B2C", q["invoiceType"]);
             Assert.Equal((42m, 2700m, 2835m), (Total(form, "Description", "Grand Total", "TotalQty"), Total(form, "Description", "Grand Total", "TaxableValue"), Total(form, "Description", "Grand Total", "TotalValue")));
             AssertSheetHas(await ExportExcel(form), "Rice", "Pulses", "Grand Total");
+
+            // Under a comma-decimal culture the grid's amounts are written, and so summed, with it.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                await Reload(standIn, form, "/finance/gst/hsn-summary", rows: 3);
+                Assert.Equal((42m, 2700m, 2835m), (Total(form, "Description", "Grand Total", "TotalQty"), Total(form, "Description", "Grand Total", "TaxableValue"), Total(form, "Description", "Grand Total", "TotalValue")));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         });
     }
 
