@@ -38,6 +38,8 @@ namespace PelleVo.UI.Forms
             // Holds the full server result for the current load; null means nothing to show, and
             // the filter and pager both treat it as empty.
             DataTable? all = null;
+            // The search text the rows in all were loaded with; the server narrowed them by it.
+            var loadedSearch = "";
             int gpage = 1;
             TextBox txtReportSearch = new TextBox { BorderStyle = BorderStyle.FixedSingle, Width = 320, Height = 34 };
             SearchDebounceHelper? searchDeb = null;
@@ -120,6 +122,7 @@ namespace PelleVo.UI.Forms
                 // The search text is sent to the server and also applied on the client after
                 // loading, so both narrow the same rows.
                 var s = txtReportSearch.Text.Trim();
+                loadedSearch = s;
                 if (s.Length > 0)
                 {
                     q["search"] = s;
@@ -165,9 +168,9 @@ namespace PelleVo.UI.Forms
             root.Controls.Add(toolStrip, 0, 0);
             root.Controls.Add(cardGrid, 0, 1);
             Controls.Add(root);
-            // Typing is debounced by 380 ms and only refilters rows already loaded; nothing is
-            // fetched from the server until Load is pressed.
-            searchDeb = new SearchDebounceHelper(txtReportSearch, () => { gpage = 1; ApplyReportSearchFilter(); }, 380);
+            // Typing is debounced by 380 ms and refilters the rows already loaded; rows loaded with a
+            // search hold only what the server found for it, so they are fetched again.
+            searchDeb = new SearchDebounceHelper(txtReportSearch, async () => { gpage = 1; if (loadedSearch.Length > 0) await LoadAsync().ConfigureAwait(true); else ApplyReportSearchFilter(); }, 380);
             FormClosed += (_, _) => searchDeb.Dispose();
             ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
             ReportFormUtil.ApplyTitleTheme(lblT, SessionContext.CurrentTheme);

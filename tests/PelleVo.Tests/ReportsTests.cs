@@ -79,6 +79,16 @@ public class ReportsTests
         return q;
     }
 
+    /// <summary>Makes the route answer with its first row only, as the server answers a search; returns the whole document.</summary>
+    private static async Task<string> Narrow(StandIn standIn, string route)
+    {
+        var full = standIn.Server.Document(route)!.ToJsonString();
+        var found = System.Text.Json.Nodes.JsonNode.Parse(full)!;
+        found["rows"] = new System.Text.Json.Nodes.JsonArray(found["rows"]![0]!.DeepClone());
+        await standIn.Api.PutJsonRawAsync(route, found.ToJsonString());
+        return full;
+    }
+
     /// <summary>Presses Export Excel, saves through the Save As dialog into a temp file and reads the workbook back.</summary>
     private static async Task<List<string[]>> ExportExcel(Form form, string message = "Exported.")
     {
@@ -413,9 +423,14 @@ public class ReportsTests
             Assert.Equal(status == sent ? status : sent, q["status"]);
             Ui.Find<TextBox>(form, t => t.Width == 320).Text = first;
             await Ui.Until(() => Rows(form) == 1, "the search");
+            // The server answers the search with the rows it finds; clearing the search asks it again.
+            var full = await Narrow(standIn, route);
             q = await Reload(standIn, form, route, rows: 1);
             Assert.Equal(first, q["search"]);
             AssertSheetHas(await ExportExcel(form), first);
+            await standIn.Api.PutJsonRawAsync(route, full);
+            Ui.Find<TextBox>(form, t => t.Width == 320).Text = "";
+            await Ui.Until(() => Rows(form) == 2, "the rows of the cleared search");
             if (code == "RPT_B2B_ORDERS")
             {
                 // A period without orders comes back with a null grand total, shown as 0.
