@@ -34,6 +34,8 @@ public sealed class PurchaseOrderReportForm : Form
         // Holds the full result of the last load. It is null when the load failed or returned no
         // rows, and a null table shows an empty grid.
         DataTable? all = null;
+        // The search text the rows in all were loaded with; the server narrowed them by it.
+        var loadedSearch = "";
         var gpage = 1;
         SearchDebounceHelper? searchDeb = null;
         var txtReportSearch = new TextBox { BorderStyle = BorderStyle.FixedSingle, Width = 320, Height = 34 };
@@ -80,13 +82,17 @@ public sealed class PurchaseOrderReportForm : Form
         };
 
         // Typing re-filters the loaded rows after 380 ms without input and goes back to page 1, so
-        // the page number never points past the end of a shorter filtered list.
+        // the page number never points past the end of a shorter filtered list. Rows loaded with a
+        // search hold only what the server found for it, so they are fetched again.
         searchDeb = new SearchDebounceHelper(
             txtReportSearch,
-            () =>
+            async () =>
             {
                 gpage = 1;
-                RefreshClientGridPage();
+                if (loadedSearch.Length > 0)
+                    await LoadAsync().ConfigureAwait(true);
+                else
+                    RefreshClientGridPage();
             },
             380);
         // The debounce helper is disposed when the form closes, so it does not fire against a
@@ -105,6 +111,7 @@ public sealed class PurchaseOrderReportForm : Form
             if (stSel.Length > 0 && !stSel.StartsWith("("))
                 q["status"] = stSel;
             var q2 = txtReportSearch.Text.Trim();
+            loadedSearch = q2;
             if (q2.Length > 0)
                 q["search"] = q2;
 
