@@ -36,6 +36,8 @@ namespace PelleVo.UI.Forms
             lblHead.Controls.Add(lblP);
 
             DataTable? all = null;
+            // The search text the rows in all were loaded with; the server narrowed them by it.
+            var loadedSearch = "";
             int gpage = 1;
             TextBox txtReportSearch = new TextBox { BorderStyle = BorderStyle.FixedSingle, Width = 320, Height = 34 };
             SearchDebounceHelper? searchDeb = null;
@@ -221,6 +223,7 @@ namespace PelleVo.UI.Forms
                 }
 
                 var s = txtReportSearch.Text.Trim();
+                loadedSearch = s;
                 if (s.Length > 0)
                 {
                     q["search"] = s;
@@ -270,7 +273,9 @@ namespace PelleVo.UI.Forms
             root.Controls.Add(toolStrip, 0, 0);
             root.Controls.Add(cardGrid, 0, 1);
             Controls.Add(root);
-            searchDeb = new SearchDebounceHelper(txtReportSearch, () => { gpage = 1; ApplyReportSearchFilter(); }, 380);
+            // Rows loaded with a search hold only what the server found for it, so they are fetched
+            // again; otherwise typing refilters the loaded rows.
+            searchDeb = new SearchDebounceHelper(txtReportSearch, async () => { gpage = 1; if (loadedSearch.Length > 0) await LoadAsync().ConfigureAwait(true); else ApplyReportSearchFilter(); }, 380);
             FormClosed += (_, _) => searchDeb.Dispose();
             ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
             ReportFormUtil.ApplyTitleTheme(lblT, SessionContext.CurrentTheme);
