@@ -18,6 +18,8 @@ public sealed class B2bOrdersReportForm : Form
     private readonly Label lblT;
     private readonly Label lblP;
     private int _gpage = 1;
+    /// <summary>The search text the rows in _all were loaded with; the server narrowed them by it.</summary>
+    private string _loadedSearch = "";
     private readonly SearchDebounceHelper _searchDeb;
 
     public B2bOrdersReportForm(DorreViaApiClient api)
@@ -116,11 +118,15 @@ public sealed class B2bOrdersReportForm : Form
         Controls.Add(root);
 
         // Typing waits 380 ms after the last keystroke before filtering, and restarts at page 1 as
-        // the match count changes.
-        _searchDeb = new SearchDebounceHelper(txtReportSearch, () =>
+        // the match count changes. Rows loaded with a search hold only what the server found for
+        // it, so they are fetched again.
+        _searchDeb = new SearchDebounceHelper(txtReportSearch, async () =>
         {
             _gpage = 1;
-            ApplyFilters();
+            if (_loadedSearch.Length > 0)
+                await LoadData(period, status).ConfigureAwait(true);
+            else
+                ApplyFilters();
         }, 380);
         // The debounce helper is disposed with the form so its timer cannot fire against disposed
         // controls.
@@ -233,6 +239,7 @@ public sealed class B2bOrdersReportForm : Form
         // server.
         if (sc.Length > 0) q["status"] = sc;
         var s = txtReportSearch.Text.Trim();
+        _loadedSearch = s;
         if (s.Length > 0) q["search"] = s;
         var res = await _api.GetAsync("/reports/b2b-orders", CancellationToken.None, q).ConfigureAwait(true);
         // On failure the server message replaces the title and the grid is cleared, so stale rows
