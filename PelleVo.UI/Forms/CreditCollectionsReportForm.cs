@@ -84,6 +84,8 @@ public sealed class CreditCollectionsReportForm : Form
 
         // all holds the full server result. The grid shows only a filtered, paged slice of it.
         System.Data.DataTable? all = null;
+        // The search text the rows in all were loaded with; the server narrowed them by it.
+        var loadedSearch = "";
         var gpage = 1;
         var syncingPending = false;
 
@@ -171,12 +173,16 @@ public sealed class CreditCollectionsReportForm : Form
             }
         };
 
-        // Typing reloads nothing from the server; it refilters the rows already held in memory. It
-        // waits 380 ms after the last keystroke and returns to page 1.
-        searchDeb = new PelleVo.UI.Helpers.SearchDebounceHelper(txtReportSearch, () =>
+        // Typing refilters the rows already held in memory, or fetches them again when they were
+        // loaded with a search and so hold only what the server found for it. It waits 380 ms
+        // after the last keystroke and returns to page 1.
+        searchDeb = new PelleVo.UI.Helpers.SearchDebounceHelper(txtReportSearch, async () =>
         {
             gpage = 1;
-            ApplyGridSearch();
+            if (loadedSearch.Length > 0)
+                await LoadAsync().ConfigureAwait(true);
+            else
+                ApplyGridSearch();
         }, 380);
 
         // The debouncer is tied to the text box, so it is disposed with the form.
@@ -240,6 +246,7 @@ public sealed class CreditCollectionsReportForm : Form
             // Search text typed before Load is also sent to the server, so the rows fetched may
             // already be narrowed before the same text filters them locally.
             var q0 = txtReportSearch.Text.Trim();
+            loadedSearch = q0;
             if (q0.Length > 0)
             {
                 q["search"] = q0;

@@ -268,6 +268,15 @@ public class ReportsTests
             Assert.Equal(("DEALER", "PENDING", "1"), (q["partyKind"], q["entryType"], q["includePending"]));
             Assert.False(Ui.Find<CheckBox>(form, c => c.Text == "Include pending").Enabled);
             AssertSheetHas(await ExportExcel(form), "Arun Stores", "Bala Mart");
+
+            // The server answers a search with the rows it finds; clearing the search asks it again.
+            var full = await Narrow(standIn, "/reports/credit-collections");
+            var search = Ui.Find<TextBox>(form, t => t.Width == 320);
+            search.Text = "Arun";
+            Assert.Equal("Arun", (await Reload(standIn, form, "/reports/credit-collections", rows: 1))["search"]);
+            await standIn.Api.PutJsonRawAsync("/reports/credit-collections", full);
+            search.Text = "";
+            await Ui.Until(() => Rows(form) == 2, "the rows of the cleared search");
         });
     }
 
