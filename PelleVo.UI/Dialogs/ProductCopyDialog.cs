@@ -139,7 +139,7 @@ internal sealed class ProductCopyDialog : Form
         layout.Controls.Add(bottom, 0, 11);
         layout.SetColumnSpan(bottom, 2);
 
-        layout.Controls.Add(_products, 0, 12);
+        layout.Controls.Add(_products, 0, 13);
         layout.SetColumnSpan(_products, 2);
         Controls.Add(layout);
 

@@ -617,6 +617,8 @@ public class ProductsTests
             var products = Ui.Find<CheckedListBox>(dlg);
             await Until(() => products.Items.Count == 2, "the source products");
             Assert.Equal("Murukku 200g (finished · FP001 · Snacks · img)", products.Items[0].ToString());
+            // The list takes the dialog's remaining height, not one 34-pixel row.
+            Assert.InRange(products.Height, 100, dlg.ClientSize.Height);
 
             var none = Ui.ExpectMessage();
             Ui.Button(dlg, "Copy selected products").PerformClick();
