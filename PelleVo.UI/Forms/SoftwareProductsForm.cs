@@ -282,12 +282,12 @@ public sealed class SoftwareProductsForm : Form
         _list.SuspendLayout();
         foreach (var card in _cards)
         {
-            // Only cards whose width actually changed are touched. MinimumSize is raised along
-            // with Width, because a MinimumSize left at the old width would block any shrink.
+            // Only cards whose width actually changed are touched. MinimumSize is set before
+            // Width, because a MinimumSize left at the old width would block any shrink.
             if (card.Width != width)
             {
-                card.Width = width;
                 card.MinimumSize = new Size(width, card.Height);
+                card.Width = width;
                 ResizeCardChildren(card, width);
             }
         }

@@ -445,6 +445,13 @@ public class AdminTests
             await Ui.Until(() => Ui.All<Label>(form).Any(l => l.Text == "2 products from storefront.example"), "the catalogue");
             var names = Ui.All<Label>(form).Select(l => l.Text).Where(t => t is "Storefront" or "Billing Mobile").ToList();
             Assert.Equal(new[] { "Storefront", "Billing Mobile" }, names);
+
+            // The cards follow the window's width when it narrows.
+            var card = Ui.Field<List<Panel>>(form, "_cards")[0];
+            form.Width = 1600;
+            await Ui.Until(() => card.Width > 1300, "the wide cards");
+            form.Width = 1100;
+            await Ui.Until(() => card.Width < 1100, "the narrowed cards");
         });
     }
 
