@@ -312,10 +312,11 @@ namespace PelleVo.UI.Forms
                 var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
                 var footer = DialogChromeHelper.BuildStandardFooter(save, cancel);
                 footer.Height = 88;
-                Controls.Add(footer);
-                // The footer is added before the scroll host so that the filling scroll host takes
-                // only the space the docked footer leaves.
+                // The scroll host is added before the footer: docking runs from the last control added,
+                // so the docked footer is placed first and the filling scroll host takes only the
+                // space it leaves.
                 Controls.Add(DialogChromeHelper.CreateScrollHost(table, 100));
+                Controls.Add(footer);
                 AcceptButton = save;
                 CancelButton = cancel;
                 ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);

@@ -229,6 +229,7 @@ public class PortalTests
             var titleRequired = Ui.ExpectMessage();
             Ui.Expect("Add offer", dlg =>
             {
+                Ui.AssertBodyAboveFooter(dlg);
                 Ui.Button(dlg, "Save").PerformClick();
                 Ui.All<TextBox>(dlg).First().Text = "Pongal offer";
                 ChooseFile("Open", image);
