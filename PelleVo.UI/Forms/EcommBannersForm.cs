@@ -179,8 +179,8 @@ public sealed class EcommBannersForm : Form
 
             var save = new Button { Text = "Save", DialogResult = DialogResult.OK };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-            Controls.Add(DialogChromeHelper.BuildStandardFooter(save, cancel));
             Controls.Add(DialogChromeHelper.CreateScrollHost(table, 100));
+            Controls.Add(DialogChromeHelper.BuildStandardFooter(save, cancel));
             AcceptButton = save;
             CancelButton = cancel;
             ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);

@@ -191,6 +191,7 @@ public class PortalTests
             var needImage = Ui.ExpectMessage();
             var added = Ui.Expect("Add banner", dlg =>
             {
+                Ui.AssertBodyAboveFooter(dlg);
                 Ui.All<TextBox>(dlg).First().Text = "Monsoon deals";
                 Ui.Button(dlg, "Save").PerformClick();
                 ChooseFile("Open", image);
