@@ -329,10 +329,11 @@ public sealed class B2bPortalCustomersForm : Form
             var btnCancel = new Button { Text = "Cancel", AutoSize = true, MinimumSize = new Size(96, 32), DialogResult = DialogResult.Cancel };
             btnOk.Click += (_, _) => TryAccept();
             var footer = DialogChromeHelper.BuildStandardFooter(btnOk, btnCancel);
-            // The footer is added before the scroll host. Docking is laid out in reverse order of
-            // adding, so the footer keeps its place at the bottom.
-            Controls.Add(footer);
+            // The footer is added after the scroll host. Docking is laid out in reverse order of
+            // adding, so the footer takes its place at the bottom first and the scroll host fills
+            // the rest.
             Controls.Add(DialogChromeHelper.CreateScrollHost(table, 72));
+            Controls.Add(footer);
             AcceptButton = btnOk;
             CancelButton = btnCancel;
             ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);

@@ -701,6 +701,7 @@ public class PortalTests
             List<string>? offered = null;
             Ui.Expect("Add B2B portal customer", dlg =>
             {
+                Ui.AssertBodyAboveFooter(dlg);
                 offered = Ui.Find<ComboBox>(dlg).Items.Cast<object>().Select(i => i.ToString()!).ToList();
                 var boxes = Ui.All<TextBox>(dlg).ToList();
                 boxes[0].Text = "b m";
