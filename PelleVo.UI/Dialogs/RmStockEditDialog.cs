@@ -130,8 +130,8 @@ public sealed class RmStockEditDialog : Form
         var bar = DialogChromeHelper.BuildStandardFooter(btnSave, btnCancel, Array.Empty<Button>());
         var contentScroll = DialogChromeHelper.CreateScrollHost(table, 72);
 
-        Controls.Add(bar);
         Controls.Add(contentScroll);
+        Controls.Add(bar);
 
         AcceptButton = btnSave;
         CancelButton = btnCancel;

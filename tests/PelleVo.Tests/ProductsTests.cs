@@ -72,6 +72,7 @@ public class ProductsTests
             {
                 var rm = (ComboBox)Field(dlg, "Raw material");
                 await Until(() => rm.Items.Count == 2, "the raw materials");
+                Ui.AssertBodyAboveFooter(dlg);
                 rm.SelectedIndex = 1;
                 Field(dlg, "Purchase amount (₹)").Text = "600";
                 Field(dlg, "Quantity").Text = "0";
