@@ -148,8 +148,8 @@ namespace PelleVo.UI.Dialogs
 
             var footer = DialogChromeHelper.BuildStandardFooter(_btnSave, _btnCancel);
             var scrollHost = DialogChromeHelper.CreateScrollHost(table, 72);
-            Controls.Add(footer);
             Controls.Add(scrollHost);
+            Controls.Add(footer);
 
             AcceptButton = _btnSave;
             CancelButton = _btnCancel;

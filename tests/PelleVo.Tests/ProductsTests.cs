@@ -795,6 +795,7 @@ public class ProductsTests
             async Task EditAsync(Form dlg)
             {
                 await Until(() => Field(dlg, "Quantity").Text == "10", "the loaded entry");
+                Ui.AssertBodyAboveFooter(dlg);
                 Field(dlg, "Quantity").Text = "12";
                 Ui.Button(dlg, "Save").PerformClick();
             }
