@@ -189,8 +189,8 @@ public sealed class ProductionEntryEditDialog : Form
         btnSave.Click += async (_, _) => await TrySaveAsync().ConfigureAwait(true);
         var footer = DialogChromeHelper.BuildStandardFooter(btnSave, btnCancel);
 
-        Controls.Add(footer);
         Controls.Add(content);
+        Controls.Add(footer);
         AcceptButton = btnSave;
         CancelButton = btnCancel;
 

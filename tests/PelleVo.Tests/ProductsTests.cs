@@ -845,6 +845,7 @@ public class ProductsTests
                 var item = (ComboBox)Field(dlg, "Item code");
                 var category = (ComboBox)Field(dlg, "Category (required)");
                 await Until(() => item.Items.Count == 2 && category.Items.Count == 2, "the products and categories");
+                Ui.AssertBodyAboveFooter(dlg);
                 item.SelectedIndex = 0;
                 Field(dlg, "Qty").Text = "24";
                 // The raw materials this batch consumes are checked against their stock.
