@@ -438,8 +438,8 @@ public sealed class FinishedProductEditDialog : Form
         };
 
         var footer = DialogChromeHelper.BuildStandardFooter(ok, cancel, btnImages, btnStory);
-        Controls.Add(footer);
         Controls.Add(scrollHost);
+        Controls.Add(footer);
         AcceptButton = ok;
         CancelButton = cancel;
         UpdateDetailButtons();
