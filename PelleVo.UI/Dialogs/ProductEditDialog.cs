@@ -375,9 +375,8 @@ public sealed class ProductEditDialog : Form
         };
         ok.Click += async (_, _) => await TrySaveAsync(ok);
         var footer = DialogChromeHelper.BuildStandardFooter(ok, cancel, [btnImages, btnStory]);
-        Controls.Add(footer);
-
         Controls.Add(scroll);
+        Controls.Add(footer);
         AcceptButton = ok;
         CancelButton = cancel;
 

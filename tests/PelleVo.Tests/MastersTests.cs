@@ -63,6 +63,7 @@ public class MastersTests
             await Ui.Until(() => category.FindString("SNK") >= 0
                 && !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "LogoBusyWindow" && f.Visible), "the product dialog's lists");
             category.SelectedIndex = category.FindString("SNK");
+            Ui.AssertBodyAboveFooter(dlg);
             Ui.Field<ComboBox>(dlg, "_cmbUom").SelectedItem = value["DefaultUom"];
             Ui.Field<TextBox>(dlg, "_txtName").Text = value["ProductName"];
             Ui.Field<TextBox>(dlg, "_txtMrp").Text = value["Mrp"];
