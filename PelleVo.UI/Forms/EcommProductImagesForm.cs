@@ -157,8 +157,8 @@ public sealed class EcommProductImagesForm : Form
         root.Controls.Add(controlsGrid, 0, 0);
         root.Controls.Add(hint, 0, 1);
         root.Controls.Add(gridFrame, 0, 2);
-        Controls.Add(footer);
         Controls.Add(root);
+        Controls.Add(footer);
         CancelButton = btnClose;
 
         _grid.DataBindingComplete += (_, _) => DataGridViewPresentationHelper.ApplyFriendlyHeaders(_grid);

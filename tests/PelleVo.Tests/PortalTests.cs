@@ -428,6 +428,7 @@ public class PortalTests
             var grid = Grid(form);
             Ui.Button(form, "Load images").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the product's images");
+            Ui.AssertBodyAboveFooter(form);
             // Another product's pick clears the images, so none is moved under the wrong product.
             Ui.Field<ComboBox>(form, "_cmbProduct").SelectedIndex = 1;
             Assert.Equal(0, Rows(grid));

@@ -231,9 +231,9 @@ public static class Ui
 
     public static Button Button(Control root, string text) => Find<Button>(root, b => b.Text == text);
 
-    /// <summary>A dialog's filling body ends where its bottom-docked footer starts, not behind it.</summary>
-    public static void AssertBodyAboveFooter(Form dlg) =>
-        Assert.Equal(dlg.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Bottom).Top, dlg.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Fill).Bottom);
+    /// <summary>A dialog's (or a box's) filling body ends where its bottom-docked footer starts, not behind it.</summary>
+    public static void AssertBodyAboveFooter(Control box) =>
+        Assert.Equal(box.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Bottom).Top, box.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Fill).Bottom);
 
     public sealed class Dialog
     {
