@@ -526,10 +526,10 @@ public sealed class EcommAppearanceForm : Form
             var save = new Button { Text = "Save", DialogResult = DialogResult.OK };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
             var footer = DialogChromeHelper.BuildStandardFooter(save, cancel);
-            Controls.Add(footer);
-            // The Fill panel is added after the footer so that it takes only the space the footer
-            // leaves.
+            // The Fill panel is added before the footer, which docking places first, so that it
+            // takes only the space the footer leaves.
             Controls.Add(panel);
+            Controls.Add(footer);
             AcceptButton = save;
             CancelButton = cancel;
             ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);

@@ -601,6 +601,7 @@ public class PortalTests
 
             Ui.Expect("Add theme", dlg =>
             {
+                Ui.AssertBodyAboveFooter(dlg);
                 var boxes = Ui.All<TextBox>(dlg).ToList();
                 boxes[0].Text = "sunset";
                 boxes[1].Text = "Sunset";
