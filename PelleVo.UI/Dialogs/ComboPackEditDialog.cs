@@ -277,8 +277,8 @@ public sealed class ComboPackEditDialog : Form
             }
             footerLayout.Controls.Add(totalsHost, 0, 0);
         }
-        Controls.Add(footer);
         Controls.Add(layout);
+        Controls.Add(footer);
 
         AcceptButton = _btnSave;
         CancelButton = btnCancel;

@@ -651,6 +651,7 @@ public class ProductsTests
             dlg.Show();
             await Until(() => Ui.All<Label>(dlg).Any(l => l.Text.StartsWith("Items: 2")), "the loaded pack");
             var totals = Ui.All<Label>(dlg).First(l => l.Text.StartsWith("Items: 2"));
+            Ui.AssertBodyAboveFooter(dlg);
             // 2 × 50 (master price) + 3 × 80 (stored line price: the jaggery has none) = 340;
             // actual 2 × 60 + 3 × 90 = 390; cost 2 × 30 + 3 × 60 = 240.
             Assert.Equal("Items: 2   Combo: 340   Actual: 390   Saving: 50   Cost: 240   No combo price: 1", totals.Text);
