@@ -42,7 +42,9 @@ public sealed class ProfitLossDrillDownDialog : Form
         AcceptButton = ok;
         CancelButton = cancel;
         ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
-        footer.BringToFront();
+        // Docking places the control at the back first: the grid at the front fills what the
+        // footer leaves.
+        _grid.BringToFront();
     }
 
     /// <summary>The entries of one statement line (its line key) for the statement's filters.</summary>

@@ -609,7 +609,7 @@ public class PurchaseTests
             var sales = RowWhere(grid, "Particulars", "Sales");
 
             var rows = 0;
-            var lineDialog = Answer("Sales", dlg => { rows = Rows(Ui.Find<DataGridView>(dlg)); CloseWith(dlg, DialogResult.OK); return Task.CompletedTask; });
+            var lineDialog = Answer("Sales", dlg => { Ui.AssertBodyAboveFooter(dlg); rows = Rows(Ui.Find<DataGridView>(dlg)); CloseWith(dlg, DialogResult.OK); return Task.CompletedTask; });
             Ui.Invoke(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, sales));
             await Answered(lineDialog, () => true, "the line's entries");
             Assert.Equal(2, rows);
