@@ -49,9 +49,9 @@ public sealed class BalanceSheetDrillDownDialog : Form
         CancelButton = cancel;
 
         ThemeEngine.ApplyTheme(this, SessionContext.CurrentTheme);
-        // Last step, so the footer sits at the top of the z-order once the grid and theme are in
-        // place.
-        footer.BringToFront();
+        // Last step, so the grid sits at the top of the z-order once the theme is in place; docking
+        // places the control at the back first, so the grid fills what the footer leaves.
+        _grid.BringToFront();
     }
 
     public static void Show(IWin32Window owner, DorreViaApiClient api, string lineKey, Dictionary<string, string> query)

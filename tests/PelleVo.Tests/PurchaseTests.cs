@@ -478,6 +478,7 @@ public class PurchaseTests
             var rows = 0;
             var dialog = Answer("Supplier payable", dlg =>
             {
+                Ui.AssertBodyAboveFooter(dlg);
                 rows = Rows(Ui.Find<DataGridView>(dlg));
                 CloseWith(dlg, DialogResult.OK);
                 return Task.CompletedTask;
