@@ -441,12 +441,12 @@ public sealed class BillingCardLayoutEditDialog : Form
         var footer = DialogChromeHelper.BuildStandardFooter(btnSave, btnCancel);
         Controls.Add(footer);
 
-        // Docking is laid out by z-order. The add order and BringToFront keep the footer and
-        // header bars from being covered by the split that fills the rest.
+        // Docking is laid out by z-order, from the back. The add order and BringToFront keep the
+        // footer and header bars from being covered by the split that fills the rest.
         Controls.Add(split);
         Controls.Add(outer);
         CancelButton = btnCancel;
-        footer.BringToFront();
+        split.BringToFront();
     }
 
     private static Label TopLabel(string text, int leftPad = 0, int rightPad = 8)

@@ -397,6 +397,7 @@ public class SettingsTests
             var texts = Messages(DialogResult.OK);
             Ui.Expect("Add billing card layout", dlg =>
             {
+                Ui.AssertBodyAboveFooter(dlg);
                 Ui.Button(dlg, "Save").PerformClick();
                 Inside<TextBox>(Beside(dlg, "Template name")).Text = "Tablet cards";
                 Inside<ComboBox>(Beside(dlg, "Device")).SelectedItem = "Tablet";
