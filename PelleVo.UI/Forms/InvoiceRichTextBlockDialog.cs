@@ -172,9 +172,9 @@ public sealed class InvoiceRichTextBlockDialog : Form
         Controls.Add(top);
         AcceptButton = ok;
         CancelButton = cancel;
-        // The footer is brought to the front so that it docks ahead of the fill-docked editor and
-        // is not covered by it.
-        footer.BringToFront();
+        // The fill-docked editor is brought to the front so that the footer, behind it, docks
+        // ahead of it and is not covered by it.
+        editorHost.BringToFront();
         ThemeEngine.ApplyTheme(this, PelleVo.Services.SessionContext.CurrentTheme);
 
         // The editor must be initialised before content or styles are pushed into it; otherwise
