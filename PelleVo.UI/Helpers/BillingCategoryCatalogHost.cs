@@ -1233,8 +1233,9 @@ public sealed class BillingCategoryCatalogHost : UserControl
         qtyPanel.Controls.Add(minus);
         meta.Controls.Add(qtyPanel, 0, rowIndex);
 
-        // meta is added before the Fill picture box. Docking handles the last-added control first,
-        // so the bottom-docked meta keeps its height and the picture fills the rest.
+        // meta is added before the Fill picture box, which is then brought to the front. Docking
+        // handles the control at the back first, so the bottom-docked meta keeps its height and
+        // the picture fills the rest.
         tile.Controls.Add(meta);
 
         var pic = new PictureBox
@@ -1247,6 +1248,7 @@ public sealed class BillingCategoryCatalogHost : UserControl
         };
         pic.Click += clickHandler;
         tile.Controls.Add(pic);
+        pic.BringToFront();
 
         if (product.HasImage && _imageCache != null)
         {

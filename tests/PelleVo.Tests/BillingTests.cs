@@ -104,6 +104,22 @@ public class BillingTests
     private static string Names(BillingFormErp form) => string.Join(",", Lines(form).Select(r => r.Cells["ProductName"].Value));
 
     [Fact]
+    public void ACatalogCardShowsItsPictureAbovePriceAndQuantity()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            await standIn.SignInAsync("owner", "pw1");
+            await standIn.Api.PutJsonAsync("/settings", new { settings = new { UiShowProductImageBillingDesktop = "true" } });
+            var form = await OpenBillingAsync(standIn, () => new BillingFormErp(standIn.Api));
+            Ui.Field<TextBox>(form, "_txtItemSearch").Text = "Neem";
+            Panel? tile = null;
+            await Ui.Until(() => (tile = Ui.All<Panel>(form).FirstOrDefault(p => p.Tag is BillingCategoryCatalogHost.ProductTile t && t.ProductName == "Neem Soap")) != null, "the catalog card");
+            Ui.AssertBodyAboveFooter(tile!);
+        });
+    }
+
+    [Fact]
     public void BillsWaitInWorkspaceTabsAndAHeldBillIsRecalledIntoANewTab()
     {
         using var standIn = new StandIn(Seed);
