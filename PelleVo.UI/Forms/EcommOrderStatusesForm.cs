@@ -180,10 +180,10 @@ public sealed class EcommOrderStatusesForm : Form
             return;
         }
 
-        // Clearing before the reload resets _editingId, so a second Save after success creates a
-        // new entry rather than overwriting the one just saved.
-        ClearEditor();
+        // Clearing after the reload, which selects a row into the editor, resets _editingId, so a
+        // second Save after success creates a new entry rather than overwriting a listed one.
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 
     /// <summary>

@@ -168,6 +168,7 @@ public class PortalTests
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 4, "the added status");
             Assert.Equal("PACKED", Stored(standIn, "/ecomm/admin/statuses")[3]!["statusCode"]!.GetValue<string>());
+            Assert.Equal("", Ui.Field<TextBox>(form, "_txtCode").Text);
 
             Select(grid, 1);
             Ui.Field<TextBox>(form, "_txtName").Text = "Dispatched";
