@@ -171,8 +171,8 @@ public sealed class EcommCouponsForm : Form
             MessageBox.Show(this, r.Message ?? "Save failed.", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        ClearEditor();
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 
     private async Task DeleteAsync()
@@ -191,8 +191,8 @@ public sealed class EcommCouponsForm : Form
             MessageBox.Show(this, r.Message ?? "Delete failed.", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        ClearEditor();
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 
     private static decimal Clamp(NumericUpDown n, string s) =>

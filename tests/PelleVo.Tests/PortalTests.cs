@@ -296,6 +296,7 @@ public class PortalTests
             Ui.Field<NumericUpDown>(form, "_numMinOrder").Value = 499;
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the added coupon");
+            Assert.Equal("", Ui.Field<TextBox>(form, "_txtCode").Text);
             var added = Stored(standIn, "/ecomm/admin/coupons")[1]!;
             Assert.Equal(("FLAT50", "FLAT", 50m, 499m), (added["couponCode"]!.GetValue<string>(), added["discountType"]!.GetValue<string>(), added["discountValue"]!.GetValue<decimal>(), added["minOrderAmount"]!.GetValue<decimal>()));
 
