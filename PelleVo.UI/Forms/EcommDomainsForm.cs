@@ -119,8 +119,8 @@ public sealed class EcommDomainsForm : Form
             MessageBox.Show(this, r.Message ?? "Save failed.", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        ClearEditor();
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 
     private async Task DeleteAsync()
@@ -139,7 +139,7 @@ public sealed class EcommDomainsForm : Form
             MessageBox.Show(this, r.Message ?? "Delete failed.", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        ClearEditor();
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 }

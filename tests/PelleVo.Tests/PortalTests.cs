@@ -408,6 +408,7 @@ public class PortalTests
             Ui.Field<TextBox>(form, "_txtDomain").Text = "https://Organic.TestTraders.in/shop";
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 2, "the added domain");
+            Assert.Equal("", Ui.Field<TextBox>(form, "_txtDomain").Text);
             Assert.Equal("organic.testtraders.in", Stored(standIn, "/ecomm/admin/domains")[1]!["domainName"]!.GetValue<string>());
 
             Select(grid, 0);
