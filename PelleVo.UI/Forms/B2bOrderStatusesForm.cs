@@ -230,10 +230,10 @@ public sealed class B2bOrderStatusesForm : Form
             return;
         }
 
-        // The editor is cleared before reloading. Rebinding the grid can raise SelectionChanged,
-        // which may load the first row back into the editor.
-        ClearEditor();
+        // The editor is cleared after reloading. Rebinding the grid can raise SelectionChanged,
+        // which may load the first row into the editor.
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 
     private async Task DeleteAsync()
@@ -269,7 +269,7 @@ public sealed class B2bOrderStatusesForm : Form
             MessageBox.Show(this, resp.Message!, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        ClearEditor();
         await ReloadAsync().ConfigureAwait(true);
+        ClearEditor();
     }
 }

@@ -766,6 +766,7 @@ public class PortalTests
             Ui.Field<CheckBox>(form, "_chkDelivered").Checked = false;
             Ui.Button(form, "Save").PerformClick();
             await Ui.Until(() => Rows(grid) == 3, "the added status");
+            Assert.Equal("", Ui.Field<TextBox>(form, "_txtCode").Text);
             var added = standIn.Body("POST", "/b2b/order-statuses");
             Assert.Equal(("CANCELLED", true), (added["statusCode"]!.GetValue<string>(), added["isFinal"]!.GetValue<bool>()));
 
