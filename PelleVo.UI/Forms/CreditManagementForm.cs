@@ -145,9 +145,9 @@ public sealed class CreditManagementForm : Form
     }
 
     /// <summary>
-    /// Returns false for null and DBNull, leaving d at 0. The invariant format is tried first, so
-    /// "1234.50" still parses where the comma is the decimal separator. If that fails, the current
-    /// culture is tried.
+    /// Returns false for null and DBNull, leaving d at 0. The current culture is tried first, as
+    /// the grid's amounts are written with it (NumberDisplayHelper.FormatDecimal), so "120,00" is
+    /// 120 where the comma is the decimal separator. If that fails, the invariant format is tried.
     /// </summary>
     internal static bool TryGetDecimal(object? v, out decimal d)
     {
@@ -157,9 +157,9 @@ public sealed class CreditManagementForm : Form
             return false;
         }
 
-        var s = Convert.ToString(v, CultureInfo.InvariantCulture);
-        return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d)
-               || decimal.TryParse(Convert.ToString(v, CultureInfo.CurrentCulture), NumberStyles.Number, CultureInfo.CurrentCulture, out d);
+        var s = Convert.ToString(v, CultureInfo.CurrentCulture);
+        return decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out d)
+               || decimal.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out d);
     }
 
     private DataTable? dealerAll;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Drawing.Printing;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -709,27 +710,37 @@ public class BillingTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            await standIn.SignInAsync("owner", "pw1");
-            var form = new CreditManagementForm(standIn.Api);
-            form.Show();
-            DataGridView? grid = null;
-            await Ui.Until(() => (grid = Ui.All<DataGridView>(form).FirstOrDefault(g => g.Columns.Contains("CreditEntryId") && DataRows(g).Count == 1)) != null, "the customer credit");
-            grid!.CurrentCell = grid.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
-            var dialog = Ui.Expect("Record payment — customer", dlg =>
+            // Under a comma-decimal culture the listed credit, "120,00", is still 120.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                var amount = Ui.Find<NumericUpDown>(dlg);
-                Assert.Equal((120m, 120m), (amount.Value, amount.Maximum));
-                amount.Value = 70;
-                Ui.Find<TextBox>(dlg, t => t.Multiline).Text = "Part payment";
-                Ui.Button(dlg, "OK").PerformClick();
-            });
-            var saved = Ui.ExpectMessage();
-            Ui.All<Button>(form).First(b => b.Text == "Edit").PerformClick();
-            await Ui.Until(() => dialog.Seen && saved.Seen, "the payment");
-            var put = standIn.Server.Requests.Last(r => r.Method == "PUT");
-            Assert.Equal("/finance/customer-credits/1", put.Route);
-            var body = JsonNode.Parse(put.Body)!;
-            Assert.Equal((70m, "Part payment"), (body["collectAmount"]!.GetValue<decimal>(), body["reason"]!.GetValue<string>()));
+                await standIn.SignInAsync("owner", "pw1");
+                var form = new CreditManagementForm(standIn.Api);
+                form.Show();
+                DataGridView? grid = null;
+                await Ui.Until(() => (grid = Ui.All<DataGridView>(form).FirstOrDefault(g => g.Columns.Contains("CreditEntryId") && DataRows(g).Count == 1)) != null, "the customer credit");
+                grid!.CurrentCell = grid.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+                var dialog = Ui.Expect("Record payment — customer", dlg =>
+                {
+                    var amount = Ui.Find<NumericUpDown>(dlg);
+                    Assert.Equal((120m, 120m), (amount.Value, amount.Maximum));
+                    amount.Value = 70;
+                    Ui.Find<TextBox>(dlg, t => t.Multiline).Text = "Part payment";
+                    Ui.Button(dlg, "OK").PerformClick();
+                });
+                var saved = Ui.ExpectMessage();
+                Ui.All<Button>(form).First(b => b.Text == "Edit").PerformClick();
+                await Ui.Until(() => dialog.Seen && saved.Seen, "the payment");
+                var put = standIn.Server.Requests.Last(r => r.Method == "PUT");
+                Assert.Equal("/finance/customer-credits/1", put.Route);
+                var body = JsonNode.Parse(put.Body)!;
+                Assert.Equal((70m, "Part payment"), (body["collectAmount"]!.GetValue<decimal>(), body["reason"]!.GetValue<string>()));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         });
     }
 
