@@ -429,11 +429,12 @@ public sealed class SalesInvoiceListForm : Form
             foreach (DataRow row in table.Rows)
             {
                 if (row.IsNull(name)) continue;
-                // Invariant culture is tried before the current one. Null cells are skipped, and
-                // unparsable cells add nothing. Example: rows "1,200.50" and "300" sum to 1500.50
-                // in any culture.
-                if (decimal.TryParse(Convert.ToString(row[name]), NumberStyles.Any, CultureInfo.InvariantCulture, out var d)
-                    || decimal.TryParse(Convert.ToString(row[name]), NumberStyles.Any, CultureInfo.CurrentCulture, out d))
+                // Current culture is tried before invariant, as the list's amounts are written with
+                // it (NumberDisplayHelper.FormatDecimal). Null cells are skipped, and unparsable
+                // cells add nothing. Example: rows "1,200.50" and "300" sum to 1500.50 under an
+                // en-IN or en-US culture.
+                if (decimal.TryParse(Convert.ToString(row[name]), NumberStyles.Any, CultureInfo.CurrentCulture, out var d)
+                    || decimal.TryParse(Convert.ToString(row[name]), NumberStyles.Any, CultureInfo.InvariantCulture, out d))
                     t += d;
             }
             return t;
@@ -476,8 +477,8 @@ public sealed class SalesInvoiceListForm : Form
             {
                 if (!drv.Row.Table.Columns.Contains(name) || drv.Row.IsNull(name)) continue;
                 var txt = Convert.ToString(drv[name]);
-                if (decimal.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out var d)
-                    || decimal.TryParse(txt, NumberStyles.Any, CultureInfo.CurrentCulture, out d))
+                if (decimal.TryParse(txt, NumberStyles.Any, CultureInfo.CurrentCulture, out var d)
+                    || decimal.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
                     return d;
             }
             return 0m;

@@ -348,6 +348,26 @@ public class BillingTests
     }
 
     [Fact]
+    public void TheBillListTotalsReadTheListedAmountsInTheUsersCulture()
+    {
+        using var standIn = new StandIn(Seed);
+        Ui.Run(async () =>
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var form = await OpenBillListAsync(standIn);
+                Assert.Equal(("₹ 280,00", "₹ 280,00"), (Ui.Field<Label>(form, "_lblTotBill").Text, Ui.Field<Label>(form, "_lblTotPaid").Text));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        });
+    }
+
+    [Fact]
     public void TheBillListSearchesOpensABillForEditAndDeletesItWithAReason()
     {
         using var standIn = new StandIn(Seed);
