@@ -916,7 +916,9 @@ public sealed class SalesInvoiceListForm : Form
         {
             if (e.Value is decimal dec) amount = dec;
             else if (e.Value is double db) amount = (decimal)db;
-            else decimal.TryParse(Convert.ToString(e.Value), NumberStyles.Any, CultureInfo.InvariantCulture, out amount);
+            // The cell is written with the current culture (NumberDisplayHelper.FormatDecimal).
+            else if (!decimal.TryParse(Convert.ToString(e.Value), NumberStyles.Any, CultureInfo.CurrentCulture, out amount))
+                decimal.TryParse(Convert.ToString(e.Value), NumberStyles.Any, CultureInfo.InvariantCulture, out amount);
         }
 
         // A missing or null mode column counts as "Free".
@@ -1039,12 +1041,12 @@ public sealed class SalesInvoiceListForm : Form
             // Qty and LineTotal are overwritten with the remaining figures, which is why Qty is
             // retitled "Qty left". A null or unparsable remaining value keeps the original figure.
             if (tbl.Columns.Contains("RemainingReturnQty") && tbl.Columns.Contains("Qty") && row["RemainingReturnQty"] is not DBNull
-                && (decimal.TryParse(Convert.ToString(row["RemainingReturnQty"]), NumberStyles.Any, CultureInfo.InvariantCulture, out var rq)
-                    || decimal.TryParse(Convert.ToString(row["RemainingReturnQty"]), NumberStyles.Any, CultureInfo.CurrentCulture, out rq)))
+                && (decimal.TryParse(Convert.ToString(row["RemainingReturnQty"]), NumberStyles.Any, CultureInfo.CurrentCulture, out var rq)
+                    || decimal.TryParse(Convert.ToString(row["RemainingReturnQty"]), NumberStyles.Any, CultureInfo.InvariantCulture, out rq)))
                 row["Qty"] = rq;
             if (tbl.Columns.Contains("RemainingLineTotal") && tbl.Columns.Contains("LineTotal") && row["RemainingLineTotal"] is not DBNull
-                && (decimal.TryParse(Convert.ToString(row["RemainingLineTotal"]), NumberStyles.Any, CultureInfo.InvariantCulture, out var rt)
-                    || decimal.TryParse(Convert.ToString(row["RemainingLineTotal"]), NumberStyles.Any, CultureInfo.CurrentCulture, out rt)))
+                && (decimal.TryParse(Convert.ToString(row["RemainingLineTotal"]), NumberStyles.Any, CultureInfo.CurrentCulture, out var rt)
+                    || decimal.TryParse(Convert.ToString(row["RemainingLineTotal"]), NumberStyles.Any, CultureInfo.InvariantCulture, out rt)))
                 row["LineTotal"] = rt;
         }
         _lines.DataSource = tbl;

@@ -359,6 +359,11 @@ public class BillingTests
             {
                 var form = await OpenBillListAsync(standIn);
                 Assert.Equal(("₹ 280,00", "₹ 280,00"), (Ui.Field<Label>(form, "_lblTotBill").Text, Ui.Field<Label>(form, "_lblTotPaid").Text));
+                var grid = Ui.Field<DataGridView>(form, "_grid");
+                grid.CurrentCell = grid.Rows[0].Cells["InvoiceNumber"];
+                var lines = Ui.Field<DataGridView>(form, "_lines");
+                await Ui.Until(() => DataRows(lines).Count == 2, "the bill's lines");
+                Assert.Equal(new[] { "2,00", "1,00" }, DataRows(lines).Select(r => r.Cells["Qty"].Value?.ToString()));
             }
             finally
             {
