@@ -618,9 +618,10 @@ public sealed class InvoiceSummaryForm : Form
         {
             if (row.IsNull(name)) continue;
             // NumberStyles.Any also accepts currency symbols and thousands separators in cell
-            // text.
-            if (decimal.TryParse(Convert.ToString(row[name], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)
-                || decimal.TryParse(Convert.ToString(row[name]), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out d))
+            // text. The current culture is tried first, as the cells are written with it
+            // (NumberDisplayHelper.FormatDecimal).
+            if (decimal.TryParse(Convert.ToString(row[name]), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var d)
+                || decimal.TryParse(Convert.ToString(row[name], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out d))
                 s += d;
         }
         return s;

@@ -726,6 +726,21 @@ public class BillingTests
             typeGrid.CurrentCell = typeGrid.Rows[1].Cells["SaleType"];
             Assert.Equal("Dealer", typeGrid.CurrentRow!.Cells["SaleType"].Value);
             Assert.Equal(new[] { "Kumar Distributors" }, Parties());
+
+            // Under a comma-decimal culture the totals read the listed amounts with it.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var requests = standIn.Server.Requests.Count;
+                Ui.Button(form, "Load").PerformClick();
+                await Ui.Until(() => standIn.Server.Requests.Count > requests && grids.All(g => DataRows(g).Count > 0), "the reloaded summary");
+                Assert.Equal("Bill amount: ₹ 280,00", Ui.Field<Label>(form, "lblSaleTotBill").Text);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         });
     }
 
