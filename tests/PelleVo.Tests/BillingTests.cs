@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Drawing.Printing;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -353,9 +352,7 @@ public class BillingTests
         using var standIn = new StandIn(Seed);
         Ui.Run(async () =>
         {
-            var culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            try
+            await Ui.InCultureAsync("de-DE", async () =>
             {
                 var form = await OpenBillListAsync(standIn);
                 Assert.Equal(("₹ 280,00", "₹ 280,00"), (Ui.Field<Label>(form, "_lblTotBill").Text, Ui.Field<Label>(form, "_lblTotPaid").Text));
@@ -364,11 +361,7 @@ public class BillingTests
                 var lines = Ui.Field<DataGridView>(form, "_lines");
                 await Ui.Until(() => DataRows(lines).Count == 2, "the bill's lines");
                 Assert.Equal(new[] { "2,00", "1,00" }, DataRows(lines).Select(r => r.Cells["Qty"].Value?.ToString()));
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
+            });
         });
     }
 
@@ -728,19 +721,13 @@ public class BillingTests
             Assert.Equal(new[] { "Kumar Distributors" }, Parties());
 
             // Under a comma-decimal culture the totals read the listed amounts with it.
-            var culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            try
+            await Ui.InCultureAsync("de-DE", async () =>
             {
                 var requests = standIn.Server.Requests.Count;
                 Ui.Button(form, "Load").PerformClick();
                 await Ui.Until(() => standIn.Server.Requests.Count > requests && grids.All(g => DataRows(g).Count > 0), "the reloaded summary");
                 Assert.Equal("Bill amount: ₹ 280,00", Ui.Field<Label>(form, "lblSaleTotBill").Text);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
+            });
         });
     }
 
@@ -751,9 +738,7 @@ public class BillingTests
         Ui.Run(async () =>
         {
             // Under a comma-decimal culture the listed credit, "120,00", is still 120.
-            var culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            try
+            await Ui.InCultureAsync("de-DE", async () =>
             {
                 await standIn.SignInAsync("owner", "pw1");
                 var form = new CreditManagementForm(standIn.Api);
@@ -776,11 +761,7 @@ public class BillingTests
                 Assert.Equal("/finance/customer-credits/1", put.Route);
                 var body = JsonNode.Parse(put.Body)!;
                 Assert.Equal((70m, "Part payment"), (body["collectAmount"]!.GetValue<decimal>(), body["reason"]!.GetValue<string>()));
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
+            });
         });
     }
 

@@ -630,17 +630,11 @@ public class ReportsTests
             AssertSheetHas(await ExportExcel(form), "Rice", "Pulses", "Grand Total");
 
             // Under a comma-decimal culture the grid's amounts are written, and so summed, with it.
-            var culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            try
+            await Ui.InCultureAsync("de-DE", async () =>
             {
                 await Reload(standIn, form, "/finance/gst/hsn-summary", rows: 3);
                 Assert.Equal((42m, 2700m, 2835m), (Total(form, "Description", "Grand Total", "TotalQty"), Total(form, "Description", "Grand Total", "TaxableValue"), Total(form, "Description", "Grand Total", "TotalValue")));
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
+            });
         });
     }
 

@@ -231,6 +231,21 @@ public static class Ui
 
     public static Button Button(Control root, string text) => Find<Button>(root, b => b.Text == text);
 
+    /// <summary>Runs a step of a test under another culture, then puts the test's culture back (the UI thread is shared).</summary>
+    public static async Task InCultureAsync(string name, Func<Task> step)
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(name);
+        try
+        {
+            await step();
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     /// <summary>A dialog's (or a box's) filling body ends where its bottom-docked footer starts, not behind it.</summary>
     public static void AssertBodyAboveFooter(Control box) =>
         Assert.Equal(box.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Bottom).Top, box.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Fill).Bottom);
